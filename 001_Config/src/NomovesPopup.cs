@@ -1,0 +1,15 @@
+using UnityEngine;
+using UnityEngine.UI;
+using Candlelight.UI;
+using DG.Tweening;
+
+/// <summary>
+/// The behaviour is that of BasePopup alone.
+/// </summary>
+public class NomovesPopup : BasePopup 
+{
+    protected override void Started ()
+    {
+        base.Started ();
+    }
+}
