@@ -1,6 +1,5 @@
 using DG.Tweening;
 using GoogleMobileAds.Api;
-using GoogleMobileAds.Common;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -31,7 +30,11 @@ public class AdManager : MonoBehaviourEx
         Cancel,
         NotInitialized, // 광고 초기화가 안되어있는 경우
         Error,
-        Ignored
+        Ignored,
+        // Names some popups use: an ad shown to the end counts as success.
+        Show = Success,
+        Finished = Success,
+        Failed = Error
     }
 
     public enum BannerReadyResult

@@ -2,12 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using DG.Tweening;
-using Match3;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.Profiling;
-using UnityEngine.Serialization;
-using OBDATEC.Sound;
 using Object = UnityEngine.Object;
 
 /// <summary>
@@ -29,6 +25,24 @@ public abstract class Block : ObjectPoolItem
     public const int STATE_LOCK_SWAP = 256;
     public const int STATE_ITEM_MAKER = 512;
     public const int STATE_IGNORE_DROP = 1024;
+
+    // Other names the code uses for these flags; the ones with no STATE_ bit above get bits of
+    // their own.
+    public const int IDLE = STATE_ALIVE, OPEN_STATE_NONE = STATE_ALIVE, OPEN_STATE_MOVE = STATE_LOCK;
+    public const int STATE_TRANSFORM = STATE_DROPING, STATE_FIRE = STATE_LOCK_RAYGUN_ATTACK;
+    public const int STATE_REMOVE = 1 << 11, ToSelect = 1 << 12, BREAKING = States.ATTACKED;
+
+    public static class States
+    {
+        public const int None = 0, Block = STATE_ALIVE, Normal = STATE_ALIVE, Empty = STATE_ALIVE;
+        public const int Dropping = STATE_DROPING, Dropped = STATE_WAITING_BOUNCE, Shaking = STATE_BOUNCING, NoDrop = STATE_LOCK_DROP;
+        // A ray gun's target, until its shot lands.
+        public const int RAYGUN_TARGET = STATE_FIRE, RAYGUNTARGET_INTERNAL = STATE_FIRE, Breakable = STATE_FIRE, Attacked = STATE_FIRE;
+        public const int Attacking = STATE_LOCK_ATTACK, INACTIVATE = STATE_LOCK_ATTACK;
+        public const int ATTACKED = 1 << 13, Raygun = 1 << 14, INJECTABLE = 1 << 15, USED_INTERNAL = 1 << 16, InPortal = 1 << 17;
+        public const int AnimatingCount = 1 << 18, Teleport = 1 << 19, Progress = 1 << 20, ObstacleProgress = 1 << 21;
+        public const int MergeSpecial = 1 << 22, WillReplace = 1 << 23, Ending = 1 << 24;
+    }
 
     public const int ANISTATE_REMOVE = 1;
 
@@ -391,7 +405,7 @@ public abstract class Block : ObjectPoolItem
         }
     }
 
-    public void DelayedRemoveSelf(float delay, Page page, bool resetPageData)
+    public void DelayedRemoveSelf(float delay, Page page, bool resetPageData = true)
     {
         if (!Using)
         {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using DG.Tweening;
+using State = Block.States;
 
 public class BlockDropper
 {

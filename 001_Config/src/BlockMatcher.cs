@@ -471,7 +471,9 @@ public class MatchInfo
 		Match4H,
 		Match4V,
 		MatchT,
-		Match5
+		Match5,
+		// Plain three in a row; anything above it makes a special block.
+		Matched = Match3
 	}
 
 	public Type type;

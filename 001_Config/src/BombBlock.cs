@@ -185,7 +185,7 @@ public class BombBlock : SpecialBlock, IRaygunAttackable
     /// Locks the full square of side 2*radius+1 around from, e.g. radius 1 gives 9 cells; pair with
     /// UnlockPathCube.
     /// </summary>
-    public static void LockPathCube(Page page, Position from, int radius)
+    public static void LockPathCube(Page page, Position from, int radius = 1)
     {
         BlockContainer container;
         var move = new Position();
@@ -199,7 +199,7 @@ public class BombBlock : SpecialBlock, IRaygunAttackable
             }
     }
 
-    public static void UnlockPathCube(Page page, Position from, int radius)
+    public static void UnlockPathCube(Page page, Position from, int radius = 1)
     {
         BlockContainer container;
         var move = new Position();
@@ -569,7 +569,7 @@ public class BombBlock : SpecialBlock, IRaygunAttackable
                         Block.FireScoreEvent(page, this.Position, this.Score);
                         e.ClearListener();
                         EffectPool.Instance.ReleaseItem(e);
-                            RemoveSelf(page, playAni:true, removeState:false, fireScoreEvent:false, isAbilityEffect:true);
+                            RemoveSelf(page, true, false, false, true);
                     });
             });
         }
@@ -588,7 +588,7 @@ public class BombBlock : SpecialBlock, IRaygunAttackable
                     EventManager.TriggerEvent(EventName.Game_UsedBomb, 0);
                     UnlockPath(page, p, RADIUS);
                 }, TypeID);
-            RemoveSelf(page, playAni: true, removeState: false, fireScoreEvent: false, isAbilityEffect: true);
+            RemoveSelf(page, true, false, false, true);
         }
     }
 

@@ -58,7 +58,7 @@ public class ButtonHelper : EventTrigger
 	/// by one per click and turns the button off when it reaches 0.
 	/// </summary>
 	public int AutoDisable = -1; // 0=disable, -1=unlimited, other=count
-	public void SetAutoDisable(int count, bool resetInteractable = true)
+	public void SetAutoDisable(int count = 1, bool resetInteractable = true)
 	{
 		AutoDisable = count;
 		// Before Start the Button is not cached yet, so only the count changes and interactable

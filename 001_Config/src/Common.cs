@@ -11,7 +11,6 @@ using System.Text;
 using UnityEngine.SceneManagement;
 using DG.Tweening;
 using UnityEngine.Advertisements;
-using static TutorialManager;
 using Firebase.Analytics;
 using Firebase;
 using Config;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using DG.Tweening;
-using DG.Tweening.Core;
 
 public class CrushableObject : Block {
 
@@ -84,7 +83,7 @@ public class CrushableObject : Block {
     // animations and decide removal.
     SubLife(with);
     OnChangedLife(true);
-    OnState(State.ATTACKED);
+    OnState(States.ATTACKED);
     OnAfterAttacked(page, with);
     return true;
   }
@@ -102,7 +101,7 @@ public class CrushableObject : Block {
     if(Life == 0)
       OnLifeZero(page, with);
     else
-      OffState(State.ATTACKED);
+      OffState(States.ATTACKED);
   }
 
   protected virtual void OnLifeZero(Page page, string with = null) {

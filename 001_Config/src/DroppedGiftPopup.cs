@@ -3,8 +3,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using DG.Tweening;
-using GameDataEditor;
-using GameDataEditor.DataModel;
 
 /// <summary>
 /// Popup offering one random reward for watching a video ad. The reward choice lives in static

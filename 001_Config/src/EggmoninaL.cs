@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Events;
 using DG.Tweening;
-using DG.Tweening.Core;
 
 /// <summary>
 /// Large egg monster covering a 2-column by 3-row footprint; it turns scared at 3 life and takes

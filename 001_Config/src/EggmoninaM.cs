@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Events;
 using DG.Tweening;
-using DG.Tweening.Core;
 
 /// <summary>
 /// Medium egg monster covering a 2-by-2 footprint; it turns scared at 2 life.

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.Events;
 using DG.Tweening;
-using DG.Tweening.Core;
 
 /// <summary>
 /// Small single-cell egg monster; it is scared at 1 life and uses the base damage rule.

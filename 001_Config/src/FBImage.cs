@@ -1,11 +1,7 @@
 using System;
 using UnityEngine;
-using UnityEngine.UI;
-using UnityEngine.Networking;
-using Facebook.Unity;
 using System.Collections;
 using System.Collections.Generic;
-using MiniJSONLib;
 
 public class FBImage : ExternalImage
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Firebase.Analytics;
-using ClassData;
 
 /// <summary>
 /// Reload rebuilds the play scene in place: the old game layer and UI are destroyed and fresh

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using GameDataEditor;
 using DG.Tweening;
-using GameDataEditor.DataModel;
 
 // ごほうびギフトポップアップ
 public class GiftInfo {

@@ -1,6 +1,5 @@
 using GooglePlayGames;
 using GooglePlayGames.BasicApi;
-using GooglePlayGames.BasicApi.SavedGame;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SocialPlatforms;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using Candlelight.UI;
 
 /// <summary>
 /// One inbox row that groups several messages of the same type; the type of the first message

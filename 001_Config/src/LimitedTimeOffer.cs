@@ -1,7 +1,5 @@
 using UnityEngine;
 using System;
-using Candlelight.UI;
-using DarkTonic.MasterAudio;
 using UnityEngine.UI;
 using DG.Tweening;
 

@@ -2,7 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
 using DG.Tweening;
-using Candlelight.UI;
 
 /// <summary>
 /// Popup showing the level goals and, for time-attack levels, the clock.

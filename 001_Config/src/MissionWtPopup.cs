@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using Candlelight.UI;
 
 /// <summary>
 /// This variant leaves out the goal icons entirely.

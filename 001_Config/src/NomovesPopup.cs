@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Candlelight.UI;
 using DG.Tweening;
 
 /// <summary>

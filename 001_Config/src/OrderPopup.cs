@@ -1,8 +1,6 @@
 using UnityEngine;
 using System;
-using Candlelight.UI;
 using System.Collections.Generic;
-using DarkTonic.MasterAudio;
 using DG.Tweening;
 
 /// <summary>

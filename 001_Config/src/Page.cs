@@ -21,6 +21,7 @@ public class Page : MonoBehaviourEx {
     private Transform _hint1x1;
     private int _flowAniCount = 0;
     public const float Z_EFFECT = 0.1f;
+    public const int COL_COUNT = Config.Page.COL, ROW_COUNT = Config.Page.ROW;
 
     // State
     private bool _hintExits = false;
@@ -1626,7 +1627,7 @@ public class Page : MonoBehaviourEx {
         Position p;
         // On standard levels, match checks pause while any block is running an obstacle or
         // special-merge animation.
-        if (!EndedGame && Session.Instance.levelType == LevelType.Standard) {
+        if (!EndedGame && Session.Instance.levelType == Session.LevelType.Turn) {
             p = Position.Create();
             while (p.col < 11)
             {
@@ -1658,7 +1659,7 @@ public class Page : MonoBehaviourEx {
         }
     }
 
-    public void ReplaceBlock(Block over, int overCreatedTime, Block under, int underCreatedTime, Position p, string typeid, bool IsUserMade) {
+    public void ReplaceBlock(Block over, int overCreatedTime, Block under, int underCreatedTime, Position p, string typeid, bool IsUserMade = false) {
         Config.GenItem c = new Config.GenItem();
         c.id = typeid;
         ReplaceBlock(over, overCreatedTime, under, underCreatedTime, p, c, IsUserMade);

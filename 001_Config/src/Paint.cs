@@ -54,7 +54,7 @@ public class Paint : CrushableObstacle {
         AnimationListener.SetListener((AnimationEvent ev) => {
             AnimationListener.ClearListener();
             ShowRemoveEffect("paint_remove02");
-            Callback(Crushable.CBID_REMOVE);
+            Callback(CBID_REMOVE);
         });
     }
 

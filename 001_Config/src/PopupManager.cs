@@ -638,7 +638,7 @@ public class PopupManager : MonoBehaviourEx
 		}, delay);
 	}
 
-	public Image ThrowInfinityLife(Vector2 from, float duration, UnityAction cb, float delay = 0.0f)
+	public Image ThrowInfinityLife(Vector2 from, float duration, UnityAction cb = null, float delay = 0.0f)
 	{
 		_resourceuiAnimating++;
 		return ResourceUI.ThrowInfinityLife(from, duration, delegate

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DG.Tweening;
-using Symphony;
 using UnityEngine;
 using UnityEngine.Events;
+using BlockState = Block.States;
 
 public class RayGunBlock : SpecialBlock {
 

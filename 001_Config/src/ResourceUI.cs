@@ -3,7 +3,6 @@ using DG.Tweening;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 
 /// <summary>
 /// Lobby bar for lives and coins; the life count and timer are polled every 0.3 s, coins only
@@ -352,7 +351,7 @@ public class ResourceUI : MonoBehaviourEx
     public Image ThrowInfinityLife(Vector2 from, float duration, UnityAction cb, float delay = 0f)
     {
         var effect = PopupManager.Instance.ThrowIcon(from, transform.Find("life/icon").position,
-            "ui/lobby/img_heart", duration, 1, cb, delay: delay, poolid: UIEffectPoolID.AddHeart);
+            "ui/lobby/img_heart", duration, 1, cb, delay: delay, effectid: UIEffectPoolID.AddHeart);
 
         var inf = Common.Instance.InstantiateResource<Image>("prefabs/ui/emptyImg", effect.rectTransform);
         inf.sprite = Common.Instance.LoadResource<Sprite>("ui/common/img_infinity");
@@ -365,14 +364,14 @@ public class ResourceUI : MonoBehaviourEx
     {
         // Flies from the life icon outwards, passing -1 where the other throws pass 1.
         var effect = PopupManager.Instance.ThrowIcon(transform.Find("life/icon").position, to,
-           "ui/lobby/img_heart", duration, -1, cb, delay: delay, poolid: UIEffectPoolID.AddHeart);
+           "ui/lobby/img_heart", duration, -1, cb, delay: delay, effectid: UIEffectPoolID.AddHeart);
         return effect;
     }
 
     public Image ThrowLife(Vector2 from, float duration, UnityAction cb, float delay = 0f)
     {
         var effect = PopupManager.Instance.ThrowIcon(from, transform.Find("life/icon").position,
-            "ui/lobby/img_heart", duration, 1, cb, delay: delay, poolid: UIEffectPoolID.AddHeart);
+            "ui/lobby/img_heart", duration, 1, cb, delay: delay, effectid: UIEffectPoolID.AddHeart);
 
         return effect;
     }
@@ -380,7 +379,7 @@ public class ResourceUI : MonoBehaviourEx
     public Image ThrowCoin(Vector2 from, float duration, UnityAction cb, float delay = 0f)
     {
         var effect = PopupManager.Instance.ThrowIcon(from, transform.Find("coin/icon").position,
-            "ui/lobby/img_coin", duration, 1, cb, delay: delay, poolid: UIEffectPoolID.AddCoin);
+            "ui/lobby/img_coin", duration, 1, cb, delay: delay, effectid: UIEffectPoolID.AddCoin);
 
         return effect;
     }

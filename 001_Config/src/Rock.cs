@@ -28,7 +28,7 @@ public class Rock : CrushableObstacle {
         AnimationListener.SetListener((AnimationEvent ev) => {
             AnimationListener.ClearListener();
             ShowRemoveEffect();
-            Callback(Crushable.CBID_REMOVE);
+            Callback(CBID_REMOVE);
         });
     }
 

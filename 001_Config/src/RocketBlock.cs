@@ -329,8 +329,8 @@ public class RocketBlock : SpecialBlock, IRaygunAttackable
 			return;
 		}
 		base.Use(page, with);
-		this.OnState(SpecialBlock.State.INACTIVATE);
-		this.OnState(SpecialBlock.State.INJECTABLE);
+		this.OnState(SpecialBlock.States.INACTIVATE);
+		this.OnState(SpecialBlock.States.INJECTABLE);
 		this.OffNormalAni();
 		Vector3 localPosition = base.transform.localPosition;
 		localPosition.z = 0.1f;

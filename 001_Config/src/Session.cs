@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using MiniJSONLib;
 using UnityEngine;
-using LitJson;
 
 /// <summary>
 /// Process-wide play state reached through Instance; Reset swaps in a fresh object and re-rolls the

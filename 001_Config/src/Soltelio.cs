@@ -1,5 +1,4 @@
 using DG.Tweening;
-using ClassData;
 using UnityEngine;
 using Firebase.Analytics;
 

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using ClassData;
 using UnityEngine;
 using UnityEngine.Events;
 using Firebase.Analytics;

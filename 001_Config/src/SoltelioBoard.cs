@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using DG.Tweening;
 using System.Collections;
-using BubbleShooter;
 
 public class SoltelioBoard : MonoBehaviourEx
 {

@@ -414,7 +414,7 @@ public class SoundManager : MonoBehaviourEx
         FadeOut(_music, duration, withStop);
     }
 
-    public void FadeMusic(float volume, float duration)
+    public void FadeMusic(float volume = 1f, float duration = 0.4f)
     {
         if (_music != null)
         {

@@ -59,7 +59,7 @@ public abstract class SpecialBlock : Block
         // The frame of use is stored in UseTime.
         UseTime = Time.frameCount;
         // Turning off Breakable stops a used block from being taken again as a breakable target.
-        OffState(State.Breakable);
+        OffState(States.Breakable);
     }
 
     /// <summary>
@@ -151,7 +151,7 @@ public abstract class SpecialBlock : Block
                 return Over.CanSetOver(typeid, fixedZ);
             }
         }
-        else if (fixedZ < FixedZ && State == State.Normal)
+        else if (fixedZ < FixedZ && State == States.Normal)
         {
             return true;
         }
@@ -199,8 +199,8 @@ public abstract class SpecialBlock : Block
 
     public static void CombineAni(Page page, SpecialBlock b1, SpecialBlock b2, TweenCallback callback)
     {
-        b1.OnState(State.Attacking);
-        b2.OnState(State.Attacking);
+        b1.OnState(States.Attacking);
+        b2.OnState(States.Attacking);
         b2.transform.DOLocalMove(b1.transform.localPosition, 0.35f)
             .SetEase(Ease.InQuart)
             .OnComplete(() =>
@@ -332,7 +332,7 @@ public abstract class SpecialBlock : Block
 
                         if (toBlock != null && toBlock.CanAttack())
                         {
-                            toBlock.OnAttacked(page, Time.frameCount, 0, BlockID.Star.ToString().ToLower());
+                            toBlock.OnAttacked(page, Time.frameCount, 0, StarBlock.ID);
                         }
                         
                         page.StardustManager.Spread(page, from, p);
@@ -417,7 +417,7 @@ public abstract class SpecialBlock : Block
 
                         if (toBlock != null && toBlock.CanAttack())
                         {
-                            toBlock.OnAttacked(page, Time.frameCount, 0, BlockID.Star.ToString().ToLower());
+                            toBlock.OnAttacked(page, Time.frameCount, 0, StarBlock.ID);
                         }
                         
                         page.StardustManager.Spread(page, from, p);
@@ -514,9 +514,9 @@ public abstract class SpecialBlock : Block
                     {
                         var useBlock = targets[targets.Count - 1];
                         targets.RemoveAt(targets.Count - 1);
-                        if (useBlock.IsOnState(State.Breakable))
+                        if (useBlock.IsOnState(States.Breakable))
                         {
-                            useBlock.OffState(State.Attacked);
+                            useBlock.OffState(States.Attacked);
                             var raygunattackable = useBlock as IRaygunAttackable;
                             if (raygunattackable != null)
                             {
@@ -524,9 +524,9 @@ public abstract class SpecialBlock : Block
                             }
                             if (useBlock is NormalBlock)
                             {
-                                page.AttackContainer(useBlock.Position, Time.frameCount, 0, BlockID.Raygun.ToString().ToLower());
+                                page.AttackContainer(useBlock.Position, Time.frameCount, 0, RayGunBlock.ID);
                                 page.SideAttack(useBlock.Position, Time.frameCount);
-                                useBlock.OnAttacked(page, Time.frameCount, 0, BlockID.Raygun.ToString().ToLower());
+                                useBlock.OnAttacked(page, Time.frameCount, 0, RayGunBlock.ID);
                                 DOVirtual.DelayedCall(0.3f * timeScale, useOne).SetTarget(page.transform);
                             }
                             else if (useBlock.CanAttack())
@@ -569,17 +569,17 @@ public abstract class SpecialBlock : Block
                         {
                             for (var i = 0; i < targets.Count; i++)
                             {
-                                if (targets[i].IsOnState(State.Breakable))
+                                if (targets[i].IsOnState(States.Breakable))
                                 {
                                     var raygunattackable = targets[i] as IRaygunAttackable;
                                     if (raygunattackable != null)
                                     {
                                         raygunattackable.OnRaygunAttackReleased();
                                     }
-                                    targets[i].OffState(State.Raygun | State.Attacked);
+                                    targets[i].OffState(States.Raygun | States.Attacked);
                                     if (targets[i] is NormalBlock)
                                     {
-                                        page.AttackContainer(targets[i].Position, Time.frameCount, 0, BlockID.Raygun.ToString().ToLower());
+                                        page.AttackContainer(targets[i].Position, Time.frameCount, 0, RayGunBlock.ID);
                                         page.SideAttack(targets[i].Position, Time.frameCount);
                                         targets[i].OnAttacked(page, Time.frameCount, 0);
                                     }
@@ -594,11 +594,11 @@ public abstract class SpecialBlock : Block
                         {
                             for (var i = 0; i < targets.Count; i++)
                             {
-                                targets[i].OffState(State.Raygun);
+                                targets[i].OffState(States.Raygun);
                             }
                             useOne();
                         }
-                        page.AttackContainer(raygun.Position, Time.frameCount, 0, BlockID.Raygun.ToString().ToLower());
+                        page.AttackContainer(raygun.Position, Time.frameCount, 0, RayGunBlock.ID);
                         page.SideAttack(raygun.Position, Time.frameCount);
 
                         // The looping sound is stopped only if its token still matches the one
@@ -1058,10 +1058,10 @@ public abstract class SpecialBlock : Block
 
     public static bool IsSpecial(string blockid)
     {
-        return blockid == BlockID.Star.ToString().ToLower()
-               || blockid == BlockID.Bomb.ToString().ToLower()
+        return blockid == StarBlock.ID
+               || blockid == BombBlock.ID
                || blockid == "rocket_h"
                || blockid == "rocket_v"
-               || blockid == BlockID.Raygun.ToString().ToLower();
+               || blockid == RayGunBlock.ID;
     }
 }

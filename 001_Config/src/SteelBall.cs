@@ -35,7 +35,7 @@ public class SteelBall : CrushableObject {
         // turns the sprite back on.
         transform.Find("img").gameObject.SetActive(false);
         DOVirtual.DelayedCall(MinVelocity, ()=> {
-            Callback(Crushable.CBID_REMOVE);
+            Callback(CBID_REMOVE);
         }).SetTarget(transform);
         // Endless loop; it stops when the effect is released back to the pool after DropEffect
         // finishes.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.UI.Extensions;
 
 /// <summary>
 /// Single full-screen dimmer with cut-outs over tutorial targets and a hand hint that taps or

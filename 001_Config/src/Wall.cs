@@ -1,5 +1,4 @@
 using DG.Tweening;
-using SimpleJSON;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;

@@ -72,7 +72,7 @@ public class WoodBox : CrushableObstacle, IMatchableBlock, IDestoryableObstacle 
         FireScoreEvent();
         AnimationListener.SetListener((AnimationEvent ev) => {
             AnimationListener.ClearListener();
-            Callback(Crushable.CBID_REMOVE);
+            Callback(CBID_REMOVE);
         });
     }
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Analytics;
 using DG.Tweening;
 using Facebook.Unity;
 using UnityEngine.Events;

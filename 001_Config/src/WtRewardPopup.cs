@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Analytics;
 using DG.Tweening;
 using UnityEngine.Events;
 

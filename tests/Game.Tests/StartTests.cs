@@ -1,10 +1,20 @@
+using UnityEngine;
 using Xunit;
 
+[Collection("game")]
 public class StartTests
 {
+	readonly GameFixture _game;
+	public StartTests(GameFixture game) { _game = game; }
+
 	[Fact]
-	public void PlayerStarts()
+	public void StartReachesLobbyWithSavedCoinsAndLives()
 	{
-		Assert.Equal(0, Program.Main(new string[0]));
+		Assert.Equal("lobby", Common.Instance.CurrentName);
+		string screen = Engine.Dump("popups/resourceui");
+		Assert.Contains("\"" + UserInfo.Instance.Coin.ToString("n0") + "\"", screen);
+		Assert.Contains("\"" + UserInfo.Instance.Life + "\"", screen);
+		Assert.Contains("btnPlay", Engine.Dump("lobby"));
+		Assert.Empty(Engine.Exceptions);
 	}
 }

@@ -1,0 +1,446 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.Events;
+using DG.Tweening;
+
+/// <summary>
+/// In-game manager on the root of prefabs/ingame/gameLayer. Loads the level Session points at,
+/// builds one Page per page of the level, spends moves, counts goals and runs the end of the game:
+/// the move bonus and GameEnding on a win, the out-of-moves popup when the moves run out.
+/// </summary>
+public class GameManager : MonoBehaviourEx
+{
+	public static Material Sprite3dMaterial;
+	public static Material ParticleMaterial;
+	static GameManager _instance;
+
+	public int Level;
+	public long Score;
+	public Config.Level LevelConfig;
+	public bool StartedGame;
+	public bool EndedGame;
+	public bool ForceQuit;
+	public bool GoalCompleted;
+	public Vector3 PageScale = Vector3.one;
+	public SoltelioBoard SoltelioBoard;
+
+	List<Page> _pages = new List<Page>();
+	int _activePageIdx;
+	int _playOnCount;
+	int _addedMoves;
+	SpriteRenderer _dimmed;
+	GameEnding _ending;
+
+	public Page ActivePage { get { return _pages.Count > 0 ? _pages[_activePageIdx] : null; } }
+	public int ActivePageIdx { get { return _activePageIdx; } }
+
+	/// <summary>
+	/// The moves left live in Session, where GameUI reads them on Game_ChangeMoves.
+	/// </summary>
+	public int Moves
+	{
+		get { return Session.Instance.moves; }
+		set
+		{
+			Session.Instance.moves = Mathf.Max(value, 0);
+			EventManager.TriggerEvent(EventName.Game_ChangeMoves, Session.Instance.moves);
+		}
+	}
+
+	protected override void Started()
+	{
+		base.Started();
+		_instance = this;
+
+		if (Sprite3dMaterial == null) Sprite3dMaterial = Common.Instance.LoadResource<Material>("shader/sprite3d");
+		if (ParticleMaterial == null) ParticleMaterial = Common.Instance.LoadResource<Material>("shader/particle");
+		_dimmed = TransformUtil.FindComponent<SpriteRenderer>(transform, "dimmed");
+		if (_dimmed != null) _dimmed.gameObject.SetActive(false);
+
+		Session.Instance.clearedLevel = false;
+		Level = Session.Instance.level;
+		LevelConfig = Session.IsWeeklyTourMode()
+			? Session.Instance.GetWeeklyTourConfig(0)
+			: Session.Instance.GetLevelConfig(Level, Session.Instance.levelMode);
+		if (LevelConfig == null)
+		{
+			Util.Log("GameManager: no level", Level);
+			return;
+		}
+		Session.Instance.moves = LevelConfig.moves;
+
+		for (int i = 0; i < LevelConfig.pages.Count; i++)
+		{
+			Page page = Common.Instance.InstantiateResource<Page>("prefabs/ingame/page", transform);
+			page.name = "page" + i;
+			page.GameManager = this;
+			SetBounds(page, LevelConfig.pages[i]);
+			page.gameObject.SetActive(i == 0);
+			_pages.Add(page);
+		}
+		for (int i = 0; i < _pages.Count; i++)
+		{
+			Page page = _pages[i];
+			int idx = i;
+			page.InitColorList(LevelConfig.pages[i]);
+			page.SetConfig(LevelConfig.pages[i], i, _pages, LevelConfig.continuousPage);
+			// The page builds its cells in its own Started; the board is laid over them after.
+			page.OnStarted(() => page.PageBoard.InitWithPage(_pages, idx, LevelConfig.continuousPage));
+		}
+		_activePageIdx = 0;
+		ActivePage.ActivePage = true;
+
+		EventManager.AddListener(EventName.Game_SwapBlock, OnSwapBlock, this);
+		EventManager.AddListener(EventName.Game_RemovedBlock, OnRemovedBlock, this);
+		EventManager.AddListener(EventName.Game_UseItem, OnUseItem, this);
+		EventManager.AddListener(EventName.Game_SoltelioChance, OnSoltelioChance, this);
+		EventManager.AddListener(EventName.Game_RequestQuit, OnRequestQuit, this);
+		EventManager.AddListener(EventName.Game_ForcedEndGame, OnForcedEndGame, this);
+		EventManager.AddListener(EventName.Game_GetScore, OnGetScore, this);
+
+		// GameUI listens from its own Started, so the event waits one frame for it.
+		DOVirtual.DelayedCall(0f, () => {
+			EventManager.TriggerEvent(EventName.Game_LoadedGame, this);
+		}).SetTarget(transform);
+	}
+
+	protected override void OnDestroy()
+	{
+		base.OnDestroy();
+		if (_instance == this) _instance = null;
+		_pages = null;
+	}
+
+	/// <summary>
+	/// Min and Max enclose the page's playable cells that are not holes; Size is their extent.
+	/// </summary>
+	static void SetBounds(Page page, Config.Page config)
+	{
+		Position min = new Position(Config.Page.COL, Config.Page.ROW);
+		Position max = new Position(-1, -1);
+		for (int c = 1; c < 11; c++)
+		{
+			for (int r = 1; r < 12; r++)
+			{
+				if (config.blocks[c, r].blockType == Config.BlockType.Empty) continue;
+				min.col = Mathf.Min(min.col, c);
+				min.row = Mathf.Min(min.row, r);
+				max.col = Mathf.Max(max.col, c);
+				max.row = Mathf.Max(max.row, r);
+			}
+		}
+		page.Min = min;
+		page.Max = max;
+		page.Size = new Position(max.col - min.col + 1, max.row - min.row + 1);
+	}
+
+	public Config.Goal CalcRemainingGoal()
+	{
+		return ActivePage.Goal;
+	}
+
+	public bool IsCompletedSoltelioMode()
+	{
+		return SoltelioBoard != null && SoltelioBoard.IsCompleted;
+	}
+
+	public bool IsSoltelioTutorial()
+	{
+		return false;
+	}
+
+	public void ReviewGame()
+	{
+		EventManager.TriggerEvent(EventName.Game_StartPage, _activePageIdx);
+		EventManager.TriggerEvent(EventName.Game_EndedReview);
+	}
+
+	public void StartGame()
+	{
+		StartedGame = true;
+		if (Session.Instance.startItems.Count > 0)
+		{
+			ActivePage.AddStartItem(Session.Instance.startItems.ToArray());
+		}
+	}
+
+	public void AddMoves(int moves, UnityAction cb)
+	{
+		_addedMoves += moves;
+		Moves += moves;
+		if (cb != null) cb();
+	}
+
+	public void HideTutorial()
+	{
+		TutorialMask.Instance.Hide();
+		OverUI.Instance.HideTutorialMessage();
+		EventManager.TriggerEvent(EventName.HidedTutorial);
+	}
+
+	public void StartPageClearBonus()
+	{
+		ActivePage.WaitTurn(() => {
+			EventManager.TriggerEvent(EventName.Game_EndWeeklyTourPageBonus);
+		});
+	}
+
+	public void NextWeeklyTourPage()
+	{
+		MovePage(_activePageIdx + 1);
+	}
+
+	void OnSwapBlock(object p)
+	{
+		if (EndedGame) return;
+		Moves--;
+		ActivePage.WaitTurn(CheckEnd);
+	}
+
+	void OnRemovedBlock(object p)
+	{
+		Block b = (Block)p;
+		Page page = ActivePage;
+		if (page == null || EndedGame && GoalCompleted) return;
+
+		string goalId = b.GetGoalId();
+		if (page.Goal.IsIncomplete(goalId))
+		{
+			page.Goal.Progress(goalId, 1, b);
+		}
+		if (!GoalCompleted && page.Goal.IsCompleted())
+		{
+			page.GoalCompleted = true;
+			page.OnGoalCompleted();
+			page.WaitTurn(CheckEnd);
+		}
+	}
+
+	void OnGetScore(object p)
+	{
+		Score += ((Game_GetScore)p).score;
+	}
+
+	void OnUseItem(object p)
+	{
+		ActivePage.OnUseItem(p);
+	}
+
+	void OnSoltelioChance(object p)
+	{
+		Game_SoltelioChance info = (Game_SoltelioChance)p;
+		ActivePage.SoltelioChance(info.position, info.item, info.chance);
+	}
+
+	/// <summary>
+	/// Runs when the board has settled after a turn: a completed goal ends the page (or the game),
+	/// no moves left brings up the out-of-moves popup.
+	/// </summary>
+	void CheckEnd()
+	{
+		if (EndedGame || IsDead) return;
+
+		if (ActivePage.Goal.IsCompleted())
+		{
+			if (_activePageIdx + 1 < _pages.Count)
+			{
+				if (Session.IsWeeklyTourMode())
+				{
+					EventManager.TriggerEvent(EventName.Game_ClearWeeklyTourPage, Moves * 100);
+				}
+				else
+				{
+					MovePage(_activePageIdx + 1);
+				}
+				return;
+			}
+			Win();
+			return;
+		}
+
+		if (Moves == 0)
+		{
+			OutOfMoves();
+		}
+	}
+
+	void MovePage(int idx)
+	{
+		EventManager.TriggerEvent(EventName.Game_MovingPage, true);
+		ActivePage.ActivePage = false;
+		ActivePage.gameObject.SetActive(false);
+		_activePageIdx = idx;
+		ActivePage.gameObject.SetActive(true);
+		ActivePage.ActivePage = true;
+		Moves = LevelConfig.moves;
+		EventManager.TriggerEvent(EventName.Game_MovingPage, false);
+		EventManager.TriggerEvent(EventName.Game_StartPage, _activePageIdx);
+	}
+
+	void OutOfMoves()
+	{
+		if (Session.IsWeeklyTourMode())
+		{
+			OutOfMovesWtPopup wt = PopupManager.Instance.LoadPopup<OutOfMovesWtPopup>("outOfMovesWt");
+			wt.Init((int)Score, _playOnCount, _addedMoves);
+			wt.OnClosed = () => OnClosedOutOfMoves(wt.BoughtCount);
+			return;
+		}
+
+		OutOfMovesPopup popup = PopupManager.Instance.LoadPopup<OutOfMovesPopup>("outOfMoves");
+		popup.Init(LevelConfig.goal, CalcRemainingGoal(), LevelConfig.HardLevel, _playOnCount, _addedMoves, true);
+		popup.OnClosed = () => OnClosedOutOfMoves(popup.BoughtCount);
+	}
+
+	void OnClosedOutOfMoves(int bought)
+	{
+		if (bought == 5) _playOnCount++;
+		if (bought > 0)
+		{
+			// GameUI adds the moves when the bought icon lands; the board is checked again then.
+			ActivePage.WaitTurn(CheckEnd);
+			return;
+		}
+		Fail();
+	}
+
+	void OnRequestQuit(object p)
+	{
+		if (EndedGame) return;
+		QuitGamePopup popup = PopupManager.Instance.LoadPopup<QuitGamePopup>("quitgame");
+		popup.Init(LevelConfig.goal, CalcRemainingGoal(), LevelConfig.HardLevel);
+		popup.OnClosed = () => {
+			if (popup.Quit)
+			{
+				ForceQuit = true;
+				Fail();
+			}
+		};
+	}
+
+	void OnForcedEndGame(object p)
+	{
+		ForceQuit = true;
+		Fail();
+	}
+
+	void EndPages()
+	{
+		EndedGame = true;
+		for (int i = 0; i < _pages.Count; i++)
+		{
+			_pages[i].EndedGame = true;
+		}
+		EventManager.TriggerEvent(EventName.Game_EndGame);
+	}
+
+	/// <summary>
+	/// A lost level costs a life, as the start popup's life check expects.
+	/// </summary>
+	void Fail()
+	{
+		if (EndedGame) return;
+		EndPages();
+		if (UserInfo.Instance.InfinityLife == 0)
+		{
+			UserInfo.Instance.SetLife(UserInfo.Instance.Life - 1);
+		}
+		EventManager.TriggerEvent(EventName.ChangedUserInfo, null);
+		BackToLobby();
+	}
+
+	void Win()
+	{
+		GoalCompleted = true;
+		EndPages();
+		Session.Instance.clearedLevel = true;
+
+		_ending = Common.Instance.InstantiateResource<GameEnding>("prefabs/ingame/ending/gameEnding", transform);
+		_ending.HardLevel = LevelConfig.HardLevel;
+		_ending.HidedTextCallback = MoveBonus;
+	}
+
+	/// <summary>
+	/// Every move left turns a block into a bonus coin that flies into the ending's tally, then the
+	/// special blocks left on the board go off.
+	/// </summary>
+	void MoveBonus()
+	{
+		Vector3 from = _ending.transform.position;
+		if (Moves > 0 && ActivePage.ChangeBonusCoin(from, (coin) => _ending.InhaleCoin(coin, 1f, true)))
+		{
+			Moves--;
+			DOVirtual.DelayedCall(0.15f, MoveBonus).SetTarget(transform);
+			return;
+		}
+		Moves = 0;
+		ActivePage.WaitTurn(UseLeftItems);
+	}
+
+	void UseLeftItems()
+	{
+		if (ActivePage.ItemRandomUse())
+		{
+			ActivePage.WaitTurn(UseLeftItems);
+			return;
+		}
+		EventManager.TriggerEvent(EventName.Game_EndedMoveBonus);
+		WaitCoins();
+	}
+
+	void WaitCoins()
+	{
+		if (_ending.CoinAnimating)
+		{
+			DOVirtual.DelayedCall(0.1f, WaitCoins).SetTarget(transform);
+			return;
+		}
+		_ending.End(() => {
+			if (Session.Instance.levelMode == Session.LevelMode.Normal && Level == UserInfo.Instance.Level)
+			{
+				UserInfo.Instance.Level = Level + 1;
+				UserInfo.Instance.LevelUpdateTime = Util.NowUnixTimeStamp();
+			}
+			UserInfo.Instance.Save();
+			BackToLobby();
+		});
+	}
+
+	void BackToLobby()
+	{
+		LoadingUI.Instance.ShowLoading(() => {
+			Common.Instance.MoveScene(Common.LobbyScene);
+		});
+	}
+
+	public static void ShowDimmed(float z, float alpha, float duration)
+	{
+		if (_instance == null || _instance._dimmed == null) return;
+		SpriteRenderer dimmed = _instance._dimmed;
+		dimmed.DOKill();
+		dimmed.transform.localPosition = new Vector3(0f, 0f, -z);
+		dimmed.gameObject.SetActive(true);
+		dimmed.DOFade(alpha, duration);
+	}
+
+	public static void HideDimmed(float duration = 0.2f)
+	{
+		if (_instance == null || _instance._dimmed == null) return;
+		SpriteRenderer dimmed = _instance._dimmed;
+		dimmed.DOKill();
+		dimmed.DOFade(0f, duration).OnComplete(() => dimmed.gameObject.SetActive(false));
+	}
+
+	/// <summary>
+	/// Puts every sprite under t inside (or out of) the board mask, as Block.SetMasking does.
+	/// </summary>
+	public static void SetMasking(Transform t, bool masking)
+	{
+		SpriteRenderer[] srs = t.GetComponentsInChildren<SpriteRenderer>(true);
+		for (int i = 0; i < srs.Length; ++i)
+		{
+			srs[i].sharedMaterial = Sprite3dMaterial;
+			srs[i].maskInteraction = masking ? SpriteMaskInteraction.VisibleInsideMask : SpriteMaskInteraction.None;
+		}
+	}
+}

@@ -1,0 +1,50 @@
+// Stand-in for UnityEngine.Input (legacy input): a mouse driven by Engine.SetMouse; no keys, no touches.
+namespace UnityEngine
+{
+	public static class Input
+	{
+		static Vector3 _mousePosition;
+		static bool _button;
+		static bool _down;
+		static bool _up;
+
+		internal static void Reset()
+		{
+			_mousePosition = Vector3.zero;
+			_button = _down = _up = false;
+			multiTouchEnabled = true;
+		}
+
+		internal static void SetMouse(Vector2 pos, bool buttonDown)
+		{
+			_mousePosition = new Vector3(pos.x, pos.y, 0f);
+			if (buttonDown && !_button)
+				_down = true;
+			else if (!buttonDown && _button)
+				_up = true;
+			_button = buttonDown;
+		}
+
+		// Down/up edges last for exactly one frame.
+		internal static void EndFrame()
+		{
+			_down = false;
+			_up = false;
+		}
+
+		public static Vector3 mousePosition => _mousePosition;
+		public static bool GetMouseButton(int button) => button == 0 && _button;
+		public static bool GetMouseButtonDown(int button) => button == 0 && _down;
+		public static bool GetMouseButtonUp(int button) => button == 0 && _up;
+		public static bool GetKeyDown(KeyCode key) => false;
+		public static bool GetKeyUp(KeyCode key) => false;
+		public static bool GetKey(KeyCode key) => false;
+		public static bool anyKey => _button;
+		public static bool anyKeyDown => _down;
+		public static int touchCount => 0;
+		public static bool touchSupported => false;
+		public static bool mousePresent => true;
+		public static bool multiTouchEnabled { get; set; } = true;
+		public static Vector2 mouseScrollDelta => Vector2.zero;
+	}
+}

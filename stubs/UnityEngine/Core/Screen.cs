@@ -1,0 +1,40 @@
+// Stand-in for UnityEngine.Screen: a fixed 720 x 1280 portrait screen.
+namespace UnityEngine
+{
+	public static class Screen
+	{
+		internal static void Reset()
+		{
+			sleepTimeout = SleepTimeout.SystemSetting;
+			fullScreen = true;
+		}
+
+		public static int width => 720;
+		public static int height => 1280;
+		public static float dpi => 320f;
+		public static Rect safeArea => new Rect(0f, 0f, width, height);
+		public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
+		public static bool fullScreen { get; set; } = true;
+
+		public static void SetResolution(int w, int h, bool full)
+		{
+		}
+	}
+
+	public static class SleepTimeout
+	{
+		public const int NeverSleep = -1;
+		public const int SystemSetting = -2;
+	}
+
+	public static class SystemInfo
+	{
+		public static int systemMemorySize => 4096;
+		public static int graphicsMemorySize => 1024;
+		public static int processorCount => System.Environment.ProcessorCount;
+		public static string deviceUniqueIdentifier => "00000000000000000000000000000000";
+		public static string deviceModel => "Stand-in";
+		public static string deviceName => "Stand-in";
+		public static string operatingSystem => System.Environment.OSVersion.VersionString;
+	}
+}

@@ -1,0 +1,98 @@
+// Stand-in for UnityEngine.WWW (and WWWForm): a web request that a coroutine can yield on.
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace UnityEngine
+{
+	public class WWW : CustomYieldInstruction, IDisposable
+	{
+		readonly string _url;
+		HttpResult _result;
+		readonly AsyncOperation _op;
+
+		public WWW(string url) : this(url, null, null)
+		{
+		}
+
+		public WWW(string url, byte[] postData) : this(url, postData, null)
+		{
+		}
+
+		public WWW(string url, WWWForm form) : this(url, form.data, form.headers)
+		{
+		}
+
+		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
+		{
+			_url = url;
+			_op = Http.Send(postData != null ? "POST" : "GET", url, postData, headers, r => _result = r);
+		}
+
+		public string url => _url;
+		public bool isDone => _op.isDone;
+		public float progress => isDone ? 1f : 0f;
+		public override bool keepWaiting => !isDone;
+
+		public string error
+		{
+			get
+			{
+				if (_result == null)
+					return null;
+				if (_result.NetworkError != null)
+					return _result.NetworkError;
+				return _result.Status >= 400 ? _result.StatusLine : null;
+			}
+		}
+
+		public byte[] bytes => _result?.Body ?? Array.Empty<byte>();
+
+		public string text
+		{
+			get
+			{
+				string s = Encoding.UTF8.GetString(bytes);
+				return s.Length > 0 && s[0] == '\uFEFF' ? s.Substring(1) : s;
+			}
+		}
+
+		public Dictionary<string, string> responseHeaders => _result?.Headers ?? new Dictionary<string, string>();
+
+		public Texture2D texture
+		{
+			get
+			{
+				var t = new Texture2D(2, 2);
+				t.LoadImage(bytes);
+				return t;
+			}
+		}
+
+		public void Dispose()
+		{
+		}
+
+		public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "").Replace("%20", "+");
+
+		public static string UnEscapeURL(string s) => Uri.UnescapeDataString((s ?? "").Replace("+", " "));
+	}
+
+	public class WWWForm
+	{
+		readonly StringBuilder _body = new StringBuilder();
+
+		public void AddField(string fieldName, string value)
+		{
+			if (_body.Length > 0)
+				_body.Append('&');
+			_body.Append(Uri.EscapeDataString(fieldName)).Append('=').Append(Uri.EscapeDataString(value ?? ""));
+		}
+
+		public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString());
+
+		public byte[] data => Encoding.UTF8.GetBytes(_body.ToString());
+
+		public Dictionary<string, string> headers => new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } };
+	}
+}

@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// One game per test run, started as the Player starts it, against the game-server stand-in on a
+/// free loopback port, with its own data folder. The engine and the game keep static state, so the
+/// tests share it and run one after another.
+/// </summary>
+public sealed class GameFixture : IDisposable
+{
+	public readonly GameServer Server = new GameServer();
+	public readonly string DataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
+
+	public GameFixture()
+	{
+		Server.Start(0);
+		ReqManager.ServerUrl = "http://127.0.0.1:" + Server.Port + "/";
+		Directory.CreateDirectory(DataPath);
+		Host.Start(DataPath);
+		Engine.Run(2f);
+		// The first start asks for the privacy agreement before the lobby.
+		Assert.True(Engine.Click("popups/privacy(Clone)/btnAccept"));
+		Assert.True(Engine.RunUntil(() => LobbyUI.Inbox != null, 10f));
+	}
+
+	public static GameObject Find(string path) => GameObject.Find(path);
+
+	public void Dispose()
+	{
+		Server.Stop();
+		try { Directory.Delete(DataPath, true); } catch (IOException) { }
+	}
+}
+
+[CollectionDefinition("game")]
+public class GameCollection : ICollectionFixture<GameFixture> { }
