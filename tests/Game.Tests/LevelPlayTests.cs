@@ -1,0 +1,99 @@
+using System;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// Plays level 1 from the lobby as a player does: Play, the start popup's Play, then drags on the
+/// board.
+/// </summary>
+[Collection("game")]
+public class LevelPlayTests
+{
+	readonly GameFixture _game;
+	public LevelPlayTests(GameFixture game) { _game = game; }
+
+	static Page Page => GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>().ActivePage;
+
+	static void StartLevel()
+	{
+		Assert.True(Engine.Click("lobby/btnPlay"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/startgame(Clone)/btnPlay"));
+		Assert.True(Engine.RunUntil(() => GameObject.Find("GameRootObject/gameLayer") != null
+			&& GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>().StartedGame, 20f));
+		Engine.Run(2f);
+	}
+
+	static NormalBlock.ColorType ColorAt(NormalBlock.ColorType[,] grid, int c, int r) =>
+		c < 1 || c > 10 || r < 1 || r > 11 ? NormalBlock.ColorType.None : grid[c, r];
+
+	static bool InRun(NormalBlock.ColorType[,] grid, int c, int r)
+	{
+		var k = grid[c, r];
+		if (k == NormalBlock.ColorType.None) return false;
+		int h = 1, v = 1;
+		for (int i = c - 1; ColorAt(grid, i, r) == k; i--) h++;
+		for (int i = c + 1; ColorAt(grid, i, r) == k; i++) h++;
+		for (int i = r - 1; ColorAt(grid, c, i) == k; i--) v++;
+		for (int i = r + 1; ColorAt(grid, c, i) == k; i++) v++;
+		return h >= 3 || v >= 3;
+	}
+
+	/// <summary>
+	/// The first pair of neighbouring plain blocks whose swap does (or doesn't) line up three,
+	/// preferring a match of the goal's colour.
+	/// </summary>
+	static (NormalBlock, NormalBlock) FindSwap(bool matching, NormalBlock.ColorType prefer)
+	{
+		var grid = new NormalBlock.ColorType[12, 13];
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				grid[c, r] = Page.GetBlock(c, r) is NormalBlock n && n.CanMove() ? n.Color : NormalBlock.ColorType.None;
+		(NormalBlock, NormalBlock) found = (null, null);
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				foreach (var d in new[] { (1, 0), (0, 1) })
+				{
+					int c2 = c + d.Item1, r2 = r + d.Item2;
+					if (ColorAt(grid, c2, r2) == NormalBlock.ColorType.None || grid[c, r] == NormalBlock.ColorType.None || grid[c, r] == grid[c2, r2]) continue;
+					(grid[c, r], grid[c2, r2]) = (grid[c2, r2], grid[c, r]);
+					bool match = InRun(grid, c, r) || InRun(grid, c2, r2);
+					bool preferred = grid[c, r] == prefer && InRun(grid, c, r) || grid[c2, r2] == prefer && InRun(grid, c2, r2);
+					(grid[c, r], grid[c2, r2]) = (grid[c2, r2], grid[c, r]);
+					if (match != matching) continue;
+					var pair = ((NormalBlock)Page.GetBlock(c, r), (NormalBlock)Page.GetBlock(c2, r2));
+					if (!matching || preferred) return pair;
+					if (found.Item1 == null) found = pair;
+				}
+		return found;
+	}
+
+	static Vector2 Screen(Block b) => Camera.main.WorldToScreenPoint(b.transform.position);
+
+	[Fact]
+	public void SwapMatchesClearsAndSpendsAMoveAndANonMatchingSwapIsUndone()
+	{
+		StartLevel();
+		int moves = Session.Instance.moves;
+		int goal = Page.Goal.Get("block_r");
+
+		var (a, b) = FindSwap(false, NormalBlock.ColorType.None);
+		Assert.NotNull(a);
+		Position pa = a.Position, pb = b.Position;
+		Program.Drag(Screen(a), Screen(b));
+		Engine.Run(2f);
+		Assert.Same(a, Page.GetBlock(pa));
+		Assert.Same(b, Page.GetBlock(pb));
+		Assert.Equal(moves, Session.Instance.moves);
+
+		(a, b) = FindSwap(true, NormalBlock.ColorType.Red);
+		Assert.NotNull(a);
+		bool red = a.Color == NormalBlock.ColorType.Red || b.Color == NormalBlock.ColorType.Red;
+		Program.Drag(Screen(a), Screen(b));
+		Engine.Run(3f);
+		Assert.Equal(moves - 1, Session.Instance.moves);
+		Assert.Contains("\"" + (moves - 1) + "\"", Engine.Dump("GameRootObject/ui/topui/move"));
+		if (red) Assert.True(Page.Goal.Get("block_r") <= goal - 3);
+		Assert.Empty(Engine.Exceptions);
+	}
+}
