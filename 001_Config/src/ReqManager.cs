@@ -17,12 +17,6 @@ public class ReqManager
 	public const int ErrorNetwork = -1;
 	public const int ErrorVersionConflict = 3;
 
-	/// <summary>
-	/// Sender id of the lives the game itself puts into the inbox (MessageManager lets it through
-	/// the six-hour limit).
-	/// </summary>
-	public const string SystemSender = "soltelio";
-
 	private static ReqManager _instance = new ReqManager();
 	public static ReqManager Instance { get { return _instance; } }
 
@@ -440,7 +434,7 @@ public class ReqManager
 			if (count > fit)
 			{
 				for (int i = fit; i < count; i++)
-					MessageManager.AddMessage(SystemSender, Message.Type.ReceiveSendLife, false);
+					MessageManager.AddMessage(Common.SoltelioFBID, Message.Type.ReceiveSendLife, false);
 				MessageManager.SaveMsgs();
 			}
 		}

@@ -14,7 +14,7 @@ public class LevelPlayTests
 
 	static Page Page => GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>().ActivePage;
 
-	static void StartLevel()
+	internal static void StartLevel()
 	{
 		Assert.True(Engine.Click("lobby/btnPlay"));
 		Engine.Run(1f);
@@ -43,7 +43,7 @@ public class LevelPlayTests
 	/// The first pair of neighbouring plain blocks whose swap does (or doesn't) line up three,
 	/// preferring a match of the goal's colour.
 	/// </summary>
-	static (NormalBlock, NormalBlock) FindSwap(bool matching, NormalBlock.ColorType prefer)
+	internal static (NormalBlock, NormalBlock) FindSwap(bool matching, NormalBlock.ColorType prefer)
 	{
 		var grid = new NormalBlock.ColorType[12, 13];
 		for (int c = 1; c <= 10; c++)
@@ -68,14 +68,16 @@ public class LevelPlayTests
 		return found;
 	}
 
-	static Vector2 Screen(Block b) => Camera.main.WorldToScreenPoint(b.transform.position);
+	internal static Vector2 Screen(Block b) => Camera.main.WorldToScreenPoint(b.transform.position);
 
 	[Fact]
 	public void SwapMatchesClearsAndSpendsAMoveAndANonMatchingSwapIsUndone()
 	{
 		StartLevel();
 		int moves = Session.Instance.moves;
-		int goal = Page.Goal.Get("block_r");
+		string goalId = System.Linq.Enumerable.First(Page.Goal.Data.Keys, k => k.StartsWith("block_"));
+		var goalColor = NormalBlock.ToColor(goalId);
+		int goal = Page.Goal.Get(goalId);
 
 		var (a, b) = FindSwap(false, NormalBlock.ColorType.None);
 		Assert.NotNull(a);
@@ -86,14 +88,42 @@ public class LevelPlayTests
 		Assert.Same(b, Page.GetBlock(pb));
 		Assert.Equal(moves, Session.Instance.moves);
 
-		(a, b) = FindSwap(true, NormalBlock.ColorType.Red);
+		(a, b) = FindSwap(true, goalColor);
 		Assert.NotNull(a);
-		bool red = a.Color == NormalBlock.ColorType.Red || b.Color == NormalBlock.ColorType.Red;
+		bool goalMatch = a.Color == goalColor || b.Color == goalColor;
 		Program.Drag(Screen(a), Screen(b));
 		Engine.Run(3f);
 		Assert.Equal(moves - 1, Session.Instance.moves);
 		Assert.Contains("\"" + (moves - 1) + "\"", Engine.Dump("GameRootObject/ui/topui/move"));
-		if (red) Assert.True(Page.Goal.Get("block_r") <= goal - 3);
+		if (goalMatch) Assert.True(Page.Goal.Get(goalId) <= goal - 3);
+		Assert.Empty(Engine.Exceptions);
+	}
+}
+
+[Collection("game")]
+public class LevelWinTests
+{
+	readonly GameFixture _game;
+	public LevelWinTests(GameFixture game) { _game = game; }
+
+	[Fact]
+	public void MeetingTheGoalEndsWithBonusRewardAndOpensTheNextLevel()
+	{
+		int level = UserInfo.Instance.Level;
+		int coins = UserInfo.Instance.Coin;
+		LevelPlayTests.StartLevel();
+		var m = GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
+		for (int i = 0; i < 40 && !m.EndedGame; i++)
+		{
+			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.Red);
+			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+			Engine.Run(3f);
+		}
+		Assert.True(m.GoalCompleted, "moves " + Session.Instance.moves + " goal " + m.ActivePage.Goal.Get("block_r") + " " + string.Join("; ", Engine.Exceptions));
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 120f));
+		Engine.Run(2f);
+		Assert.Equal(level + 1, UserInfo.Instance.Level);
+		Assert.True(UserInfo.Instance.Coin > coins, coins + " -> " + UserInfo.Instance.Coin + " " + string.Join("\n", Engine.Exceptions));
 		Assert.Empty(Engine.Exceptions);
 	}
 }
