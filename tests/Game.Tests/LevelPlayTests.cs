@@ -16,6 +16,8 @@ public class LevelPlayTests
 
 	internal static void StartLevel()
 	{
+		Assert.True(Engine.RunUntil(() => LobbyUI.Inbox != null, 20f));
+		Engine.Run(1f);
 		Assert.True(Engine.Click("lobby/btnPlay"));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/startgame(Clone)/btnPlay"));
@@ -109,7 +111,8 @@ public class LevelWinTests
 	[Fact]
 	public void MeetingTheGoalEndsWithBonusRewardAndOpensTheNextLevel()
 	{
-		int level = UserInfo.Instance.Level;
+		// Level 1 can be won in its moves.
+		UserInfo.Instance.Level = 1;
 		int coins = UserInfo.Instance.Coin;
 		LevelPlayTests.StartLevel();
 		var m = GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
@@ -119,11 +122,55 @@ public class LevelWinTests
 			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
 			Engine.Run(3f);
 		}
-		Assert.True(m.GoalCompleted, "moves " + Session.Instance.moves + " goal " + m.ActivePage.Goal.Get("block_r") + " " + string.Join("; ", Engine.Exceptions));
+		Assert.True(m.GoalCompleted);
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 120f));
 		Engine.Run(2f);
-		Assert.Equal(level + 1, UserInfo.Instance.Level);
-		Assert.True(UserInfo.Instance.Coin > coins, coins + " -> " + UserInfo.Instance.Coin + " " + string.Join("\n", Engine.Exceptions));
+		Assert.Equal(2, UserInfo.Instance.Level);
+		Assert.True(UserInfo.Instance.Coin > coins);
+		Assert.Empty(Engine.Exceptions);
+	}
+}
+
+[Collection("game")]
+public class OutOfMovesTests
+{
+	readonly GameFixture _game;
+	public OutOfMovesTests(GameFixture game) { _game = game; }
+
+	[Fact]
+	public void RunningOutOfMovesOffersFiveMoreForCoinsThroughTheServer()
+	{
+		// Level 2 gives too few moves for its goal.
+		UserInfo.Instance.Level = System.Math.Max(UserInfo.Instance.Level, 2);
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		LevelPlayTests.StartLevel();
+		var m = GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
+		for (int i = 0; i < 20 && Session.Instance.moves > 0; i++)
+		{
+			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+			Engine.Run(3f);
+		}
+		Assert.False(m.GoalCompleted);
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/outOfMoves(Clone)") != null, 10f));
+		Engine.Run(1f);
+
+		int coins = UserInfo.Instance.Coin;
+		int price = IAPConfig.Instance.GetPrice("playon");
+		Assert.True(Engine.Click("popups/outOfMoves(Clone)/ad/btnBuy"));
+		Assert.True(Engine.RunUntil(() => Session.Instance.moves == 5, 10f));
+		Assert.Equal(coins - price, UserInfo.Instance.Coin);
+		Assert.False(m.EndedGame);
+
+		// Quitting from the in-game settings costs a life and goes back to the lobby.
+		int lives = UserInfo.Instance.Life;
+		Assert.True(Engine.Click("GameRootObject/ui/settings/btnSetting"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("GameRootObject/ui/settings/bg/btnExit"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/quitgame(Clone)/btnQuit"));
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 20f));
+		Assert.Equal(lives - 1, UserInfo.Instance.Life);
 		Assert.Empty(Engine.Exceptions);
 	}
 }
