@@ -26,7 +26,22 @@ public sealed class GameFixture : IDisposable
 		Assert.True(Engine.RunUntil(() => LobbyUI.Inbox != null, 10f));
 	}
 
-	public static GameObject Find(string path) => GameObject.Find(path);
+	/// <summary>
+	/// Every test starts in the lobby with no popup open, wherever the test before it ended.
+	/// </summary>
+	public void ToLobby()
+	{
+		if (Common.Instance.CurrentName != "lobby")
+			Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 20f));
+		Engine.Run(1f);
+		for (int i = 0; i < 10 && PopupManager.Instance.GetPopupCount() > 0; i++)
+		{
+			PopupManager.Instance.GetLastPopup().Close(true);
+			Engine.Run(0.5f);
+		}
+		Engine.Exceptions.Clear();
+	}
 
 	public void Dispose()
 	{

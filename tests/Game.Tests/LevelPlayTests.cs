@@ -16,8 +16,6 @@ public class LevelPlayTests
 
 	internal static void StartLevel()
 	{
-		Assert.True(Engine.RunUntil(() => LobbyUI.Inbox != null, 20f));
-		Engine.Run(1f);
 		Assert.True(Engine.Click("lobby/btnPlay"));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/startgame(Clone)/btnPlay"));
@@ -75,6 +73,7 @@ public class LevelPlayTests
 	[Fact]
 	public void SwapMatchesClearsAndSpendsAMoveAndANonMatchingSwapIsUndone()
 	{
+		_game.ToLobby();
 		StartLevel();
 		int moves = Session.Instance.moves;
 		string goalId = System.Linq.Enumerable.First(Page.Goal.Data.Keys, k => k.StartsWith("block_"));
@@ -114,6 +113,7 @@ public class LevelWinTests
 		// Level 1 can be won in its moves.
 		UserInfo.Instance.Level = 1;
 		int coins = UserInfo.Instance.Coin;
+		_game.ToLobby();
 		LevelPlayTests.StartLevel();
 		var m = GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
 		for (int i = 0; i < 40 && !m.EndedGame; i++)
@@ -143,6 +143,7 @@ public class OutOfMovesTests
 		// Level 2 gives too few moves for its goal.
 		UserInfo.Instance.Level = System.Math.Max(UserInfo.Instance.Level, 2);
 		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		_game.ToLobby();
 		LevelPlayTests.StartLevel();
 		var m = GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
 		for (int i = 0; i < 20 && Session.Instance.moves > 0; i++)

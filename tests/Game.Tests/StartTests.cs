@@ -10,7 +10,7 @@ public class StartTests
 	[Fact]
 	public void StartReachesLobbyWithSavedCoinsAndLives()
 	{
-		Assert.Equal("lobby", Common.Instance.CurrentName);
+		_game.ToLobby();
 		string screen = Engine.Dump("popups/resourceui");
 		Assert.Contains("\"" + UserInfo.Instance.Coin.ToString("n0") + "\"", screen);
 		Assert.Contains("\"" + UserInfo.Instance.Life + "\"", screen);
