@@ -137,6 +137,12 @@ namespace UnityEngine
 			_state = stateName;
 			_data = null;
 			_time = 0f;
+			// Unity only warns about a missing state.
+			if (stateName == null)
+			{
+				Debug.LogWarning("Animator.Play: no state name");
+				return;
+			}
 			if (runtimeAnimatorController != null && runtimeAnimatorController._states.TryGetValue(stateName, out RuntimeAnimatorController.State st))
 			{
 				_data = st;
