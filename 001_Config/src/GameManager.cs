@@ -28,6 +28,9 @@ public class GameManager : MonoBehaviourEx
 	int _activePageIdx;
 	int _playOnCount;
 	int _addedMoves;
+	// Time-limit levels: seconds left on the clock, stopped while paused.
+	float _timeLeft;
+	bool _paused;
 	SpriteRenderer _dimmed;
 	GameEnding _ending;
 
@@ -68,6 +71,15 @@ public class GameManager : MonoBehaviourEx
 			return;
 		}
 		Session.Instance.moves = LevelConfig.moves;
+		if (!Session.IsWeeklyTourMode())
+		{
+			Session.Instance.levelType = LevelConfig.time > 0 ? Session.LevelType.Time : Session.LevelType.Turn;
+		}
+		if (Session.IsTimeAttackLevel())
+		{
+			_timeLeft = LevelConfig.time;
+			Session.Instance.moves = ClockValue(_timeLeft);
+		}
 
 		for (int i = 0; i < LevelConfig.pages.Count; i++)
 		{
@@ -97,6 +109,10 @@ public class GameManager : MonoBehaviourEx
 		EventManager.AddListener(EventName.Game_RequestQuit, OnRequestQuit, this);
 		EventManager.AddListener(EventName.Game_ForcedEndGame, OnForcedEndGame, this);
 		EventManager.AddListener(EventName.Game_GetScore, OnGetScore, this);
+		EventManager.AddListener(EventName.Game_AddedBlock, OnAddedBlock, this);
+		EventManager.AddListener(EventName.Game_RemovedSoltelioBall, OnRemovedSoltelioBall, this);
+		EventManager.AddListener(EventName.Game_Pause, OnPause, this);
+		EventManager.AddListener(EventName.Game_Resume, OnResume, this);
 
 		// GameUI listens from its own Started, so the event waits one frame for it.
 		DOVirtual.DelayedCall(0f, () => {
@@ -160,6 +176,9 @@ public class GameManager : MonoBehaviourEx
 		StartedGame = true;
 		if (Session.Instance.startItems.Count > 0)
 		{
+			// The boosters picked on the start popup are spent as the level starts.
+			foreach (string item in Session.Instance.startItems)
+				UserInfo.Instance.AddItemCount(item, -1);
 			ActivePage.AddStartItem(Session.Instance.startItems.ToArray());
 		}
 	}
@@ -167,6 +186,14 @@ public class GameManager : MonoBehaviourEx
 	public void AddMoves(int moves, UnityAction cb)
 	{
 		_addedMoves += moves;
+		if (Session.IsTimeAttackLevel())
+		{
+			// A bought move is ten more seconds on the clock.
+			_timeLeft += moves * 10f;
+			Moves = ClockValue(_timeLeft);
+			if (cb != null) cb();
+			return;
+		}
 		Moves += moves;
 		if (cb != null) cb();
 	}
@@ -190,10 +217,45 @@ public class GameManager : MonoBehaviourEx
 		MovePage(_activePageIdx + 1);
 	}
 
+	/// <summary>
+	/// GameUI reads a time level's moves as minutes * 1000 + tenths of a second.
+	/// </summary>
+	static int ClockValue(float seconds)
+	{
+		int tenths = Mathf.CeilToInt(seconds * 10f);
+		return tenths / 600 * 1000 + tenths % 600;
+	}
+
+	/// <summary>
+	/// The clock of a time-limit level runs while the game is on and nothing covers the board;
+	/// when it runs out the board settles and the level ends as when the moves run out.
+	/// </summary>
+	void Update()
+	{
+		if (!StartedGame || EndedGame || _paused || _timeLeft <= 0f || !Session.IsTimeAttackLevel()) return;
+		if (PopupManager.Instance.GetPopupCount() > 0) return;
+		_timeLeft = Mathf.Max(_timeLeft - Time.deltaTime, 0f);
+		int clock = ClockValue(_timeLeft);
+		if (clock != Moves) Moves = clock;
+		if (_timeLeft <= 0f) ActivePage.WaitTurn(CheckEnd);
+	}
+
+	void OnPause(object p)
+	{
+		_paused = true;
+		if (ActivePage != null) ActivePage.Paused = true;
+	}
+
+	void OnResume(object p)
+	{
+		_paused = false;
+		if (ActivePage != null) ActivePage.Paused = false;
+	}
+
 	void OnSwapBlock(object p)
 	{
 		if (EndedGame) return;
-		Moves--;
+		if (!Session.IsTimeAttackLevel()) Moves--;
 		ActivePage.WaitTurn(CheckEnd);
 	}
 
@@ -203,7 +265,18 @@ public class GameManager : MonoBehaviourEx
 		Page page = ActivePage;
 		if (page == null || EndedGame && GoalCompleted) return;
 
-		string goalId = b.GetGoalId();
+		if (b is Stardust) return;
+		// A moves block broken in play flies its moves to the counter (GameUI adds them).
+		MovesBlock mb = b as MovesBlock;
+		if (mb != null && !EndedGame)
+		{
+			page.OnRemovedMovesBlock(mb.transform.position, mb.Moves);
+		}
+		OnProgress(page, b.GetGoalId(), b);
+	}
+
+	void OnProgress(Page page, string goalId, Block b)
+	{
 		if (page.Goal.IsIncomplete(goalId))
 		{
 			page.Goal.Progress(goalId, 1, b);
@@ -214,6 +287,25 @@ public class GameManager : MonoBehaviourEx
 			page.OnGoalCompleted();
 			page.WaitTurn(CheckEnd);
 		}
+	}
+
+	/// <summary>
+	/// Stardust counts as it spreads onto a cell, not as it is removed.
+	/// </summary>
+	void OnAddedBlock(object p)
+	{
+		Stardust s = p as Stardust;
+		if (s == null || ActivePage == null || EndedGame) return;
+		OnProgress(ActivePage, s.GetGoalId(), s);
+	}
+
+	/// <summary>
+	/// A soltelio ball goes back to its maker without Game_RemovedBlock; it counts here.
+	/// </summary>
+	void OnRemovedSoltelioBall(object p)
+	{
+		if (ActivePage == null || EndedGame) return;
+		OnProgress(ActivePage, SoltelioBall.GoalID, null);
 	}
 
 	void OnGetScore(object p)
@@ -252,6 +344,11 @@ public class GameManager : MonoBehaviourEx
 				{
 					MovePage(_activePageIdx + 1);
 				}
+				return;
+			}
+			if (Session.IsWeeklyTourMode())
+			{
+				EndWeeklyTour();
 				return;
 			}
 			Win();
@@ -301,7 +398,33 @@ public class GameManager : MonoBehaviourEx
 			ActivePage.WaitTurn(CheckEnd);
 			return;
 		}
+		if (Session.IsWeeklyTourMode())
+		{
+			EndWeeklyTour();
+			return;
+		}
 		Fail();
+	}
+
+	/// <summary>
+	/// A weekly-tour run ends when its moves run out (or its last page is cleared): the score is
+	/// the result, a new best is kept for the week and sent with the next upload, and the results
+	/// show before the lobby.
+	/// </summary>
+	void EndWeeklyTour()
+	{
+		if (EndedGame) return;
+		EndPages();
+		int score = (int)Score;
+		int best = WeeklyTourManager.MyRank.score;
+		if (score > best)
+		{
+			WeeklyTourManager.MyRank.score = score;
+			UserInfoManager.Instance.ForceSendData = true;
+		}
+		WtResultsPopup popup = PopupManager.Instance.LoadPopup<WtResultsPopup>("wtResults");
+		popup.Init(score, 0f, score, best);
+		popup.OnClosed = BackToLobby;
 	}
 
 	void OnRequestQuit(object p)
@@ -367,7 +490,7 @@ public class GameManager : MonoBehaviourEx
 	void MoveBonus()
 	{
 		Vector3 from = _ending.transform.position;
-		if (Moves > 0 && ActivePage.ChangeBonusCoin(from, (coin) => _ending.InhaleCoin(coin, 1f, true)))
+		if (!Session.IsTimeAttackLevel() && Moves > 0 && ActivePage.ChangeBonusCoin(from, (coin) => _ending.InhaleCoin(coin, 1f, true)))
 		{
 			Moves--;
 			DOVirtual.DelayedCall(0.15f, MoveBonus).SetTarget(transform);

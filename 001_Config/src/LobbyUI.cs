@@ -34,6 +34,24 @@ public class LobbyUI : MonoBehaviourEx
 		transform.Find("btnOffer").gameObject.SetActive(Session.Instance.limitedTimeOffer);
 		EventManager.AddListener(EventName.RemovedLimitedTimeOffer, OnRemovedOffer, this);
 		Bind("btnWeeklyTour", delegate { WtLeaderboardPopup.Load(WeeklyTourManager.Ranks); });
+		// This week's tournament run: the weekly-tour levels (GameManager picks one at random).
+		Bind("btnWtPlay", delegate
+		{
+			Session.ResetLevelMode();
+			Session.Instance.levelMode = Session.LevelMode.WeeklyTour;
+			StartGamePopup.Load(1, false);
+		});
+		Bind("btnInvite", delegate { PopupManager.Instance.LoadPopup<InvitePopup>("invite"); });
+		Bind("btnAlbum", delegate { PopupManager.Instance.LoadPopup<AlbumPopup>("album").Init(ClientInfo.ToEpisode(UserInfo.Instance.Level)); });
+		// The event's quest is there only while the event (from the server's login answer) runs.
+		Bind("btnChristmas", delegate { PopupManager.Instance.LoadPopup<ChristmasQuestPopup>("christmas"); });
+		transform.Find("btnChristmas").gameObject.SetActive(ReqManager.EventEndTime > Util.NowUnixTimeStamp());
+		Bind("btnVIP", OpenVIP);
+		// The daily wheel comes back 12 h after it was last opened (Session.dailyBonus, key ldb2).
+		Session.Instance.dailyBonusTime = SaveHelper.Instance.GetLong(SaveKeys.LastDailyBonus2, 0);
+		Session.Instance.dailyBonus = true;
+		Bind("btnWheel", OpenDailyWheel);
+		transform.Find("btnWheel").gameObject.SetActive(Session.Instance.dailyBonus);
 
 		// The lobby keeps the resource bar up while popups come and go.
 		ResourceUI bar = PopupManager.Instance.ResourceUI;
@@ -43,7 +61,31 @@ public class LobbyUI : MonoBehaviourEx
 			PopupManager.Instance.SetResourceUI(true);
 		}
 
+		// Store purchases wait until a scene takes them (GameUI does the same in the game).
+		IAPHelper.Instance.EnabledHandler = true;
+
 		LoadingUI.Instance.Hide(ShowStandbyPopups);
+	}
+
+	/// <summary>
+	/// Members see their benefits; others the VIP offer, at 70% off while that is the running offer.
+	/// </summary>
+	void OpenVIP()
+	{
+		if (UserInfo.Instance.IsVIP)
+			PopupManager.Instance.LoadPopup<VIPBenefitsPopup>("vipBenefits");
+		else if (Session.Instance.limitedTimeOffer && SaveHelper.Instance.GetString("ltoffer") == IAPItemID.VIPOff70)
+			PopupManager.Instance.LoadPopup<VIPOfferOff70Popup>("vipOfferOff70");
+		else
+			PopupManager.Instance.LoadPopup<VIPOfferPopup>("vipOffer");
+	}
+
+	void OpenDailyWheel()
+	{
+		SaveHelper.Instance.Put(SaveKeys.LastDailyBonus2, Util.NowUnixTimeStamp(), true);
+		Session.Instance.dailyBonus = false;
+		transform.Find("btnWheel").gameObject.SetActive(false);
+		PopupManager.Instance.LoadPopup<DailyWheelPopup>("dailyWheel");
 	}
 
 	protected override void OnDestroy()
@@ -74,6 +116,10 @@ public class LobbyUI : MonoBehaviourEx
 	{
 		StandbyPopup standby = Session.Instance.standbyPopup;
 
+		// The server keeps a newer copy of the game: the player chooses which one to keep.
+		if (standby.VConflict)
+			PopupManager.Instance.LoadPopup<VConflictPopup>("vConflict");
+
 		if (standby.WtReward != null)
 		{
 			WtRewardPopup.Load(standby.WtReward);
@@ -83,6 +129,22 @@ public class LobbyUI : MonoBehaviourEx
 		for (int i = 0; i < standby.Gift.Count; ++i)
 			GiftPopup.Load(standby.Gift[i]);
 		standby.Gift.Clear();
+
+		// A VIP member's gift comes once a day (VIPBenefitsPopup counts down to the next one);
+		// it and the level bonus wait while the player still has to choose a saved game.
+		if (!standby.VConflict && UserInfo.Instance.IsVIP && Util.NowUnixTimeStamp() >= UserInfo.Instance.LastVIPGiftTime + 60 * 60 * 24)
+		{
+			UserInfo.Instance.LastVIPGiftTime = Util.NowUnixTimeStamp();
+			PopupManager.Instance.LoadPopup<VIPGiftPopup>("vipGift");
+		}
+
+		// The level bonus box, once the player has passed its level.
+		GiftInfo levelBonus = UserInfo.Instance.GetCurrentLevelBonus();
+		if (!standby.VConflict && levelBonus != null)
+		{
+			UserInfo.Instance.UpdateLevelBonusIdx();
+			TreasureBoxPopup.Load(levelBonus);
+		}
 
 		if (standby.NoLife)
 		{

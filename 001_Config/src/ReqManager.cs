@@ -88,6 +88,25 @@ public class ReqManager
 				{
 					EventNameStr = JsonUtil.GetString(ev, "name", "");
 					EventEndTime = JsonUtil.GetInt64(ev, "endTime", 0);
+					// The grand prize for collecting every gift of the event (ChristmasQuest).
+					ChristmasQuest.RewardType = JsonUtil.GetInt(ev, "rewardType", 2);
+					ChristmasQuest.RewardInfo = null;
+					IDictionary reward = JsonUtil.Get<IDictionary>(ev, "reward");
+					if (reward != null)
+					{
+						ChristmasQuest.RewardInfo = new GiftInfo();
+						foreach (object key in reward.Keys)
+							ChristmasQuest.RewardInfo.Add(key.ToString(), JsonUtil.GetInt(reward, key.ToString(), 0));
+					}
+				}
+
+				// The newest app version in the store, its notes and the levels it has
+				// (StartGamePopup offers the update to a player past this build's levels).
+				if (ret.Contains("appVer"))
+				{
+					SaveHelper.Instance.Put(SaveKeys.ServerAppVer, JsonUtil.GetString(ret, "appVer"));
+					SaveHelper.Instance.Put(SaveKeys.ServerMaxLevel, JsonUtil.GetInt(ret, "maxLevel", 0));
+					SaveHelper.Instance.Put("appVerContent", JsonUtil.GetString(ret, "appVerContent", ""), true);
 				}
 
 				SetServerData(JsonUtil.Get<IDictionary>(ret, "game"));

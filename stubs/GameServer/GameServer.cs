@@ -68,6 +68,15 @@ public class GameServer
 		public List<User> users = new List<User>();
 		/// <summary>Weekly-tour reward per final rank ("1", "2"...): item id -> count.</summary>
 		public Dictionary<string, Dictionary<string, int>> wtRewards = new Dictionary<string, Dictionary<string, int>>();
+		/// <summary>The app's newest version in the store (null: not told), its notes and its number of levels.</summary>
+		public string appVer;
+		public string appVerContent;
+		public int maxLevel;
+		/// <summary>The running event (null: none): its name, end (unix seconds), prize type (1 boosters, 2 coins) and prize.</summary>
+		public string eventName;
+		public long eventEndTime;
+		public int eventRewardType = 2;
+		public Dictionary<string, int> eventReward = new Dictionary<string, int>();
 	}
 
 	static readonly JsonSerializerOptions _jsonOptions = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
@@ -229,7 +238,8 @@ public class GameServer
 	// ------------------------------------------------------------------ actions
 
 	/// <summary>
-	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, game?: {version, data}}. One user per
+	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, game?: {version, data}, appVer?, appVerContent?, maxLevel?,
+	/// event?: {name, endTime, rewardType, reward}}. One user per
 	/// device id; a Facebook id already known leads to that user's account.
 	/// </summary>
 	JsonObject Login(JsonObject req)
@@ -262,6 +272,19 @@ public class GameServer
 		res["uid"] = user.uid;
 		if (user.data != null)
 			res["game"] = Game(user);
+		if (_state.appVer != null)
+		{
+			res["appVer"] = _state.appVer;
+			res["appVerContent"] = _state.appVerContent ?? "";
+			res["maxLevel"] = _state.maxLevel;
+		}
+		if (_state.eventName != null)
+		{
+			var reward = new JsonObject();
+			foreach (var kv in _state.eventReward)
+				reward[kv.Key] = kv.Value;
+			res["event"] = new JsonObject { ["name"] = _state.eventName, ["endTime"] = _state.eventEndTime, ["rewardType"] = _state.eventRewardType, ["reward"] = reward };
+		}
 		return res;
 	}
 
