@@ -71,10 +71,8 @@ public class GameManager : MonoBehaviourEx
 			return;
 		}
 		Session.Instance.moves = LevelConfig.moves;
-		if (!Session.IsWeeklyTourMode())
-		{
-			Session.Instance.levelType = LevelConfig.time > 0 ? Session.LevelType.Time : Session.LevelType.Turn;
-		}
+		// A level with a "time" is played against the clock.
+		Session.Instance.levelType = LevelConfig.time > 0 ? Session.LevelType.Time : Session.LevelType.Turn;
 		if (Session.IsTimeAttackLevel())
 		{
 			_timeLeft = LevelConfig.time;
@@ -102,6 +100,13 @@ public class GameManager : MonoBehaviourEx
 		_activePageIdx = 0;
 		ActivePage.ActivePage = true;
 
+		// Soltelio mode: the walker's ring lies over the page's outer cells.
+		if (LevelConfig.soltelioMode && LevelConfig.soltelioBoard != null)
+		{
+			SoltelioBoard = Common.Instance.InstantiateResource<SoltelioBoard>("prefabs/ingame/object/mode/oddrymode_board", ActivePage.transform);
+			SoltelioBoard.SetConfig(LevelConfig.soltelioBoard);
+		}
+
 		EventManager.AddListener(EventName.Game_SwapBlock, OnSwapBlock, this);
 		EventManager.AddListener(EventName.Game_RemovedBlock, OnRemovedBlock, this);
 		EventManager.AddListener(EventName.Game_UseItem, OnUseItem, this);
@@ -111,6 +116,7 @@ public class GameManager : MonoBehaviourEx
 		EventManager.AddListener(EventName.Game_GetScore, OnGetScore, this);
 		EventManager.AddListener(EventName.Game_AddedBlock, OnAddedBlock, this);
 		EventManager.AddListener(EventName.Game_RemovedSoltelioBall, OnRemovedSoltelioBall, this);
+		EventManager.AddListener(EventName.Game_CompletedSoltelioGoal, OnCompletedSoltelioGoal, this);
 		EventManager.AddListener(EventName.Game_Pause, OnPause, this);
 		EventManager.AddListener(EventName.Game_Resume, OnResume, this);
 
@@ -167,6 +173,15 @@ public class GameManager : MonoBehaviourEx
 
 	public void ReviewGame()
 	{
+		if (SoltelioBoard != null)
+		{
+			// The ring is laid out and the walker drops in before the game starts.
+			SoltelioBoard.ShowBoard(() => {
+				EventManager.TriggerEvent(EventName.Game_StartPage, _activePageIdx);
+				EventManager.TriggerEvent(EventName.Game_EndedReview);
+			});
+			return;
+		}
 		EventManager.TriggerEvent(EventName.Game_StartPage, _activePageIdx);
 		EventManager.TriggerEvent(EventName.Game_EndedReview);
 	}
@@ -300,12 +315,24 @@ public class GameManager : MonoBehaviourEx
 	}
 
 	/// <summary>
-	/// A soltelio ball goes back to its maker without Game_RemovedBlock; it counts here.
+	/// A soltelio ball goes back to its maker without Game_RemovedBlock; it counts here, and its
+	/// energy moves the walker on the ring.
 	/// </summary>
 	void OnRemovedSoltelioBall(object p)
 	{
 		if (ActivePage == null || EndedGame) return;
+		SoltelioBallMaker maker = (SoltelioBallMaker)p;
+		if (SoltelioBoard != null && maker.SoltelioBallEnergy > 0)
+		{
+			SoltelioBoard.AddEnergy(maker.SoltelioBallEnergy, maker.transform.position, () => { });
+		}
 		OnProgress(ActivePage, SoltelioBall.GoalID, null);
+	}
+
+	void OnCompletedSoltelioGoal(object p)
+	{
+		if (ActivePage == null || EndedGame) return;
+		OnProgress(ActivePage, Soltelio.GoalID, null);
 	}
 
 	void OnGetScore(object p)
@@ -523,6 +550,8 @@ public class GameManager : MonoBehaviourEx
 			{
 				UserInfo.Instance.Level = Level + 1;
 				UserInfo.Instance.LevelUpdateTime = Util.NowUnixTimeStamp();
+				if (ClientInfo.ToEpisode(Level + 1) > ClientInfo.ToEpisode(Level))
+					Session.Instance.standbyPopup.UnlockEpisode = true;
 			}
 			UserInfo.Instance.Save();
 			BackToLobby();

@@ -120,6 +120,13 @@ public class LobbyUI : MonoBehaviourEx
 		if (standby.VConflict)
 			PopupManager.Instance.LoadPopup<VConflictPopup>("vConflict");
 
+		// The level just cleared opened a new episode.
+		if (standby.UnlockEpisode)
+		{
+			standby.UnlockEpisode = false;
+			PopupManager.Instance.LoadPopup<UnlockEpisodePopup>("unlockEpisode").Init(ClientInfo.ToEpisode(UserInfo.Instance.Level));
+		}
+
 		if (standby.WtReward != null)
 		{
 			WtRewardPopup.Load(standby.WtReward);

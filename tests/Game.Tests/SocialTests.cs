@@ -1,0 +1,329 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
+using MiniJSONLib;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The social side from the lobby: the save conflict, Facebook login and the inbox, sending lives,
+/// the weekly tournament, the album and the event; plus the archive unpacking images rely on.
+/// </summary>
+[Collection("game")]
+public class SocialTests
+{
+	readonly GameFixture _game;
+	public SocialTests(GameFixture game) { _game = game; }
+
+	GameServer.User Me => _game.Server.Data.users.First(u => u.uid == ReqManager.Instance.UID);
+
+	static void Click(string path)
+	{
+		Assert.True(Engine.Click(path), "click " + path);
+		Engine.Run(1f);
+	}
+
+	[Fact]
+	public void NewerServerSaveAsksWhichToKeepAndLoadsTheServerOne()
+	{
+		_game.ToLobby();
+		UserInfo.Instance.Coin += 0; // marks the profile changed, so it is saved now
+		UserInfo.Instance.Save();
+		int coin = UserInfo.Instance.Coin;
+		// Another device saved this account later, with more coins.
+		var saved = (Dictionary<string, object>)Json.Deserialize(SaveHelper.Instance.GetString(SaveKeys.UserInfo));
+		saved["coin"] = coin + 777;
+		Me.data = Json.Serialize(saved);
+		Me.version = UserInfo.Instance.Version + 5;
+		// The game signs in again (as after a long pause) and comes back to the lobby.
+		ReqManager.Instance.Login();
+		Assert.True(Engine.RunUntil(() => UserInfo.ServerData != null, 10f));
+		Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/vConflict(Clone)") != null, 20f));
+		Engine.Run(1f);
+
+		// Confirming with no choice keeps the popup.
+		Click("popups/vConflict(Clone)/bg/btnConfirm");
+		Assert.NotNull(GameObject.Find("popups/vConflict(Clone)"));
+		Click("popups/vConflict(Clone)/bg/frame/prev");
+		Click("popups/vConflict(Clone)/bg/btnConfirm");
+		Click("popups/loadConfirm(Clone)/bg/btnConfirm");
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 20f));
+		Engine.Run(2f);
+		Assert.Equal(coin + 777, UserInfo.Instance.Coin);
+		Assert.Null(UserInfo.ServerData);
+		Assert.Null(GameObject.Find("popups/vConflict(Clone)"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void FacebookLoginInTheInboxFetchesALifeAFriendSentAndClaimingItAddsIt()
+	{
+		_game.ToLobby();
+		if (FBHelper.Instance.IsLoggedIn())
+			FBHelper.Instance.Logout();
+		UserInfo.Instance.InfinityLife = 0;
+		UserInfo.Instance.SetLife(3);
+		// This account is known on the server by its Facebook id; a friend sends it a life.
+		Me.fbid = "local";
+		long friend = (long)_game.Server.Handle("login", new JsonObject { ["deviceId"] = "friend-device", ["fbid"] = "friend1" })["uid"];
+		_game.Server.Handle("sendMessage", new JsonObject { ["uid"] = friend, ["to"] = new JsonArray("local"), ["type"] = (int)Message.Type.SendLife });
+
+		Click("lobby/btnInbox");
+		Click("popups/inbox(Clone)/bg/fbConnect/btnConnect");
+		Assert.True(Engine.RunUntil(() => MessageManager.LifeMessageCount > 0, 10f));
+		Assert.True(FBHelper.Instance.IsLoggedIn());
+		Click("popups/inbox(Clone)/btnClose");
+		Click("lobby/btnInbox");
+		Assert.Contains(MultiLang.Get("inbox_send").Replace("$$", "<color=#005078>" + MultiLang.Get("soltelio") + "</color>"), Engine.Dump("popups/inbox(Clone)"));
+
+		Click("popups/inbox(Clone)/bg/list/Viewport/Content/inboxItem(Clone)/btn");
+		Engine.Run(2f);
+		Assert.Equal(4, UserInfo.Instance.Life);
+		Assert.Equal(0, MessageManager.LifeMessageCount);
+		Assert.Empty(Me.messages);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void LevelSixUnlocksStartBoostersAndAPickedRocketIsPlacedSpentAndLogged()
+	{
+		_game.ToLobby();
+		int level = UserInfo.Instance.Level;
+		UserInfo.Instance.Level = 6;
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		UserInfo.Instance.AddItemCount("startitem_rocket", 1);
+		int rockets = UserInfo.Instance.GetItemCount("startitem_rocket");
+		SaveHelper.Instance.Remove("unlock_boosters", false);
+
+		Click("lobby/btnPlay");
+		Engine.Run(2f);
+		Assert.True(SaveHelper.Instance.GetBool("unlock_boosters"));
+		Click("popups/startgame(Clone)/boostersUI/btnRocket");
+		Assert.True(GameObject.Find("popups/startgame(Clone)/boostersUI/btnRocket/checked").activeSelf);
+		Click("popups/startgame(Clone)/btnPlay");
+		var m = (GameManager)null;
+		Assert.True(Engine.RunUntil(() => (m = GameObject.Find("GameRootObject/gameLayer")?.GetComponent<GameManager>()) != null && m.StartedGame, 20f));
+		Engine.Run(3f);
+		UserInfo.Instance.Level = level;
+
+		int placed = 0;
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				if (m.ActivePage.GetBlock(c, r) is RocketBlock) placed++;
+		Assert.Equal(2, placed);
+		Assert.Equal(rockets - 1, UserInfo.Instance.GetItemCount("startitem_rocket"));
+		// The start and the booster reach the server's log.
+		Assert.Contains(Me.logs, l => l.Contains("\"t\":\"sl\"") && l.Contains("\"lv\":6"));
+		Assert.Contains(Me.logs, l => l.Contains("s_rocket"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void TournamentRunScoresEndsWithResultsAndTheBestScoreReachesTheServer()
+	{
+		_game.ToLobby();
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		WeeklyTourManager.MyRank.score = 0;
+		Click("lobby/btnWeeklyTour");
+		Assert.NotNull(GameObject.Find("popups/wtLeaderboard(Clone)"));
+		Click("popups/wtLeaderboard(Clone)/btnConfirm");
+
+		Click("lobby/btnWtPlay");
+		Click("popups/startgame(Clone)/btnPlay");
+		var m = (GameManager)null;
+		Assert.True(Engine.RunUntil(() => (m = GameObject.Find("GameRootObject/gameLayer")?.GetComponent<GameManager>()) != null && m.StartedGame, 20f));
+		Engine.Run(2f);
+		Assert.True(Session.IsWeeklyTourMode());
+		for (int i = 0; i < 5 && Session.Instance.moves > 0 && GameObject.Find("popups/outOfMovesWt(Clone)") == null; i++)
+		{
+			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+			Engine.Run(3f);
+		}
+		Assert.True(m.Score > 0);
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/outOfMovesWt(Clone)") != null, 10f));
+		Engine.Run(1f);
+		Click("popups/outOfMovesWt(Clone)/normal/btnClose");
+		// The score counts up, then the buttons show.
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/wtResults(Clone)") != null, 10f));
+		Engine.Run(4f);
+		Click("popups/wtResults(Clone)/bg/btnOK");
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 20f));
+
+		Assert.Equal(m.Score, WeeklyTourManager.MyRank.score);
+		Assert.True(Engine.RunUntil(() => Me.wtScores.Values.Contains((int)m.Score), 5f));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void AFinishedWeeksRewardShowsInTheLobbyAndItsBoxAddsTheCoins()
+	{
+		_game.ToLobby();
+		long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+		// Last week this player was first; the week is over now.
+		Me.wtScores[now / (7 * 24 * 3600) - 1] = 500;
+		_game.Server.Data.wtRewards["1"] = new Dictionary<string, int> { { "coin", 300 } };
+		int coin = UserInfo.Instance.Coin;
+		// The game signs in again (as after a long pause) and comes back to the lobby.
+		ReqManager.Instance.Login();
+		Assert.True(Engine.RunUntil(() => Session.Instance.standbyPopup.WtReward != null, 10f));
+		Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/wtReward(Clone)") != null, 20f));
+		Engine.Run(1f);
+
+		Click("popups/wtReward(Clone)/btnConfirm");
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/wtRewardBox(Clone)/btnConfirm") != null, 10f));
+		Click("popups/wtRewardBox(Clone)/btnConfirm");
+		Engine.Run(2f);
+		Assert.Equal(coin + 300, UserInfo.Instance.Coin);
+		Assert.Null(Session.Instance.standbyPopup.WtReward);
+		Assert.True(Engine.RunUntil(() => Me.rewards.Count == 0, 5f));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void SendingALifeFromTheLifePopupReachesTheFriendOnTheServerAndInviteShares()
+	{
+		_game.ToLobby();
+		if (FBHelper.Instance.IsLoggedIn())
+			FBHelper.Instance.Logout();
+		UserInfo.Instance.InfinityLife = 0;
+		UserInfo.Instance.SetLife(3);
+		Me.fbid = "local";
+		_game.Server.Handle("login", new JsonObject { ["deviceId"] = "friend-device", ["fbid"] = "friend1" });
+		GameServer.User friend = _game.Server.Data.users.First(u => u.fbid == "friend1");
+		friend.messages.Clear();
+		// Facebook's friend list as cached on this device by an earlier login.
+		SaveHelper.Instance.Put("localfriends", "{\"friend1\":\"Friend One\"}");
+		SaveHelper.Instance.Put("localallfriends", "{\"friend1\":\"Friend One\"}");
+		SaveHelper.Instance.Put("localcachedTime", Util.NowUnixTimeStamp());
+		MessageManager.InitStatic();
+		MessageManager.Data.Remove(MessageManager.TypeToCode(Message.Type.SendLife) + "friend1", false);
+
+		Click("lobby/btnLife");
+		Click("popups/life(Clone)/btnSend");
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/sendmsg(Clone)/bg/frame/Viewport/Content/sendmsgItem(Clone)") != null, 10f));
+		Engine.Run(1f);
+		Assert.Contains("Friend One", Engine.Dump("popups/sendmsg(Clone)"));
+		Click("popups/sendmsg(Clone)/bg/btnSend");
+		Assert.True(Engine.RunUntil(() => friend.messages.Count > 0, 5f));
+		Assert.Equal((int)Message.Type.ReceiveSendLife, friend.messages[0].type);
+		Assert.Equal("local", friend.messages[0].from);
+		// A second send to the same friend waits six hours.
+		Assert.False(MessageManager.CanDoAction("friend1", Message.Type.SendLife));
+		Click("popups/life(Clone)/btnClose");
+
+		Engine.LogLines.Clear();
+		Click("lobby/btnInvite");
+		Click("popups/invite(Clone)/bg/btnInvite");
+		Assert.Contains(Engine.LogLines, l => l.Contains("[NativeShare]") && l.Contains(MultiLang.Get("desc_invite")));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void GooglePlayFromSettingsSignsInAndShowsTheAchievements()
+	{
+		_game.ToLobby();
+		Engine.LogLines.Clear();
+		Click("lobby/btnSettings");
+		Click("popups/settings(Clone)/bg/btnGooglePlay");
+		Engine.Run(1f);
+		Assert.True(SocialHelper.Instance.IsLoggedIn());
+		Assert.Contains(Engine.LogLines, l => l.Contains("[PlayGames] achievements UI"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void TheAlbumShowsTheEpisodesAndANewEpisodeShowsItsCard()
+	{
+		_game.ToLobby();
+		Click("lobby/btnAlbum");
+		string album = Engine.Dump("popups/album(Clone)");
+		Assert.Contains(MultiLang.Get("levels#").Replace("$$", "1-20"), album);
+		Click("popups/album(Clone)/btnBack");
+		Assert.Null(GameObject.Find("popups/album(Clone)"));
+
+		// Back from a level that opened the next episode, the lobby shows its card.
+		Session.Instance.standbyPopup.UnlockEpisode = true;
+		Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/unlockEpisode(Clone)/Canvas/btnContinue") != null, 20f));
+		Engine.Run(2f);
+		Click("popups/unlockEpisode(Clone)/Canvas/btnContinue");
+		Assert.Null(GameObject.Find("popups/unlockEpisode(Clone)"));
+		Assert.False(Session.Instance.standbyPopup.UnlockEpisode);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void PastTheLastLevelWithANewerAppTheStartOffersTheUpdate()
+	{
+		_game.ToLobby();
+		int level = UserInfo.Instance.Level;
+		// The store has a newer version with more levels; the game learns it at its next sign-in.
+		_game.Server.Data.appVer = "99.0";
+		_game.Server.Data.maxLevel = ClientInfo.MaxLevel + 20;
+		ReqManager.Instance.Login();
+		Assert.True(Engine.RunUntil(() => ClientInfo.IsUpdatesAvailable(), 10f));
+		_game.Server.Data.appVer = null;
+		UserInfo.Instance.Level = ClientInfo.MaxLevel + 1;
+
+		Click("lobby/btnPlay");
+		UserInfo.Instance.Level = level;
+		Assert.Null(GameObject.Find("popups/startgame(Clone)"));
+		Assert.Contains("99.0", Engine.Dump("popups/appVerConfirm(Clone)"));
+		Click("popups/appVerConfirm(Clone)/bg/btnConfirm");
+		Assert.Null(GameObject.Find("popups/appVerConfirm(Clone)"));
+		Assert.Equal("99.0", SaveHelper.Instance.GetString("lastAppConfirmVer"));
+		SaveHelper.Instance.Remove(SaveKeys.ServerAppVer, false);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void WhileTheEventRunsTheLobbyOffersItsQuestWithTheGiftsCollected()
+	{
+		_game.ToLobby();
+		Assert.False(GameObject.Find("lobby/btnChristmas") != null && ReqManager.EventEndTime == 0);
+		// The server starts a three-day event; the game learns it at its next sign-in.
+		_game.Server.Data.eventName = "xmas";
+		_game.Server.Data.eventEndTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3 * 24 * 3600;
+		_game.Server.Data.eventReward = new Dictionary<string, int> { { "coin", 1000 } };
+		ReqManager.Instance.Login();
+		Assert.True(Engine.RunUntil(() => ReqManager.EventNameStr == "xmas", 10f));
+		_game.Server.Data.eventName = null;
+		ChristmasQuest.Collect(0);
+		ChristmasQuest.Collect(5);
+		Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 20f));
+		Engine.Run(1f);
+
+		Click("lobby/btnChristmas");
+		string quest = Engine.Dump("popups/christmas(Clone)");
+		Assert.Contains("2 / 17", quest);
+		Assert.Contains("X 1,000", quest);
+		Assert.Contains(MultiLang.Get("#d").Replace("$$", ((ReqManager.EventEndTime - Util.NowUnixTimeStamp()) / 86400).ToString()), quest);
+		Click("popups/christmas(Clone)/btnClose");
+		Assert.Null(GameObject.Find("popups/christmas(Clone)"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void SevenZipArchiveUnpacksFullyAndABrokenOneFails()
+	{
+		_game.ToLobby();
+		byte[] bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "sample.7z"));
+		string to = Path.Combine(Application.persistentDataPath, "unzip-test");
+		Directory.CreateDirectory(to);
+		bool? ok = null, broken = null;
+		SevenZipManager.Instance.Unzip(bytes, to, r => ok = r);
+		SevenZipManager.Instance.Unzip(new byte[] { 1, 2, 3, 4 }, to + "2", r => broken = r);
+		Assert.True(Engine.RunUntil(() => ok != null && broken != null, 5f));
+		Assert.True(ok);
+		Assert.False(broken);
+		Assert.Equal("hello from sample one", File.ReadAllText(Path.Combine(to, "one.txt")).Trim());
+		Assert.StartsWith("second sample file", File.ReadAllText(Path.Combine(to, "two.txt")));
+		Assert.Empty(Engine.Exceptions);
+	}
+}
