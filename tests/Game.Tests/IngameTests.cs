@@ -1,0 +1,320 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The in-game jobs on levels 3-10 (001_Config/Resources/levels): special blocks, hints and no
+/// moves, obstacles, monsters, collectibles and their goals, the clock of a time level, in-game
+/// boosters and start items, soltelio balls and the booster unlock.
+/// </summary>
+[Collection("game")]
+public class IngameTests
+{
+	readonly GameFixture _game;
+	public IngameTests(GameFixture game) { _game = game; }
+
+	static GameManager Manager => GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
+	static Page Page => Manager.ActivePage;
+
+	/// <summary>
+	/// Opens the level from the lobby's Play and the start popup's Play.
+	/// </summary>
+	static void Open(int level)
+	{
+		UserInfo.Instance.Level = level;
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		Assert.True(Engine.Click("lobby/btnPlay"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/startgame(Clone)/btnPlay"));
+		Assert.True(Engine.RunUntil(() => GameObject.Find("GameRootObject/gameLayer") != null && Manager.StartedGame, 20f));
+		Engine.Run(3f);
+	}
+
+	static NormalBlock.ColorType[,] Colors()
+	{
+		var grid = new NormalBlock.ColorType[12, 13];
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				grid[c, r] = Page.GetBlock(c, r) is NormalBlock n && n.CanMove() && (!(n.Over is IMatchableBlock m) || m.CanMatch())
+					? n.Color : NormalBlock.ColorType.None;
+		return grid;
+	}
+
+	static IEnumerable<Position> Run(NormalBlock.ColorType[,] g, int c, int r)
+	{
+		var k = g[c, r];
+		var h = new List<Position> { new Position(c, r) };
+		var v = new List<Position> { new Position(c, r) };
+		for (int i = c - 1; i >= 1 && g[i, r] == k; i--) h.Add(new Position(i, r));
+		for (int i = c + 1; i <= 10 && g[i, r] == k; i++) h.Add(new Position(i, r));
+		for (int i = r - 1; i >= 1 && g[c, i] == k; i--) v.Add(new Position(c, i));
+		for (int i = r + 1; i <= 11 && g[c, i] == k; i++) v.Add(new Position(c, i));
+		return (h.Count >= 3 ? h : new List<Position>()).Concat(v.Count >= 3 ? v : new List<Position>());
+	}
+
+	/// <summary>
+	/// A matching swap whose cleared cells hold or touch a block the predicate picks (the
+	/// cell's block, its cover or a neighbour).
+	/// </summary>
+	static (Block, Block) SwapNear(Func<Block, bool> target, HashSet<(Block, Block)> refused = null)
+	{
+		var g = Colors();
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				foreach (var (dc, dr) in new[] { (1, 0), (0, 1) })
+				{
+					int c2 = c + dc, r2 = r + dr;
+					// A covered block still matches in place but cannot be swapped.
+					if (c2 > 10 || r2 > 11 || Page.GetBlock(c, r)?.Over != null || Page.GetBlock(c2, r2)?.Over != null) continue;
+					if (g[c, r] == NormalBlock.ColorType.None || g[c2, r2] == NormalBlock.ColorType.None || g[c, r] == g[c2, r2]) continue;
+					(g[c, r], g[c2, r2]) = (g[c2, r2], g[c, r]);
+					var cells = Run(g, c, r).Concat(Run(g, c2, r2)).ToList();
+					(g[c, r], g[c2, r2]) = (g[c2, r2], g[c, r]);
+					foreach (var p in cells)
+						foreach (var d in new[] { new Position(0, 0), new Position(1, 0), new Position(-1, 0), new Position(0, 1), new Position(0, -1) })
+						{
+							Block b = Page.GetBlock(p + d);
+							var pair = (Page.GetBlock(c, r), Page.GetBlock(c2, r2));
+							if (b != null && (target(b) || b.Over != null && target(b.Over)) && (refused == null || !refused.Contains(pair)))
+								return pair;
+						}
+				}
+		return (null, null);
+	}
+
+	static void Swap(Block a, Block b, float wait = 3f)
+	{
+		Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+		Engine.Run(wait);
+	}
+
+	/// <summary>
+	/// Plays swaps that hit the target until the goal id has gone down by at least one.
+	/// </summary>
+	static void PlayTowards(string goalId, Func<Block, bool> target, int tries = 10)
+	{
+		int start = Page.Goal.Get(goalId);
+		// Some blocks only look matchable from outside (under a monster's slime, say): a swap the
+		// board undoes is not tried again.
+		var refused = new HashSet<(Block, Block)>();
+		for (int i = 0; i < tries && Page.Goal.Get(goalId) == start && !Manager.EndedGame; i++)
+		{
+			var (a, b) = SwapNear(target, refused);
+			if (a == null) (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			int moves = Session.Instance.moves;
+			Swap(a, b);
+			if (moves == Session.Instance.moves) refused.Add((a, b));
+		}
+		Assert.True(Page.Goal.Get(goalId) < start, goalId + " did not count down");
+	}
+
+	static int GoalShown(string goalId) =>
+		GameObject.Find("GameRootObject/ui/topui/topbg/board/masking/goalIcon_" + goalId).GetComponent<GoalIcon>().GoalCount;
+
+	[Fact]
+	public void CoversAndBlockersBreakAndCountTowardsTheGoal()
+	{
+		_game.ToLobby();
+		Open(3);
+		PlayTowards("ice", b => b is Ice);
+		PlayTowards("woodbox", b => b is WoodBox);
+		Engine.Run(2f);
+		Assert.Equal(Page.Goal.Get("ice"), GoalShown("ice"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void DoorsFansBulbsAndHandlesCountTheirGoals()
+	{
+		_game.ToLobby();
+		Open(4);
+		PlayTowards("door", b => b is Door, 15);
+		PlayTowards("carrot_can", b => b is Fan, 15);
+		PlayTowards("bulb", b => b is BulbBox || b is Bulb, 15);
+		PlayTowards("handle", b => b is HandleObstacle, 15);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void MonstersAreHitBySideAttacksAndCount()
+	{
+		_game.ToLobby();
+		Open(5);
+		PlayTowards("eggmonina_s", b => b is EggmoninaS, 20);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void CollectiblesCountAndMovesBlocksGiveMoves()
+	{
+		_game.ToLobby();
+		Open(9);
+		int moves = Session.Instance.moves;
+		var (a, b) = SwapNear(x => x is MovesBlock);
+		Swap(a, b, 5f);
+		Assert.True(Session.Instance.moves > moves - 1, "no moves from the moves block");
+		PlayTowards("stardust", x => x is Paint);
+		PlayTowards("carrot_seed", x => x is WoodBox);
+		PlayTowards("gemstone", x => x is Gemstone);
+		Engine.Run(2f);
+		Assert.Equal(Page.Goal.Get("stardust"), GoalShown("stardust"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void BoostersUnlockOnLevelSixAndStartItemsBecomeSpecialsThatFire()
+	{
+		_game.ToLobby();
+		SaveHelper.Instance.Put("unlock_boosters", false, true);
+		UserInfo.Instance.SetItemCount("startitem_rocket", 1);
+		UserInfo.Instance.SetItemCount("startitem_bomb", 1);
+		UserInfo.Instance.Level = 6;
+		Assert.True(Engine.Click("lobby/btnPlay"));
+		Engine.Run(4f);
+		Assert.True(SaveHelper.Instance.GetBool("unlock_boosters"));
+		Assert.True(Engine.Click("popups/startgame(Clone)/boostersUI/btnRocket"));
+		Assert.True(Engine.Click("popups/startgame(Clone)/boostersUI/btnBomb"));
+		Assert.True(Engine.Click("popups/startgame(Clone)/btnPlay"));
+		Assert.True(Engine.RunUntil(() => GameObject.Find("GameRootObject/gameLayer") != null && Manager.StartedGame, 20f));
+		Engine.Run(3f);
+
+		var specials = new List<SpecialBlock>();
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				if (Page.GetBlock(c, r) is SpecialBlock s) specials.Add(s);
+		Assert.Equal(4, specials.Count);
+		Assert.Equal(0, UserInfo.Instance.GetItemCount("startitem_rocket"));
+		Assert.Equal(0, UserInfo.Instance.GetItemCount("startitem_bomb"));
+
+		// A special swapped with a neighbour goes off and counts as an "item".
+		SpecialBlock sp = specials[0];
+		Block other = Page.GetBlock(sp.Position + new Position(sp.Position.col < 10 ? 1 : -1, 0));
+		Swap(sp, other, 4f);
+		Assert.True(Page.Goal.Get("item") < 30);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void EveryPairOfSpecialsCombines()
+	{
+		_game.ToLobby();
+		SaveHelper.Instance.Put("unlock_boosters", true, true);
+		Open(6);
+		string[] kinds = { "rocket_h", "bomb", "star", "raygun" };
+		for (int i = 0; i < kinds.Length; i++)
+			for (int j = i; j < kinds.Length; j++)
+			{
+				Position a = new Position(5, 5), b = new Position(6, 5);
+				// Test setup: once the board has settled, two specials are put side by side.
+				bool placed = false;
+				string ka = kinds[i], kb = kinds[j];
+				Page.WaitTurn(() => {
+					Page.ReplaceBlock(null, 0, null, 0, a, ka);
+					Page.ReplaceBlock(null, 0, null, 0, b, kb);
+					placed = true;
+				});
+				Assert.True(Engine.RunUntil(() => placed, 10f));
+				Engine.Run(1f);
+				Assert.IsAssignableFrom<SpecialBlock>(Page.GetBlock(a));
+				int moves = Session.Instance.moves;
+				Swap(Page.GetBlock(a), Page.GetBlock(b), 5f);
+				Assert.True(moves - 1 == Session.Instance.moves, kinds[i] + "+" + kinds[j] + " did not combine");
+			}
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void IdleShowsAHintAndABoardWithoutMovesEndsAfterThreeShuffles()
+	{
+		_game.ToLobby();
+		Open(1);
+		Engine.Run(6f);
+		Assert.Contains("hint", Engine.Dump("GameRootObject/gameLayer/page0"));
+
+		_game.ToLobby();
+		Open(10);
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/nomoves(Clone)") != null, 10f));
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 30f));
+		Assert.Equal(UserInfo.MaxLife - 1, UserInfo.Instance.Life);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void TimeLevelRunsAClockThatPausesForTheBoosterShop()
+	{
+		_game.ToLobby();
+		UserInfo.Instance.SetItemCount("gameitem_hammer", 0);
+		Open(7);
+		Assert.Equal(Session.LevelType.Time, Session.Instance.levelType);
+		int clock = Session.Instance.moves;
+		Assert.InRange(clock, 1400, 2000);
+		Assert.Contains("\"01:", Engine.Dump("GameRootObject/ui/topui/move/time"));
+
+		// No booster left: the shop opens and the clock stops until the pause is tapped away.
+		Assert.True(Engine.Click("GameRootObject/ui/btnHammer"));
+		Engine.Run(1f);
+		Assert.NotNull(GameObject.Find("popups/buyItem(Clone)"));
+		PopupManager.Instance.GetLastPopup().Close(true);
+		Engine.Run(1f);
+		clock = Session.Instance.moves;
+		Engine.Run(3f);
+		Assert.Equal(clock, Session.Instance.moves);
+		Assert.True(Engine.Click("GameRootObject/ui/dimmed"));
+		Engine.Run(3f);
+		Assert.True(Session.Instance.moves < clock);
+
+		// When the clock runs out the level ends as when the moves run out.
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/outOfMoves(Clone)") != null, 150f));
+		Assert.Equal(0, Session.Instance.moves);
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/outOfMoves(Clone)/normal/btnClose"));
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 20f));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void HammerBreaksTheTappedBlockAndCostsOne()
+	{
+		_game.ToLobby();
+		UserInfo.Instance.SetItemCount("gameitem_hammer", 1);
+		Open(1);
+		Block target = Page.GetBlock(5, 6);
+		Assert.True(Engine.Click("GameRootObject/ui/btnHammer"));
+		Engine.Run(0.5f);
+		// The stand-in taps an object at its centre: the full-screen dim is moved so that its
+		// centre lies on the target block.
+		var dim = (RectTransform)GameObject.Find("GameRootObject/ui/dimmed").transform;
+		Vector2 off = LevelPlayTests.Screen(target) - new Vector2(360, 640);
+		dim.anchoredPosition += off;
+		Assert.True(Engine.Click("GameRootObject/ui/dimmed"));
+		dim.anchoredPosition -= off;
+		Engine.Run(3f);
+		Assert.Equal(0, UserInfo.Instance.GetItemCount("gameitem_hammer"));
+		Assert.NotSame(target, Page.GetBlock(5, 6));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void BrokenSoltelioBallsMoveTheWalkerAlongTheRing()
+	{
+		_game.ToLobby();
+		Open(8);
+		SoltelioBoard board = Manager.SoltelioBoard;
+		Assert.NotNull(board);
+		Func<int> lit = () => board.GetComponentsInChildren<Animator>().Count(a => a.name.Contains("_on"));
+		Assert.Equal(1, lit());
+		var refused = new HashSet<(Block, Block)>();
+		for (int i = 0; i < 15 && lit() == 1; i++)
+		{
+			var (a, b) = SwapNear(x => x is SoltelioBallMaker, refused);
+			int moves = Session.Instance.moves;
+			Swap(a, b);
+			if (moves == Session.Instance.moves) refused.Add((a, b));
+		}
+		Assert.True(lit() > 1, "the walker did not move");
+		Assert.False(board.IsCompleted);
+		Assert.Empty(Engine.Exceptions);
+	}
+}
