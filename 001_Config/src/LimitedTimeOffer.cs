@@ -273,9 +273,9 @@ public class LimitedTimeOffer : BasePopup
     void RefreshTime ()
     {
         long time = SaveHelper.Instance.GetLong("ltoffert");
-        // This is the time elapsed since the stored start, not the time remaining. It is split as
-        // minutes:seconds, e.g. 125 s shows "02:05"; minutes are not capped at 59.
-        long diff = Util.NowUnixTimeStamp() - time;
+        // The time left until the stored end ("ltoffert"), split as minutes:seconds, e.g. 125 s
+        // shows "02:05"; minutes are not capped at 59.
+        long diff = time - Util.NowUnixTimeStamp();
 
         long t = diff / 60;
         long m = diff % 60;

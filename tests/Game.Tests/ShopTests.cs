@@ -319,6 +319,8 @@ public class ShopTests
 			ReloadLobby();
 			Assert.True(Engine.Click("lobby/btnOffer"));
 			Engine.Run(4f);
+			// The offer shows the time left until its end: just under an hour.
+			Assert.Matches("time \"(60:00|59:[0-9][0-9])\"", Engine.Dump("popups/limitedTimeOffer(Clone)/bg/timeleft"));
 			StandardPurchasingModule.TestPurchasesSucceed = true;
 			Assert.True(Engine.Click("popups/limitedTimeOffer(Clone)/bg/btnConfirm"));
 			ConfirmOrder();
