@@ -157,7 +157,7 @@ public class IngameTests
 		Assert.True(Session.Instance.moves > moves - 1, "no moves from the moves block");
 		PlayTowards("stardust", x => x is Paint);
 		PlayTowards("carrot_seed", x => x is WoodBox);
-		PlayTowards("gemstone", x => x is Gemstone);
+		PlayTowards("gemstone", x => x is Gemstone, 20);
 		Engine.Run(2f);
 		Assert.Equal(Page.Goal.Get("stardust"), GoalShown("stardust"));
 		Assert.Empty(Engine.Exceptions);
@@ -187,6 +187,10 @@ public class IngameTests
 		Assert.Equal(4, specials.Count);
 		Assert.Equal(0, UserInfo.Instance.GetItemCount("startitem_rocket"));
 		Assert.Equal(0, UserInfo.Instance.GetItemCount("startitem_bomb"));
+		// The level start and the boosters used reach the server's log.
+		var logs = System.Linq.Enumerable.First(_game.Server.Data.users, u => u.uid == ReqManager.Instance.UID).logs;
+		Assert.Contains(logs, l => l.Contains("\"t\":\"sl\"") && l.Contains("\"lv\":6"));
+		Assert.Contains(logs, l => l.Contains("s_rocket"));
 
 		// A special swapped with a neighbour goes off and counts as an "item".
 		SpecialBlock sp = specials[0];

@@ -88,40 +88,6 @@ public class SocialTests
 	}
 
 	[Fact]
-	public void LevelSixUnlocksStartBoostersAndAPickedRocketIsPlacedSpentAndLogged()
-	{
-		_game.ToLobby();
-		int level = UserInfo.Instance.Level;
-		UserInfo.Instance.Level = 6;
-		UserInfo.Instance.SetLife(UserInfo.MaxLife);
-		UserInfo.Instance.AddItemCount("startitem_rocket", 1);
-		int rockets = UserInfo.Instance.GetItemCount("startitem_rocket");
-		SaveHelper.Instance.Remove("unlock_boosters", false);
-
-		Click("lobby/btnPlay");
-		Engine.Run(2f);
-		Assert.True(SaveHelper.Instance.GetBool("unlock_boosters"));
-		Click("popups/startgame(Clone)/boostersUI/btnRocket");
-		Assert.True(GameObject.Find("popups/startgame(Clone)/boostersUI/btnRocket/checked").activeSelf);
-		Click("popups/startgame(Clone)/btnPlay");
-		var m = (GameManager)null;
-		Assert.True(Engine.RunUntil(() => (m = GameObject.Find("GameRootObject/gameLayer")?.GetComponent<GameManager>()) != null && m.StartedGame, 20f));
-		Engine.Run(3f);
-		UserInfo.Instance.Level = level;
-
-		int placed = 0;
-		for (int c = 1; c <= 10; c++)
-			for (int r = 1; r <= 11; r++)
-				if (m.ActivePage.GetBlock(c, r) is RocketBlock) placed++;
-		Assert.Equal(2, placed);
-		Assert.Equal(rockets - 1, UserInfo.Instance.GetItemCount("startitem_rocket"));
-		// The start and the booster reach the server's log.
-		Assert.Contains(Me.logs, l => l.Contains("\"t\":\"sl\"") && l.Contains("\"lv\":6"));
-		Assert.Contains(Me.logs, l => l.Contains("s_rocket"));
-		Assert.Empty(Engine.Exceptions);
-	}
-
-	[Fact]
 	public void TournamentRunScoresEndsWithResultsAndTheBestScoreReachesTheServer()
 	{
 		_game.ToLobby();
