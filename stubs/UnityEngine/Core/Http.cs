@@ -13,6 +13,9 @@ namespace UnityEngine
 		public byte[] Body = Array.Empty<byte>();
 		public string NetworkError;
 		public string StatusLine;
+
+		// What Unity reports as the request's error: no connection, or an HTTP error status.
+		public string Error => NetworkError ?? (Status >= 400 ? StatusLine : null);
 		public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 	}
 

@@ -129,17 +129,7 @@ namespace UnityEngine.Networking
 
 		public Result result => _result == null ? Result.InProgress : isNetworkError ? Result.ConnectionError : isHttpError ? Result.ProtocolError : Result.Success;
 
-		public string error
-		{
-			get
-			{
-				if (_result == null)
-					return null;
-				if (_result.NetworkError != null)
-					return _result.NetworkError;
-				return _result.Status >= 400 ? _result.StatusLine : null;
-			}
-		}
+		public string error => _result?.Error;
 
 		public void SetRequestHeader(string name, string value) => _headers[name] = value;
 

@@ -34,17 +34,7 @@ namespace UnityEngine
 		public float progress => isDone ? 1f : 0f;
 		public override bool keepWaiting => !isDone;
 
-		public string error
-		{
-			get
-			{
-				if (_result == null)
-					return null;
-				if (_result.NetworkError != null)
-					return _result.NetworkError;
-				return _result.Status >= 400 ? _result.StatusLine : null;
-			}
-		}
+		public string error => _result?.Error;
 
 		public byte[] bytes => _result?.Body ?? Array.Empty<byte>();
 
