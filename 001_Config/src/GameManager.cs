@@ -496,7 +496,17 @@ public class GameManager : MonoBehaviourEx
 			UserInfo.Instance.SetLife(UserInfo.Instance.Life - 1);
 		}
 		EventManager.TriggerEvent(EventName.ChangedUserInfo, null);
-		BackToLobby();
+		if (ForceQuit)
+		{
+			BackToLobby();
+			return;
+		}
+		// A lost level offers a retry here: the start popup's Play reloads the game scene in place,
+		// closing it goes back to the lobby.
+		BasePopup popup = StartGamePopup.Load(Level, true);
+		popup.OnClosed = () => {
+			if (!(popup is StartGamePopup) || !((StartGamePopup)popup).GameStarted) BackToLobby();
+		};
 	}
 
 	void Win()

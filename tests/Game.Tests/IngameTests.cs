@@ -274,7 +274,14 @@ public class IngameTests
 		Assert.Equal(0, Session.Instance.moves);
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/outOfMoves(Clone)/normal/btnClose"));
-		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 20f));
+		// The lost level offers a retry: Play reloads the level in place, with a full clock.
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/startgame(Clone)") != null, 10f));
+		Engine.Run(1f);
+		GameManager lost = Manager;
+		Assert.True(Engine.Click("popups/startgame(Clone)/btnPlay"));
+		Assert.True(Engine.RunUntil(() => GameObject.Find("GameRootObject/gameLayer") != null && Manager != lost && Manager.StartedGame, 20f));
+		Assert.Equal("game", Common.Instance.CurrentName);
+		Assert.InRange(Session.Instance.moves, 1400, 2000);
 		Assert.Empty(Engine.Exceptions);
 	}
 
