@@ -189,6 +189,13 @@ public class GameManager : MonoBehaviourEx
 	public void StartGame()
 	{
 		StartedGame = true;
+		// The first level opens with the goal tutorial, once (GameUI shows it; HideTutorial ends it).
+		if (Level == 1 && Session.Instance.levelMode == Session.LevelMode.Normal && !SaveHelper.Instance.GetBool("showed_tutorial_game_1_1"))
+		{
+			SaveHelper.Instance.Put("showed_tutorial_game_1_1", true, true);
+			EventManager.TriggerEvent(EventName.Game_Tutorial1_1);
+			EventManager.TriggerEvent(EventName.ShowedTutorial);
+		}
 		if (Session.Instance.startItems.Count > 0)
 		{
 			// The boosters picked on the start popup are spent as the level starts.
