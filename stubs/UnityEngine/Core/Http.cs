@@ -1,4 +1,5 @@
-// Part of the UnityEngine stand-in: the real HTTP transport behind WWW and UnityWebRequest. A request runs on a
+// Part of the UnityEngine stand-in: the real HTTP transport behind WWW and UnityWebRequest, to this machine
+// only (loopback); a request to any other host fails as on a phone without signal. A request runs on a
 // task; its answer is taken on the main thread on a later frame (waiting for it there, so runs stay deterministic).
 using System;
 using System.Collections.Generic;
@@ -39,6 +40,12 @@ namespace UnityEngine
 		static async Task<HttpResult> Run(string method, string url, byte[] body, IDictionary<string, string> headers)
 		{
 			var result = new HttpResult();
+			// This machine reaches nothing beyond itself: other hosts fail at once, sending nothing.
+			if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || !(uri.IsLoopback || uri.Host == "localhost"))
+			{
+				result.NetworkError = "Cannot connect to destination host";
+				return result;
+			}
 			try
 			{
 				using var req = new HttpRequestMessage(new HttpMethod(method), url);
