@@ -29,7 +29,8 @@ public sealed class GameFixture : IDisposable
 	}
 
 	/// <summary>
-	/// Every test starts in the lobby with no popup open, wherever the test before it ended.
+	/// Every test starts in the lobby with no popup open and the same random sequence, wherever the
+	/// test before it ended.
 	/// </summary>
 	public void ToLobby()
 	{
@@ -43,6 +44,8 @@ public sealed class GameFixture : IDisposable
 			Engine.Run(0.5f);
 		}
 		Engine.Exceptions.Clear();
+		// Each test deals its boards from the same seed, whatever ran before it.
+		UnityEngine.Random.InitState(12345);
 	}
 
 	public void Dispose()
