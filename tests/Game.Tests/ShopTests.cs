@@ -404,7 +404,7 @@ public class ShopTests
 	}
 
 	/// <summary>
-	/// The start popup of a retried level (as the lobby opens it after a failed try) offers the
+	/// The start popup of a retried level (offered when a level's moves run out) offers the
 	/// dropped gift; its ad gives the gift.
 	/// </summary>
 	[Fact]
@@ -414,7 +414,20 @@ public class ShopTests
 		SaveHelper.Instance.Remove("dgt", true);
 		int gifts = ServerUser.gifts.Count;
 
-		StartGamePopup.Load(UserInfo.Instance.Level, true);
+		// Level 2's few moves run out; closing the out-of-moves popup loses the level.
+		UserInfo.Instance.Level = System.Math.Max(UserInfo.Instance.Level, 2);
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		LevelPlayTests.StartLevel();
+		for (int i = 0; i < 20 && Session.Instance.moves > 0; i++)
+		{
+			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+			Engine.Run(3f);
+		}
+		Assert.True(Engine.RunUntil(() => Shown("outOfMoves"), 10f));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/outOfMoves(Clone)/normal/btnClose"));
+		Assert.True(Engine.RunUntil(() => Shown("startgame"), 10f));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/startgame(Clone)/gift"));
 		Engine.Run(1f);
