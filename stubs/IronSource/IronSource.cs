@@ -4,7 +4,6 @@
 // Compiled with the game, like the SDK's own scripts in Unity: IronSourceEvents uses the game's
 // IronSourcePlacement (001_Config/src/IronSource.cs), so it cannot live in the Stubs assembly.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 public interface IronSourceIAgent
@@ -23,7 +22,6 @@ public interface IronSourceIAgent
 public class IronSource : IronSourceIAgent
 {
 	static readonly IronSource _agent = new IronSource();
-	static readonly List<Action> _pending = new List<Action>();
 
 	bool _inited;
 	bool _rewardedAvailable;
@@ -31,10 +29,8 @@ public class IronSource : IronSourceIAgent
 
 	IronSource()
 	{
-		Engine.Updating += Flush;
 		Engine.Resetting += () =>
 		{
-			_pending.Clear();
 			_inited = false;
 			_rewardedAvailable = false;
 			_interstitialReady = false;
@@ -132,27 +128,8 @@ public class IronSource : IronSourceIAgent
 		});
 	}
 
-	static void Post(Action a) => _pending.Add(a);
-
 	// Runs on the frame after the call, as the SDK's events arrive.
-	static void Flush()
-	{
-		if (_pending.Count == 0)
-			return;
-		Action[] batch = _pending.ToArray();
-		_pending.Clear();
-		foreach (Action a in batch)
-		{
-			try
-			{
-				a();
-			}
-			catch (Exception e)
-			{
-				Debug.LogException(e);
-			}
-		}
-	}
+	static void Post(Action a) => SdkMainThread.Post(a);
 }
 
 public class IronSourceConfig

@@ -1,11 +1,12 @@
 // Not a stand-in: a helper shared by the SDK stand-ins (ads, billing, sign-in). It delivers their
 // callbacks on the next engine frame on the main thread, as the SDKs' own dispatchers do, so a
 // callback never runs inside the call that asked for it. Engine.Boot drops what is still pending.
+// Public because the IronSource stand-in, compiled with the game, uses it too.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-internal static class SdkMainThread
+public static class SdkMainThread
 {
 	static readonly List<Action> _pending = new List<Action>();
 

@@ -68,6 +68,19 @@ public class LevelPlayTests
 		return found;
 	}
 
+	/// <summary>
+	/// Plays matching swaps (preferring the given colour) until done, at most max of them.
+	/// </summary>
+	internal static void PlayMatches(NormalBlock.ColorType prefer, System.Func<bool> done, int max)
+	{
+		for (int i = 0; i < max && !done(); i++)
+		{
+			var (a, b) = FindSwap(true, prefer);
+			Program.Drag(Screen(a), Screen(b));
+			Engine.Run(3f);
+		}
+	}
+
 	internal static Vector2 Screen(Block b) => Camera.main.WorldToScreenPoint(b.transform.position);
 
 	[Fact]
@@ -116,12 +129,7 @@ public class LevelWinTests
 		_game.ToLobby();
 		LevelPlayTests.StartLevel();
 		var m = GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
-		for (int i = 0; i < 40 && !m.EndedGame; i++)
-		{
-			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.Red);
-			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
-			Engine.Run(3f);
-		}
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.Red, () => m.EndedGame, 40);
 		Assert.True(m.GoalCompleted);
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 120f));
 		Engine.Run(2f);
@@ -146,12 +154,7 @@ public class OutOfMovesTests
 		_game.ToLobby();
 		LevelPlayTests.StartLevel();
 		var m = GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
-		for (int i = 0; i < 20 && Session.Instance.moves > 0; i++)
-		{
-			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
-			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
-			Engine.Run(3f);
-		}
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 0, 20);
 		Assert.False(m.GoalCompleted);
 		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/outOfMoves(Clone)") != null, 10f));
 		Engine.Run(1f);

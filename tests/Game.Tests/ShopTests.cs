@@ -418,12 +418,7 @@ public class ShopTests
 		UserInfo.Instance.Level = System.Math.Max(UserInfo.Instance.Level, 2);
 		UserInfo.Instance.SetLife(UserInfo.MaxLife);
 		LevelPlayTests.StartLevel();
-		for (int i = 0; i < 20 && Session.Instance.moves > 0; i++)
-		{
-			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
-			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
-			Engine.Run(3f);
-		}
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 0, 20);
 		Assert.True(Engine.RunUntil(() => Shown("outOfMoves"), 10f));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/outOfMoves(Clone)/normal/btnClose"));

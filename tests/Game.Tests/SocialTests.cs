@@ -58,17 +58,26 @@ public class SocialTests
 		Assert.Empty(Engine.Exceptions);
 	}
 
-	[Fact]
-	public void FacebookLoginInTheInboxFetchesALifeAFriendSentAndClaimingItAddsIt()
+	/// <summary>
+	/// Signed out of Facebook with three lives; this account is known on the server by its Facebook
+	/// id "local", and a friend "friend1" has logged in there. Returns the friend's uid.
+	/// </summary>
+	long SignedOutWithThreeLivesAndAFriend()
 	{
-		_game.ToLobby();
 		if (FBHelper.Instance.IsLoggedIn())
 			FBHelper.Instance.Logout();
 		UserInfo.Instance.InfinityLife = 0;
 		UserInfo.Instance.SetLife(3);
-		// This account is known on the server by its Facebook id; a friend sends it a life.
 		Me.fbid = "local";
-		long friend = (long)_game.Server.Handle("login", new JsonObject { ["deviceId"] = "friend-device", ["fbid"] = "friend1" })["uid"];
+		return (long)_game.Server.Handle("login", new JsonObject { ["deviceId"] = "friend-device", ["fbid"] = "friend1" })["uid"];
+	}
+
+	[Fact]
+	public void FacebookLoginInTheInboxFetchesALifeAFriendSentAndClaimingItAddsIt()
+	{
+		_game.ToLobby();
+		// A friend sends this account a life.
+		long friend = SignedOutWithThreeLivesAndAFriend();
 		_game.Server.Handle("sendMessage", new JsonObject { ["uid"] = friend, ["to"] = new JsonArray("local"), ["type"] = (int)Message.Type.SendLife });
 
 		Click("lobby/btnInbox");
@@ -103,12 +112,7 @@ public class SocialTests
 		Assert.True(Engine.RunUntil(() => (m = GameObject.Find("GameRootObject/gameLayer")?.GetComponent<GameManager>()) != null && m.StartedGame, 20f));
 		Engine.Run(2f);
 		Assert.True(Session.IsWeeklyTourMode());
-		for (int i = 0; i < 5 && Session.Instance.moves > 0 && GameObject.Find("popups/outOfMovesWt(Clone)") == null; i++)
-		{
-			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
-			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
-			Engine.Run(3f);
-		}
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 0 || GameObject.Find("popups/outOfMovesWt(Clone)") != null, 5);
 		Assert.True(m.Score > 0);
 		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/outOfMovesWt(Clone)") != null, 10f));
 		Engine.Run(1f);
@@ -154,12 +158,7 @@ public class SocialTests
 	public void SendingALifeFromTheLifePopupReachesTheFriendOnTheServerAndInviteShares()
 	{
 		_game.ToLobby();
-		if (FBHelper.Instance.IsLoggedIn())
-			FBHelper.Instance.Logout();
-		UserInfo.Instance.InfinityLife = 0;
-		UserInfo.Instance.SetLife(3);
-		Me.fbid = "local";
-		_game.Server.Handle("login", new JsonObject { ["deviceId"] = "friend-device", ["fbid"] = "friend1" });
+		SignedOutWithThreeLivesAndAFriend();
 		GameServer.User friend = _game.Server.Data.users.First(u => u.fbid == "friend1");
 		friend.messages.Clear();
 		// Facebook's friend list as cached on this device by an earlier login.
