@@ -374,6 +374,8 @@ public class ReqManager
 		{
 			if (IsOk(ret))
 			{
+				// IAPHelper.ValidatePurchase refuses a receipt seen before this time.
+				SaveHelper.Instance.Put("iap_" + result.transactionId, Util.NowUnixTimeStamp());
 				IAPItem item = IAPConfig.Instance.GetItem(result.productId);
 				if (item != null)
 				{

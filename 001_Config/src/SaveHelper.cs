@@ -9,7 +9,7 @@ using MiniJSONLib;
 /// <summary>
 /// Persistent key/value store. Each store is one JSON file under Application.persistentDataPath
 /// ("save.json" for Instance, "&lt;name&gt;.json" for a named store). Values live in memory; Put and
-/// Remove write the file only when asked to (save = true) or on Save.
+/// Remove write the file unless told not to (save = false), as when several values go at once.
 /// </summary>
 public class SaveHelper
 {
@@ -112,7 +112,7 @@ public class SaveHelper
 	/// <summary>
 	/// Stores a bool, number, string or JSON tree (Dictionary/List) under key.
 	/// </summary>
-	public void Put(string key, object value, bool save = false)
+	public void Put(string key, object value, bool save = true)
 	{
 		_data[key] = value;
 		if (save) {
@@ -120,7 +120,7 @@ public class SaveHelper
 		}
 	}
 
-	public void Remove(string key, bool save = false)
+	public void Remove(string key, bool save = true)
 	{
 		_data.Remove(key);
 		if (save) {

@@ -172,6 +172,7 @@ public class SettingsPopup : BasePopup
 
 		_btnMusic.transform.Find("disabled").gameObject.SetActive(SoundManager.Instance.MuteMusic);
 		_btnEffect.transform.Find("disabled").gameObject.SetActive(SoundManager.Instance.MuteEffect);
+		_btnNoti.transform.Find("disabled").gameObject.SetActive(!SaveHelper.Instance.GetBool("PushNotiOn", true));
 
 		_btnMusic.OnClicked = OnClickedMusic;
 		_btnEffect.OnClicked = OnClickedEffect;

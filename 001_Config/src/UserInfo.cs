@@ -157,9 +157,9 @@ public class UserInfo
     public long LevelTryCount{ get {
             if(Level>1 && _levelTryCount == 0)
             {
-                if(Instance.Level < 30)
+                if(Level < 30)
                     _levelTryCount = Mathf.CeilToInt(Level / 0.7f);
-                else if (Instance.Level < 100)
+                else if (Level < 100)
                     _levelTryCount = Mathf.CeilToInt(Level / 0.5f); 
                 else
                     _levelTryCount = Mathf.CeilToInt(Level / 0.4f); 

@@ -70,12 +70,15 @@ public static class Util
 
 	#region Time
 
+	// The wall clock at the engine's start; the game's "now" moves on with the engine's clock.
+	private static readonly long _startUnixTimeStamp = UnixTimeStamp(DateTime.UtcNow) - (long)Time.realtimeSinceStartup;
+
 	/// <summary>
-	/// Seconds since 1970-01-01 UTC.
+	/// Seconds since 1970-01-01 UTC: the time at the engine's start plus its time since startup.
 	/// </summary>
 	public static long NowUnixTimeStamp()
 	{
-		return UnixTimeStamp(DateTime.UtcNow);
+		return _startUnixTimeStamp + (long)Time.realtimeSinceStartup;
 	}
 
 	/// <summary>

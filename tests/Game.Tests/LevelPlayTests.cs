@@ -136,6 +136,25 @@ public class LevelWinTests
 		Assert.Equal(2, UserInfo.Instance.Level);
 		Assert.True(UserInfo.Instance.Coin > coins);
 		Assert.Empty(Engine.Exceptions);
+
+		// The next start reads the file: it holds the progress.
+		SaveHelper.Instance.Load();
+		var next = new UserInfo(false);
+		next.Load();
+		Assert.Equal(2, next.Level);
+		Assert.Equal(UserInfo.Instance.Coin, next.Coin);
+	}
+
+	[Fact]
+	public void ALifeComesBackAfterFifteenMinutesOfTheGamesClock()
+	{
+		_game.ToLobby();
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		UserInfo.Instance.SetLife(UserInfo.MaxLife - 1);
+		Engine.Run(899f);
+		Assert.Equal(UserInfo.MaxLife - 1, UserInfo.Instance.Life);
+		Engine.Run(2f);
+		Assert.Equal(UserInfo.MaxLife, UserInfo.Instance.Life);
 	}
 }
 
