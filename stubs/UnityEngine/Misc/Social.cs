@@ -51,8 +51,8 @@ namespace UnityEngine.SocialPlatforms
 
 		sealed class LocalUser : ILocalUser
 		{
-			public string userName { get; private set; } = "";
-			public string id { get; private set; } = "0";
+			public string userName => authenticated ? "local" : "";
+			public string id => authenticated ? "local" : "";
 			public bool isFriend => false;
 			public bool authenticated { get; private set; }
 			public bool underage => false;
@@ -61,8 +61,6 @@ namespace UnityEngine.SocialPlatforms
 			public void Authenticate(Action<bool> callback)
 			{
 				authenticated = true;
-				id = "1000";
-				userName = "Lerpz";
 				callback?.Invoke(true);
 			}
 		}

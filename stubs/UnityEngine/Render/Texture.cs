@@ -181,14 +181,14 @@ namespace UnityEngine
 
 		/// <summary>
 		/// Takes the size from a PNG or JPEG header (pixels stay blank: nothing is drawn here).
-		/// Returns true for any data, as the art stand-in accepts whatever is downloaded.
+		/// Data it does not recognise as an image is refused, as Unity refuses it.
 		/// </summary>
 		public bool LoadImage(byte[] data) => LoadImage(data, false);
 
 		public bool LoadImage(byte[] data, bool markNonReadable)
 		{
-			if (data == null) return false;
-			if (TryReadImageSize(data, out int w, out int h)) SetSize(w, h);
+			if (data == null || !TryReadImageSize(data, out int w, out int h)) return false;
+			SetSize(w, h);
 			return true;
 		}
 
