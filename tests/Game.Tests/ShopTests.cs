@@ -151,18 +151,24 @@ public class ShopTests
 	public void LanguageFromSettingsReloadsLobby()
 	{
 		_game.ToLobby();
-		GameObject lobby = GameObject.Find("lobby");
 		try
 		{
+			InterstitialsOnLanguageChange("japan");
+			Assert.Equal("japanese", SaveHelper.Instance.GetString("lang"));
+			Assert.Contains("\"プレイ\"", Engine.Dump("lobby/btnPlay"));
+
+			InterstitialsOnLanguageChange("korea");
+			Assert.Contains("\"플레이\"", Engine.Dump("lobby/btnPlay"));
 			Assert.True(Engine.Click("lobby/btnSettings"));
 			Engine.Run(1f);
-			Assert.True(Engine.Click("popups/settings(Clone)/bg/btnLanguage"));
+			Assert.Contains("\"구매 복원\"", Engine.Dump("popups/settings(Clone)/bg/btnIAP"));
+			// Kept for the next start.
+			Assert.Contains("\"lang\":\"korean\"", System.IO.File.ReadAllText(System.IO.Path.Combine(_game.DataPath, "save.json")));
+			Assert.True(Engine.Click("popups/settings(Clone)/btnClose"));
 			Engine.Run(1f);
-			Assert.True(Engine.Click("popups/language(Clone)/japan"));
-			Assert.True(Engine.RunUntil(() => lobby == null && LobbyUI.Inbox != null, 20f));
 
-			Assert.Equal("japanese", MultiLang.Current);
-			Assert.Equal("japanese", SaveHelper.Instance.GetString("lang"));
+			InterstitialsOnLanguageChange("us");
+			Assert.Contains("\"Play\"", Engine.Dump("lobby/btnPlay"));
 			Assert.Empty(Engine.Exceptions);
 		}
 		finally
@@ -174,7 +180,7 @@ public class ShopTests
 	/// <summary>
 	/// Interstitials shown while the lobby reloads for a new language.
 	/// </summary>
-	static int InterstitialsOnLanguageChange()
+	static int InterstitialsOnLanguageChange(string lang = "us")
 	{
 		int logs = Engine.LogLines.Count;
 		GameObject lobby = GameObject.Find("lobby");
@@ -182,7 +188,7 @@ public class ShopTests
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/settings(Clone)/bg/btnLanguage"));
 		Engine.Run(1f);
-		Assert.True(Engine.Click("popups/language(Clone)/us"));
+		Assert.True(Engine.Click("popups/language(Clone)/" + lang));
 		Assert.True(Engine.RunUntil(() => lobby == null && LobbyUI.Inbox != null, 20f));
 		Engine.Run(1f);
 		return Engine.LogLines.GetRange(logs, Engine.LogLines.Count - logs).FindAll(l => l.Contains("interstitial shown") || l.Contains("show video")).Count;
