@@ -234,6 +234,16 @@ public class InboxPopup : BasePopup {
 			return;
 		}
 
+		// An ask is answered through Facebook: logged out, the login comes first (as in
+		// SendMessagePopup.Load) and the click is taken again once it succeeded.
+		if(msgs[0].type != Message.Type.ReceiveSendLife && msgs[0].type != Message.Type.ReceiveSendCoin && !FBHelper.Instance.IsLoggedIn()) {
+			FBHelper.Instance.Login(() => {
+				if(!IsDead && FBHelper.Instance.IsLoggedIn())
+					OnClickedItem(item, msgs);
+			});
+			return;
+		}
+
 		Transform icon = item.transform.Find("icon");
 		Vector3 localpos = icon.parent.TransformPoint(icon.transform.localPosition);
 
@@ -259,8 +269,10 @@ public class InboxPopup : BasePopup {
 		}
 		
 		// 생명을 가져오자
-		count = ReqManager.Instance.ReceiveMessages(msgs, mtype);
-		Refresh();
+		count = ReqManager.Instance.ReceiveMessages(msgs, mtype, () => {
+			if(!IsDead)
+				Refresh();
+		});
 
 		if(mtype != Message.Type.ReceiveSendLife && mtype != Message.Type.ReceiveSendCoin)
 			return;

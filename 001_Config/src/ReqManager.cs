@@ -140,6 +140,9 @@ public class ReqManager
 			if (IsOk(ret))
 			{
 				UserInfo.Instance.Version = JsonUtil.GetInt(ret, "version", UserInfo.Instance.Version);
+				// The week's ranks now hold the score sent; the leaderboard shows them.
+				if (data.ContainsKey("wtScore"))
+					WeeklyTourManager.CheckRewards(true);
 			}
 			else if (ErrorCode(ret) == ErrorVersionConflict)
 			{
@@ -249,9 +252,10 @@ public class ReqManager
 	/// <summary>
 	/// Takes what the messages bring and removes them (here and on the server). Returns the lives
 	/// added (as many as fit under MaxLife), the coins added, or for asks the number answered (a
-	/// life or coins sent back to each asker).
+	/// life or coins sent back to each asker). Asks are removed once their answer went through;
+	/// done runs when the messages are settled.
 	/// </summary>
-	public int ReceiveMessages(Message[] msgs, Message.Type mtype)
+	public int ReceiveMessages(Message[] msgs, Message.Type mtype, UnityAction done = null)
 	{
 		MessageManager.InitStatic();
 		List<Message> taken = new List<Message>();
@@ -274,7 +278,6 @@ public class ReqManager
 		}
 		else
 		{
-			taken.AddRange(msgs);
 			Message.Type answer = mtype == Message.Type.ReceiveAskCoin ? Message.Type.SendCoin : Message.Type.SendLife;
 			List<string> to = new List<string>();
 			for (int i = 0; i < msgs.Length; i++)
@@ -282,11 +285,28 @@ public class ReqManager
 				if (to.IndexOf(msgs[i].senderFBID) < 0 && MessageManager.CanDoAction(msgs[i].senderFBID, answer))
 					to.Add(msgs[i].senderFBID);
 			}
-			if (to.Count > 0)
-				SendMessage(to, answer);
 			count = msgs.Length;
+			if (to.Count > 0)
+			{
+				SendMessage(to, answer, (IDictionary ret) =>
+				{
+					if (IsOk(ret))
+						RemoveMessages(new List<Message>(msgs));
+					if (done != null)
+						done();
+				});
+				return count;
+			}
+			taken.AddRange(msgs);
 		}
+		RemoveMessages(taken);
+		if (done != null)
+			done();
+		return count;
+	}
 
+	void RemoveMessages(List<Message> taken)
+	{
 		List<object> removed = new List<object>();
 		for (int i = 0; i < taken.Count; i++)
 		{
@@ -299,14 +319,13 @@ public class ReqManager
 
 		if (removed.Count > 0)
 			Send("receiveMessages", new Dictionary<string, object>() { { "messages", removed } }, null);
-		return count;
 	}
 
 	/// <summary>
 	/// Sends a message of the given type (ask or send, life or coin) to friends by Facebook id and
-	/// starts their six-hour wait.
+	/// starts their six-hour wait, lifted again when the server refuses it.
 	/// </summary>
-	public void SendMessage(List<string> to, Message.Type type)
+	public void SendMessage(List<string> to, Message.Type type, UnityAction<IDictionary> cb = null)
 	{
 		if (to == null || to.Count == 0)
 			return;
@@ -316,7 +335,17 @@ public class ReqManager
 		data.Add("fbid", FBHelper.Instance != null ? FBHelper.Instance.FBID : null);
 		data.Add("to", new List<object>(to.ToArray()));
 		data.Add("type", (int)type);
-		Send("sendMessage", data, null);
+		Send("sendMessage", data, (IDictionary ret) =>
+		{
+			if (!IsOk(ret))
+			{
+				for (int i = 0; i < to.Count; i++)
+					MessageManager.Data.Remove(MessageManager.TypeToCode(type) + to[i], false);
+				MessageManager.Data.Save();
+			}
+			if (cb != null)
+				cb(ret);
+		});
 	}
 
 	//------------------------------------------------------------------ shop and gifts
