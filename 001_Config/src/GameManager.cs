@@ -28,6 +28,9 @@ public class GameManager : MonoBehaviourEx
 	int _activePageIdx;
 	int _playOnCount;
 	int _addedMoves;
+	// Weekly tour: the page-clear bonuses earned so far (part of Score) and the last page paid.
+	int _pageBonus;
+	int _paidPage = -1;
 	// Time-limit levels: seconds left on the clock, stopped while paused.
 	float _timeLeft;
 	bool _paused;
@@ -372,6 +375,12 @@ public class GameManager : MonoBehaviourEx
 			{
 				if (Session.IsWeeklyTourMode())
 				{
+					// Both turn checks after the clearing swap come here; the bonus is paid once.
+					// GameUI flies it into the score shown, which then shows Score.
+					if (_paidPage == _activePageIdx) return;
+					_paidPage = _activePageIdx;
+					_pageBonus += Moves * 100;
+					Score += Moves * 100;
 					EventManager.TriggerEvent(EventName.Game_ClearWeeklyTourPage, Moves * 100);
 				}
 				else
@@ -457,7 +466,7 @@ public class GameManager : MonoBehaviourEx
 			UserInfoManager.Instance.ForceSendData = true;
 		}
 		WtResultsPopup popup = PopupManager.Instance.LoadPopup<WtResultsPopup>("wtResults");
-		popup.Init(score, 0f, score, best);
+		popup.Init(score - _pageBonus, score > _pageBonus ? (float)_pageBonus / (score - _pageBonus) : 0f, score, best);
 		popup.OnClosed = BackToLobby;
 	}
 

@@ -70,12 +70,12 @@ public class LoadingUI : MonoBehaviourEx
 	}
 
 	/// <summary>
-	/// The level cover, for Session's level; cb runs once it is up (and after the ad when allowed).
+	/// The level cover, for Session's level (a weekly-tour run shows level 1, as GameUI does); cb runs once it is up (and after the ad when allowed).
 	/// </summary>
 	public void ShowGameLoading(UnityAction cb, bool allowAd = false)
 	{
 		Text txtLevel = TransformUtil.FindComponent<Text>(transform, "gameLoading/txtLevel");
-		txtLevel.text = MultiLang.Get("level#").Replace("$$", Session.Instance.level.ToString());
+		txtLevel.text = MultiLang.Get("level#").Replace("$$", (Session.IsWeeklyTourMode() ? 1 : Session.Instance.level).ToString());
 		Show("gameLoading", cb, allowAd);
 	}
 

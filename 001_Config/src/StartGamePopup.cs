@@ -296,7 +296,8 @@ public class StartGamePopup : BasePopup
         CloseTransition = Transition.None;
         Close();
 
-        StartLevel(_level, delegate
+        // A weekly-tour run is no level of the map: it starts as Session.WeeklyTourLevel.
+        StartLevel(Session.IsWeeklyTourMode() ? Session.WeeklyTourLevel : _level, delegate
         {
             Session.Instance.playCount++;
             Session.Instance.clearedLevel = false;

@@ -97,6 +97,32 @@ public class SocialTests
 	}
 
 	[Fact]
+	public void AnAskAnsweredSignedOutLogsInFirstAndStaysUntilTheFriendGotTheLife()
+	{
+		_game.ToLobby();
+		SignedOutWithThreeLivesAndAFriend();
+		GameServer.User friend = _game.Server.Data.users.First(u => u.fbid == "friend1");
+		friend.messages.Clear();
+		MessageManager.Messages.Clear();
+		MessageManager.Data.Remove(MessageManager.TypeToCode(Message.Type.SendLife) + "friend1", false);
+		// The friend asked for a life; this account is not linked to Facebook on the server yet.
+		Me.fbid = null;
+		Me.messages.Add(new GameServer.Message { from = "friend1", type = (int)Message.Type.ReceiveAskLife, writedate = 1 });
+		ReqManager.Instance.GetMessages();
+		Assert.True(Engine.RunUntil(() => MessageManager.Messages.Any(x => x.type == Message.Type.ReceiveAskLife), 5f));
+
+		Click("lobby/btnInbox");
+		Click("popups/inbox(Clone)/bg/list/Viewport/Content/inboxItem(Clone)/btn");
+		Assert.True(Engine.RunUntil(() => friend.messages.Count > 0, 5f));
+		Assert.True(FBHelper.Instance.IsLoggedIn());
+		Assert.Equal((int)Message.Type.ReceiveSendLife, friend.messages[0].type);
+		Assert.True(Engine.RunUntil(() => Me.messages.Count == 0 && MessageManager.Messages.Count == 0, 5f));
+		Engine.Run(1f);
+		Assert.Contains(MultiLang.Get("inbox_empty"), Engine.Dump("popups/inbox(Clone)"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
 	public void TournamentRunScoresEndsWithResultsAndTheBestScoreReachesTheServer()
 	{
 		_game.ToLobby();
@@ -106,25 +132,40 @@ public class SocialTests
 		Assert.NotNull(GameObject.Find("popups/wtLeaderboard(Clone)"));
 		Click("popups/wtLeaderboard(Clone)/btnConfirm");
 
+		long tries = UserInfo.Instance.LevelTryCount;
+		Me.levelStarts.TryGetValue(1, out int starts);
 		Click("lobby/btnWtPlay");
 		Click("popups/startgame(Clone)/btnPlay");
 		var m = (GameManager)null;
 		Assert.True(Engine.RunUntil(() => (m = GameObject.Find("GameRootObject/gameLayer")?.GetComponent<GameManager>()) != null && m.StartedGame, 20f));
 		Engine.Run(2f);
+		// The run is no try of the player's level: it starts as the weekly-tour level.
 		Assert.True(Session.IsWeeklyTourMode());
-		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 0 || GameObject.Find("popups/outOfMovesWt(Clone)") != null, 5);
-		Assert.True(m.Score > 0);
+		Assert.Equal(Session.WeeklyTourLevel, Session.Instance.level);
+		Assert.Equal(tries, UserInfo.Instance.LevelTryCount);
+		Assert.Equal(starts, Me.levelStarts.GetValueOrDefault(1));
+		// Page 1's red goal cleared with moves left pays its bonus, then page 2 plays out.
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.Red, () => GameObject.Find("popups/outOfMovesWt(Clone)") != null, 8);
+		Assert.Equal(1, m.ActivePageIdx);
 		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/outOfMovesWt(Clone)") != null, 10f));
 		Engine.Run(1f);
 		Click("popups/outOfMovesWt(Clone)/normal/btnClose");
-		// The score counts up, then the buttons show.
+		// The score and the bonus count up to the total, then the buttons show.
 		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/wtResults(Clone)") != null, 10f));
 		Engine.Run(4f);
+		long bonus = GameObject.Find("popups/wtResults(Clone)/bg/lvBonus/scoreBonus").GetComponent<ImageText>().CurrentNumber;
+		Assert.True(bonus > 0);
+		Assert.Equal(m.Score, GameObject.Find("popups/wtResults(Clone)/bg/scoreTotal").GetComponent<ImageText>().CurrentNumber);
+		Assert.DoesNotContain("\\n0%", Engine.Dump("popups/wtResults(Clone)/bg/lvBonus"));
 		Click("popups/wtResults(Clone)/bg/btnOK");
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 20f));
 
 		Assert.Equal(m.Score, WeeklyTourManager.MyRank.score);
 		Assert.True(Engine.RunUntil(() => Me.wtScores.Values.Contains((int)m.Score), 5f));
+		// The leaderboard opened now shows the run's score, as the server ranks it.
+		Assert.True(Engine.RunUntil(() => WeeklyTourManager.Ranks.Any(r => r.uid == Me.uid && r.score == m.Score), 5f));
+		Click("lobby/btnWeeklyTour");
+		Assert.Contains("\"" + m.Score + "\"", Engine.Dump("popups/wtLeaderboard(Clone)"));
 		Assert.Empty(Engine.Exceptions);
 	}
 
