@@ -70,7 +70,8 @@ public class LoadingUI : MonoBehaviourEx
 	}
 
 	/// <summary>
-	/// The level cover, for Session's level (a weekly-tour run shows level 1, as GameUI does); cb runs once it is up (and after the ad when allowed).
+	/// The level cover, for Session's level (a weekly-tour run shows level 1, as GameUI does); cb
+	/// runs once it is up (and after the ad when allowed).
 	/// </summary>
 	public void ShowGameLoading(UnityAction cb, bool allowAd = false)
 	{
