@@ -16,15 +16,15 @@ public static class Host
 		SceneManager.LoadScene(FirstScene);
 	}
 
-	// A scene stand-in is a prefab whose children are the scene's root objects.
+	// A scene stand-in is a prefab whose children are the scene's root objects. It is copied whole, so references
+	// between its objects (a canvas's camera) point into the new scene, then its children become the roots.
 	static void BuildScene(string name)
 	{
 		GameObject scene = Resources.Load<GameObject>("Scenes/" + name);
 		if (scene == null) return;
-		foreach (Transform root in scene.transform)
-		{
-			GameObject go = Object.Instantiate(root.gameObject);
-			go.name = root.name;
-		}
+		Transform copy = Object.Instantiate(scene).transform;
+		while (copy.childCount > 0)
+			copy.GetChild(0).SetParent(null, false);
+		Object.DestroyImmediate(copy.gameObject);
 	}
 }

@@ -115,6 +115,7 @@ namespace UnityEngine
 			SceneManager.Reset();
 			Camera.Reset();
 			EventSystems.EventSystem.current = null;
+			EventSystems.EventSystem.ResetPointer();
 		}
 
 		// Runs one frame.
@@ -200,8 +201,12 @@ namespace UnityEngine
 					Messages.Send(mb, "OnApplicationPause", paused);
 		}
 
-		// Drives the legacy mouse Input: position and whether button 0 is held.
-		public static void SetMouse(Vector2 screenPos, bool buttonDown) => Input.SetMouse(screenPos, buttonDown);
+		// Drives the legacy mouse Input (position and whether button 0 is held) and the UI under it, as a touch does.
+		public static void SetMouse(Vector2 screenPos, bool buttonDown)
+		{
+			Input.SetMouse(screenPos, buttonDown);
+			EventSystems.EventSystem.Pointer(screenPos, buttonDown);
+		}
 
 		internal static void ReportException(Exception e)
 		{

@@ -50,7 +50,7 @@ namespace UnityEngine
 
 		// False when the pointer could not hit the object: its graphics are no raycast targets, the raycaster of
 		// its canvas is disabled, or a CanvasGroup above it blocks raycasts.
-		static bool Raycastable(Transform t)
+		internal static bool Raycastable(Transform t)
 		{
 			bool hasGraphic = false, target = false;
 			foreach (Component c in t.gameObject._components)
@@ -83,7 +83,7 @@ namespace UnityEngine
 		}
 
 		// The nearest object (itself or an ancestor) with an enabled handler of that kind.
-		static GameObject Handler<T>(GameObject go) where T : class
+		internal static GameObject Handler<T>(GameObject go) where T : class
 		{
 			for (Transform p = go.transform; p != null; p = p._parent)
 				foreach (Component c in p.gameObject._components)
@@ -93,7 +93,7 @@ namespace UnityEngine
 		}
 
 		// Calls the handler on every component of the nearest object having one; returns that object.
-		static GameObject Send<T>(GameObject go, Action<T> call) where T : class
+		internal static GameObject Send<T>(GameObject go, Action<T> call) where T : class
 		{
 			GameObject target = Handler<T>(go);
 			if (target == null)
