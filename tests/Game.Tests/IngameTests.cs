@@ -286,24 +286,28 @@ public class IngameTests
 	}
 
 	[Fact]
-	public void HammerBreaksTheTappedBlockAndCostsOne()
+	public void ArmedBoosterHitsTheTappedBlockHammerOneRocketItsRow()
 	{
 		_game.ToLobby();
 		UserInfo.Instance.SetItemCount("gameitem_hammer", 1);
+		UserInfo.Instance.SetItemCount("gameitem_rocket_h", 1);
 		Open(1);
+		// Armed, the full-screen dim takes the tap at the block's point.
 		Block target = Page.GetBlock(5, 6);
 		Assert.True(Engine.Click("GameRootObject/ui/btnHammer"));
 		Engine.Run(0.5f);
-		// The stand-in taps an object at its centre: the full-screen dim is moved so that its
-		// centre lies on the target block.
-		var dim = (RectTransform)GameObject.Find("GameRootObject/ui/dimmed").transform;
-		Vector2 off = LevelPlayTests.Screen(target) - new Vector2(360, 640);
-		dim.anchoredPosition += off;
-		Assert.True(Engine.Click("GameRootObject/ui/dimmed"));
-		dim.anchoredPosition -= off;
+		Program.Drag(LevelPlayTests.Screen(target), LevelPlayTests.Screen(target));
 		Engine.Run(3f);
 		Assert.Equal(0, UserInfo.Instance.GetItemCount("gameitem_hammer"));
 		Assert.NotSame(target, Page.GetBlock(5, 6));
+
+		Block[] row = Enumerable.Range(1, 10).Select(c => Page.GetBlock(c, 3)).ToArray();
+		Assert.True(Engine.Click("GameRootObject/ui/btnRocketH"));
+		Engine.Run(0.5f);
+		Program.Drag(LevelPlayTests.Screen(row[1]), LevelPlayTests.Screen(row[1]));
+		Engine.Run(3f);
+		Assert.Equal(0, UserInfo.Instance.GetItemCount("gameitem_rocket_h"));
+		Assert.All(Enumerable.Range(1, 10), c => Assert.DoesNotContain(Page.GetBlock(c, 3), row));
 		Assert.Empty(Engine.Exceptions);
 	}
 

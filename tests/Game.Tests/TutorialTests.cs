@@ -18,6 +18,10 @@ public class TutorialTests
 		Assert.True(GameObject.Find("Common/overUI/tutorialMessage").activeSelf);
 		var raycaster = GameObject.Find("GameRootObject/ui").GetComponent<GraphicRaycaster>();
 		Assert.False(raycaster.enabled);
+		// The mask's cut-out (in the world) lies on the goals (on the camera-space canvas).
+		Transform goals = GameObject.Find("GameRootObject/ui/topui/topbg/board/masking").transform;
+		Vector2 cut = Camera.main.WorldToScreenPoint(GameObject.Find("Common/tutorial_mask/mask").transform.position);
+		Assert.Equal(RectTransformUtility.WorldToScreenPoint(raycaster.GetComponent<Canvas>().worldCamera, goals.position), cut);
 
 		Assert.True(Engine.Click("Common/overUI/tutorialMessage/btnConfirm"));
 		Engine.Run(1f);
