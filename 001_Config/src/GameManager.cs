@@ -156,9 +156,18 @@ public class GameManager : MonoBehaviourEx
 		page.Size = new Position(max.col - min.col + 1, max.row - min.row + 1);
 	}
 
+	/// <summary>
+	/// What the level still asks for: the goals left on the active page and on the pages after it.
+	/// </summary>
 	public Config.Goal CalcRemainingGoal()
 	{
-		return ActivePage.Goal;
+		Config.Goal goal = new Config.Goal();
+		for (int i = _activePageIdx; i < _pages.Count; i++)
+		{
+			foreach (var g in _pages[i].Goal.Data)
+				goal.Data[g.Key] = goal.Get(g.Key) + g.Value;
+		}
+		return goal;
 	}
 
 	public bool IsCompletedSoltelioMode()
@@ -166,9 +175,12 @@ public class GameManager : MonoBehaviourEx
 		return SoltelioBoard != null && SoltelioBoard.IsCompleted;
 	}
 
+	/// <summary>
+	/// The first soltelio level plays its tutorial until it was shown once (saved as StartGame starts it).
+	/// </summary>
 	public bool IsSoltelioTutorial()
 	{
-		return false;
+		return Level == 8 && LevelConfig != null && LevelConfig.soltelioMode && Session.Instance.levelMode == Session.LevelMode.Normal && !SaveHelper.Instance.GetBool("showed_tutorial_soltelio");
 	}
 
 	public void ReviewGame()
@@ -203,6 +215,7 @@ public class GameManager : MonoBehaviourEx
 				UserInfo.Instance.AddItemCount(item, -1);
 			ActivePage.AddStartItem(Session.Instance.startItems.ToArray());
 		}
+		if (IsSoltelioTutorial()) SaveHelper.Instance.Put("showed_tutorial_soltelio", true, true);
 	}
 
 	public void AddMoves(int moves, UnityAction cb)
@@ -286,6 +299,8 @@ public class GameManager : MonoBehaviourEx
 		Block b = (Block)p;
 		Page page = ActivePage;
 		if (page == null || EndedGame && GoalCompleted) return;
+		// Page.MakeBlock counts the blocks on the page by goal id (the carrots a maker may add); a removed one leaves it.
+		page.BlockCounter.AddBlockCountByGoalID(b.GetGoalId(), -1);
 
 		if (b is Stardust) return;
 		// A moves block broken in play flies its moves to the counter (GameUI adds them).
@@ -403,7 +418,8 @@ public class GameManager : MonoBehaviourEx
 		_activePageIdx = idx;
 		ActivePage.gameObject.SetActive(true);
 		ActivePage.ActivePage = true;
-		Moves = LevelConfig.moves;
+		// A weekly-tour page is a level of its own (GameUI shows it as LV.n); a level's pages share its moves.
+		if (Session.IsWeeklyTourMode()) Moves = LevelConfig.moves;
 		EventManager.TriggerEvent(EventName.Game_MovingPage, false);
 		EventManager.TriggerEvent(EventName.Game_StartPage, _activePageIdx);
 	}

@@ -474,6 +474,14 @@ public class GameUI : MonoBehaviourEx
 		{
 			_lv.text = "LV." + (_gameManager.ActivePageIdx + 1);
 		}
+		else if (_goals != null)
+		{
+			// The goal board lays out again with what is left from the page that starts.
+			RectTransform first = _goals[0].RectTransform;
+			first.anchoredPosition = (first.anchoredPosition + _goals[_goals.Length - 1].RectTransform.anchoredPosition) * 0.5f;
+			for (int i = 1; i < _goals.Length; ++i) Destroy(_goals[i].gameObject);
+			_goals = GoalIcon.SetIcons(_gameManager.CalcRemainingGoal(), _goals[0]);
+		}
 	}
 
 	void OnEndedMoveBonus(object p)
