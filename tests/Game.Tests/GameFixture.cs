@@ -24,8 +24,9 @@ public sealed class GameFixture : IDisposable
 		// The first start asks for the privacy agreement before the lobby.
 		Assert.True(Engine.Click("popups/privacy(Clone)/btnAccept"));
 		Assert.True(Engine.RunUntil(() => LobbyUI.Inbox != null, 10f));
-		// A returning player: the first level's tutorial was seen (TutorialTests shows it).
+		// A returning player: the first level's and the soltelio tutorials were seen (TutorialTests shows them).
 		SaveHelper.Instance.Put("showed_tutorial_game_1_1", true, true);
+		SaveHelper.Instance.Put("showed_tutorial_soltelio", true, true);
 	}
 
 	/// <summary>

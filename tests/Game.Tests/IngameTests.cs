@@ -5,9 +5,9 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The in-game jobs on levels 3-10 (001_Config/Resources/levels): special blocks, hints and no
+/// The in-game jobs on levels 3-12 (001_Config/Resources/levels): special blocks, hints and no
 /// moves, obstacles, monsters, collectibles and their goals, the clock of a time level, in-game
-/// boosters and start items, soltelio balls and the booster unlock.
+/// boosters and start items, soltelio balls, the booster unlock, two pages and carrots.
 /// </summary>
 [Collection("game")]
 public class IngameTests
@@ -56,9 +56,9 @@ public class IngameTests
 
 	/// <summary>
 	/// A matching swap whose cleared cells hold or touch a block the predicate picks (the
-	/// cell's block, its cover or a neighbour).
+	/// cell's block, its cover or, unless onCell, a neighbour).
 	/// </summary>
-	static (Block, Block) SwapNear(Func<Block, bool> target, HashSet<(Block, Block)> refused = null)
+	static (Block, Block) SwapNear(Func<Block, bool> target, HashSet<(Block, Block)> refused = null, bool onCell = false)
 	{
 		var g = Colors();
 		for (int c = 1; c <= 10; c++)
@@ -73,7 +73,7 @@ public class IngameTests
 					var cells = Run(g, c, r).Concat(Run(g, c2, r2)).ToList();
 					(g[c, r], g[c2, r2]) = (g[c2, r2], g[c, r]);
 					foreach (var p in cells)
-						foreach (var d in new[] { new Position(0, 0), new Position(1, 0), new Position(-1, 0), new Position(0, 1), new Position(0, -1) })
+						foreach (var d in new[] { new Position(0, 0), new Position(1, 0), new Position(-1, 0), new Position(0, 1), new Position(0, -1) }.Take(onCell ? 1 : 5))
 						{
 							Block b = Page.GetBlock(p + d);
 							var pair = (Page.GetBlock(c, r), Page.GetBlock(c2, r2));
@@ -93,7 +93,7 @@ public class IngameTests
 	/// <summary>
 	/// Plays swaps that hit the target until the goal id has gone down by at least one.
 	/// </summary>
-	static void PlayTowards(string goalId, Func<Block, bool> target, int tries = 10)
+	static void PlayTowards(string goalId, Func<Block, bool> target, int tries = 10, bool onCell = false)
 	{
 		int start = Page.Goal.Get(goalId);
 		// Some blocks only look matchable from outside (under a monster's slime, say): a swap the
@@ -101,7 +101,7 @@ public class IngameTests
 		var refused = new HashSet<(Block, Block)>();
 		for (int i = 0; i < tries && Page.Goal.Get(goalId) == start && !Manager.EndedGame; i++)
 		{
-			var (a, b) = SwapNear(target, refused);
+			var (a, b) = SwapNear(target, refused, onCell);
 			if (a == null) (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
 			int moves = Session.Instance.moves;
 			Swap(a, b);
@@ -122,6 +122,41 @@ public class IngameTests
 		PlayTowards("woodbox", b => b is WoodBox);
 		Engine.Run(2f);
 		Assert.Equal(Page.Goal.Get("ice"), GoalShown("ice"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void TwoPagesShowPageTwosGoalsWhenItStartsShareTheMovesAndEndAfterBoth()
+	{
+		_game.ToLobby();
+		Open(11);
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.Red, () => Manager.ActivePageIdx == 1, 20);
+		Engine.Run(1f);
+		Assert.Equal(Page.Goal.Get("block_b"), GoalShown("block_b"));
+		Assert.Null(GameObject.Find("GameRootObject/ui/topui/topbg/board/masking/goalIcon_block_r"));
+		Assert.True(Session.Instance.moves < Manager.LevelConfig.moves);
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.Blue, () => Manager.EndedGame, 30);
+		Assert.True(Manager.GoalCompleted);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void CarrotsDropToTheExitAndCountTowardsTheCarrotGoal()
+	{
+		_game.ToLobby();
+		Open(12);
+		// A swap clears under a carrot, else a special goes off, else any match; makers add the next carrot.
+		Func<Block, bool> underCarrot = b => global::Page.IsInBoard(b.Position)
+			&& Enumerable.Range(b.Position.row + 1, 11 - b.Position.row).Any(r => Page.GetBlock(b.Position.col, r) is Carrot);
+		for (int i = 0; i < 30 && !Manager.EndedGame; i++)
+		{
+			var (a, b) = SwapNear(underCarrot, null, true);
+			Block sp = Enumerable.Range(1, 10).SelectMany(c => Enumerable.Range(7, 5), Page.GetBlock).FirstOrDefault(x => x is SpecialBlock);
+			if (a == null && sp != null) (a, b) = (sp, Page.GetBlock(sp.Position + new Position(sp.Position.col < 10 ? 1 : -1, 0)));
+			if (a == null) (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			Swap(a, b);
+		}
+		Assert.True(Engine.RunUntil(() => Manager.GoalCompleted, 10f));
 		Assert.Empty(Engine.Exceptions);
 	}
 

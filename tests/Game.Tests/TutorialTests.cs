@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -24,6 +25,24 @@ public class TutorialTests
 		Assert.False(GameObject.Find("Common/overUI").transform.Find("tutorialMessage").gameObject.activeSelf);
 		Assert.True(raycaster.enabled);
 		Assert.True(SaveHelper.Instance.GetBool("showed_tutorial_game_1_1"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void FirstSoltelioLevelBreaksItsMiddleBallsAsItsTutorialOnce()
+	{
+		_game.ToLobby();
+		UserInfo.Instance.Level = 8;
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		SaveHelper.Instance.Remove("showed_tutorial_soltelio", true);
+		System.Func<int> lit = () => GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>().SoltelioBoard
+			.GetComponentsInChildren<Animator>().Count(a => a.name.Contains("_on"));
+		LevelPlayTests.StartLevel();
+		Assert.True(lit() > 1, "the walker did not move");
+		Assert.True(SaveHelper.Instance.GetBool("showed_tutorial_soltelio"));
+		_game.ToLobby();
+		LevelPlayTests.StartLevel();
+		Assert.Equal(1, lit());
 		Assert.Empty(Engine.Exceptions);
 	}
 }
