@@ -149,7 +149,7 @@ public class OutOfMovesTests
 	public void RunningOutOfMovesOffersFiveMoreForCoinsThroughTheServer()
 	{
 		// Level 2 gives too few moves for its goal.
-		UserInfo.Instance.Level = System.Math.Max(UserInfo.Instance.Level, 2);
+		UserInfo.Instance.Level = 2;
 		UserInfo.Instance.SetLife(UserInfo.MaxLife);
 		_game.ToLobby();
 		LevelPlayTests.StartLevel();

@@ -415,7 +415,7 @@ public class ShopTests
 		int gifts = ServerUser.gifts.Count;
 
 		// Level 2's few moves run out; closing the out-of-moves popup loses the level.
-		UserInfo.Instance.Level = System.Math.Max(UserInfo.Instance.Level, 2);
+		UserInfo.Instance.Level = 2;
 		UserInfo.Instance.SetLife(UserInfo.MaxLife);
 		LevelPlayTests.StartLevel();
 		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 0, 20);
