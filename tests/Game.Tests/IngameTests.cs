@@ -93,7 +93,7 @@ public class IngameTests
 	/// <summary>
 	/// Plays swaps that hit the target until the goal id has gone down by at least one.
 	/// </summary>
-	static void PlayTowards(string goalId, Func<Block, bool> target, int tries = 10, bool onCell = false)
+	static void PlayTowards(string goalId, Func<Block, bool> target, int tries = 10)
 	{
 		int start = Page.Goal.Get(goalId);
 		// Some blocks only look matchable from outside (under a monster's slime, say): a swap the
@@ -101,7 +101,7 @@ public class IngameTests
 		var refused = new HashSet<(Block, Block)>();
 		for (int i = 0; i < tries && Page.Goal.Get(goalId) == start && !Manager.EndedGame; i++)
 		{
-			var (a, b) = SwapNear(target, refused, onCell);
+			var (a, b) = SwapNear(target, refused);
 			if (a == null) (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
 			int moves = Session.Instance.moves;
 			Swap(a, b);
