@@ -78,6 +78,14 @@ public class GameManager : MonoBehaviourEx
 			_timeLeft = LevelConfig.time;
 			Session.Instance.moves = ClockValue(_timeLeft);
 		}
+		// While the Christmas event runs, a normal level drops a gift box once ShowRate1% and again
+		// once ShowRate2% of its moves are spent (BlockMaker reads the moves-left turns).
+		Session.ResetChristmasGift();
+		if (Session.Instance.levelMode == Session.LevelMode.Normal && ReqManager.EventEndTime > Util.NowUnixTimeStamp())
+		{
+			Session.ChristmasGiftTurn.Add(Session.Instance.moves * (100 - ChristmasQuest.ShowRate1) / 100);
+			Session.ChristmasGiftTurn.Add(Session.Instance.moves * (100 - ChristmasQuest.ShowRate2) / 100);
+		}
 
 		for (int i = 0; i < LevelConfig.pages.Count; i++)
 		{
@@ -464,6 +472,20 @@ public class GameManager : MonoBehaviourEx
 	void OnRequestQuit(object p)
 	{
 		if (EndedGame) return;
+		if (Session.ChristmasGiftCollected.Count > 0)
+		{
+			// The gifts collected in this level are lost on a quit; their popup warns first.
+			ChristmasQuitPopup gifts = PopupManager.Instance.LoadPopup<ChristmasQuitPopup>("christmasQuit");
+			gifts.Init(Session.ChristmasGiftCollected);
+			gifts.OnClosed = () => {
+				if (gifts.Quit)
+				{
+					ForceQuit = true;
+					Fail();
+				}
+			};
+			return;
+		}
 		QuitGamePopup popup = PopupManager.Instance.LoadPopup<QuitGamePopup>("quitgame");
 		popup.Init(LevelConfig.goal, CalcRemainingGoal(), LevelConfig.HardLevel);
 		popup.OnClosed = () => {
@@ -570,6 +592,7 @@ public class GameManager : MonoBehaviourEx
 				if (ClientInfo.ToEpisode(Level + 1) > ClientInfo.ToEpisode(Level))
 					Session.Instance.standbyPopup.UnlockEpisode = true;
 			}
+			Session.SaveChristmasGift();
 			UserInfo.Instance.Save();
 			BackToLobby();
 		});

@@ -41,9 +41,9 @@ public class LevelPlayTests
 
 	/// <summary>
 	/// The first pair of neighbouring plain blocks whose swap does (or doesn't) line up three,
-	/// preferring a match of the goal's colour.
+	/// preferring a match of the goal's colour (or, given near, a match next to that cell).
 	/// </summary>
-	internal static (NormalBlock, NormalBlock) FindSwap(bool matching, NormalBlock.ColorType prefer)
+	internal static (NormalBlock, NormalBlock) FindSwap(bool matching, NormalBlock.ColorType prefer, Position? near = null)
 	{
 		var grid = new NormalBlock.ColorType[12, 13];
 		for (int c = 1; c <= 10; c++)
@@ -58,7 +58,8 @@ public class LevelPlayTests
 					if (ColorAt(grid, c2, r2) == NormalBlock.ColorType.None || grid[c, r] == NormalBlock.ColorType.None || grid[c, r] == grid[c2, r2]) continue;
 					(grid[c, r], grid[c2, r2]) = (grid[c2, r2], grid[c, r]);
 					bool match = InRun(grid, c, r) || InRun(grid, c2, r2);
-					bool preferred = grid[c, r] == prefer && InRun(grid, c, r) || grid[c2, r2] == prefer && InRun(grid, c2, r2);
+					bool preferred = near == null ? grid[c, r] == prefer && InRun(grid, c, r) || grid[c2, r2] == prefer && InRun(grid, c2, r2)
+						: Next(near.Value, c, r) && InRun(grid, c, r) || Next(near.Value, c2, r2) && InRun(grid, c2, r2);
 					(grid[c, r], grid[c2, r2]) = (grid[c2, r2], grid[c, r]);
 					if (match != matching) continue;
 					var pair = ((NormalBlock)Page.GetBlock(c, r), (NormalBlock)Page.GetBlock(c2, r2));
@@ -67,6 +68,8 @@ public class LevelPlayTests
 				}
 		return found;
 	}
+
+	static bool Next(Position p, int c, int r) => System.Math.Abs(p.col - c) + System.Math.Abs(p.row - r) == 1;
 
 	/// <summary>
 	/// Plays matching swaps (preferring the given colour) until done, at most max of them.
