@@ -16,10 +16,10 @@ public class ChristmasTests
 	static GameManager Manager => GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
 
 	/// <summary>
-	/// Starts the level while the server runs the event, the first box showing once showRate1% of
-	/// the moves are spent.
+	/// Starts the level while the server runs the event. Level 1 is won in a few moves, so the first
+	/// box drops with the first new blocks (ShowRate1 0); the second once 80% of the moves are spent.
 	/// </summary>
-	void StartLevel(string eventName, int level, int showRate1)
+	void StartLevel(string eventName, int level)
 	{
 		UserInfo.Instance.Level = level;
 		UserInfo.Instance.SetLife(UserInfo.MaxLife);
@@ -29,15 +29,15 @@ public class ChristmasTests
 		ReqManager.Instance.Login();
 		Assert.True(Engine.RunUntil(() => ReqManager.EventNameStr == eventName, 10f));
 		_game.Server.Data.eventName = null;
-		ChristmasQuest.ShowRate1 = showRate1;
+		ChristmasQuest.ShowRate1 = 0;
 		LevelPlayTests.StartLevel();
 		ChristmasQuest.ShowRate1 = 45;
 	}
 
 	/// <summary>
-	/// Plays matches, next to the gift box while one is on the board.
+	/// Plays matches next to the gift box while one is on the board, else of the given colour.
 	/// </summary>
-	static void Play(Func<bool> done, int max)
+	static void Play(NormalBlock.ColorType prefer, Func<bool> done, int max)
 	{
 		for (int i = 0; i < max && !done(); i++)
 		{
@@ -45,7 +45,7 @@ public class ChristmasTests
 			for (int c = 1; c <= 10; c++)
 				for (int r = 1; r <= 11; r++)
 					if (Manager.ActivePage.GetBlock(c, r) is ChristmasBlock g) gift = g;
-			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.Red, gift?.Position);
+			var (a, b) = LevelPlayTests.FindSwap(true, prefer, gift?.Position);
 			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
 			Engine.Run(3f);
 		}
@@ -54,10 +54,9 @@ public class ChristmasTests
 	[Fact]
 	public void AGiftClearedInAWonLevelIsAddedToTheQuest()
 	{
-		// Level 1 is won in a few moves, so its first box drops with the first new blocks.
-		StartLevel("noel", 1, 0);
+		StartLevel("noel", 1);
 		Assert.Equal(new List<int> { 20, 4 }, Session.ChristmasGiftTurn);
-		Play(() => Manager.EndedGame, 20);
+		Play(NormalBlock.ColorType.Red, () => Manager.EndedGame, 20);
 		Assert.True(Manager.GoalCompleted);
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 120f));
 		Engine.Run(1f);
@@ -72,10 +71,10 @@ public class ChristmasTests
 	[Fact]
 	public void QuittingWithAGiftWarnsAndLosesIt()
 	{
-		StartLevel("noel2", 9, 45);
-		// 30 moves: a box once 45% (13) and once 80% (24) of them are spent.
-		Assert.Equal(new List<int> { 16, 6 }, Session.ChristmasGiftTurn);
-		Play(() => Session.ChristmasGiftCollected.Count > 0, 30);
+		// Level 9 (30 moves) cannot be won before the box is cleared.
+		StartLevel("noel2", 9);
+		Assert.Equal(new List<int> { 30, 6 }, Session.ChristmasGiftTurn);
+		Play(NormalBlock.ColorType.None, () => Session.ChristmasGiftCollected.Count > 0, 25);
 		int gift = Assert.Single(Session.ChristmasGiftCollected);
 		Assert.True(Engine.Click("GameRootObject/ui/settings/btnSetting"));
 		Engine.Run(1f);
