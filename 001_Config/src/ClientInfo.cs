@@ -12,7 +12,7 @@ public static class ClientInfo
 	/// <summary>
 	/// Levels per episode (album page and lobby background).
 	/// </summary>
-	public const int EpisodeLevels = 20;
+	public const int EpisodeLevels = 5;
 
 	private static string _deviceId;
 	private static string _userAgent;
@@ -92,7 +92,7 @@ public static class ClientInfo
 	}
 
 	/// <summary>
-	/// Levels 1-20 are episode 1, 21-40 episode 2, and so on.
+	/// Levels 1-5 are episode 1, 6-10 episode 2, and so on.
 	/// </summary>
 	public static int ToEpisode(int level)
 	{
@@ -114,11 +114,11 @@ public static class ClientInfo
 
 	/// <summary>
 	/// Backgrounds of episodes after the first two are downloaded from the game server, not
-	/// bundled.
+	/// bundled: a .7z holding the picture in a Cats file.
 	/// </summary>
 	public static string ExternalEpisodeBGPath(int episode)
 	{
-		return ReqManager.ServerUrl + "episode/bg_" + episode + ".png";
+		return ReqManager.ServerUrl + "episode/bg_" + episode + ".7z";
 	}
 
 	// Level-bonus tracks: bonus i is for finishing levels (end[i-1], end[i]] and gives coin[i].

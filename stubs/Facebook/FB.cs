@@ -1,6 +1,6 @@
 // Stand-in for the Facebook SDK for Unity 7.x (Facebook.Unity): FB, AccessToken, the result interfaces,
 // delegates and HttpMethod. Signs in one local user ("local", no friends). Callbacks arrive on the next
-// frame on the main thread, as the SDK delivers them.
+// frame on the main thread, as the SDK delivers them. The graph's picture address answers a blank picture.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -56,8 +56,14 @@ namespace Facebook.Unity
 
 		static bool _initCalled;
 
+		// A user's picture from the graph (graph.facebook.com/<id>/picture): a blank 50x50 placeholder PNG.
+		static readonly byte[] _picture = new Texture2D(50, 50).EncodeToPNG();
+
 		static FB()
 		{
+			Http.Services["graph.facebook.com"] = uri => uri.AbsolutePath.EndsWith("/picture")
+				? new HttpResult { Status = 200, StatusLine = "HTTP/1.1 200 OK", Body = _picture }
+				: new HttpResult { Status = 404, StatusLine = "HTTP/1.1 404 Not Found" };
 			Engine.Resetting += () =>
 			{
 				_initCalled = false;

@@ -173,6 +173,12 @@ public class GameServer
 
 	void Answer(HttpListenerContext ctx)
 	{
+		// The game's requests are POSTs; an episode background is fetched by GET.
+		if (ctx.Request.HttpMethod == "GET")
+		{
+			EpisodeBackground.Answer(ctx);
+			return;
+		}
 		JsonObject response;
 		try
 		{

@@ -1,6 +1,7 @@
 // Part of the UnityEngine stand-in: the real HTTP transport behind WWW and UnityWebRequest, to this machine
-// only (loopback); a request to any other host fails as on a phone without signal. A request runs on a
-// task; its answer is taken on the main thread on a later frame (waiting for it there, so runs stay deterministic).
+// only (loopback); a request to any other host fails as on a phone without signal (unless an SDK stand-in
+// answers it). A request runs on a task; its answer is taken on the main thread on a later frame (waiting
+// for it there, so runs stay deterministic).
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -24,6 +25,9 @@ namespace UnityEngine
 	{
 		static readonly HttpClient _client = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 
+		// Outside hosts that an SDK stand-in answers itself, as its service would (the Facebook graph's pictures).
+		internal static readonly Dictionary<string, Func<Uri, HttpResult>> Services = new Dictionary<string, Func<Uri, HttpResult>>(StringComparer.OrdinalIgnoreCase);
+
 		// Starts the request; 'done' runs on the main thread with the result, in the frame it is taken.
 		public static AsyncOperation Send(string method, string url, byte[] body, IDictionary<string, string> headers, Action<HttpResult> done)
 		{
@@ -40,6 +44,8 @@ namespace UnityEngine
 		static async Task<HttpResult> Run(string method, string url, byte[] body, IDictionary<string, string> headers)
 		{
 			var result = new HttpResult();
+			if (Uri.TryCreate(url, UriKind.Absolute, out Uri outside) && Services.TryGetValue(outside.Host, out Func<Uri, HttpResult> service))
+				return service(outside);
 			// This machine reaches nothing beyond itself: other hosts fail at once, sending nothing.
 			if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || !(uri.IsLoopback || uri.Host == "localhost"))
 			{
