@@ -87,6 +87,8 @@ public class SocialTests
 		Click("popups/inbox(Clone)/btnClose");
 		Click("lobby/btnInbox");
 		Assert.Contains(MultiLang.Get("inbox_send").Replace("$$", "<color=#005078>" + MultiLang.Get("soltelio") + "</color>"), Engine.Dump("popups/inbox(Clone)"));
+		// The row shows the friend's picture from the Facebook graph, kept in the image cache.
+		Assert.True(Engine.RunUntil(() => ExternalImage.IsExists("https://graph.facebook.com/friend1/picture?type=square"), 5f));
 
 		Click("popups/inbox(Clone)/bg/list/Viewport/Content/inboxItem(Clone)/btn");
 		Engine.Run(2f);
@@ -205,17 +207,30 @@ public class SocialTests
 	public void TheAlbumShowsTheEpisodesAndANewEpisodeShowsItsCard()
 	{
 		_game.ToLobby();
+		int level = UserInfo.Instance.Level;
+		UserInfo.Instance.Level = 1;
+		string Card(string levels) => MultiLang.Get("levels#").Replace("$$", levels) + "\" @(";
+		// One card a screen wide per episode of five levels, the current one in the middle.
 		Click("lobby/btnAlbum");
 		string album = Engine.Dump("popups/album(Clone)");
-		Assert.Contains(MultiLang.Get("levels#").Replace("$$", "1-20"), album);
+		Assert.Contains(Card("1-5") + "360,", album);
+		Assert.Contains(Card("6-10") + "1080,", album);
+		Click("popups/album(Clone)/btnRight");
+		Click("popups/album(Clone)/btnRight");
+		album = Engine.Dump("popups/album(Clone)");
+		Assert.Contains(Card("6-10") + "-360,", album);
+		Assert.Contains(Card("11-15") + "360,", album);
 		Click("popups/album(Clone)/btnBack");
 		Assert.Null(GameObject.Find("popups/album(Clone)"));
 
-		// Back from a level that opened the next episode, the lobby shows its card.
+		// Back from level 5, which opened the second episode, the lobby shows its card.
+		UserInfo.Instance.Level = 6;
 		Session.Instance.standbyPopup.UnlockEpisode = true;
 		Common.Instance.MoveScene(Common.LobbyScene);
 		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/unlockEpisode(Clone)/Canvas/btnContinue") != null, 20f));
 		Engine.Run(2f);
+		UserInfo.Instance.Level = level;
+		Assert.Contains("[ep002]", Engine.Dump("popups/unlockEpisode(Clone)"));
 		Click("popups/unlockEpisode(Clone)/Canvas/btnContinue");
 		Assert.Null(GameObject.Find("popups/unlockEpisode(Clone)"));
 		Assert.False(Session.Instance.standbyPopup.UnlockEpisode);
@@ -275,20 +290,29 @@ public class SocialTests
 	}
 
 	[Fact]
-	public void SevenZipArchiveUnpacksFullyAndABrokenOneFails()
+	public void AtLevel15TheNextEpisodeBackgroundIsDownloadedUnpackedAndCached()
 	{
 		_game.ToLobby();
-		byte[] bytes = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "sample.7z"));
-		string to = Path.Combine(Application.persistentDataPath, "unzip-test");
-		Directory.CreateDirectory(to);
-		bool? ok = null, broken = null;
-		SevenZipManager.Instance.Unzip(bytes, to, r => ok = r);
-		SevenZipManager.Instance.Unzip(new byte[] { 1, 2, 3, 4 }, to + "2", r => broken = r);
-		Assert.True(Engine.RunUntil(() => ok != null && broken != null, 5f));
-		Assert.True(ok);
-		Assert.False(broken);
-		Assert.Equal("hello from sample one", File.ReadAllText(Path.Combine(to, "one.txt")).Trim());
-		Assert.StartsWith("second sample file", File.ReadAllText(Path.Combine(to, "two.txt")));
+		int level = UserInfo.Instance.Level;
+		string url = ClientInfo.ExternalEpisodeBGPath(3);
+		ExternalImage.RemoveCache(url);
+		// What the start does for a player at level 15: the third episode's background is fetched.
+		UserInfo.Instance.Level = 15;
+		Common.Instance.PreloadNextEpisodeBG();
+		UserInfo.Instance.Level = level;
+		Assert.True(Engine.RunUntil(() => ExternalImage.IsExists(url), 10f));
+
+		// The server's .7z held a Cats file; its picture is kept in persistent/img as a Cats file.
+		var index = (IDictionary<string, object>)Json.Deserialize(File.ReadAllText(Path.Combine(Application.persistentDataPath, "image.json")));
+		var entry = (IDictionary<string, object>)Json.Deserialize((string)index[url]);
+		Cats.CatsData cats = Cats.ReadCats(File.ReadAllBytes(Path.Combine(Application.persistentDataPath, "img", (string)entry["filePath"])));
+		Assert.Equal(EpisodeBackground.Width * EpisodeBackground.Height * 3, cats.data.Length);
+		Assert.Equal(".rgb", cats.extra["ext"]);
+
+		// Bytes that are no archive unpack to nothing.
+		byte[] broken = new byte[0];
+		SevenZipManager.Instance.Unzip(new byte[] { 1, 2, 3, 4 }, b => broken = b);
+		Assert.True(Engine.RunUntil(() => broken == null, 5f));
 		Assert.Empty(Engine.Exceptions);
 	}
 }
