@@ -223,7 +223,7 @@ public class SocialTests
 		Click("popups/album(Clone)/btnBack");
 		Assert.Null(GameObject.Find("popups/album(Clone)"));
 
-		// Back from level 5, which opened the second episode, the lobby shows its card.
+		// Back from winning level 5 (which sets this flag), the lobby shows the second episode's card.
 		UserInfo.Instance.Level = 6;
 		Session.Instance.standbyPopup.UnlockEpisode = true;
 		Common.Instance.MoveScene(Common.LobbyScene);
