@@ -7,9 +7,4 @@ using UnityEngine;
 public class RootObject : MonoBehaviourEx
 {
 	public static Vector2 DesignResolution = new Vector2(720, 1280);
-
-	protected override void Started()
-	{
-		base.Started();
-	}
 }

@@ -41,11 +41,6 @@ public class WeeklyTourManager
 	public static List<RankInfo> Ranks = new List<RankInfo>();
 
 	/// <summary>
-	/// End of this week's tournament, unix seconds.
-	/// </summary>
-	public static long EndTime;
-
-	/// <summary>
 	/// Asks the server for the ranks and any reward not yet collected; the first one becomes
 	/// Session.standbyPopup.WtReward. Unless forced, nothing is asked while a reward waits.
 	/// </summary>
@@ -58,8 +53,6 @@ public class WeeklyTourManager
 		{
 			if (!ReqManager.IsOk(ret))
 				return;
-
-			EndTime = JsonUtil.GetInt64(ret, "endTime", EndTime);
 
 			IList ranks = JsonUtil.Get<IList>(ret, "ranks");
 			if (ranks != null)
