@@ -82,6 +82,8 @@ public class ReqManager
 				long uid = JsonUtil.GetInt64(ret, "uid", 0);
 				if (uid > 0 && uid != UID)
 					SaveHelper.Instance.Put(SaveKeys.UID, uid, true);
+				// The user's type: from 3 on the coin shop opens in its second layout (coinshopv2).
+				SaveHelper.Instance.Put(SaveKeys.UserType, JsonUtil.GetInt(ret, "ut", 0), true);
 
 				IDictionary ev = JsonUtil.Get<IDictionary>(ret, "event");
 				if (ev != null)

@@ -49,6 +49,8 @@ public class GameServer
 		public int level;
 		public int coin;
 		public int version;
+		/// <summary>The user's type ("ut": 3 and up get the second coin shop), told at login.</summary>
+		public int ut;
 		public string data;
 		public long uploadTime;
 		public Dictionary<long, int> wtScores = new Dictionary<long, int>();
@@ -238,7 +240,7 @@ public class GameServer
 	// ------------------------------------------------------------------ actions
 
 	/// <summary>
-	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, game?: {version, data}, appVer?, appVerContent?, maxLevel?,
+	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, ut, game?: {version, data}, appVer?, appVerContent?, maxLevel?,
 	/// event?: {name, endTime, rewardType, reward}}. One user per
 	/// device id; a Facebook id already known leads to that user's account.
 	/// </summary>
@@ -270,6 +272,7 @@ public class GameServer
 
 		var res = Ok();
 		res["uid"] = user.uid;
+		res["ut"] = user.ut;
 		if (user.data != null)
 			res["game"] = Game(user);
 		if (_state.appVer != null)
