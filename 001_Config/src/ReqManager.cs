@@ -85,6 +85,14 @@ public class ReqManager
 				// The user's type: from 3 on the coin shop opens in its second layout (coinshopv2).
 				SaveHelper.Instance.Put(SaveKeys.UserType, JsonUtil.GetInt(ret, "ut", 0), true);
 
+				// The user's limited-time offer and its end (Session.limitedTimeOffer, the lobby's btnOffer).
+				IDictionary offer = JsonUtil.Get<IDictionary>(ret, "offer");
+				if (offer != null)
+				{
+					SaveHelper.Instance.Put("ltoffer", JsonUtil.GetString(offer, "id", ""));
+					SaveHelper.Instance.Put("ltoffert", JsonUtil.GetInt64(offer, "endTime", 0), true);
+				}
+
 				IDictionary ev = JsonUtil.Get<IDictionary>(ret, "event");
 				if (ev != null)
 				{

@@ -51,6 +51,9 @@ public class GameServer
 		public int version;
 		/// <summary>The user's type ("ut": 3 and up get the second coin shop), told at login.</summary>
 		public int ut;
+		/// <summary>The user's limited-time offer (an IAP product id, null: none) and its end (unix seconds).</summary>
+		public string offer;
+		public long offerEnd;
 		public string data;
 		public long uploadTime;
 		public Dictionary<long, int> wtScores = new Dictionary<long, int>();
@@ -240,7 +243,7 @@ public class GameServer
 	// ------------------------------------------------------------------ actions
 
 	/// <summary>
-	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, ut, game?: {version, data}, appVer?, appVerContent?, maxLevel?,
+	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, ut, offer?: {id, endTime}, game?: {version, data}, appVer?, appVerContent?, maxLevel?,
 	/// event?: {name, endTime, rewardType, reward}}. One user per
 	/// device id; a Facebook id already known leads to that user's account.
 	/// </summary>
@@ -273,6 +276,8 @@ public class GameServer
 		var res = Ok();
 		res["uid"] = user.uid;
 		res["ut"] = user.ut;
+		if (user.offer != null)
+			res["offer"] = new JsonObject { ["id"] = user.offer, ["endTime"] = user.offerEnd };
 		if (user.data != null)
 			res["game"] = Game(user);
 		if (_state.appVer != null)
@@ -427,7 +432,7 @@ public class GameServer
 		return res;
 	}
 
-	/// <summary>{uid, productId, transactionId} -> {productId, transactionId}; the transaction is recorded.</summary>
+	/// <summary>{uid, productId, transactionId} -> {productId, transactionId}; the transaction is recorded (a bought offer ends).</summary>
 	JsonObject BuyIAPItem(JsonObject req)
 	{
 		User user = FindUser(req);
@@ -438,6 +443,8 @@ public class GameServer
 			return Error(ErrBadRequest, "productId missing");
 		string transactionId = Str(req, "transactionId") ?? "";
 		user.transactions.Add(productId + ":" + transactionId);
+		if (productId == user.offer)
+			user.offer = null;
 		var res = Ok();
 		res["productId"] = productId;
 		res["transactionId"] = transactionId;

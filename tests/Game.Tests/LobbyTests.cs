@@ -21,6 +21,14 @@ public class LobbyTests
 		Assert.True(Engine.RunUntil(() => done, 5f));
 	}
 
+	static void ReloadLobby()
+	{
+		GameObject old = GameObject.Find("lobby");
+		Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => old == null && LobbyUI.Inbox != null, 20f));
+		Engine.Run(1f);
+	}
+
 	[Fact]
 	public void UserTypeFromLoginOpensSecondCoinShop()
 	{
@@ -38,6 +46,28 @@ public class LobbyTests
 		{
 			ServerUser.ut = 0;
 			Login();
+		}
+	}
+
+	[Fact]
+	public void OfferFromLoginShowsOfferButtonWithTimeLeft()
+	{
+		_game.ToLobby();
+		ServerUser.offer = IAPItemID.Coin2Off50;
+		ServerUser.offerEnd = Util.NowUnixTimeStamp() + 3600;
+		try
+		{
+			Login();
+			ReloadLobby();
+			Assert.True(Engine.Click("lobby/btnOffer"));
+			Engine.Run(2f);
+			Assert.Matches("time \"(59|60):", Engine.Dump("popups/limitedTimeOffer(Clone)"));
+			Assert.Empty(Engine.Exceptions);
+		}
+		finally
+		{
+			ServerUser.offer = null;
+			SaveHelper.Instance.Remove("ltoffer", true);
 		}
 	}
 }
