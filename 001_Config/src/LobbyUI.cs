@@ -61,6 +61,21 @@ public class LobbyUI : MonoBehaviourEx
 			PopupManager.Instance.SetResourceUI(true);
 		}
 
+		// The loading cover's interstitial is readied here; a banner target sees the banner once it loaded.
+		AdManager.ReadyInterstitial();
+		if (Session.IsBannerTarget())
+		{
+			AdManager.ReadyBanner(delegate (AdManager.BannerReadyResult result)
+			{
+				if (result == AdManager.BannerReadyResult.LoadSuccess || result == AdManager.BannerReadyResult.AlreadyLoaded)
+					Common.ShowBanner();
+			});
+		}
+		else
+		{
+			Common.HideBanner();
+		}
+
 		// Store purchases wait until a scene takes them (GameUI does the same in the game).
 		IAPHelper.Instance.EnabledHandler = true;
 

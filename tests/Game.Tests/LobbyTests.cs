@@ -70,4 +70,16 @@ public class LobbyTests
 			SaveHelper.Instance.Remove("ltoffer", true);
 		}
 	}
+
+	[Fact]
+	public void LobbyShowsBannerAndReadiesInterstitial()
+	{
+		_game.ToLobby();
+		ReloadLobby();
+		Assert.True(Session.IsBannerTarget());
+		Assert.True(Common.ShowedBanner);
+		Assert.Contains("bannerbg", Engine.Dump("popups/overui"));
+		Assert.True(AdManager.IsReadyInterstitial(AdManager.FLAG_ADMOB));
+		Assert.Empty(Engine.Exceptions);
+	}
 }
