@@ -577,6 +577,8 @@ public class GameManager : MonoBehaviourEx
 
 	void BackToLobby()
 	{
+		// With no lives left, the lobby offers more (StandbyPopup.NoLife).
+		Session.Instance.standbyPopup.NoLife = UserInfo.Instance.NoLife;
 		LoadingUI.Instance.ShowLoading(() => {
 			Common.Instance.MoveScene(Common.LobbyScene);
 		});

@@ -93,6 +93,25 @@ public class ReqManager
 					SaveHelper.Instance.Put("ltoffert", JsonUtil.GetInt64(offer, "endTime", 0), true);
 				}
 
+				// Gifts from the server wait for the lobby (StandbyPopup.Gift); GiftPopup collects each by its code.
+				IList gifts = JsonUtil.Get<IList>(ret, "gifts");
+				for (int i = 0; gifts != null && i < gifts.Count; i++)
+				{
+					IDictionary g = JsonUtil.Get<IDictionary>(gifts, i);
+					string code = JsonUtil.GetString(g, "code", "");
+					List<GiftInfo> standby = Session.Instance.standbyPopup.Gift;
+					IDictionary items = JsonUtil.Get<IDictionary>(g, "gifts");
+					if (items == null || standby.Exists(x => x.code == code))
+						continue;
+					GiftInfo info = new GiftInfo();
+					info.code = code;
+					info.title = JsonUtil.GetString(g, "title", "");
+					info.desc = JsonUtil.GetString(g, "desc", "");
+					foreach (object key in items.Keys)
+						info.Add(key.ToString(), JsonUtil.GetInt(items, key.ToString(), 0));
+					standby.Add(info);
+				}
+
 				IDictionary ev = JsonUtil.Get<IDictionary>(ret, "event");
 				if (ev != null)
 				{

@@ -40,6 +40,15 @@ public class GameServer
 		public Dictionary<string, int> gifts = new Dictionary<string, int>();
 	}
 
+	/// <summary>A gift the server gives a user (shown at the next lobby): its code, texts and items.</summary>
+	public class Gift
+	{
+		public string code;
+		public string title;
+		public string desc;
+		public Dictionary<string, int> gifts = new Dictionary<string, int>();
+	}
+
 	public class User
 	{
 		public long uid;
@@ -63,6 +72,8 @@ public class GameServer
 		public Dictionary<int, int> levelStarts = new Dictionary<int, int>();
 		public List<string> transactions = new List<string>();
 		public List<string> gifts = new List<string>();
+		/// <summary>Gifts waiting for the user; one goes once collected with its code.</summary>
+		public List<Gift> giftBox = new List<Gift>();
 		public List<string> logs = new List<string>();
 	}
 
@@ -243,7 +254,7 @@ public class GameServer
 	// ------------------------------------------------------------------ actions
 
 	/// <summary>
-	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, ut, offer?: {id, endTime}, game?: {version, data}, appVer?, appVerContent?, maxLevel?,
+	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, ut, offer?: {id, endTime}, gifts: [{code, title, desc, gifts}], game?: {version, data}, appVer?, appVerContent?, maxLevel?,
 	/// event?: {name, endTime, rewardType, reward}}. One user per
 	/// device id; a Facebook id already known leads to that user's account.
 	/// </summary>
@@ -278,6 +289,10 @@ public class GameServer
 		res["ut"] = user.ut;
 		if (user.offer != null)
 			res["offer"] = new JsonObject { ["id"] = user.offer, ["endTime"] = user.offerEnd };
+		var giftBox = new JsonArray();
+		foreach (var g in user.giftBox)
+			giftBox.Add(new JsonObject { ["code"] = g.code, ["title"] = g.title, ["desc"] = g.desc, ["gifts"] = JsonSerializer.SerializeToNode(g.gifts) });
+		res["gifts"] = giftBox;
 		if (user.data != null)
 			res["game"] = Game(user);
 		if (_state.appVer != null)
@@ -451,7 +466,7 @@ public class GameServer
 		return res;
 	}
 
-	/// <summary>{uid, code?, gifts: {itemId: count}} (or {uid, itemId, count}) -> {gifts}; recorded for the user.</summary>
+	/// <summary>{uid, code?, gifts: {itemId: count}} (or {uid, itemId, count}) -> {gifts}; recorded for the user, a waiting gift of that code is removed.</summary>
 	JsonObject CollectGift(JsonObject req)
 	{
 		User user = FindUser(req);
@@ -471,6 +486,9 @@ public class GameServer
 			return Error(ErrBadRequest, "no gifts");
 		var entry = new JsonObject { ["time"] = Clock(), ["code"] = Str(req, "code"), ["gifts"] = gifts.DeepClone() };
 		user.gifts.Add(entry.ToJsonString());
+		int waiting = user.giftBox.FindIndex(w => w.code != null && w.code == Str(req, "code"));
+		if (waiting >= 0)
+			user.giftBox.RemoveAt(waiting);
 		var res = Ok();
 		res["gifts"] = gifts;
 		return res;

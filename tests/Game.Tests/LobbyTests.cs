@@ -82,4 +82,28 @@ public class LobbyTests
 		Assert.True(AdManager.IsReadyInterstitial(AdManager.FLAG_ADMOB));
 		Assert.Empty(Engine.Exceptions);
 	}
+
+	[Fact]
+	public void BackInLobbyShowsServerGiftAndNoLives()
+	{
+		_game.ToLobby();
+		var gift = new GameServer.Gift { code = "svgift", title = "Sorry", desc = "For the wait" };
+		gift.gifts["coin"] = 100;
+		ServerUser.giftBox.Add(gift);
+		Login();
+		UserInfo.Instance.InfinityLife = 0;
+		UserInfo.Instance.SetLife(1);
+		LevelPlayTests.StartLevel();
+		Assert.True(Engine.Click("GameRootObject/ui/settings/btnSetting"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("GameRootObject/ui/settings/bg/btnExit"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/quitgame(Clone)/btnQuit"));
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 20f));
+		Engine.Run(3f);
+		Assert.True(Shown("gift"));
+		Assert.True(Shown("lifeshop"));
+		Assert.Empty(ServerUser.giftBox);
+		Assert.Empty(Engine.Exceptions);
+	}
 }
