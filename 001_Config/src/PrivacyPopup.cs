@@ -36,6 +36,7 @@ public class PrivacyPopup : BasePopup
 		});
 		transform.FindComponent<ButtonHelper>("btnAccept").OnClicked = (btn, p) => {
 			Session.PrivacyAgreed = true;
+			AdManager.UpdateConsent();
 			Close(true);
 		};
 	}

@@ -106,4 +106,11 @@ public class LobbyTests
 		Assert.Empty(ServerUser.giftBox);
 		Assert.Empty(Engine.Exceptions);
 	}
+
+	[Fact]
+	public void PrivacyAcceptRecordedAdConsent()
+	{
+		// The fixture's start accepted the privacy terms.
+		Assert.True(SaveHelper.Instance.GetBool(SaveKeys.CONSENT));
+	}
 }
