@@ -173,5 +173,16 @@ public class LobbyUI : MonoBehaviourEx
 			standby.NoLife = false;
 			LifePopup.Load();
 		}
+
+		// After a cleared level, with nothing else to show, the lobby asks for a rating: never once
+		// the player chose to rate (brp), at most three times and a week apart.
+		SaveHelper save = SaveHelper.Instance;
+		if (Session.Instance.clearedLevel && PopupManager.Instance.GetPopupCount() == 0 && !save.GetBool(SaveKeys.BlockedRatePopup)
+			&& save.GetInt(SaveKeys.ShowedRateCount, 0) < 3 && Util.NowUnixTimeStamp() - save.GetLong(SaveKeys.ShowedRateTime, 0) >= 7 * 24 * 3600)
+		{
+			save.Put(SaveKeys.ShowedRateCount, save.GetInt(SaveKeys.ShowedRateCount, 0) + 1);
+			save.Put(SaveKeys.ShowedRateTime, Util.NowUnixTimeStamp(), true);
+			PopupManager.Instance.LoadPopup<RatePopup>("rate");
+		}
 	}
 }

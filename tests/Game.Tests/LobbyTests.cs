@@ -113,4 +113,19 @@ public class LobbyTests
 		// The fixture's start accepted the privacy terms.
 		Assert.True(SaveHelper.Instance.GetBool(SaveKeys.CONSENT));
 	}
+
+	[Fact]
+	public void ClearedLevelBringsRatePopupOnceAndLaterKeepsItAway()
+	{
+		_game.ToLobby();
+		SaveHelper.Instance.Remove(SaveKeys.ShowedRateTime);
+		Session.Instance.clearedLevel = true;
+		ReloadLobby();
+		Assert.True(Engine.Click("popups/rate(Clone)/bg/btnLater"));
+		Engine.Run(1f);
+		ReloadLobby();
+		Assert.False(Shown("rate"));
+		Session.Instance.clearedLevel = false;
+		Assert.Empty(Engine.Exceptions);
+	}
 }
