@@ -65,7 +65,7 @@ public static class ClientInfo
 	/// <summary>
 	/// Compares dotted versions part by part as numbers ("1.10" > "1.9").
 	/// </summary>
-	static int CompareVersion(string a, string b)
+	public static int CompareVersion(string a, string b)
 	{
 		string[] pa = (a ?? string.Empty).Split('.');
 		string[] pb = (b ?? string.Empty).Split('.');

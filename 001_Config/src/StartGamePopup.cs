@@ -75,13 +75,13 @@ public class StartGamePopup : BasePopup
         PopupManager.Instance.ClosePopup(typeof(StartGamePopup));
 
         // The level-cap check applies to normal mode only. A player past ClientInfo.MaxLevel is
-        // sent to the store if the server reports a higher max level and an update is available.
-        // Otherwise they get a "coming soon" error in place of the start popup.
+        // sent to the store if the server reports a higher max level and an update is available,
+        // once per server version. Otherwise they get a "coming soon" error in place of the start popup.
         if (Session.Instance.levelMode == Session.LevelMode.Normal && level > ClientInfo.MaxLevel)
         {
             // 상위 버전이 있는지 체크
             int serverLevel = SaveHelper.Instance.GetInt("serverMaxLV");
-            if (ClientInfo.IsUpdatesAvailable() && ClientInfo.MaxLevel < serverLevel)
+            if (ClientInfo.IsUpdatesAvailable() && ClientInfo.MaxLevel < serverLevel && SaveHelper.Instance.GetString("lastAppConfirmVer") != ClientInfo.LatestVersion)
             {
                 ConfirmPopup newAppAlert = AppVerConfirmPopup.Load();
                 newAppAlert.OnClosed = delegate

@@ -32,6 +32,12 @@ public class TitleUI : MonoBehaviourEx
 	{
 		// The lobby opens whether or not the server answers: the game plays offline too.
 		ReqManager.Instance.Login((res) => {
+			// An app below the server's lowest accepted version goes no further than the update popup.
+			if (Session.Instance.forceUpdate)
+			{
+				PopupManager.Instance.LoadPopup<AppVerUpPopup>("appVerUp");
+				return;
+			}
 			Common.Instance.MoveScene(Common.LobbyScene);
 		});
 	}

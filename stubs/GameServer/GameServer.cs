@@ -88,6 +88,8 @@ public class GameServer
 		public string appVer;
 		public string appVerContent;
 		public int maxLevel;
+		/// <summary>The lowest app version still accepted (null: any); older apps must update.</summary>
+		public string minAppVer;
 		/// <summary>The running event (null: none): its name, end (unix seconds), prize type (1 boosters, 2 coins) and prize.</summary>
 		public string eventName;
 		public long eventEndTime;
@@ -254,7 +256,7 @@ public class GameServer
 	// ------------------------------------------------------------------ actions
 
 	/// <summary>
-	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, ut, offer?: {id, endTime}, gifts: [{code, title, desc, gifts}], game?: {version, data}, appVer?, appVerContent?, maxLevel?,
+	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, ut, offer?: {id, endTime}, gifts: [{code, title, desc, gifts}], game?: {version, data}, appVer?, appVerContent?, maxLevel?, minAppVer?,
 	/// event?: {name, endTime, rewardType, reward}}. One user per
 	/// device id; a Facebook id already known leads to that user's account.
 	/// </summary>
@@ -301,6 +303,8 @@ public class GameServer
 			res["appVerContent"] = _state.appVerContent ?? "";
 			res["maxLevel"] = _state.maxLevel;
 		}
+		if (_state.minAppVer != null)
+			res["minAppVer"] = _state.minAppVer;
 		if (_state.eventName != null)
 		{
 			var reward = new JsonObject();

@@ -128,4 +128,38 @@ public class LobbyTests
 		Session.Instance.clearedLevel = false;
 		Assert.Empty(Engine.Exceptions);
 	}
+
+	[Fact]
+	public void AppBelowLowestVersionStopsAtUpdatePopupAndNewVersionIsOfferedOnce()
+	{
+		_game.ToLobby();
+		_game.Server.Data.minAppVer = "9.0";
+		try
+		{
+			Common.Instance.MoveScene("Scenes/title");
+			Assert.True(Engine.RunUntil(() => Shown("appVerUp"), 10f));
+			Engine.Run(2f);
+			Assert.Equal("title", Common.Instance.CurrentName);
+		}
+		finally
+		{
+			_game.Server.Data.minAppVer = null;
+			Session.Instance.forceUpdate = false;
+		}
+		_game.ToLobby();
+		SaveHelper.Instance.Put(SaveKeys.ServerAppVer, "2.0");
+		SaveHelper.Instance.Put("serverMaxLV", ClientInfo.MaxLevel + 10);
+		int level = UserInfo.Instance.Level;
+		UserInfo.Instance.Level = ClientInfo.MaxLevel + 1;
+		Assert.True(Engine.Click("lobby/btnPlay"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/appVerConfirm(Clone)/bg/btnCancel"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("lobby/btnPlay"));
+		Engine.Run(1f);
+		Assert.False(Shown("appVerConfirm"));
+		UserInfo.Instance.Level = level;
+		SaveHelper.Instance.Remove(SaveKeys.ServerAppVer);
+		Assert.Empty(Engine.Exceptions);
+	}
 }
