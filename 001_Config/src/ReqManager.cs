@@ -16,6 +16,7 @@ public class ReqManager
 {
 	public const int ErrorNetwork = -1;
 	public const int ErrorVersionConflict = 3;
+	public const int ErrorMaintenance = 6;
 
 	private static ReqManager _instance = new ReqManager();
 	public static ReqManager Instance { get { return _instance; } }
@@ -626,6 +627,12 @@ public class ReqManager
 
 		if (ret == null)
 			ret = NetworkError();
+		// The server is under maintenance until "maintenanceEnd": one popup says until when.
+		if (ErrorCode(ret) == ErrorMaintenance && PopupManager.Instance != null)
+		{
+			PopupManager.Instance.ClosePopup(typeof(ErrorPopup));
+			ErrorPopup.Maintenance(JsonUtil.GetInt64(ret, "maintenanceEnd", 0));
+		}
 		if (cb != null)
 			cb(ret);
 	}

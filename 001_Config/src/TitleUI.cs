@@ -38,6 +38,12 @@ public class TitleUI : MonoBehaviourEx
 				PopupManager.Instance.LoadPopup<AppVerUpPopup>("appVerUp");
 				return;
 			}
+			// Under maintenance the title waits on the request's popup and tries again when it closes.
+			if (ReqManager.ErrorCode(res) == ReqManager.ErrorMaintenance)
+			{
+				PopupManager.Instance.GetLastPopup().OnClosed = Login;
+				return;
+			}
 			Common.Instance.MoveScene(Common.LobbyScene);
 		});
 	}

@@ -22,6 +22,7 @@ public class GameServer
 	public const int ErrVersionConflict = 3;
 	public const int ErrNotEnoughCoins = 4;
 	public const int ErrUnknownReward = 5;
+	public const int ErrMaintenance = 6;
 
 	const long WeekSeconds = 7 * 24 * 3600;
 
@@ -90,6 +91,8 @@ public class GameServer
 		public int maxLevel;
 		/// <summary>The lowest app version still accepted (null: any); older apps must update.</summary>
 		public string minAppVer;
+		/// <summary>Until this time (unix seconds) every request is answered with errorCode 6 and maintenanceEnd.</summary>
+		public long maintenanceEnd;
 		/// <summary>The running event (null: none): its name, end (unix seconds), prize type (1 boosters, 2 coins) and prize.</summary>
 		public string eventName;
 		public long eventEndTime;
@@ -230,6 +233,12 @@ public class GameServer
 	{
 		JsonObject res;
 		bool changed = true;
+		if (Clock() < _state.maintenanceEnd)
+		{
+			res = Error(ErrMaintenance, "maintenance");
+			res["maintenanceEnd"] = _state.maintenanceEnd;
+			return res;
+		}
 		switch (action)
 		{
 			case "login": res = Login(req); break;

@@ -162,4 +162,19 @@ public class LobbyTests
 		SaveHelper.Instance.Remove(SaveKeys.ServerAppVer);
 		Assert.Empty(Engine.Exceptions);
 	}
+
+	[Fact]
+	public void MaintenanceHoldsTitleWithItsErrorUntilOver()
+	{
+		_game.ToLobby();
+		_game.Server.Data.maintenanceEnd = _game.Server.Clock() + 3600;
+		Common.Instance.MoveScene("Scenes/title");
+		Assert.True(Engine.RunUntil(() => Shown("error"), 10f));
+		Engine.Run(1f);
+		Assert.Contains("\"Maintenance\"", Engine.Dump("popups/error(Clone)"));
+		_game.Server.Data.maintenanceEnd = 0;
+		Assert.True(Engine.Click("popups/error(Clone)/btnConfirm"));
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 10f));
+		Assert.Empty(Engine.Exceptions);
+	}
 }
