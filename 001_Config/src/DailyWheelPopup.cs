@@ -195,6 +195,16 @@ public class DailyWheelPopup : BasePopup {
         _board.localRotation = Quaternion.Euler(new Vector3(0, 0, Util.Random(0, 359)));
     }
 
+    /// <summary>
+    /// The next spin opens 12 h after the wheel was opened (ldb2); the notification comes then
+    /// (Platform.SetNoti sets none with push off).
+    /// </summary>
+    void SetNextSpinNoti()
+    {
+        long next = SaveHelper.Instance.GetLong(SaveKeys.LastDailyBonus2, 0) + 12 * 3600 - Util.NowUnixTimeStamp();
+        Platform.SetNoti(System.TimeSpan.FromSeconds(System.Math.Max(next, 0)), MultiLang.Get("spin"), MultiLang.Get("noti_wheel"));
+    }
+
     private void OnClickedCollect(ButtonHelper btn, Vector2 p)
     {
         if (_collected)
@@ -209,6 +219,7 @@ public class DailyWheelPopup : BasePopup {
         SaveHelper.Instance.Remove("dbi2", false);
         SaveHelper.Instance.Remove("gdb2", false);
         ReqManager.Instance.CollectDailyBonus(reward.itemid, reward.count);
+        SetNextSpinNoti();
 
         bool inboxUpdate = false;
         if (reward.itemid == "infinitylife" && reward.count.Get() > 0)
@@ -378,6 +389,7 @@ public class DailyWheelPopup : BasePopup {
         SaveHelper.Instance.Remove("dbi2", false);
         SaveHelper.Instance.Remove("gdb2", false);
         ReqManager.Instance.CollectDailyBonus(reward.itemid, reward.count);
+        SetNextSpinNoti();
 
         bool inboxUpdate = false;
         if (reward.itemid == "infinitylife" && reward.count.Get() > 0)

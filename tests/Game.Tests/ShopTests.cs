@@ -486,6 +486,8 @@ public class ShopTests
 			Assert.False(SaveHelper.Instance.ContainsKey("dbi2"));
 			Assert.Equal(gifts + 1, ServerUser.gifts.Count);
 			Assert.False(Session.Instance.dailyBonus);
+			lock (Engine.LogLines)
+				Assert.Contains(Engine.LogLines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\[LocalNotification\] #1 in (11:59|12:00)"));
 			Assert.Empty(Engine.Exceptions);
 		}
 		finally
