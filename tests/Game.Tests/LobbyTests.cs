@@ -177,4 +177,20 @@ public class LobbyTests
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 10f));
 		Assert.Empty(Engine.Exceptions);
 	}
+
+	[Fact]
+	public void ClaimingLivesAtFullLivesShowsToast()
+	{
+		_game.ToLobby();
+		MessageManager.AddMessage(Common.SoltelioFBID, Message.Type.ReceiveSendLife, true);
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		Assert.True(Engine.Click("lobby/btnInbox"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/inbox(Clone)/bg/list/Viewport/Content/inboxItem(Clone)/btn"));
+		Engine.Run(0.5f);
+		Assert.Contains("\"" + MultiLang.Get("full_life") + "\"", Engine.Dump("popups"));
+		MessageManager.Messages.Clear();
+		MessageManager.SaveMsgs();
+		Assert.Empty(Engine.Exceptions);
+	}
 }
