@@ -193,4 +193,21 @@ public class LobbyTests
 		MessageManager.SaveMsgs();
 		Assert.Empty(Engine.Exceptions);
 	}
+
+	[Fact]
+	public void CoinPacksAndVipOfferShowTheirPrices()
+	{
+		_game.ToLobby();
+		Assert.True(Engine.Click("lobby/btnCoinShop"));
+		Engine.Run(1f);
+		string shop = Engine.Dump("popups/coinshop(Clone)");
+		for (int i = 2; i < 5; i++)
+			Assert.Contains("txtPrice \"$ " + IAPConfig.Instance.GetItem(IAPItemID.CoinShopIds[i]).realPrice + "\"", shop);
+		PopupManager.Instance.GetLastPopup().Close(true);
+		Engine.Run(1f);
+		Assert.True(Engine.Click("lobby/btnVIP"));
+		Engine.Run(1f);
+		Assert.Contains("\"$ " + IAPConfig.Instance.GetItem(IAPItemID.VIP).realPrice + "\"", Engine.Dump("popups/vipOffer(Clone)"));
+		Assert.Empty(Engine.Exceptions);
+	}
 }
