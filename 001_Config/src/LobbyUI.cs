@@ -131,6 +131,13 @@ public class LobbyUI : MonoBehaviourEx
 	{
 		StandbyPopup standby = Session.Instance.standbyPopup;
 
+		// An app below the server's lowest accepted version shows only the update popup.
+		if (Session.Instance.forceUpdate)
+		{
+			PopupManager.Instance.LoadPopup<AppVerUpPopup>("appVerUp");
+			return;
+		}
+
 		// The server keeps a newer copy of the game: the player chooses which one to keep.
 		if (standby.VConflict)
 			PopupManager.Instance.LoadPopup<VConflictPopup>("vConflict");

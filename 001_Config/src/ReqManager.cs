@@ -139,7 +139,7 @@ public class ReqManager
 					SaveHelper.Instance.Put("appVerContent", JsonUtil.GetString(ret, "appVerContent", ""), true);
 				}
 
-				// Below the server's lowest accepted version the app must update (TitleUI opens AppVerUpPopup).
+				// Below the server's lowest accepted version the app must update (the lobby opens AppVerUpPopup).
 				Session.Instance.forceUpdate = ClientInfo.CompareVersion(JsonUtil.GetString(ret, "minAppVer", ""), Application.version) > 0;
 
 				SetServerData(JsonUtil.Get<IDictionary>(ret, "game"));

@@ -32,12 +32,6 @@ public class TitleUI : MonoBehaviourEx
 	{
 		// The lobby opens whether or not the server answers: the game plays offline too.
 		ReqManager.Instance.Login((res) => {
-			// An app below the server's lowest accepted version goes no further than the update popup.
-			if (Session.Instance.forceUpdate)
-			{
-				PopupManager.Instance.LoadPopup<AppVerUpPopup>("appVerUp");
-				return;
-			}
 			// Under maintenance the title waits on the request's popup and tries again when it closes.
 			if (ReqManager.ErrorCode(res) == ReqManager.ErrorMaintenance)
 			{

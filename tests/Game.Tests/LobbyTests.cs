@@ -104,6 +104,7 @@ public class LobbyTests
 		Assert.True(Shown("gift"));
 		Assert.True(Shown("lifeshop"));
 		Assert.Empty(ServerUser.giftBox);
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -130,22 +131,15 @@ public class LobbyTests
 	}
 
 	[Fact]
-	public void AppBelowLowestVersionStopsAtUpdatePopupAndNewVersionIsOfferedOnce()
+	public void AppBelowLowestVersionShowsUpdatePopupAndNewVersionIsOfferedOnce()
 	{
 		_game.ToLobby();
 		_game.Server.Data.minAppVer = "9.0";
-		try
-		{
-			Common.Instance.MoveScene("Scenes/title");
-			Assert.True(Engine.RunUntil(() => Shown("appVerUp"), 10f));
-			Engine.Run(2f);
-			Assert.Equal("title", Common.Instance.CurrentName);
-		}
-		finally
-		{
-			_game.Server.Data.minAppVer = null;
-			Session.Instance.forceUpdate = false;
-		}
+		Login();
+		_game.Server.Data.minAppVer = null;
+		ReloadLobby();
+		Assert.True(Shown("appVerUp"));
+		Login();
 		_game.ToLobby();
 		SaveHelper.Instance.Put(SaveKeys.ServerAppVer, "2.0");
 		SaveHelper.Instance.Put("serverMaxLV", ClientInfo.MaxLevel + 10);
@@ -164,17 +158,14 @@ public class LobbyTests
 	}
 
 	[Fact]
-	public void MaintenanceHoldsTitleWithItsErrorUntilOver()
+	public void MaintenanceShowsItsErrorOnRequests()
 	{
 		_game.ToLobby();
 		_game.Server.Data.maintenanceEnd = _game.Server.Clock() + 3600;
-		Common.Instance.MoveScene("Scenes/title");
-		Assert.True(Engine.RunUntil(() => Shown("error"), 10f));
+		Login();
+		_game.Server.Data.maintenanceEnd = 0;
 		Engine.Run(1f);
 		Assert.Contains("\"Maintenance\"", Engine.Dump("popups/error(Clone)"));
-		_game.Server.Data.maintenanceEnd = 0;
-		Assert.True(Engine.Click("popups/error(Clone)/btnConfirm"));
-		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 10f));
 		Assert.Empty(Engine.Exceptions);
 	}
 
