@@ -265,9 +265,10 @@ public class GameServer
 	// ------------------------------------------------------------------ actions
 
 	/// <summary>
-	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, ut, offer?: {id, endTime}, gifts: [{code, title, desc, gifts}], game?: {version, data}, appVer?, appVerContent?, maxLevel?, minAppVer?,
+	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, game?: {version, data}, appVer?, appVerContent?, maxLevel?,
 	/// event?: {name, endTime, rewardType, reward}}. One user per
 	/// device id; a Facebook id already known leads to that user's account.
+	/// Lobby settings in the answer: ut, offer?: {id, endTime}, gifts: [{code, title, desc, gifts}], minAppVer?.
 	/// </summary>
 	JsonObject Login(JsonObject req)
 	{
