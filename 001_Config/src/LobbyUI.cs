@@ -61,6 +61,21 @@ public class LobbyUI : MonoBehaviourEx
 			PopupManager.Instance.SetResourceUI(true);
 		}
 
+		// The loading cover's interstitial is readied here; a banner target sees the banner once it loaded.
+		AdManager.ReadyInterstitial();
+		if (Session.IsBannerTarget())
+		{
+			AdManager.ReadyBanner(delegate (AdManager.BannerReadyResult result)
+			{
+				if (result == AdManager.BannerReadyResult.LoadSuccess || result == AdManager.BannerReadyResult.AlreadyLoaded)
+					Common.ShowBanner();
+			});
+		}
+		else
+		{
+			Common.HideBanner();
+		}
+
 		// Store purchases wait until a scene takes them (GameUI does the same in the game).
 		IAPHelper.Instance.EnabledHandler = true;
 
@@ -116,6 +131,13 @@ public class LobbyUI : MonoBehaviourEx
 	{
 		StandbyPopup standby = Session.Instance.standbyPopup;
 
+		// An app below the server's lowest accepted version shows only the update popup.
+		if (Session.Instance.forceUpdate)
+		{
+			PopupManager.Instance.LoadPopup<AppVerUpPopup>("appVerUp");
+			return;
+		}
+
 		// The server keeps a newer copy of the game: the player chooses which one to keep.
 		if (standby.VConflict)
 			PopupManager.Instance.LoadPopup<VConflictPopup>("vConflict");
@@ -157,6 +179,17 @@ public class LobbyUI : MonoBehaviourEx
 		{
 			standby.NoLife = false;
 			LifePopup.Load();
+		}
+
+		// After a cleared level, with nothing else to show, the lobby asks for a rating: never once
+		// the player chose to rate (brp), at most three times and a week apart.
+		SaveHelper save = SaveHelper.Instance;
+		if (Session.Instance.clearedLevel && PopupManager.Instance.GetPopupCount() == 0 && !save.GetBool(SaveKeys.BlockedRatePopup)
+			&& save.GetInt(SaveKeys.ShowedRateCount, 0) < 3 && Util.NowUnixTimeStamp() - save.GetLong(SaveKeys.ShowedRateTime, 0) >= 7 * 24 * 3600)
+		{
+			save.Put(SaveKeys.ShowedRateCount, save.GetInt(SaveKeys.ShowedRateCount, 0) + 1);
+			save.Put(SaveKeys.ShowedRateTime, Util.NowUnixTimeStamp(), true);
+			PopupManager.Instance.LoadPopup<RatePopup>("rate");
 		}
 	}
 }

@@ -16,6 +16,7 @@ public class ReqManager
 {
 	public const int ErrorNetwork = -1;
 	public const int ErrorVersionConflict = 3;
+	public const int ErrorMaintenance = 6;
 
 	private static ReqManager _instance = new ReqManager();
 	public static ReqManager Instance { get { return _instance; } }
@@ -82,6 +83,35 @@ public class ReqManager
 				long uid = JsonUtil.GetInt64(ret, "uid", 0);
 				if (uid > 0 && uid != UID)
 					SaveHelper.Instance.Put(SaveKeys.UID, uid, true);
+				// The user's type: from 3 on the coin shop opens in its second layout (coinshopv2).
+				SaveHelper.Instance.Put(SaveKeys.UserType, JsonUtil.GetInt(ret, "ut", 0), true);
+
+				// The user's limited-time offer and its end (Session.limitedTimeOffer, the lobby's btnOffer).
+				IDictionary offer = JsonUtil.Get<IDictionary>(ret, "offer");
+				if (offer != null)
+				{
+					SaveHelper.Instance.Put("ltoffer", JsonUtil.GetString(offer, "id", ""));
+					SaveHelper.Instance.Put("ltoffert", JsonUtil.GetInt64(offer, "endTime", 0), true);
+				}
+
+				// Gifts from the server wait for the lobby (StandbyPopup.Gift); GiftPopup collects each by its code.
+				IList gifts = JsonUtil.Get<IList>(ret, "gifts");
+				for (int i = 0; gifts != null && i < gifts.Count; i++)
+				{
+					IDictionary g = JsonUtil.Get<IDictionary>(gifts, i);
+					string code = JsonUtil.GetString(g, "code", "");
+					List<GiftInfo> standby = Session.Instance.standbyPopup.Gift;
+					IDictionary items = JsonUtil.Get<IDictionary>(g, "gifts");
+					if (items == null || standby.Exists(x => x.code == code))
+						continue;
+					GiftInfo info = new GiftInfo();
+					info.code = code;
+					info.title = JsonUtil.GetString(g, "title", "");
+					info.desc = JsonUtil.GetString(g, "desc", "");
+					foreach (object key in items.Keys)
+						info.Add(key.ToString(), JsonUtil.GetInt(items, key.ToString(), 0));
+					standby.Add(info);
+				}
 
 				IDictionary ev = JsonUtil.Get<IDictionary>(ret, "event");
 				if (ev != null)
@@ -108,6 +138,9 @@ public class ReqManager
 					SaveHelper.Instance.Put(SaveKeys.ServerMaxLevel, JsonUtil.GetInt(ret, "maxLevel", 0));
 					SaveHelper.Instance.Put("appVerContent", JsonUtil.GetString(ret, "appVerContent", ""), true);
 				}
+
+				// Below the server's lowest accepted version the app must update (the lobby opens AppVerUpPopup).
+				Session.Instance.forceUpdate = ClientInfo.CompareVersion(JsonUtil.GetString(ret, "minAppVer", ""), Application.version) > 0;
 
 				SetServerData(JsonUtil.Get<IDictionary>(ret, "game"));
 				GetMessages();
@@ -625,6 +658,12 @@ public class ReqManager
 
 		if (ret == null)
 			ret = NetworkError();
+		// The server is under maintenance until "maintenanceEnd": one popup says until when.
+		if (ErrorCode(ret) == ErrorMaintenance && PopupManager.Instance != null)
+		{
+			PopupManager.Instance.ClosePopup(typeof(ErrorPopup));
+			ErrorPopup.Maintenance(JsonUtil.GetInt64(ret, "maintenanceEnd", 0));
+		}
 		if (cb != null)
 			cb(ret);
 	}

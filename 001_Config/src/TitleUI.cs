@@ -32,6 +32,12 @@ public class TitleUI : MonoBehaviourEx
 	{
 		// The lobby opens whether or not the server answers: the game plays offline too.
 		ReqManager.Instance.Login((res) => {
+			// Under maintenance the title waits on the request's popup and tries again when it closes.
+			if (ReqManager.ErrorCode(res) == ReqManager.ErrorMaintenance)
+			{
+				PopupManager.Instance.GetLastPopup().OnClosed = Login;
+				return;
+			}
 			Common.Instance.MoveScene(Common.LobbyScene);
 		});
 	}

@@ -22,6 +22,7 @@ public class GameServer
 	public const int ErrVersionConflict = 3;
 	public const int ErrNotEnoughCoins = 4;
 	public const int ErrUnknownReward = 5;
+	public const int ErrMaintenance = 6;
 
 	const long WeekSeconds = 7 * 24 * 3600;
 
@@ -40,6 +41,15 @@ public class GameServer
 		public Dictionary<string, int> gifts = new Dictionary<string, int>();
 	}
 
+	/// <summary>A gift the server gives a user (shown at the next lobby): its code, texts and items.</summary>
+	public class Gift
+	{
+		public string code;
+		public string title;
+		public string desc;
+		public Dictionary<string, int> gifts = new Dictionary<string, int>();
+	}
+
 	public class User
 	{
 		public long uid;
@@ -49,6 +59,11 @@ public class GameServer
 		public int level;
 		public int coin;
 		public int version;
+		/// <summary>The user's type ("ut": 3 and up get the second coin shop), told at login.</summary>
+		public int ut;
+		/// <summary>The user's limited-time offer (an IAP product id, null: none) and its end (unix seconds).</summary>
+		public string offer;
+		public long offerEnd;
 		public string data;
 		public long uploadTime;
 		public Dictionary<long, int> wtScores = new Dictionary<long, int>();
@@ -58,6 +73,8 @@ public class GameServer
 		public Dictionary<int, int> levelStarts = new Dictionary<int, int>();
 		public List<string> transactions = new List<string>();
 		public List<string> gifts = new List<string>();
+		/// <summary>Gifts waiting for the user; one goes once collected with its code.</summary>
+		public List<Gift> giftBox = new List<Gift>();
 		public List<string> logs = new List<string>();
 	}
 
@@ -72,6 +89,10 @@ public class GameServer
 		public string appVer;
 		public string appVerContent;
 		public int maxLevel;
+		/// <summary>The lowest app version still accepted (null: any); older apps must update.</summary>
+		public string minAppVer;
+		/// <summary>Until this time (unix seconds) every request is answered with errorCode 6 and maintenanceEnd.</summary>
+		public long maintenanceEnd;
 		/// <summary>The running event (null: none): its name, end (unix seconds), prize type (1 boosters, 2 coins) and prize.</summary>
 		public string eventName;
 		public long eventEndTime;
@@ -218,6 +239,12 @@ public class GameServer
 	{
 		JsonObject res;
 		bool changed = true;
+		if (Clock() < _state.maintenanceEnd)
+		{
+			res = Error(ErrMaintenance, "maintenance");
+			res["maintenanceEnd"] = _state.maintenanceEnd;
+			return res;
+		}
 		switch (action)
 		{
 			case "login": res = Login(req); break;
@@ -247,6 +274,7 @@ public class GameServer
 	/// {deviceId, fbid?, uname?, level?, coin?} -> {uid, game?: {version, data}, appVer?, appVerContent?, maxLevel?,
 	/// event?: {name, endTime, rewardType, reward}}. One user per
 	/// device id; a Facebook id already known leads to that user's account.
+	/// Lobby settings in the answer: ut, offer?: {id, endTime}, gifts: [{code, title, desc, gifts}], minAppVer?.
 	/// </summary>
 	JsonObject Login(JsonObject req)
 	{
@@ -276,6 +304,13 @@ public class GameServer
 
 		var res = Ok();
 		res["uid"] = user.uid;
+		res["ut"] = user.ut;
+		if (user.offer != null)
+			res["offer"] = new JsonObject { ["id"] = user.offer, ["endTime"] = user.offerEnd };
+		var giftBox = new JsonArray();
+		foreach (var g in user.giftBox)
+			giftBox.Add(new JsonObject { ["code"] = g.code, ["title"] = g.title, ["desc"] = g.desc, ["gifts"] = JsonSerializer.SerializeToNode(g.gifts) });
+		res["gifts"] = giftBox;
 		if (user.data != null)
 			res["game"] = Game(user);
 		if (_state.appVer != null)
@@ -284,6 +319,8 @@ public class GameServer
 			res["appVerContent"] = _state.appVerContent ?? "";
 			res["maxLevel"] = _state.maxLevel;
 		}
+		if (_state.minAppVer != null)
+			res["minAppVer"] = _state.minAppVer;
 		if (_state.eventName != null)
 		{
 			var reward = new JsonObject();
@@ -430,7 +467,7 @@ public class GameServer
 		return res;
 	}
 
-	/// <summary>{uid, productId, transactionId} -> {productId, transactionId}; the transaction is recorded.</summary>
+	/// <summary>{uid, productId, transactionId} -> {productId, transactionId}; the transaction is recorded (a bought offer ends).</summary>
 	JsonObject BuyIAPItem(JsonObject req)
 	{
 		User user = FindUser(req);
@@ -441,13 +478,15 @@ public class GameServer
 			return Error(ErrBadRequest, "productId missing");
 		string transactionId = Str(req, "transactionId") ?? "";
 		user.transactions.Add(productId + ":" + transactionId);
+		if (productId == user.offer)
+			user.offer = null;
 		var res = Ok();
 		res["productId"] = productId;
 		res["transactionId"] = transactionId;
 		return res;
 	}
 
-	/// <summary>{uid, code?, gifts: {itemId: count}} (or {uid, itemId, count}) -> {gifts}; recorded for the user.</summary>
+	/// <summary>{uid, code?, gifts: {itemId: count}} (or {uid, itemId, count}) -> {gifts}; recorded for the user, a waiting gift of that code is removed.</summary>
 	JsonObject CollectGift(JsonObject req)
 	{
 		User user = FindUser(req);
@@ -467,6 +506,9 @@ public class GameServer
 			return Error(ErrBadRequest, "no gifts");
 		var entry = new JsonObject { ["time"] = Clock(), ["code"] = Str(req, "code"), ["gifts"] = gifts.DeepClone() };
 		user.gifts.Add(entry.ToJsonString());
+		int waiting = user.giftBox.FindIndex(w => w.code != null && w.code == Str(req, "code"));
+		if (waiting >= 0)
+			user.giftBox.RemoveAt(waiting);
 		var res = Ok();
 		res["gifts"] = gifts;
 		return res;

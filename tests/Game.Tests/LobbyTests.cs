@@ -1,0 +1,204 @@
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// The lobby parts set by the server's login answer or by the lobby itself, seen as the player sees them.
+/// </summary>
+[Collection("game")]
+public class LobbyTests
+{
+	readonly GameFixture _game;
+	public LobbyTests(GameFixture game) { _game = game; }
+
+	static bool Shown(string id) => Engine.Dump("popups").Contains(id + "(Clone)");
+
+	GameServer.User ServerUser => _game.Server.Data.users.Find(u => u.uid == ReqManager.Instance.UID);
+
+	static void Login()
+	{
+		bool done = false;
+		ReqManager.Instance.Login(ret => done = true);
+		Assert.True(Engine.RunUntil(() => done, 5f));
+	}
+
+	static void ReloadLobby()
+	{
+		GameObject old = GameObject.Find("lobby");
+		Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => old == null && LobbyUI.Inbox != null, 20f));
+		Engine.Run(1f);
+	}
+
+	[Fact]
+	public void UserTypeFromLoginOpensSecondCoinShop()
+	{
+		_game.ToLobby();
+		ServerUser.ut = 3;
+		try
+		{
+			Login();
+			Assert.True(Engine.Click("lobby/btnCoinShop"));
+			Engine.Run(1f);
+			Assert.True(Shown("coinshopv2"));
+			Assert.Empty(Engine.Exceptions);
+		}
+		finally
+		{
+			ServerUser.ut = 0;
+			Login();
+		}
+	}
+
+	[Fact]
+	public void OfferFromLoginShowsOfferButtonWithTimeLeft()
+	{
+		_game.ToLobby();
+		ServerUser.offer = IAPItemID.Coin2Off50;
+		ServerUser.offerEnd = Util.NowUnixTimeStamp() + 3600;
+		try
+		{
+			Login();
+			ReloadLobby();
+			Assert.True(Engine.Click("lobby/btnOffer"));
+			Engine.Run(2f);
+			Assert.Matches("time \"(59|60):", Engine.Dump("popups/limitedTimeOffer(Clone)"));
+			Assert.Empty(Engine.Exceptions);
+		}
+		finally
+		{
+			ServerUser.offer = null;
+			SaveHelper.Instance.Remove("ltoffer", true);
+		}
+	}
+
+	[Fact]
+	public void LobbyShowsBannerAndReadiesInterstitial()
+	{
+		_game.ToLobby();
+		ReloadLobby();
+		Assert.True(Session.IsBannerTarget());
+		Assert.True(Common.ShowedBanner);
+		Assert.Contains("bannerbg", Engine.Dump("popups/overui"));
+		Assert.True(AdManager.IsReadyInterstitial(AdManager.FLAG_ADMOB));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void BackInLobbyShowsServerGiftAndNoLives()
+	{
+		_game.ToLobby();
+		var gift = new GameServer.Gift { code = "svgift", title = "Sorry", desc = "For the wait" };
+		gift.gifts["coin"] = 100;
+		ServerUser.giftBox.Add(gift);
+		Login();
+		UserInfo.Instance.InfinityLife = 0;
+		UserInfo.Instance.SetLife(1);
+		LevelPlayTests.StartLevel();
+		Assert.True(Engine.Click("GameRootObject/ui/settings/btnSetting"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("GameRootObject/ui/settings/bg/btnExit"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/quitgame(Clone)/btnQuit"));
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 20f));
+		Engine.Run(3f);
+		Assert.True(Shown("gift"));
+		Assert.True(Shown("lifeshop"));
+		Assert.Empty(ServerUser.giftBox);
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void PrivacyAcceptRecordedAdConsent()
+	{
+		// The fixture's start accepted the privacy terms.
+		Assert.True(SaveHelper.Instance.GetBool(SaveKeys.CONSENT));
+	}
+
+	[Fact]
+	public void ClearedLevelBringsRatePopupOnceAndLaterKeepsItAway()
+	{
+		_game.ToLobby();
+		SaveHelper.Instance.Remove(SaveKeys.ShowedRateTime);
+		Session.Instance.clearedLevel = true;
+		ReloadLobby();
+		Assert.True(Engine.Click("popups/rate(Clone)/bg/btnLater"));
+		Engine.Run(1f);
+		ReloadLobby();
+		Assert.False(Shown("rate"));
+		Session.Instance.clearedLevel = false;
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void AppBelowLowestVersionShowsUpdatePopupAndNewVersionIsOfferedOnce()
+	{
+		_game.ToLobby();
+		_game.Server.Data.minAppVer = "9.0";
+		Login();
+		_game.Server.Data.minAppVer = null;
+		ReloadLobby();
+		Assert.True(Shown("appVerUp"));
+		Login();
+		_game.ToLobby();
+		SaveHelper.Instance.Put(SaveKeys.ServerAppVer, "2.0");
+		SaveHelper.Instance.Put("serverMaxLV", ClientInfo.MaxLevel + 10);
+		int level = UserInfo.Instance.Level;
+		UserInfo.Instance.Level = ClientInfo.MaxLevel + 1;
+		Assert.True(Engine.Click("lobby/btnPlay"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/appVerConfirm(Clone)/bg/btnCancel"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("lobby/btnPlay"));
+		Engine.Run(1f);
+		Assert.False(Shown("appVerConfirm"));
+		UserInfo.Instance.Level = level;
+		SaveHelper.Instance.Remove(SaveKeys.ServerAppVer);
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void MaintenanceShowsItsErrorOnRequests()
+	{
+		_game.ToLobby();
+		_game.Server.Data.maintenanceEnd = _game.Server.Clock() + 3600;
+		Login();
+		_game.Server.Data.maintenanceEnd = 0;
+		Engine.Run(1f);
+		Assert.Contains("\"Maintenance\"", Engine.Dump("popups/error(Clone)"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void ClaimingLivesAtFullLivesShowsToast()
+	{
+		_game.ToLobby();
+		MessageManager.AddMessage(Common.SoltelioFBID, Message.Type.ReceiveSendLife, true);
+		UserInfo.Instance.SetLife(UserInfo.MaxLife);
+		Assert.True(Engine.Click("lobby/btnInbox"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/inbox(Clone)/bg/list/Viewport/Content/inboxItem(Clone)/btn"));
+		Engine.Run(0.5f);
+		Assert.Contains("\"" + MultiLang.Get("full_life") + "\"", Engine.Dump("popups"));
+		MessageManager.Messages.Clear();
+		MessageManager.SaveMsgs();
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void CoinPacksAndVipOfferShowTheirPrices()
+	{
+		_game.ToLobby();
+		Assert.True(Engine.Click("lobby/btnCoinShop"));
+		Engine.Run(1f);
+		string shop = Engine.Dump("popups/coinshop(Clone)");
+		for (int i = 2; i < 5; i++)
+			Assert.Contains("txtPrice \"$ " + IAPConfig.Instance.GetItem(IAPItemID.CoinShopIds[i]).realPrice + "\"", shop);
+		PopupManager.Instance.GetLastPopup().Close(true);
+		Engine.Run(1f);
+		Assert.True(Engine.Click("lobby/btnVIP"));
+		Engine.Run(1f);
+		Assert.Contains("\"$ " + IAPConfig.Instance.GetItem(IAPItemID.VIP).realPrice + "\"", Engine.Dump("popups/vipOffer(Clone)"));
+		Assert.Empty(Engine.Exceptions);
+	}
+}
