@@ -344,48 +344,15 @@ public class ShopTests
 	}
 
 	/// <summary>
-	/// VIP bought from the lobby's VIP button; the button then shows the benefits, and the next
+	/// VIP bought from the lobby's VIP button while the running offer is VIP at 70% off: the button
+	/// sells that one and buying it ends the offer; the button then shows the benefits, and the next
 	/// lobby entry brings the daily VIP gift.
 	/// </summary>
 	[Fact]
-	public void VIPBoughtGivesBenefitsAndDailyGift()
+	public void VIPBoughtAt70OffEndsTheOfferGivesBenefitsAndDailyGift()
 	{
 		_game.ToLobby();
 		UserInfo.Instance.Coin = 1000;
-		try
-		{
-			Assert.True(Engine.Click("lobby/btnVIP"));
-			Engine.Run(1f);
-			StandardPurchasingModule.TestPurchasesSucceed = true;
-			Assert.True(Engine.Click("popups/vipOffer(Clone)/bg/btnBuy"));
-			ConfirmOrder();
-			Assert.True(UserInfo.Instance.IsVIP);
-
-			Assert.True(Engine.Click("lobby/btnVIP"));
-			Engine.Run(1f);
-			Assert.True(Shown("vipBenefits"));
-
-			UserInfo.Instance.LastVIPGiftTime = 0;
-			ReloadLobby();
-			Assert.True(Engine.Click("popups/vipGift(Clone)/btnConfirm"));
-			Engine.Run(2f);
-			Assert.Equal(1000 + 2000, UserInfo.Instance.Coin);
-			Assert.Empty(Engine.Exceptions);
-		}
-		finally
-		{
-			ClearPurchases();
-		}
-	}
-
-	/// <summary>
-	/// While the running offer is VIP at 70% off, the VIP button sells that one, and buying it ends
-	/// the offer.
-	/// </summary>
-	[Fact]
-	public void VIPAt70OffWhileThatOfferRunsEndsTheOffer()
-	{
-		_game.ToLobby();
 		SaveHelper.Instance.Put("ltoffer", IAPItemID.VIPOff70);
 		SaveHelper.Instance.Put("ltoffert", Util.NowUnixTimeStamp() + 3600L, true);
 		try
@@ -396,10 +363,19 @@ public class ShopTests
 			StandardPurchasingModule.TestPurchasesSucceed = true;
 			Assert.True(Engine.Click("popups/vipOfferOff70(Clone)/bg/btnBuy"));
 			ConfirmOrder();
-
 			Assert.True(UserInfo.Instance.IsVIP);
 			Assert.False(Session.Instance.limitedTimeOffer);
 			Assert.Contains(ServerUser.transactions, t => t.StartsWith(IAPItemID.VIPOff70 + ":"));
+
+			Assert.True(Engine.Click("lobby/btnVIP"));
+			Engine.Run(1f);
+			Assert.True(Shown("vipBenefits"));
+
+			UserInfo.Instance.LastVIPGiftTime = 0;
+			ReloadLobby();
+			Assert.True(Engine.Click("popups/vipGift(Clone)/btnConfirm"));
+			Engine.Run(2f);
+			Assert.Equal(1000 + 2000, UserInfo.Instance.Coin);
 			Assert.Empty(Engine.Exceptions);
 		}
 		finally
