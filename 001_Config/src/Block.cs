@@ -27,7 +27,8 @@ public abstract class Block : ObjectPoolItem
     public const int STATE_IGNORE_DROP = 1024;
 
     // Other names the code uses for these flags; the ones with no STATE_ bit above get bits of
-    // their own.
+    // their own. ATTACKED is the 12 (STATE_LOCK_DROP | STATE_LOCK_ATTACK) that OnAfterAttacked
+    // overrides clear.
     public const int IDLE = STATE_ALIVE, OPEN_STATE_NONE = STATE_ALIVE, OPEN_STATE_MOVE = STATE_LOCK;
     public const int STATE_TRANSFORM = STATE_DROPING, STATE_FIRE = STATE_LOCK_RAYGUN_ATTACK;
     public const int STATE_REMOVE = 1 << 11, ToSelect = 1 << 12, BREAKING = States.ATTACKED;
@@ -39,7 +40,7 @@ public abstract class Block : ObjectPoolItem
         // A ray gun's target, until its shot lands.
         public const int RAYGUN_TARGET = STATE_FIRE, RAYGUNTARGET_INTERNAL = STATE_FIRE, Breakable = STATE_FIRE, Attacked = STATE_FIRE;
         public const int Attacking = STATE_LOCK_ATTACK, INACTIVATE = STATE_LOCK_ATTACK;
-        public const int ATTACKED = 1 << 13, Raygun = 1 << 14, INJECTABLE = 1 << 15, USED_INTERNAL = 1 << 16, InPortal = 1 << 17;
+        public const int ATTACKED = STATE_LOCK_DROP | STATE_LOCK_ATTACK, Raygun = 1 << 14, INJECTABLE = 1 << 15, USED_INTERNAL = 1 << 16, InPortal = 1 << 17;
         public const int AnimatingCount = 1 << 18, Teleport = 1 << 19, Progress = 1 << 20, ObstacleProgress = 1 << 21;
         public const int MergeSpecial = 1 << 22, WillReplace = 1 << 23, Ending = 1 << 24;
     }

@@ -134,6 +134,13 @@ public class IngameTests
 		PlayTowards("carrot_can", b => b is Fan, 15);
 		PlayTowards("bulb", b => b is BulbBox || b is Bulb, 15);
 		PlayTowards("handle", b => b is HandleObstacle, 15);
+		// Played on to its ending (a fan once hit no longer holds it back), level 5 opens.
+		Session.Instance.moves = 99;
+		for (int i = 0; i < 8 && !Manager.EndedGame; i++)
+			foreach (var g in new[] { "door", "bulb", "handle" })
+				if (Page.Goal.Get(g) > 0) PlayTowards(g, b => b is Door || b is BulbBox || b is Bulb || b is HandleObstacle, 15);
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 120f));
+		Assert.Equal(5, UserInfo.Instance.Level);
 		Assert.Empty(Engine.Exceptions);
 	}
 
