@@ -38,7 +38,7 @@ public class IngameTests
 		for (int c = 1; c <= 10; c++)
 			for (int r = 1; r <= 11; r++)
 				grid[c, r] = Page.GetBlock(c, r) is NormalBlock n && n.CanMove() && (!(n.Over is IMatchableBlock m) || m.CanMatch())
-					? n.Color : NormalBlock.ColorType.None;
+					? n.Color : Page.GetBlock(c, r) is Leon l && l.CanMatch() ? l.CurrentColor : NormalBlock.ColorType.None;
 		return grid;
 	}
 
@@ -150,6 +150,15 @@ public class IngameTests
 		_game.ToLobby();
 		Open(5);
 		PlayTowards("eggmonina_s", b => b is EggmoninaS, 20);
+		// The leon takes a colour from its list and goes when matched in it (twice: it has two lives).
+		Leon leon = Enumerable.Range(1, 110).Select(i => Page.GetBlock((i - 1) / 11 + 1, (i - 1) % 11 + 1)).OfType<Leon>().First();
+		Assert.NotEqual(NormalBlock.ColorType.None, leon.CurrentColor);
+		for (int i = 0; i < 10 && leon.Life > 0; i++)
+		{
+			var (a, b) = SwapNear(x => x == leon);
+			Swap(a, b);
+		}
+		Assert.Equal(0, leon.Life);
 		Assert.Empty(Engine.Exceptions);
 	}
 
