@@ -1072,8 +1072,9 @@ public class Page : MonoBehaviourEx {
     }
 
     public void SetBlock(Position p, Block b) {
-        if (b != null) {
-            b.Position = p;
+        // The covers over a block stay on its cell.
+        for (Block o = b; o != null; o = o.Over) {
+            o.Position = p;
         }
         _blocks[p.col, p.row] = b;
     }

@@ -118,6 +118,26 @@ public class IngameTests
 	{
 		_game.ToLobby();
 		Open(3);
+		// A covered block stays under its cover: a swap that would match is refused and costs no move.
+		var g = new NormalBlock.ColorType[12, 13];
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				g[c, r] = Page.GetBlock(c, r) is NormalBlock n ? n.Color : NormalBlock.ColorType.None;
+		Block covered = null;
+		Position to = new Position(0, 0);
+		for (int c = 2; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				if (Page.GetBlock(c, r)?.Over != null && Page.GetBlock(c - 1, r) is NormalBlock o && o.Over == null && g[c, r] != NormalBlock.ColorType.None)
+				{
+					(g[c, r], g[c - 1, r]) = (g[c - 1, r], g[c, r]);
+					if (Run(g, c - 1, r).Any()) (covered, to) = (Page.GetBlock(c, r), new Position(c - 1, r));
+					(g[c, r], g[c - 1, r]) = (g[c - 1, r], g[c, r]);
+				}
+		Position at = covered.Position;
+		int moves = Session.Instance.moves;
+		Swap(covered, Page.GetBlock(to));
+		Assert.Same(covered, Page.GetBlock(at));
+		Assert.Equal(moves, Session.Instance.moves);
 		PlayTowards("ice", b => b is Ice);
 		PlayTowards("woodbox", b => b is WoodBox);
 		Engine.Run(2f);
