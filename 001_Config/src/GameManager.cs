@@ -428,8 +428,7 @@ public class GameManager : MonoBehaviourEx
 		if (bought == 5) _playOnCount++;
 		if (bought > 0)
 		{
-			// GameUI adds the moves when the bought icon lands; the board is checked again then.
-			ActivePage.WaitTurn(CheckEnd);
+			// GameUI adds the moves when the bought icon lands; play goes on until they run out.
 			return;
 		}
 		if (Session.IsWeeklyTourMode())
@@ -505,9 +504,11 @@ public class GameManager : MonoBehaviourEx
 		EventManager.TriggerEvent(EventName.ChangedUserInfo, null);
 		if (ForceQuit)
 		{
+			LOGReporter.QuitLevel(Level);
 			BackToLobby();
 			return;
 		}
+		LOGReporter.FailLevel(Level);
 		// A lost level offers a retry here: the start popup's Play reloads the game scene in place,
 		// closing it goes back to the lobby.
 		BasePopup popup = StartGamePopup.Load(Level, true);
@@ -521,6 +522,7 @@ public class GameManager : MonoBehaviourEx
 		GoalCompleted = true;
 		EndPages();
 		Session.Instance.clearedLevel = true;
+		LOGReporter.EndLevel(Level, Moves);
 
 		_ending = Common.Instance.InstantiateResource<GameEnding>("prefabs/ingame/ending/gameEnding", transform);
 		_ending.HardLevel = LevelConfig.HardLevel;

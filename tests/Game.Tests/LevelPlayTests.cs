@@ -135,6 +135,8 @@ public class LevelWinTests
 		Engine.Run(2f);
 		Assert.Equal(2, UserInfo.Instance.Level);
 		Assert.True(UserInfo.Instance.Coin > coins);
+		Assert.Contains(System.Linq.Enumerable.First(_game.Server.Data.users, u => u.uid == ReqManager.Instance.UID).logs,
+			l => l.Contains("\"t\":\"el\"") && l.Contains("\"lv\":1"));
 		Assert.Empty(Engine.Exceptions);
 	}
 }
@@ -166,6 +168,23 @@ public class OutOfMovesTests
 		Assert.Equal(coins - price, UserInfo.Instance.Coin);
 		Assert.False(m.EndedGame);
 
+		// The bought moves are played; when they run out, one new offer comes.
+		Engine.Run(1f);
+		Assert.Equal(0, PopupManager.Instance.GetPopupCount());
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 0, 10);
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/outOfMoves(Clone)") != null, 10f));
+		Engine.Run(2f);
+		Assert.Equal(1, PopupManager.Instance.GetPopupCount());
+		// Closing it loses the level; its retry reloads it.
+		Assert.True(Engine.Click("popups/outOfMoves(Clone)/normal/btnClose"));
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/startgame(Clone)") != null, 10f));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/startgame(Clone)/btnPlay"));
+		Assert.True(Engine.RunUntil(() => GameObject.Find("GameRootObject/gameLayer") != null
+			&& GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>() != m
+			&& GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>().StartedGame, 20f));
+		Engine.Run(2f);
+
 		// Quitting from the in-game settings costs a life and goes back to the lobby.
 		int lives = UserInfo.Instance.Life;
 		Assert.True(Engine.Click("GameRootObject/ui/settings/btnSetting"));
@@ -175,6 +194,11 @@ public class OutOfMovesTests
 		Assert.True(Engine.Click("popups/quitgame(Clone)/btnQuit"));
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 20f));
 		Assert.Equal(lives - 1, UserInfo.Instance.Life);
+		// The loss, the quit and the moves bought reach the server's log.
+		var logs = System.Linq.Enumerable.First(_game.Server.Data.users, u => u.uid == ReqManager.Instance.UID).logs;
+		Assert.Contains(logs, l => l.Contains("\"t\":\"fl\"") && l.Contains("\"lv\":2"));
+		Assert.Contains(logs, l => l.Contains("\"t\":\"ql\"") && l.Contains("\"lv\":2"));
+		Assert.Contains(logs, l => l.Contains("moves5"));
 		Assert.Empty(Engine.Exceptions);
 	}
 }
