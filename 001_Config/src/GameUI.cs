@@ -1204,8 +1204,11 @@ public class GameUI : MonoBehaviourEx
 		rect.width = 4.8f; rect.height = 1.2f;
 		TutorialMask.Instance.MaskWithRect(new Rect[1] { rect });
 
+		// The board takes no move until OK.
+		_gameManager.ActivePage.AllowGesture = false;
 		RectTransform popup = OverUI.Instance.ShowTutorialMessage(MultiLang.Get("tutorial_game_1_1"), OverUI.ButtonType.OK, () =>
 		{
+			_gameManager.ActivePage.AllowGesture = true;
 			_gameManager.HideTutorial();
 		});
 		popup.pivot = new Vector2(0.5f, 1f);

@@ -18,6 +18,12 @@ public class TutorialTests
 		Assert.True(GameObject.Find("Common/overUI/tutorialMessage").activeSelf);
 		var raycaster = GameObject.Find("GameRootObject/ui").GetComponent<GraphicRaycaster>();
 		Assert.False(raycaster.enabled);
+		// A matching drag on the board before OK plays nothing.
+		int moves = Session.Instance.moves;
+		var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+		Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+		Engine.Run(2f);
+		Assert.Equal(moves, Session.Instance.moves);
 
 		Assert.True(Engine.Click("Common/overUI/tutorialMessage/btnConfirm"));
 		Engine.Run(1f);
