@@ -150,15 +150,19 @@ public class IngameTests
 	{
 		_game.ToLobby();
 		Open(4);
+		// Enough moves to play the level to its ending.
+		Session.Instance.moves = 99;
 		PlayTowards("door", b => b is Door, 15);
 		PlayTowards("carrot_can", b => b is Fan, 15);
-		PlayTowards("bulb", b => b is BulbBox || b is Bulb, 15);
 		PlayTowards("handle", b => b is HandleObstacle, 15);
-		// Played on to its ending (a fan once hit no longer holds it back), level 5 opens.
-		Session.Instance.moves = 99;
-		for (int i = 0; i < 8 && !Manager.EndedGame; i++)
-			foreach (var g in new[] { "door", "bulb", "handle" })
-				if (Page.Goal.Get(g) > 0) PlayTowards(g, b => b is Door || b is BulbBox || b is Bulb || b is HandleObstacle, 15);
+		// Played on to its ending, bulbs included (a fan once hit no longer holds it back), level 5 opens.
+		Func<Block, bool> goals = b => b is Door || b is BulbBox || b is Bulb || b is HandleObstacle;
+		for (int i = 0; i < 80 && !Manager.EndedGame; i++)
+		{
+			var (a, b) = SwapNear(goals);
+			if (a == null) (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			Swap(a, b);
+		}
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 120f));
 		Assert.Equal(5, UserInfo.Instance.Level);
 		Assert.Empty(Engine.Exceptions);

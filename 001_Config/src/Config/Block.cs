@@ -21,7 +21,7 @@ namespace Config
 
         public BlockType blockType = BlockType.Empty;
         /// <summary>
-        /// "u", "d", "l" or "r"; anything else drops down.
+        /// "u", "d", "l" or "r"; anything else (no flow given) is read as "d".
         /// </summary>
         public string flow;
 
@@ -63,6 +63,10 @@ namespace Config
                 this.blockType = t;
             }
             this.flow = JsonUtil.GetString(o, "flow");
+            if (this.flow != "u" && this.flow != "l" && this.flow != "r")
+            {
+                this.flow = "d";
+            }
 
             this.genItems = GenItem.ParseList(JsonUtil.Get<IList>(o, "genItems")) ?? new GenItem[0];
             this.totalGenRate = GenItem.TotalRate(this.genItems);
