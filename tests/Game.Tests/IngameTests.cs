@@ -151,18 +151,26 @@ public class IngameTests
 		_game.ToLobby();
 		Open(4);
 		// Enough moves to play the level to its ending.
-		Session.Instance.moves = 99;
+		Session.Instance.moves = 200;
 		PlayTowards("door", b => b is Door, 15);
 		PlayTowards("carrot_can", b => b is Fan, 15);
 		PlayTowards("handle", b => b is HandleObstacle, 15);
 		// Played on to its ending, bulbs included (a fan once hit no longer holds it back), level 5 opens.
-		Func<Block, bool> goals = b => b is Door || b is BulbBox || b is Bulb || b is HandleObstacle;
-		for (int i = 0; i < 80 && !Manager.EndedGame; i++)
+		Func<Block, bool> goals = b => Page.Goal.Get("door") > 0 && b is Door || Page.Goal.Get("bulb") > 0 && (b is BulbBox || b is Bulb)
+			|| Page.Goal.Get("handle") > 0 && b is HandleObstacle;
+		var refused = new HashSet<(Block, Block)>();
+		for (int i = 0; i < 150 && !Manager.EndedGame; i++)
 		{
-			var (a, b) = SwapNear(goals);
+			// Specials made on the way are set off (swapped with a neighbour) before they clog the board.
+			Block a = Enumerable.Range(0, 110).Select(k => Page.GetBlock(k / 11 + 1, k % 11 + 1)).OfType<SpecialBlock>().FirstOrDefault(x => x.CanMove());
+			Block b = a == null ? null : Page.GetBlock(a.Position + new Position(0, a.Position.row > 1 ? -1 : 1));
+			if (a == null || refused.Contains((a, b))) (a, b) = SwapNear(goals, refused);
 			if (a == null) (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			int moves = Session.Instance.moves;
 			Swap(a, b);
+			if (moves == Session.Instance.moves) refused.Add((a, b));
 		}
+		Assert.True(Manager.EndedGame, string.Join(",", Page.Goal.Data.Select(k => k.Key + "=" + k.Value)) + " moves " + Session.Instance.moves);
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 120f));
 		Assert.Equal(5, UserInfo.Instance.Level);
 		Assert.Empty(Engine.Exceptions);
