@@ -38,7 +38,7 @@ public class IngameTests
 		for (int c = 1; c <= 10; c++)
 			for (int r = 1; r <= 11; r++)
 				grid[c, r] = Page.GetBlock(c, r) is NormalBlock n && n.CanMove() && (!(n.Over is IMatchableBlock m) || m.CanMatch())
-					? n.Color : NormalBlock.ColorType.None;
+					? n.Color : Page.GetBlock(c, r) is Leon l && l.CanMatch() ? l.CurrentColor : NormalBlock.ColorType.None;
 		return grid;
 	}
 
@@ -118,6 +118,26 @@ public class IngameTests
 	{
 		_game.ToLobby();
 		Open(3);
+		// A covered block stays under its cover: a swap that would match is refused and costs no move.
+		var g = new NormalBlock.ColorType[12, 13];
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				g[c, r] = Page.GetBlock(c, r) is NormalBlock n ? n.Color : NormalBlock.ColorType.None;
+		Block covered = null;
+		Position to = new Position(0, 0);
+		for (int c = 2; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				if (Page.GetBlock(c, r)?.Over != null && Page.GetBlock(c - 1, r) is NormalBlock o && o.Over == null && g[c, r] != NormalBlock.ColorType.None)
+				{
+					(g[c, r], g[c - 1, r]) = (g[c - 1, r], g[c, r]);
+					if (Run(g, c - 1, r).Any()) (covered, to) = (Page.GetBlock(c, r), new Position(c - 1, r));
+					(g[c, r], g[c - 1, r]) = (g[c - 1, r], g[c, r]);
+				}
+		Position at = covered.Position;
+		int moves = Session.Instance.moves;
+		Swap(covered, Page.GetBlock(to));
+		Assert.Same(covered, Page.GetBlock(at));
+		Assert.Equal(moves, Session.Instance.moves);
 		PlayTowards("ice", b => b is Ice);
 		PlayTowards("woodbox", b => b is WoodBox);
 		Engine.Run(2f);
@@ -165,10 +185,29 @@ public class IngameTests
 	{
 		_game.ToLobby();
 		Open(4);
+		// Enough moves to play the level to its ending.
+		Session.Instance.moves = 200;
 		PlayTowards("door", b => b is Door, 15);
 		PlayTowards("carrot_can", b => b is Fan, 15);
-		PlayTowards("bulb", b => b is BulbBox || b is Bulb, 15);
 		PlayTowards("handle", b => b is HandleObstacle, 15);
+		// Played on to its ending, bulbs included (a fan once hit no longer holds it back), level 5 opens.
+		Func<Block, bool> goals = b => Page.Goal.Get("door") > 0 && b is Door || Page.Goal.Get("bulb") > 0 && (b is BulbBox || b is Bulb)
+			|| Page.Goal.Get("handle") > 0 && b is HandleObstacle;
+		var refused = new HashSet<(Block, Block)>();
+		for (int i = 0; i < 150 && !Manager.EndedGame; i++)
+		{
+			// Specials made on the way are set off (swapped with a neighbour) before they clog the board.
+			Block a = Enumerable.Range(0, 110).Select(k => Page.GetBlock(k / 11 + 1, k % 11 + 1)).OfType<SpecialBlock>().FirstOrDefault(x => x.CanMove());
+			Block b = a == null ? null : Page.GetBlock(a.Position + new Position(0, a.Position.row > 1 ? -1 : 1));
+			if (a == null || refused.Contains((a, b))) (a, b) = SwapNear(goals, refused);
+			if (a == null) (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			int moves = Session.Instance.moves;
+			Swap(a, b);
+			if (moves == Session.Instance.moves) refused.Add((a, b));
+		}
+		Assert.True(Manager.EndedGame, string.Join(",", Page.Goal.Data.Select(k => k.Key + "=" + k.Value)) + " moves " + Session.Instance.moves);
+		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 120f));
+		Assert.Equal(5, UserInfo.Instance.Level);
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -178,6 +217,15 @@ public class IngameTests
 		_game.ToLobby();
 		Open(5);
 		PlayTowards("eggmonina_s", b => b is EggmoninaS, 20);
+		// The leon takes a colour from its list and goes when matched in it (twice: it has two lives).
+		Leon leon = Enumerable.Range(1, 110).Select(i => Page.GetBlock((i - 1) / 11 + 1, (i - 1) % 11 + 1)).OfType<Leon>().First();
+		Assert.NotEqual(NormalBlock.ColorType.None, leon.CurrentColor);
+		for (int i = 0; i < 10 && leon.Life > 0; i++)
+		{
+			var (a, b) = SwapNear(x => x == leon);
+			Swap(a, b);
+		}
+		Assert.Equal(0, leon.Life);
 		Assert.Empty(Engine.Exceptions);
 	}
 

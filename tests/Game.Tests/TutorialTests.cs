@@ -23,6 +23,12 @@ public class TutorialTests
 		Transform goals = GameObject.Find("GameRootObject/ui/topui/topbg/board/masking").transform;
 		Vector2 cut = Camera.main.WorldToScreenPoint(GameObject.Find("Common/tutorial_mask/mask").transform.position);
 		Assert.Equal(RectTransformUtility.WorldToScreenPoint(raycaster.GetComponent<Canvas>().worldCamera, goals.position), cut);
+		// A matching drag on the board before OK plays nothing.
+		int moves = Session.Instance.moves;
+		var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+		Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+		Engine.Run(2f);
+		Assert.Equal(moves, Session.Instance.moves);
 
 		Assert.True(Engine.Click("Common/overUI/tutorialMessage/btnConfirm"));
 		Engine.Run(1f);
