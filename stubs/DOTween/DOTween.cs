@@ -39,21 +39,5 @@ namespace DG.Tweening
 			return TweenManager.Kill(TweenManager.Find(targetOrId, false), complete);
 		}
 
-		public static int KillAll(bool complete = false)
-		{
-			return TweenManager.Kill(TweenManager.Find(null, true), complete);
-		}
-
-		public static int Complete(object targetOrId)
-		{
-			int count = 0;
-			foreach (var t in TweenManager.Find(targetOrId, false))
-			{
-				if (!t.active || t.loops < 0 || t.isComplete) continue;
-				t.Complete();
-				count++;
-			}
-			return count;
-		}
 	}
 }

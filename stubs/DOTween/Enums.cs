@@ -3,7 +3,6 @@ namespace DG.Tweening
 {
 	public enum Ease
 	{
-		Unset,
 		Linear,
 		InSine, OutSine, InOutSine,
 		InQuad, OutQuad, InOutQuad,
@@ -40,9 +39,7 @@ namespace DG.Tweening
 
 	public enum PathMode
 	{
-		Ignore,
 		Full3D,
 		TopDown2D,
-		Sidescroller2D
 	}
 }

@@ -161,14 +161,6 @@ namespace DG.Tweening
 			}
 		}
 
-		// Goes to the start: values back to their start, nothing fired.
-		internal void GotoStart()
-		{
-			if (!startupDone) return;
-			GotoFull(0, CallMode.None);
-			isComplete = false;
-		}
-
 		internal void DoKill(bool fireOnKill)
 		{
 			if (!active) return;

@@ -3,17 +3,6 @@ namespace DG.Tweening
 {
 	public static class TweenSettingsExtensions
 	{
-		public static T SetAutoKill<T>(this T t, bool autoKillOnCompletion = true) where T : Tween
-		{
-			if (t != null && t.parent == null) t.autoKill = autoKillOnCompletion;
-			return t;
-		}
-
-		public static T SetId<T>(this T t, object objectId) where T : Tween
-		{
-			if (t != null) t.id = objectId;
-			return t;
-		}
 
 		// The object DOKill / DOTween.Kill find this tween by (and whose destruction kills it).
 		public static T SetTarget<T>(this T t, object target) where T : Tween
@@ -33,23 +22,9 @@ namespace DG.Tweening
 			return t;
 		}
 
-		public static T SetLoops<T>(this T t, int loops, LoopType loopType) where T : Tween
-		{
-			if (t == null || t.startupDone) return t;
-			t.loopType = loopType;
-			return t.SetLoops(loops);
-		}
-
 		public static T SetEase<T>(this T t, Ease ease) where T : Tween
 		{
 			if (t != null) t.easeType = ease;
-			return t;
-		}
-
-		// true: the tween runs on unscaled time (Time.timeScale ignored).
-		public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween
-		{
-			if (t != null) t.ignoreTimeScale = isIndependentUpdate;
 			return t;
 		}
 
@@ -63,46 +38,15 @@ namespace DG.Tweening
 			return t;
 		}
 
-		// true: the end value is added to the start value when the tween starts.
-		public static T SetRelative<T>(this T t, bool isRelative = true) where T : Tween
-		{
-			if (t != null && !t.startupDone) t.isRelative = isRelative;
-			return t;
-		}
-
-		public static T OnStart<T>(this T t, TweenCallback action) where T : Tween
-		{
-			if (t != null) t.onStart = action;
-			return t;
-		}
-
-		public static T OnPlay<T>(this T t, TweenCallback action) where T : Tween
-		{
-			if (t != null) t.onPlay = action;
-			return t;
-		}
-
 		public static T OnUpdate<T>(this T t, TweenCallback action) where T : Tween
 		{
 			if (t != null) t.onUpdate = action;
 			return t;
 		}
 
-		public static T OnStepComplete<T>(this T t, TweenCallback action) where T : Tween
-		{
-			if (t != null) t.onStepComplete = action;
-			return t;
-		}
-
 		public static T OnComplete<T>(this T t, TweenCallback action) where T : Tween
 		{
 			if (t != null) t.onComplete = action;
-			return t;
-		}
-
-		public static T OnKill<T>(this T t, TweenCallback action) where T : Tween
-		{
-			if (t != null) t.onKill = action;
 			return t;
 		}
 

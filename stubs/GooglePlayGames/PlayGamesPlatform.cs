@@ -99,11 +99,8 @@ namespace GooglePlayGames
 
 		sealed class LocalUser : ILocalUser
 		{
-			public string userName => authenticated ? "local" : "";
 			public string id => authenticated ? "local" : "";
-			public bool isFriend => false;
 			public bool authenticated { get; private set; }
-			public bool underage => false;
 			public IUserProfile[] friends => Array.Empty<IUserProfile>();
 
 			public void Authenticate(Action<bool> callback)

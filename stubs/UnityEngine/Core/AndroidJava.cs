@@ -22,14 +22,7 @@ namespace UnityEngine
 
 		Exception NoVm(string member) => new AndroidJavaException($"java.lang.NoClassDefFoundError: {_className}.{member} (no Java VM)");
 
-		public void Call(string methodName, params object[] args) => throw NoVm(methodName);
-		public T Call<T>(string methodName, params object[] args) => throw NoVm(methodName);
-		public void CallStatic(string methodName, params object[] args) => throw NoVm(methodName);
-		public T CallStatic<T>(string methodName, params object[] args) => throw NoVm(methodName);
-		public T Get<T>(string fieldName) => throw NoVm(fieldName);
 		public T GetStatic<T>(string fieldName) => throw NoVm(fieldName);
-		public void Set<T>(string fieldName, T val) => throw NoVm(fieldName);
-		public void SetStatic<T>(string fieldName, T val) => throw NoVm(fieldName);
 
 		public void Dispose()
 		{

@@ -11,8 +11,6 @@ namespace UnityEngine
 {
 	public enum AnimatorUpdateMode
 	{
-		Normal = 0,
-		AnimatePhysics = 1,
 		UnscaledTime = 2
 	}
 
@@ -24,7 +22,6 @@ namespace UnityEngine
 		public Object objectReferenceParameter { get; set; }
 		public string functionName { get; set; } = "";
 		public float time { get; set; }
-		public bool isFiredByAnimator => true;
 		public AnimatorStateInfo animatorStateInfo { get; internal set; }
 	}
 
@@ -35,12 +32,9 @@ namespace UnityEngine
 		internal float _time;
 		internal bool _loop;
 
-		public bool IsName(string name) => _name == name;
 		public float length => _length;
 		public float normalizedTime => _length > 0f ? _time / _length : 1f;
 		public bool loop => _loop;
-		public int shortNameHash => Animator.StringToHash(_name ?? "");
-		public float speed => 1f;
 	}
 
 	public class RuntimeAnimatorController : Object
@@ -114,22 +108,8 @@ namespace UnityEngine
 
 		public float speed { get; set; } = 1f;
 		public AnimatorUpdateMode updateMode { get; set; }
-		public bool applyRootMotion { get; set; }
-		public bool isInitialized => runtimeAnimatorController != null;
-
-		public static int StringToHash(string name)
-		{
-			unchecked
-			{
-				int h = 17;
-				foreach (char ch in name)
-					h = h * 31 + ch;
-				return h;
-			}
-		}
 
 		public void Play(string stateName) => Play(stateName, -1, 0f);
-		public void Play(string stateName, int layer) => Play(stateName, layer, 0f);
 
 		// Restarts that state; a state with no data ends at once and fires nothing.
 		public void Play(string stateName, int layer, float normalizedTime)

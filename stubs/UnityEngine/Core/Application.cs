@@ -17,25 +17,12 @@ namespace UnityEngine
 			runInBackground = false;
 		}
 
-		// Raises lowMemory (host/test use).
-		internal static void RaiseLowMemory() => lowMemory?.Invoke();
-
 		internal static bool isQuitting;
 
 		public static string persistentDataPath => Engine.DataPath;
-		public static string temporaryCachePath => System.IO.Path.GetTempPath();
-		public static string dataPath => AppContext.BaseDirectory;
-		public static string streamingAssetsPath => System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
 		public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-		public static bool isEditor => false;
-		public static bool isMobilePlatform => false;
-		public static bool isPlaying => true;
-		public static bool isFocused => true;
 		public static string version => "1.0.0";
 		public static string identifier => "com.match3.game";
-		public static string productName => "Match3";
-		public static string companyName => "Match3";
-		public static string unityVersion => "2018.4.0f1";
 		public static SystemLanguage systemLanguage => SystemLanguage.English;
 		public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
 		public static int targetFrameRate { get; set; } = -1;
@@ -49,6 +36,5 @@ namespace UnityEngine
 			Debug.Log("Application.Quit");
 		}
 
-		public static void Quit(int exitCode) => Quit();
 	}
 }

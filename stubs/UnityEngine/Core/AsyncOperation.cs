@@ -32,27 +32,7 @@ namespace UnityEngine
 
 		public bool isDone => _done;
 		public float progress => _done ? 1f : (allowSceneActivation ? 0f : 0.9f);
-		public int priority { get; set; }
 		public bool allowSceneActivation { get; set; } = true;
-
-		public event Action<AsyncOperation> completed
-		{
-			add
-			{
-				if (_done)
-					value?.Invoke(this);
-				else
-					_completed += value;
-			}
-			remove => _completed -= value;
-		}
-
-		// Completes this (public-constructed) operation right after 'inner' completes, in the same frame.
-		internal void Follow(AsyncOperation inner)
-		{
-			_ready = () => inner.isDone;
-			_pending.Add(this);
-		}
 
 		internal static void ResetAll() => _pending.Clear();
 

@@ -38,9 +38,6 @@ namespace UnityEngine
 
 		public int sortingOrder { get; set; }
 		public string sortingLayerName { get; set; } = "Default";
-		public int sortingLayerID { get; set; }
-		public bool overrideSorting { get; set; }
-		public bool pixelPerfect { get; set; }
 		public float referencePixelsPerUnit { get; set; } = 100f;
 
 		public bool isRootCanvas
@@ -80,8 +77,6 @@ namespace UnityEngine
 
 		void Awake() => Layout();
 		void OnEnable() => Layout();
-
-		public static void ForceUpdateCanvases() => UpdateAll();
 
 		internal static void UpdateAll()
 		{

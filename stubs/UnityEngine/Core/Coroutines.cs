@@ -26,19 +26,6 @@ namespace UnityEngine
 			return co;
 		}
 
-		internal static void Stop(MonoBehaviour owner, Coroutine co)
-		{
-			if (co != null && co._owner == owner)
-				Finish(co);
-		}
-
-		internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-		{
-			foreach (Coroutine co in _running.ToArray())
-				if (co._owner == owner && co._routine == routine)
-					Finish(co);
-		}
-
 		internal static void StopAll(MonoBehaviour owner)
 		{
 			foreach (Coroutine co in _running.ToArray())

@@ -30,10 +30,6 @@ namespace UnityEngine
 				Console.WriteLine(line);
 		}
 
-		public static void Log(object message, Object context) => Log(message);
-
-		public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-
 		public static void LogWarning(object message)
 		{
 			string line = Text(message);
@@ -42,10 +38,6 @@ namespace UnityEngine
 				Console.WriteLine(line);
 		}
 
-		public static void LogWarning(object message, Object context) => LogWarning(message);
-
-		public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-
 		public static void LogError(object message)
 		{
 			string line = Text(message);
@@ -53,38 +45,7 @@ namespace UnityEngine
 			Console.Error.WriteLine(line);
 		}
 
-		public static void LogError(object message, Object context) => LogError(message);
-
-		public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-
 		public static void LogException(Exception exception) => Engine.ReportException(exception);
 
-		public static void LogException(Exception exception, Object context) => Engine.ReportException(exception);
-
-		public static void Assert(bool condition)
-		{
-			if (!condition)
-				LogError("Assertion failed");
-		}
-
-		public static void Assert(bool condition, object message)
-		{
-			if (!condition)
-				LogError("Assertion failed: " + message);
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end)
-		{
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end, Color color)
-		{
-		}
-
-		public static void Break()
-		{
-		}
-
-		public static bool isDebugBuild => true;
 	}
 }

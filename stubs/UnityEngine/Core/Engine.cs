@@ -193,14 +193,6 @@ namespace UnityEngine
 			return false;
 		}
 
-		// Sends OnApplicationPause(paused) to every active behaviour.
-		public static void Pause(bool paused)
-		{
-			foreach (MonoBehaviour mb in ActiveBehaviours())
-				if (mb.isActiveAndEnabled)
-					Messages.Send(mb, "OnApplicationPause", paused);
-		}
-
 		// Drives the legacy mouse Input (position and whether button 0 is held) and the UI under it, as a touch does.
 		public static void SetMouse(Vector2 screenPos, bool buttonDown)
 		{

@@ -22,8 +22,6 @@ namespace UnityEngine
 
 		internal static List<GameObject> Roots() => new List<GameObject>(_roots);
 
-		internal static int RootIndex(GameObject go) => _roots.IndexOf(go);
-
 		internal static void SetRootIndex(GameObject go, int index)
 		{
 			if (!_roots.Remove(go))

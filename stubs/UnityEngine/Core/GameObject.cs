@@ -22,13 +22,6 @@ namespace UnityEngine
 		{
 		}
 
-		public GameObject(string name, params Type[] components) : this(name, true, Array.IndexOf(components, typeof(RectTransform)) >= 0)
-		{
-			foreach (Type t in components)
-				if (t != typeof(RectTransform) && t != typeof(Transform))
-					AddComponent(t);
-		}
-
 		// inScene = false makes a prefab template that is never woken or updated.
 		internal GameObject(string name, bool inScene, bool rect)
 		{
@@ -119,13 +112,6 @@ namespace UnityEngine
 			return rt;
 		}
 
-		internal IEnumerable<Component> LiveComponents()
-		{
-			foreach (Component c in _components)
-				if (!c._destroyed)
-					yield return c;
-		}
-
 		public T GetComponent<T>()
 		{
 			foreach (Component c in _components)
@@ -142,38 +128,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		public Component GetComponent(string type)
-		{
-			foreach (Component c in _components)
-				if (!c._destroyed && (c.GetType().Name == type || c.GetType().FullName == type))
-					return c;
-			return null;
-		}
-
-		public bool TryGetComponent<T>(out T component)
-		{
-			component = GetComponent<T>();
-			return component != null;
-		}
-
-		public T[] GetComponents<T>()
-		{
-			var list = new List<T>();
-			foreach (Component c in _components)
-				if (c is T t && !c._destroyed)
-					list.Add(t);
-			return list.ToArray();
-		}
-
-		public Component[] GetComponents(Type type)
-		{
-			var list = new List<Component>();
-			foreach (Component c in _components)
-				if (type.IsInstanceOfType(c) && !c._destroyed)
-					list.Add(c);
-			return list.ToArray();
-		}
-
 		public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
 		public T GetComponentInChildren<T>(bool includeInactive)
@@ -181,16 +135,6 @@ namespace UnityEngine
 			foreach (T t in Collect<T>(_transform, includeInactive))
 				return t;
 			return default;
-		}
-
-		public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-		public Component GetComponentInChildren(Type type, bool includeInactive)
-		{
-			foreach (Component c in Collect<Component>(_transform, includeInactive))
-				if (type.IsInstanceOfType(c))
-					return c;
-			return null;
 		}
 
 		public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -220,46 +164,6 @@ namespace UnityEngine
 			return default;
 		}
 
-		public Component GetComponentInParent(Type type)
-		{
-			for (Transform t = _transform; t != null; t = t._parent)
-			{
-				Component c = t.gameObject.GetComponent(type);
-				if (c != null)
-					return c;
-			}
-			return null;
-		}
-
-		public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-		public T[] GetComponentsInParent<T>(bool includeInactive)
-		{
-			var list = new List<T>();
-			for (Transform t = _transform; t != null; t = t._parent)
-				if (includeInactive || t.gameObject._activeSelf)
-					list.AddRange(t.gameObject.GetComponents<T>());
-			return list.ToArray();
-		}
-
-		// ---- messages ----
-
-		public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-		public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-
-		public void SendMessage(string methodName, object value, SendMessageOptions options)
-		{
-			bool found = false;
-			foreach (Component c in new List<Component>(_components))
-				if (c is MonoBehaviour mb && !mb._destroyed && Messages.Find(mb.GetType(), methodName) != null)
-				{
-					found = true;
-					Messages.InvokeByName(mb, methodName, value);
-				}
-			if (!found && options == SendMessageOptions.RequireReceiver)
-				Debug.LogError($"SendMessage {methodName} has no receiver!");
-		}
-
 		// ---- finding ----
 
 		// The active object with that name (or at that path "a/b/c" from a root).
@@ -276,15 +180,5 @@ namespace UnityEngine
 			return null;
 		}
 
-		public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-		public static GameObject FindGameObjectWithTag(string tag)
-		{
-			foreach (GameObject root in Engine.Roots())
-				foreach (Transform t in Transform.DepthFirst(root.transform))
-					if (t.gameObject._tag == tag && t.gameObject.activeInHierarchy)
-						return t.gameObject;
-			return null;
-		}
 	}
 }

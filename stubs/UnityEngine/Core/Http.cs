@@ -1,4 +1,4 @@
-// Part of the UnityEngine stand-in: the real HTTP transport behind WWW and UnityWebRequest, to this machine
+// Part of the UnityEngine stand-in: the real HTTP transport behind WWW, to this machine
 // only (loopback); a request to any other host fails as on a phone without signal (unless an SDK stand-in
 // answers it). A request runs on a task; its answer is taken on the main thread on a later frame (waiting
 // for it there, so runs stay deterministic).

@@ -35,16 +35,7 @@ namespace UnityEngine
 		public static Vector3 mousePosition => _mousePosition;
 		public static bool GetMouseButton(int button) => button == 0 && _button;
 		public static bool GetMouseButtonDown(int button) => button == 0 && _down;
-		public static bool GetMouseButtonUp(int button) => button == 0 && _up;
 		public static bool GetKeyDown(KeyCode key) => false;
-		public static bool GetKeyUp(KeyCode key) => false;
-		public static bool GetKey(KeyCode key) => false;
-		public static bool anyKey => _button;
-		public static bool anyKeyDown => _down;
-		public static int touchCount => 0;
-		public static bool touchSupported => false;
-		public static bool mousePresent => true;
 		public static bool multiTouchEnabled { get; set; } = true;
-		public static Vector2 mouseScrollDelta => Vector2.zero;
 	}
 }

@@ -17,19 +17,9 @@ namespace UnityEngine
 
 		internal static void Reset() => _entries.Clear();
 
-		internal static void Add(MonoBehaviour owner, string method, float time, float repeat)
-		{
-			_entries.Add(new Entry { Owner = owner, Method = method, Due = Time._time + time, Repeat = repeat });
-		}
-
 		internal static void Cancel(MonoBehaviour owner, string method)
 		{
 			_entries.RemoveAll(e => e.Owner == owner && (method == null || e.Method == method));
-		}
-
-		internal static bool IsInvoking(MonoBehaviour owner, string method)
-		{
-			return _entries.Exists(e => e.Owner == owner && (method == null || e.Method == method));
 		}
 
 		// Runs the invokes that are due (once per frame, after Update).

@@ -23,8 +23,6 @@ namespace UnityEngine
 			set => _name = value ?? "";
 		}
 
-		public int GetInstanceID() => _id;
-
 		public override string ToString() => $"{name} ({GetType().Name})";
 
 		internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o._destroyed;
@@ -82,33 +80,11 @@ namespace UnityEngine
 
 		public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
 		public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-		public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
 		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
 
 		public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
 		public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-		public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
-		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
 		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
 
-		// ---- finding ----
-
-		public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-
-		public static Object FindObjectOfType(Type type)
-		{
-			foreach (Object o in Engine.AllSceneObjects(type))
-				return o;
-			return null;
-		}
-
-		public static T[] FindObjectsOfType<T>() where T : Object
-		{
-			var list = new List<T>();
-			foreach (Object o in Engine.AllSceneObjects(typeof(T)))
-				list.Add((T)o);
-			return list.ToArray();
-		}
 	}
 }

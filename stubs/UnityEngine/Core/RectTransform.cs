@@ -11,14 +11,6 @@ namespace UnityEngine
 			Vertical = 1
 		}
 
-		public enum Edge
-		{
-			Left = 0,
-			Right = 1,
-			Top = 2,
-			Bottom = 3
-		}
-
 		Vector2 _anchoredPosition = Vector2.zero;
 		float _z;
 		Vector2 _sizeDelta = new Vector2(100f, 100f);
@@ -48,16 +40,6 @@ namespace UnityEngine
 		{
 			get => _anchoredPosition;
 			set => _anchoredPosition = value;
-		}
-
-		public Vector3 anchoredPosition3D
-		{
-			get => new Vector3(_anchoredPosition.x, _anchoredPosition.y, _z);
-			set
-			{
-				_anchoredPosition = new Vector2(value.x, value.y);
-				_z = value.z;
-			}
 		}
 
 		public Vector2 sizeDelta
@@ -154,21 +136,6 @@ namespace UnityEngine
 			_sizeDelta = sd;
 		}
 
-		public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-		{
-			int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-			bool end = edge == Edge.Top || edge == Edge.Right;
-			Vector2 min = _anchorMin, max = _anchorMax, sd = _sizeDelta, ap = _anchoredPosition;
-			min[axis] = end ? 1f : 0f;
-			max[axis] = min[axis];
-			sd[axis] = size;
-			ap[axis] = end ? -inset - size * (1f - _pivot[axis]) : inset + size * _pivot[axis];
-			_anchorMin = min;
-			_anchorMax = max;
-			_sizeDelta = sd;
-			_anchoredPosition = ap;
-		}
-
 		public void GetLocalCorners(Vector3[] corners)
 		{
 			Rect r = rect;
@@ -185,8 +152,5 @@ namespace UnityEngine
 				corners[i] = TransformPoint(corners[i]);
 		}
 
-		public void ForceUpdateRectTransforms()
-		{
-		}
 	}
 }

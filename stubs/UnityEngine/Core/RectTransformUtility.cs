@@ -19,14 +19,6 @@ namespace UnityEngine
 			return true;
 		}
 
-		public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-		{
-			worldPoint = ScreenToWorldOnPlane(rect, screenPoint, cam);
-			return true;
-		}
-
-		public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-
 		public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
 		{
 			ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local);

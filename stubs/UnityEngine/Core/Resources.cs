@@ -18,8 +18,6 @@ namespace UnityEngine
 
 		public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 
-		public static Object Load(string path) => Load(path, typeof(Object));
-
 		public static Object Load(string path, Type type)
 		{
 			if (string.IsNullOrEmpty(path))
@@ -94,47 +92,6 @@ namespace UnityEngine
 			}
 			return dir;
 		}
-
-		public static T[] LoadAll<T>(string path) where T : Object
-		{
-			var list = new List<T>();
-			foreach (Object o in LoadAll(path, typeof(T)))
-				list.Add((T)o);
-			return list.ToArray();
-		}
-
-		public static Object[] LoadAll(string path) => LoadAll(path, typeof(Object));
-
-		// Every asset of that type in the folder (or the single asset at that path).
-		public static Object[] LoadAll(string path, Type type)
-		{
-			var list = new List<Object>();
-			path = (path ?? "").Replace('\\', '/').Trim('/');
-			string dir = path.Length == 0 ? Engine.ResourcesRoot : Path.Combine(Engine.ResourcesRoot ?? "", path);
-			if (Directory.Exists(dir))
-			{
-				var names = new SortedSet<string>(StringComparer.Ordinal);
-				foreach (string f in Directory.EnumerateFiles(dir))
-					names.Add(Path.GetFileNameWithoutExtension(f));
-				foreach (string n in names)
-				{
-					Object o = Load(path.Length == 0 ? n : path + "/" + n, type);
-					if (o != null)
-						list.Add(o);
-				}
-			}
-			else
-			{
-				Object o = Load(path, type);
-				if (o != null)
-					list.Add(o);
-			}
-			return list.ToArray();
-		}
-
-		public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-
-		public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
 
 		public static ResourceRequest LoadAsync(string path, Type type) => new ResourceRequest(() => Load(path, type));
 

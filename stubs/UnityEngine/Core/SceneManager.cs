@@ -8,7 +8,6 @@ namespace UnityEngine.SceneManagement
 	public enum LoadSceneMode
 	{
 		Single = 0,
-		Additive = 1
 	}
 
 	public struct Scene : IEquatable<Scene>
@@ -35,15 +34,7 @@ namespace UnityEngine.SceneManagement
 			}
 		}
 
-		public string path => _path ?? "";
 		public int handle => _handle;
-		public bool IsValid() => _handle != 0;
-		public bool isLoaded => _handle != 0;
-		public int buildIndex => -1;
-		public int rootCount => GetRootGameObjects().Length;
-
-		// The scene's roots (objects kept by DontDestroyOnLoad belong to no loaded scene, as in Unity).
-		public GameObject[] GetRootGameObjects() => Engine.Roots().FindAll(r => !r._dontDestroy).ToArray();
 
 		public bool Equals(Scene other) => _handle == other._handle;
 		public override bool Equals(object obj) => obj is Scene s && Equals(s);
@@ -68,13 +59,9 @@ namespace UnityEngine.SceneManagement
 			_active = new Scene("", 0);
 		}
 
-		public static int sceneCount => _active.IsValid() ? 1 : 0;
-
 		public static Scene GetActiveScene() => _active;
 
 		public static void LoadScene(string sceneName) => Load(sceneName);
-
-		public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName);
 
 		public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
 

@@ -16,9 +16,6 @@ namespace UnityEngine
 		public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
 		public static bool fullScreen { get; set; } = true;
 
-		public static void SetResolution(int w, int h, bool full)
-		{
-		}
 	}
 
 	public static class SleepTimeout
@@ -30,11 +27,5 @@ namespace UnityEngine
 	public static class SystemInfo
 	{
 		public static int systemMemorySize => 4096;
-		public static int graphicsMemorySize => 1024;
-		public static int processorCount => System.Environment.ProcessorCount;
-		public static string deviceUniqueIdentifier => "00000000000000000000000000000000";
-		public static string deviceModel => "Stand-in";
-		public static string deviceName => "Stand-in";
-		public static string operatingSystem => System.Environment.OSVersion.VersionString;
 	}
 }

@@ -30,14 +30,12 @@ namespace UnityEngine
 
 		public static float deltaTime => Engine.DeltaTime * _timeScale;
 		public static float unscaledDeltaTime => Engine.DeltaTime;
-		public static float smoothDeltaTime => deltaTime;
 		public static float time => (float)_time;
 		public static float unscaledTime => (float)_unscaledTime;
 		public static float realtimeSinceStartup => (float)_unscaledTime;
 		public static float timeSinceLevelLoad => (float)(_time - _levelLoadTime);
 		public static int frameCount => _frameCount;
 		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static float fixedTime => (float)_time;
 		public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
 		public static float timeScale

@@ -119,20 +119,6 @@ namespace UnityEngine
 
 		static float Div(float a, float b) => b == 0f ? a : a / b;
 
-		public void DetachChildren()
-		{
-			foreach (Transform c in _children.ToArray())
-				c.SetParent(null, true);
-		}
-
-		public bool IsChildOf(Transform p)
-		{
-			for (Transform t = this; t != null; t = t._parent)
-				if (t == p)
-					return true;
-			return false;
-		}
-
 		public Transform Find(string n)
 		{
 			Transform t = this;
@@ -154,12 +140,6 @@ namespace UnityEngine
 			return t;
 		}
 
-		public Transform FindChild(string n) => Find(n);
-
-		// ---- sibling order ----
-
-		public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : Engine.RootIndex(gameObject);
-
 		public void SetSiblingIndex(int index)
 		{
 			if (_parent == null)
@@ -171,8 +151,6 @@ namespace UnityEngine
 			list.Remove(this);
 			list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
 		}
-
-		public void SetAsFirstSibling() => SetSiblingIndex(0);
 
 		public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
@@ -224,14 +202,7 @@ namespace UnityEngine
 
 		public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
-		public Vector3 right => rotation * Vector3.right;
 		public Vector3 up => rotation * Vector3.up;
-
-		public Vector3 forward
-		{
-			get => rotation * Vector3.forward;
-			set => rotation = Quaternion.LookRotation(value);
-		}
 
 		public Vector3 TransformPoint(Vector3 p)
 		{
@@ -239,53 +210,12 @@ namespace UnityEngine
 			return _parent == null ? local : _parent.TransformPoint(local);
 		}
 
-		public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
 		public Vector3 InverseTransformPoint(Vector3 p)
 		{
 			Vector3 local = _parent == null ? p : _parent.InverseTransformPoint(p);
 			Vector3 v = Quaternion.Inverse(_localRotation) * (local - localPosition);
 			return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
 		}
-
-		public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-
-		public Vector3 TransformDirection(Vector3 d) => rotation * d;
-		public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-		public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-		public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-
-		public void Translate(Vector3 t) => Translate(t, Space.Self);
-
-		public void Translate(Vector3 t, Space relativeTo)
-		{
-			position += relativeTo == Space.World ? t : TransformDirection(t);
-		}
-
-		public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-
-		public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-
-		public void Rotate(Vector3 eulers, Space relativeTo)
-		{
-			Quaternion q = Quaternion.Euler(eulers);
-			if (relativeTo == Space.Self)
-				_localRotation = _localRotation * q;
-			else
-				rotation = q * rotation;
-		}
-
-		public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-
-		public void SetPositionAndRotation(Vector3 p, Quaternion r)
-		{
-			position = p;
-			rotation = r;
-		}
-
-		public void LookAt(Transform target) => LookAt(target.position);
-		public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
 		// ---- children ----
 
@@ -304,12 +234,6 @@ namespace UnityEngine
 					stack.Push(t._children[i]);
 			}
 		}
-	}
-
-	public enum Space
-	{
-		World = 0,
-		Self = 1
 	}
 
 	public class UnityException : Exception

@@ -29,7 +29,6 @@ namespace UnityEngine
 			_op = Http.Send(postData != null ? "POST" : "GET", url, postData, headers, r => _result = r);
 		}
 
-		public string url => _url;
 		public bool isDone => _op.isDone;
 		public float progress => isDone ? 1f : 0f;
 		public override bool keepWaiting => !isDone;
@@ -47,8 +46,6 @@ namespace UnityEngine
 			}
 		}
 
-		public Dictionary<string, string> responseHeaders => _result?.Headers ?? new Dictionary<string, string>();
-
 		public Texture2D texture
 		{
 			get
@@ -65,21 +62,11 @@ namespace UnityEngine
 
 		public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "").Replace("%20", "+");
 
-		public static string UnEscapeURL(string s) => Uri.UnescapeDataString((s ?? "").Replace("+", " "));
 	}
 
 	public class WWWForm
 	{
 		readonly StringBuilder _body = new StringBuilder();
-
-		public void AddField(string fieldName, string value)
-		{
-			if (_body.Length > 0)
-				_body.Append('&');
-			_body.Append(Uri.EscapeDataString(fieldName)).Append('=').Append(Uri.EscapeDataString(value ?? ""));
-		}
-
-		public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString());
 
 		public byte[] data => Encoding.UTF8.GetBytes(_body.ToString());
 

@@ -1,5 +1,5 @@
-// Stand-in for Unity's yield instructions: YieldInstruction, WaitForSeconds, WaitForSecondsRealtime,
-// WaitForEndOfFrame, WaitForFixedUpdate, CustomYieldInstruction, WaitUntil, WaitWhile and Coroutine.
+// Stand-in for Unity's yield instructions: YieldInstruction, WaitForSeconds, WaitForEndOfFrame,
+// WaitForFixedUpdate, CustomYieldInstruction and Coroutine.
 using System;
 using System.Collections;
 
@@ -39,55 +39,6 @@ namespace UnityEngine
 		public virtual void Reset()
 		{
 		}
-	}
-
-	public class WaitForSecondsRealtime : CustomYieldInstruction
-	{
-		double _until = -1;
-
-		public WaitForSecondsRealtime(float time)
-		{
-			waitTime = time;
-		}
-
-		public float waitTime { get; set; }
-
-		public override bool keepWaiting
-		{
-			get
-			{
-				if (_until < 0)
-					_until = Time._unscaledTime + waitTime;
-				if (Time._unscaledTime < _until)
-					return true;
-				_until = -1;
-				return false;
-			}
-		}
-	}
-
-	public sealed class WaitUntil : CustomYieldInstruction
-	{
-		readonly Func<bool> _predicate;
-
-		public WaitUntil(Func<bool> predicate)
-		{
-			_predicate = predicate;
-		}
-
-		public override bool keepWaiting => !_predicate();
-	}
-
-	public sealed class WaitWhile : CustomYieldInstruction
-	{
-		readonly Func<bool> _predicate;
-
-		public WaitWhile(Func<bool> predicate)
-		{
-			_predicate = predicate;
-		}
-
-		public override bool keepWaiting => _predicate();
 	}
 
 	public sealed class Coroutine : YieldInstruction

@@ -22,15 +22,6 @@ namespace UnityEngine.EventSystems
 	public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
 	public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
-	public enum MoveDirection
-	{
-		Left = 0,
-		Up = 1,
-		Right = 2,
-		Down = 3,
-		None = 4
-	}
-
 	public abstract class UIBehaviour : MonoBehaviour
 	{
 		protected virtual void Awake() { }
@@ -38,10 +29,6 @@ namespace UnityEngine.EventSystems
 		protected virtual void Start() { }
 		protected virtual void OnDisable() { }
 		protected virtual void OnDestroy() { }
-		public virtual bool IsActive() => isActiveAndEnabled;
-		protected virtual void OnRectTransformDimensionsChange() { }
-		protected virtual void OnTransformParentChanged() { }
-		public bool IsDestroyed() => this == null;
 	}
 
 	public abstract class AbstractEventData
@@ -49,7 +36,6 @@ namespace UnityEngine.EventSystems
 		protected bool m_Used;
 
 		public virtual void Reset() => m_Used = false;
-		public virtual void Use() => m_Used = true;
 		public virtual bool used => m_Used;
 	}
 
@@ -59,25 +45,16 @@ namespace UnityEngine.EventSystems
 		{
 		}
 
-		public GameObject selectedObject { get; set; }
 	}
 
 	public class AxisEventData : BaseEventData
 	{
 		public AxisEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-		public Vector2 moveVector { get; set; }
-		public MoveDirection moveDir { get; set; }
 	}
 
 	public class PointerEventData : BaseEventData
 	{
-		public enum InputButton
-		{
-			Left = 0,
-			Right = 1,
-			Middle = 2
-		}
 
 		public PointerEventData(EventSystem eventSystem) : base(eventSystem)
 		{
@@ -89,19 +66,12 @@ namespace UnityEngine.EventSystems
 		public Vector2 pressPosition { get; set; }
 		public float clickTime { get; set; }
 		public int clickCount { get; set; }
-		public Vector2 scrollDelta { get; set; }
 		public bool eligibleForClick { get; set; }
 		public bool dragging { get; set; }
-		public bool useDragThreshold { get; set; } = true;
-		public InputButton button { get; set; }
 		public GameObject pointerEnter { get; set; }
 		public GameObject pointerPress { get; set; }
 		public GameObject rawPointerPress { get; set; }
 		public GameObject pointerDrag { get; set; }
-		public GameObject lastPress { get; set; }
 		public List<GameObject> hovered { get; } = new List<GameObject>();
-		public Camera enterEventCamera => Camera.main;
-		public Camera pressEventCamera => Camera.main;
-		public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
 	}
 }

@@ -18,11 +18,6 @@ namespace UnityEngine.EventSystems
 			set => _current = value;
 		}
 
-		public GameObject currentSelectedGameObject { get; private set; }
-		public bool sendNavigationEvents { get; set; } = true;
-		public int pixelDragThreshold { get; set; } = 10;
-		public bool alreadySelecting => false;
-
 		protected override void OnEnable()
 		{
 			if (_current == null || Object.IsNull(_current))
@@ -34,15 +29,6 @@ namespace UnityEngine.EventSystems
 			if (ReferenceEquals(_current, this))
 				_current = null;
 		}
-
-		public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-
-		public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) => currentSelectedGameObject = selected;
-
-		// True while the pointer is over a UI object.
-		public bool IsPointerOverGameObject() => Raycast(Input.mousePosition) != null;
-
-		public bool IsPointerOverGameObject(int pointerId) => IsPointerOverGameObject();
 
 		internal static void ResetPointer() => _press = null;
 

@@ -25,12 +25,6 @@ namespace UnityEngine
 
 		public static void InitState(int seed) => Reset(seed);
 
-		public static int seed
-		{
-			get => _seed;
-			set => Reset(value);
-		}
-
 		/// <summary>A float in [0, 1] inclusive.</summary>
 		public static float value => (float)(_rng.Next(0, 0x1000001) / (double)0x1000000);
 
@@ -43,16 +37,6 @@ namespace UnityEngine
 
 		/// <summary>A float in [min, max] inclusive.</summary>
 		public static float Range(float min, float max) => min + (max - min) * value;
-
-		public static Vector2 insideUnitCircle
-		{
-			get
-			{
-				double angle = _rng.NextDouble() * Math.PI * 2.0;
-				double radius = Math.Sqrt(_rng.NextDouble());
-				return new Vector2((float)(Math.Cos(angle) * radius), (float)(Math.Sin(angle) * radius));
-			}
-		}
 
 		public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
 	}

@@ -30,10 +30,6 @@ namespace UnityEngine
 		{
 		}
 
-		public static Rect zero => new Rect(0f, 0f, 0f, 0f);
-
-		public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-
 		public float x { get => m_XMin; set => m_XMin = value; }
 		public float y { get => m_YMin; set => m_YMin = value; }
 		public float width { get => m_Width; set => m_Width = value; }
@@ -56,16 +52,6 @@ namespace UnityEngine
 			{
 				m_Width = value.x;
 				m_Height = value.y;
-			}
-		}
-
-		public Vector2 center
-		{
-			get => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
-			set
-			{
-				m_XMin = value.x - m_Width / 2f;
-				m_YMin = value.y - m_Height / 2f;
 			}
 		}
 
@@ -114,23 +100,12 @@ namespace UnityEngine
 		public float xMax { get => m_Width + m_XMin; set => m_Width = value - m_XMin; }
 		public float yMax { get => m_Height + m_YMin; set => m_Height = value - m_YMin; }
 
-		public void Set(float x, float y, float width, float height)
-		{
-			m_XMin = x;
-			m_YMin = y;
-			m_Width = width;
-			m_Height = height;
-		}
-
 		// Handles negative width/height as Unity does.
 		public bool Contains(Vector2 point)
 			=> point.x >= Math.Min(xMin, xMax) && point.x < Math.Max(xMin, xMax)
 				&& point.y >= Math.Min(yMin, yMax) && point.y < Math.Max(yMin, yMax);
 
 		public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-
-		public bool Overlaps(Rect other)
-			=> other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
 		public static bool operator ==(Rect lhs, Rect rhs)
 			=> lhs.x == rhs.x && lhs.y == rhs.y && lhs.width == rhs.width && lhs.height == rhs.height;

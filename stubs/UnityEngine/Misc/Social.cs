@@ -5,16 +5,13 @@ namespace UnityEngine.SocialPlatforms
 {
 	public interface IUserProfile
 	{
-		string userName { get; }
 		string id { get; }
-		bool isFriend { get; }
 	}
 
 	public interface ILocalUser : IUserProfile
 	{
 		void Authenticate(Action<bool> callback);
 		bool authenticated { get; }
-		bool underage { get; }
 		IUserProfile[] friends { get; }
 	}
 
@@ -51,11 +48,8 @@ namespace UnityEngine.SocialPlatforms
 
 		sealed class LocalUser : ILocalUser
 		{
-			public string userName => authenticated ? "local" : "";
 			public string id => authenticated ? "local" : "";
-			public bool isFriend => false;
 			public bool authenticated { get; private set; }
-			public bool underage => false;
 			public IUserProfile[] friends => Array.Empty<IUserProfile>();
 
 			public void Authenticate(Action<bool> callback)

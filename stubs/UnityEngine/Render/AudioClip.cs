@@ -12,8 +12,5 @@ namespace UnityEngine
 		/// <summary>Length in seconds: 0 for placeholders, so a one-shot clip ends at once.</summary>
 		public float length { get; internal set; }
 
-		public int frequency => 44100;
-		public int channels => 2;
-		public int samples => (int)(length * frequency);
 	}
 }

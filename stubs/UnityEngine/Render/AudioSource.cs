@@ -10,11 +10,7 @@ namespace UnityEngine
 
 		public AudioClip clip { get; set; }
 		public bool loop { get; set; }
-		public bool mute { get; set; }
-		public bool playOnAwake { get; set; } = true;
 		public float pitch { get; set; } = 1f;
-		public float panStereo { get; set; }
-		public int priority { get; set; } = 128;
 
 		public float volume
 		{
@@ -42,17 +38,6 @@ namespace UnityEngine
 			_startTime = Time.realtimeSinceStartup;
 		}
 
-		public void Play(ulong delay) => Play();
-		public void PlayDelayed(float delay) => Play();
-
-		public void PlayOneShot(AudioClip clip)
-		{
-		}
-
-		public void PlayOneShot(AudioClip clip, float volumeScale)
-		{
-		}
-
 		public void Stop()
 		{
 			_playing = false;
@@ -64,6 +49,5 @@ namespace UnityEngine
 			if (_playing) _paused = true;
 		}
 
-		public void UnPause() => _paused = false;
 	}
 }

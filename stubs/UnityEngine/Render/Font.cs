@@ -14,7 +14,5 @@ namespace UnityEngine
 
 		internal static Font Placeholder(string name) => new Font(name);
 
-		public bool dynamic => true;
-		public int fontSize => 0;
 	}
 }

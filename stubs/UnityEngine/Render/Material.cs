@@ -25,9 +25,7 @@ namespace UnityEngine
 		}
 
 		public int renderQueue => 3000;
-		public bool isSupported => true;
 
-		public static int PropertyToID(string name) => name == null ? 0 : name.GetHashCode();
 	}
 
 	public class Material : Object
@@ -67,19 +65,7 @@ namespace UnityEngine
 			set => SetColor("_Color", value);
 		}
 
-		public Texture mainTexture
-		{
-			get => GetTexture("_MainTex");
-			set => SetTexture("_MainTex", value);
-		}
-
-		public bool HasProperty(string name) => _props.ContainsKey(name);
-
-		public void SetFloat(string name, float value) => _props[name] = value;
-		public float GetFloat(string name) => _props.TryGetValue(name, out object v) && v is float f ? f : 0f;
 		public void SetColor(string name, Color value) => _props[name] = value;
 		public Color GetColor(string name) => _props.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
-		public void SetTexture(string name, Texture value) => _props[name] = value;
-		public Texture GetTexture(string name) => _props.TryGetValue(name, out object v) ? v as Texture : null;
 	}
 }

@@ -3,7 +3,6 @@ namespace UnityEngine
 {
 	public enum SpriteMeshType
 	{
-		FullRect = 0,
 		Tight = 1,
 	}
 
@@ -34,17 +33,11 @@ namespace UnityEngine
 			return s;
 		}
 
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-			=> Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
-
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
 			=> Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
 
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude)
 			=> Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-
-		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
-			=> Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
 
 		/// <summary>pivot is normalised (0..1) as in Unity's Sprite.Create.</summary>
 		public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
@@ -62,15 +55,11 @@ namespace UnityEngine
 
 		public Texture2D texture => _texture;
 		public Rect rect => _rect;
-		public Rect textureRect => _rect;
-		public Vector2 textureRectOffset => Vector2.zero;
 
 		/// <summary>In pixels from the rect's bottom-left corner, as in Unity.</summary>
 		public Vector2 pivot => _pivot;
 
 		public float pixelsPerUnit => _pixelsPerUnit;
-		public Vector4 border => _border;
-		public bool packed => false;
 
 		public Bounds bounds
 		{

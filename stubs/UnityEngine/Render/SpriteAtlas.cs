@@ -10,8 +10,6 @@ namespace UnityEngine.U2D
 		internal static SpriteAtlas Placeholder(string name) => new SpriteAtlas { name = name };
 
 		public string tag => name;
-		public bool isVariant => false;
-		public int spriteCount => _sprites.Count;
 
 		public Sprite GetSprite(string name)
 		{
@@ -23,6 +21,5 @@ namespace UnityEngine.U2D
 			return s;
 		}
 
-		public bool CanBindTo(Sprite sprite) => sprite != null && _sprites.ContainsValue(sprite);
 	}
 }

@@ -8,24 +8,11 @@ namespace UnityEngine
 	public enum TextureFormat
 	{
 		Alpha8 = 1,
-		ARGB4444 = 2,
 		RGB24 = 3,
 		RGBA32 = 4,
 		ARGB32 = 5,
-		RGB565 = 7,
-		DXT1 = 10,
-		DXT5 = 12,
-		RGBA4444 = 13,
 		BGRA32 = 14,
-		ETC_RGB4 = 34,
-		ETC2_RGB = 45,
-		ETC2_RGBA8 = 47,
-		ASTC_4x4 = 48,
-		ASTC_5x5 = 49,
 		ASTC_6x6 = 50,
-		ASTC_8x8 = 51,
-		ASTC_10x10 = 52,
-		ASTC_12x12 = 53,
 	}
 
 	public class Texture : Object
@@ -72,12 +59,6 @@ namespace UnityEngine
 			_pixels = new Color[_width * _height];
 		}
 
-		public bool Resize(int width, int height)
-		{
-			SetSize(width, height);
-			return true;
-		}
-
 		public Color GetPixel(int x, int y)
 		{
 			if (_width == 0 || _height == 0) return Color.clear;
@@ -92,14 +73,6 @@ namespace UnityEngine
 			_pixels[y * _width + x] = color;
 		}
 
-		public Color[] GetPixels() => (Color[])_pixels.Clone();
-
-		public void SetPixels(Color[] colors)
-		{
-			if (colors == null) return;
-			Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
-		}
-
 		public void Apply()
 		{
 		}
@@ -108,16 +81,8 @@ namespace UnityEngine
 		{
 		}
 
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
-		{
-		}
-
 		/// <summary>No screen is rendered here: the read area stays as it is (blank).</summary>
 		public void ReadPixels(Rect source, int destX, int destY)
-		{
-		}
-
-		public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
 		{
 		}
 

@@ -8,34 +8,17 @@ namespace UnityEngine.UI
 		public enum ScaleMode
 		{
 			ConstantPixelSize = 0,
-			ScaleWithScreenSize = 1,
-			ConstantPhysicalSize = 2,
-		}
-
-		public enum ScreenMatchMode
-		{
-			MatchWidthOrHeight = 0,
-			Expand = 1,
-			Shrink = 2,
 		}
 
 		[SerializeField] ScaleMode m_UiScaleMode = ScaleMode.ConstantPixelSize;
-		[SerializeField] float m_ReferencePixelsPerUnit = 100f;
 		[SerializeField] float m_ScaleFactor = 1f;
 		[SerializeField] Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
-		[SerializeField] ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
 		[SerializeField] float m_MatchWidthOrHeight;
 
 		public ScaleMode uiScaleMode
 		{
 			get => m_UiScaleMode;
 			set { m_UiScaleMode = value; Relayout(); }
-		}
-
-		public float referencePixelsPerUnit
-		{
-			get => m_ReferencePixelsPerUnit;
-			set => m_ReferencePixelsPerUnit = value;
 		}
 
 		public float scaleFactor
@@ -48,12 +31,6 @@ namespace UnityEngine.UI
 		{
 			get => m_ReferenceResolution;
 			set { m_ReferenceResolution = value; Relayout(); }
-		}
-
-		public ScreenMatchMode screenMatchMode
-		{
-			get => m_ScreenMatchMode;
-			set { m_ScreenMatchMode = value; Relayout(); }
 		}
 
 		public float matchWidthOrHeight

@@ -7,12 +7,6 @@ namespace UnityEngine.UI
 {
 	public class ScrollRect : UIBehaviour
 	{
-		public enum MovementType
-		{
-			Unrestricted = 0,
-			Elastic = 1,
-			Clamped = 2,
-		}
 
 		[Serializable]
 		public class ScrollRectEvent : UnityEvent<Vector2>
@@ -21,27 +15,10 @@ namespace UnityEngine.UI
 
 		[SerializeField] RectTransform m_Content;
 		[SerializeField] RectTransform m_Viewport;
-		[SerializeField] bool m_Horizontal = true;
 		[SerializeField] bool m_Vertical = true;
-		[SerializeField] MovementType m_MovementType = MovementType.Elastic;
-		[SerializeField] float m_Elasticity = 0.1f;
-		[SerializeField] bool m_Inertia = true;
-		[SerializeField] float m_DecelerationRate = 0.135f;
-		[SerializeField] float m_ScrollSensitivity = 1f;
 		[SerializeField] ScrollRectEvent m_OnValueChanged;
 
 		Vector2 m_Velocity;
-
-		public RectTransform content { get => m_Content; set => m_Content = value; }
-		public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-		public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
-		public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-		public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-		public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
-		public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-		public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
-		public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
-		public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
 
 		/// <summary>Listeners belong to this scroll view: a clone gets its own event.</summary>
 		public ScrollRectEvent onValueChanged
@@ -54,8 +31,6 @@ namespace UnityEngine.UI
 			}
 			set => m_OnValueChanged = value;
 		}
-
-		public void StopMovement() => m_Velocity = Vector2.zero;
 
 		public Vector2 normalizedPosition
 		{

@@ -8,11 +8,6 @@ namespace UnityEngine.UI
 {
 	public class Toggle : Selectable, IPointerClickHandler
 	{
-		public enum ToggleTransition
-		{
-			None = 0,
-			Fade = 1,
-		}
 
 		[Serializable]
 		public class ToggleEvent : UnityEvent<bool>
@@ -22,9 +17,6 @@ namespace UnityEngine.UI
 		[SerializeField] bool m_IsOn;
 		[SerializeField] ToggleGroup m_Group;
 		[SerializeField] ToggleEvent m_OnValueChanged;
-
-		public ToggleTransition toggleTransition = ToggleTransition.Fade;
-		public Graphic graphic;
 
 		/// <summary>Listeners belong to this toggle: a clone gets its own event.</summary>
 		public ToggleEvent onValueChanged
@@ -144,29 +136,5 @@ namespace UnityEngine.UI
 			return false;
 		}
 
-		public IEnumerable<Toggle> ActiveToggles()
-		{
-			foreach (Toggle t in Members())
-				if (t.isOn) yield return t;
-		}
-
-		public Toggle GetFirstActiveToggle()
-		{
-			foreach (Toggle t in ActiveToggles()) return t;
-			return null;
-		}
-
-		public void SetAllTogglesOff() => SetAllTogglesOff(true);
-
-		public void SetAllTogglesOff(bool sendCallback)
-		{
-			bool old = m_AllowSwitchOff;
-			m_AllowSwitchOff = true;
-			foreach (Toggle t in Members()) {
-				if (sendCallback) t.isOn = false;
-				else t.SetIsOnWithoutNotify(false);
-			}
-			m_AllowSwitchOff = old;
-		}
 	}
 }
