@@ -49,6 +49,11 @@ public sealed class GameFixture : IDisposable
 		UnityEngine.Random.InitState(12345);
 	}
 
+	/// <summary>The server's record of the signed-in user.</summary>
+	public GameServer.User ServerUser => Server.Data.users.Find(u => u.uid == ReqManager.Instance.UID);
+
+	public static bool Shown(string id) => Engine.Dump("popups").Contains(id + "(Clone)");
+
 	public void Dispose()
 	{
 		Server.Stop();

@@ -10,10 +10,6 @@ public class LobbyTests
 	readonly GameFixture _game;
 	public LobbyTests(GameFixture game) { _game = game; }
 
-	static bool Shown(string id) => Engine.Dump("popups").Contains(id + "(Clone)");
-
-	GameServer.User ServerUser => _game.Server.Data.users.Find(u => u.uid == ReqManager.Instance.UID);
-
 	static void Login()
 	{
 		bool done = false;
@@ -33,18 +29,18 @@ public class LobbyTests
 	public void UserTypeFromLoginOpensSecondCoinShop()
 	{
 		_game.ToLobby();
-		ServerUser.ut = 3;
+		_game.ServerUser.ut = 3;
 		try
 		{
 			Login();
 			Assert.True(Engine.Click("lobby/btnCoinShop"));
 			Engine.Run(1f);
-			Assert.True(Shown("coinshopv2"));
+			Assert.True(GameFixture.Shown("coinshopv2"));
 			Assert.Empty(Engine.Exceptions);
 		}
 		finally
 		{
-			ServerUser.ut = 0;
+			_game.ServerUser.ut = 0;
 			Login();
 		}
 	}
@@ -53,8 +49,8 @@ public class LobbyTests
 	public void OfferFromLoginShowsOfferButtonWithTimeLeft()
 	{
 		_game.ToLobby();
-		ServerUser.offer = IAPItemID.Coin2Off50;
-		ServerUser.offerEnd = Util.NowUnixTimeStamp() + 3600;
+		_game.ServerUser.offer = IAPItemID.Coin2Off50;
+		_game.ServerUser.offerEnd = Util.NowUnixTimeStamp() + 3600;
 		try
 		{
 			Login();
@@ -66,7 +62,7 @@ public class LobbyTests
 		}
 		finally
 		{
-			ServerUser.offer = null;
+			_game.ServerUser.offer = null;
 			SaveHelper.Instance.Remove("ltoffer", true);
 		}
 	}
@@ -89,7 +85,7 @@ public class LobbyTests
 		_game.ToLobby();
 		var gift = new GameServer.Gift { code = "svgift", title = "Sorry", desc = "For the wait" };
 		gift.gifts["coin"] = 100;
-		ServerUser.giftBox.Add(gift);
+		_game.ServerUser.giftBox.Add(gift);
 		Login();
 		UserInfo.Instance.InfinityLife = 0;
 		UserInfo.Instance.SetLife(1);
@@ -101,9 +97,9 @@ public class LobbyTests
 		Assert.True(Engine.Click("popups/quitgame(Clone)/btnQuit"));
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby" && LobbyUI.Inbox != null, 20f));
 		Engine.Run(3f);
-		Assert.True(Shown("gift"));
-		Assert.True(Shown("lifeshop"));
-		Assert.Empty(ServerUser.giftBox);
+		Assert.True(GameFixture.Shown("gift"));
+		Assert.True(GameFixture.Shown("lifeshop"));
+		Assert.Empty(_game.ServerUser.giftBox);
 		UserInfo.Instance.SetLife(UserInfo.MaxLife);
 		Assert.Empty(Engine.Exceptions);
 	}
@@ -125,7 +121,7 @@ public class LobbyTests
 		Assert.True(Engine.Click("popups/rate(Clone)/bg/btnLater"));
 		Engine.Run(1f);
 		ReloadLobby();
-		Assert.False(Shown("rate"));
+		Assert.False(GameFixture.Shown("rate"));
 		Session.Instance.clearedLevel = false;
 		Assert.Empty(Engine.Exceptions);
 	}
@@ -138,7 +134,7 @@ public class LobbyTests
 		Login();
 		_game.Server.Data.minAppVer = null;
 		ReloadLobby();
-		Assert.True(Shown("appVerUp"));
+		Assert.True(GameFixture.Shown("appVerUp"));
 		Login();
 		_game.ToLobby();
 		SaveHelper.Instance.Put(SaveKeys.ServerAppVer, "2.0");
@@ -151,7 +147,7 @@ public class LobbyTests
 		Engine.Run(1f);
 		Assert.True(Engine.Click("lobby/btnPlay"));
 		Engine.Run(1f);
-		Assert.False(Shown("appVerConfirm"));
+		Assert.False(GameFixture.Shown("appVerConfirm"));
 		UserInfo.Instance.Level = level;
 		SaveHelper.Instance.Remove(SaveKeys.ServerAppVer);
 		Assert.Empty(Engine.Exceptions);

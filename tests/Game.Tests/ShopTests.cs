@@ -12,10 +12,6 @@ public class ShopTests
 	readonly GameFixture _game;
 	public ShopTests(GameFixture game) { _game = game; }
 
-	static bool Shown(string id) => Engine.Dump("popups").Contains(id + "(Clone)");
-
-	GameServer.User ServerUser => _game.Server.Data.users.Find(u => u.uid == ReqManager.Instance.UID);
-
 	/// <summary>
 	/// Enters the lobby again, as after a game, so it shows the popups its data asks for.
 	/// </summary>
@@ -32,7 +28,7 @@ public class ShopTests
 	/// </summary>
 	static void ConfirmOrder()
 	{
-		Assert.True(Engine.RunUntil(() => Shown("order"), 5f));
+		Assert.True(Engine.RunUntil(() => GameFixture.Shown("order"), 5f));
 		Engine.Run(0.5f);
 		Assert.True(Engine.Click("popups/order(Clone)/btnConfirm"));
 		Engine.Run(2f);
@@ -62,8 +58,8 @@ public class ShopTests
 		Engine.Run(2f);
 
 		Assert.Equal(5000 - price, UserInfo.Instance.Coin);
-		Assert.Equal(5000 - price, ServerUser.coin);
-		Assert.False(Shown("lifeshop"));
+		Assert.Equal(5000 - price, _game.ServerUser.coin);
+		Assert.False(GameFixture.Shown("lifeshop"));
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -77,14 +73,14 @@ public class ShopTests
 		Assert.True(Engine.Click("lobby/btnLife"));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/life(Clone)/btnAd"));
-		Assert.True(Engine.RunUntil(() => Shown("gift"), 5f));
+		Assert.True(Engine.RunUntil(() => GameFixture.Shown("gift"), 5f));
 		Engine.Run(0.5f);
 		Assert.True(Engine.Click("popups/gift(Clone)/btnConfirm"));
 		Engine.Run(2f);
 
 		Assert.Equal(4, UserInfo.Instance.Life);
 
-		Assert.False(Shown("life"));
+		Assert.False(GameFixture.Shown("life"));
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -118,7 +114,7 @@ public class ShopTests
 
 		// Nothing was bought here, so restoring finds nothing and says so.
 		Assert.True(Engine.Click("popups/settings(Clone)/bg/btnIAP"));
-		Assert.True(Engine.RunUntil(() => Shown("alert"), 5f));
+		Assert.True(Engine.RunUntil(() => GameFixture.Shown("alert"), 5f));
 		Assert.Contains(MultiLang.Get("restore_iap_fail"), Engine.Dump("popups/alert(Clone)"));
 		Assert.False(UserInfo.Instance.IsVIP);
 
@@ -233,9 +229,9 @@ public class ShopTests
 			Assert.True(Engine.Click("lobby/btnCoinShop"));
 			Engine.Run(1f);
 			Assert.True(Engine.Click("popups/coinshop(Clone)/item0/btnBuy"));
-			Assert.True(Engine.RunUntil(() => Shown("error"), 5f));
+			Assert.True(Engine.RunUntil(() => GameFixture.Shown("error"), 5f));
 			Engine.Run(1f);
-			Assert.False(Shown("order"));
+			Assert.False(GameFixture.Shown("order"));
 			Assert.Equal(1000, UserInfo.Instance.Coin);
 			Assert.False(UserInfo.Instance.IsPaidUser);
 			Assert.True(Engine.Click("popups/error(Clone)/btnConfirm"));
@@ -247,8 +243,8 @@ public class ShopTests
 
 			Assert.Equal(1000 + 600, UserInfo.Instance.Coin);
 			Assert.True(UserInfo.Instance.IsPaidUser);
-			Assert.Contains(ServerUser.transactions, t => t.StartsWith(IAPItemID.Coin0 + ":STANDIN."));
-			Assert.False(Shown("coinshop"));
+			Assert.Contains(_game.ServerUser.transactions, t => t.StartsWith(IAPItemID.Coin0 + ":STANDIN."));
+			Assert.False(GameFixture.Shown("coinshop"));
 			Assert.Empty(Engine.Exceptions);
 		}
 		finally
@@ -267,7 +263,7 @@ public class ShopTests
 		Assert.True(Engine.Click("lobby/btnCoinShop"));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/coinshop(Clone)/itemad/btnBuy"));
-		Assert.True(Engine.RunUntil(() => Shown("gift"), 5f));
+		Assert.True(Engine.RunUntil(() => GameFixture.Shown("gift"), 5f));
 		Engine.Run(0.5f);
 		Assert.True(Engine.Click("popups/gift(Clone)/btnConfirm"));
 		Engine.Run(2f);
@@ -296,7 +292,7 @@ public class ShopTests
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/buyItem(Clone)/btnBuy"));
 		Engine.Run(1f);
-		Assert.True(Shown("coinshop"));
+		Assert.True(GameFixture.Shown("coinshop"));
 		Assert.Equal(0, UserInfo.Instance.GetItemCount("gameitem_hammer"));
 		PopupManager.Instance.GetLastPopup().Close(true);
 		Engine.Run(1.5f);
@@ -309,7 +305,7 @@ public class ShopTests
 
 		Assert.Equal(IAPConfig.Instance.BuyItemQuantity, UserInfo.Instance.GetItemCount("gameitem_hammer"));
 		Assert.Equal(5000 - price, UserInfo.Instance.Coin);
-		Assert.Equal(5000 - price, ServerUser.coin);
+		Assert.Equal(5000 - price, _game.ServerUser.coin);
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -365,11 +361,11 @@ public class ShopTests
 			ConfirmOrder();
 			Assert.True(UserInfo.Instance.IsVIP);
 			Assert.False(Session.Instance.limitedTimeOffer);
-			Assert.Contains(ServerUser.transactions, t => t.StartsWith(IAPItemID.VIPOff70 + ":"));
+			Assert.Contains(_game.ServerUser.transactions, t => t.StartsWith(IAPItemID.VIPOff70 + ":"));
 
 			Assert.True(Engine.Click("lobby/btnVIP"));
 			Engine.Run(1f);
-			Assert.True(Shown("vipBenefits"));
+			Assert.True(GameFixture.Shown("vipBenefits"));
 
 			UserInfo.Instance.LastVIPGiftTime = 0;
 			ReloadLobby();
@@ -394,26 +390,26 @@ public class ShopTests
 	{
 		_game.ToLobby();
 		SaveHelper.Instance.Remove("dgt", true);
-		int gifts = ServerUser.gifts.Count;
+		int gifts = _game.ServerUser.gifts.Count;
 
 		// Level 2's few moves run out; closing the out-of-moves popup loses the level.
 		UserInfo.Instance.Level = 2;
 		UserInfo.Instance.SetLife(UserInfo.MaxLife);
 		LevelPlayTests.StartLevel();
 		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 0, 20);
-		Assert.True(Engine.RunUntil(() => Shown("outOfMoves"), 10f));
+		Assert.True(Engine.RunUntil(() => GameFixture.Shown("outOfMoves"), 10f));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/outOfMoves(Clone)/normal/btnClose"));
-		Assert.True(Engine.RunUntil(() => Shown("startgame"), 10f));
+		Assert.True(Engine.RunUntil(() => GameFixture.Shown("startgame"), 10f));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/startgame(Clone)/gift"));
 		Engine.Run(1f);
 		Assert.True(Engine.Click("popups/droppedGift(Clone)/btnConfirm"));
-		Assert.True(Engine.RunUntil(() => Shown("gift"), 5f));
+		Assert.True(Engine.RunUntil(() => GameFixture.Shown("gift"), 5f));
 		Engine.Run(1f);
 
-		Assert.False(Shown("droppedGift"));
-		Assert.Equal(gifts + 1, ServerUser.gifts.Count);
+		Assert.False(GameFixture.Shown("droppedGift"));
+		Assert.Equal(gifts + 1, _game.ServerUser.gifts.Count);
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -428,16 +424,16 @@ public class ShopTests
 			UserInfo.Instance.Level = 21;
 			GiftInfo bonus = UserInfo.Instance.GetCurrentLevelBonus();
 			Assert.NotNull(bonus);
-			int gifts = ServerUser.gifts.Count;
+			int gifts = _game.ServerUser.gifts.Count;
 			int claimed = UserInfo.Instance.GetLevelBonusIdx();
 
 			ReloadLobby();
-			Assert.True(Shown("treasurebox"));
+			Assert.True(GameFixture.Shown("treasurebox"));
 			Assert.True(Engine.RunUntil(() => Engine.Click("popups/treasurebox(Clone)/btnConfirm"), 5f));
 			Engine.Run(2f);
 
 			Assert.Equal(1000 + bonus.gifts["coin"].Get(), UserInfo.Instance.Coin);
-			Assert.Equal(gifts + 1, ServerUser.gifts.Count);
+			Assert.Equal(gifts + 1, _game.ServerUser.gifts.Count);
 			Assert.Equal(claimed + 1, UserInfo.Instance.GetLevelBonusIdx());
 			Assert.Empty(Engine.Exceptions);
 		}
@@ -455,7 +451,7 @@ public class ShopTests
 		try
 		{
 			ReloadLobby();
-			int gifts = ServerUser.gifts.Count;
+			int gifts = _game.ServerUser.gifts.Count;
 			Assert.True(Engine.Click("lobby/btnWheel"));
 			Engine.Run(1f);
 			Assert.Null(GameObject.Find("lobby/btnWheel"));
@@ -464,9 +460,9 @@ public class ShopTests
 			Assert.True(Engine.Click("popups/dailyWheel(Clone)/btnCollect"));
 			Engine.Run(2f);
 
-			Assert.False(Shown("dailyWheel"));
+			Assert.False(GameFixture.Shown("dailyWheel"));
 			Assert.False(SaveHelper.Instance.ContainsKey("dbi2"));
-			Assert.Equal(gifts + 1, ServerUser.gifts.Count);
+			Assert.Equal(gifts + 1, _game.ServerUser.gifts.Count);
 			Assert.False(Session.Instance.dailyBonus);
 			lock (Engine.LogLines)
 				Assert.Contains(Engine.LogLines, l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^\[LocalNotification\] #1 in (11:59|12:00)"));
