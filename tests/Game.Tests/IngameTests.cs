@@ -226,6 +226,10 @@ public class IngameTests
 			Swap(a, b);
 		}
 		Assert.Equal(0, leon.Life);
+		// The monster's slime holds the blocks it covers in their cells, as the other covers do.
+		var slimed = Enumerable.Range(1, 110).Select(i => Page.GetBlock((i - 1) / 11 + 1, (i - 1) % 11 + 1)).Where(b => b?.Over is Jellrot).ToList();
+		Assert.NotEmpty(slimed);
+		Assert.All(slimed, b => Assert.False(b.CanMove() || b.CanDrop()));
 		Assert.Empty(Engine.Exceptions);
 	}
 
