@@ -187,7 +187,7 @@ public class LobbyUI : MonoBehaviourEx
 		if (Session.Instance.clearedLevel && PopupManager.Instance.GetPopupCount() == 0 && !save.GetBool(SaveKeys.BlockedRatePopup)
 			&& save.GetInt(SaveKeys.ShowedRateCount, 0) < 3 && Util.NowUnixTimeStamp() - save.GetLong(SaveKeys.ShowedRateTime, 0) >= 7 * 24 * 3600)
 		{
-			save.Put(SaveKeys.ShowedRateCount, save.GetInt(SaveKeys.ShowedRateCount, 0) + 1);
+			save.Put(SaveKeys.ShowedRateCount, save.GetInt(SaveKeys.ShowedRateCount, 0) + 1, false);
 			save.Put(SaveKeys.ShowedRateTime, Util.NowUnixTimeStamp(), true);
 			PopupManager.Instance.LoadPopup<RatePopup>("rate");
 		}

@@ -90,7 +90,7 @@ public class ReqManager
 				IDictionary offer = JsonUtil.Get<IDictionary>(ret, "offer");
 				if (offer != null)
 				{
-					SaveHelper.Instance.Put("ltoffer", JsonUtil.GetString(offer, "id", ""));
+					SaveHelper.Instance.Put("ltoffer", JsonUtil.GetString(offer, "id", ""), false);
 					SaveHelper.Instance.Put("ltoffert", JsonUtil.GetInt64(offer, "endTime", 0), true);
 				}
 
@@ -134,8 +134,8 @@ public class ReqManager
 				// (StartGamePopup offers the update to a player past this build's levels).
 				if (ret.Contains("appVer"))
 				{
-					SaveHelper.Instance.Put(SaveKeys.ServerAppVer, JsonUtil.GetString(ret, "appVer"));
-					SaveHelper.Instance.Put(SaveKeys.ServerMaxLevel, JsonUtil.GetInt(ret, "maxLevel", 0));
+					SaveHelper.Instance.Put(SaveKeys.ServerAppVer, JsonUtil.GetString(ret, "appVer"), false);
+					SaveHelper.Instance.Put(SaveKeys.ServerMaxLevel, JsonUtil.GetInt(ret, "maxLevel", 0), false);
 					SaveHelper.Instance.Put("appVerContent", JsonUtil.GetString(ret, "appVerContent", ""), true);
 				}
 
@@ -212,19 +212,21 @@ public class ReqManager
 		bool hasVIP = save.ContainsKey("vipTime");
 		long vip = save.GetLong("vipTime");
 
-		save.Put(SaveKeys.UserInfo, json);
+		save.Put(SaveKeys.UserInfo, json, false);
 		UserInfo info = new UserInfo(false);
 		info.Load();
 
-		// Load may consume the pending grants and save; those belong to the local profile.
+		// Load may consume the pending grants and save; those belong to the local profile, which
+		// is written back once.
 		if (local == null)
-			save.Remove(SaveKeys.UserInfo);
+			save.Remove(SaveKeys.UserInfo, false);
 		else
-			save.Put(SaveKeys.UserInfo, local);
+			save.Put(SaveKeys.UserInfo, local, false);
 		if (hasULives)
-			save.Put("ulivesTime", ulives);
+			save.Put("ulivesTime", ulives, false);
 		if (hasVIP)
-			save.Put("vipTime", vip);
+			save.Put("vipTime", vip, false);
+		save.Save();
 		return info;
 	}
 
