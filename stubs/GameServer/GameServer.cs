@@ -560,7 +560,7 @@ public class GameServer
 	}
 
 	/// <summary>
-	/// {uid} -> {week, endTime, ranks: [{uid, fbid, uname, rank, score, level}], me, rewards:
+	/// {uid} -> {week, ranks: [{uid, fbid, uname, rank, score, level}], me, rewards:
 	/// [{id, week, rank, gifts}]}. Ranks of this week come from the scores uploaded; for each past
 	/// week the user scored in, the final rank is worked out once and, when the reward table has
 	/// that rank, a reward is stored for the user until collected.
@@ -605,7 +605,6 @@ public class GameServer
 
 		var res = Ok();
 		res["week"] = week;
-		res["endTime"] = (week + 1) * WeekSeconds;
 		res["ranks"] = ranks;
 		res["me"] = me;
 		res["rewards"] = rewards;
