@@ -19,6 +19,8 @@ public static class Program
 			if (w[0] == "quit") break;
 			if (!Run(w)) Console.WriteLine("? " + line);
 		}
+		// Closing the app sends it to the background first, as on a phone.
+		Engine.Pause(true);
 		return 0;
 	}
 
@@ -42,6 +44,11 @@ public static class Program
 			case "click":
 				if (w.Length < 2) return false;
 				if (!Engine.Click(w[1])) Console.WriteLine("no such object: " + w[1]);
+				Engine.Run(0.1f);
+				return true;
+			case "key":
+				if (w.Length < 2 || !Enum.TryParse(w[1], true, out KeyCode key)) return false;
+				Engine.PressKey(key);
 				Engine.Run(0.1f);
 				return true;
 			case "screen":

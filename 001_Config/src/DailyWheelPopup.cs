@@ -347,7 +347,7 @@ public class DailyWheelPopup : BasePopup {
                 {
                     if (!_collected)
                     {
-                        OnClickedCollect(null, Vector2.zero);
+                        OnClickedCollect(TransformUtil.FindComponent<ButtonHelper>(transform, "btnCollect"), Vector2.zero);
                         return;
                     }
                 }

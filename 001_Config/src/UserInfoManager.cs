@@ -45,6 +45,8 @@ public class UserInfoManager : MonoBehaviourEx
 	void OnApplicationPause (bool pause) {
         if(pause){
 			pausedTime = Time.realtimeSinceStartup;
+			// The game's clock at the next start is no earlier than this (Util.NowUnixTimeStamp).
+			SaveHelper.Instance.Put(SaveKeys.ClientTime, Util.NowUnixTimeStamp());
         }else{
             
             // Logs in again only after a pause longer than 3600 s and never for a profile marked

@@ -70,8 +70,9 @@ public static class Util
 
 	#region Time
 
-	// The wall clock at the engine's start; the game's "now" moves on with the engine's clock.
-	private static readonly long _startUnixTimeStamp = UnixTimeStamp(DateTime.UtcNow) - (long)Time.realtimeSinceStartup;
+	// The wall clock at the engine's start, but no earlier than the last save's time, as the engine's
+	// simulated time may have run ahead of the wall clock; the game's "now" moves on with the engine's clock.
+	private static readonly long _startUnixTimeStamp = Math.Max(UnixTimeStamp(DateTime.UtcNow), SaveHelper.Instance.GetLong(SaveKeys.ClientTime)) - (long)Time.realtimeSinceStartup;
 
 	/// <summary>
 	/// Seconds since 1970-01-01 UTC: the time at the engine's start plus its time since startup.

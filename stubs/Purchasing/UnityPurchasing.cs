@@ -2,7 +2,8 @@
 // ConfigurationBuilder, the store listener/controller interfaces and the result enums.
 // The store initialises with the products asked for, but answers unpaid: every purchase fails
 // (OnPurchaseFailed, PaymentDeclined). Only a test can make purchases succeed, by setting
-// StandardPurchasingModule.TestPurchasesSucceed (false by default and after every Engine.Boot).
+// StandardPurchasingModule.TestPurchasesSucceed (false by default and after every Engine.Boot), and
+// make a purchase answer with the product's last receipt again, as a replayed receipt, by TestReplayReceipt.
 // Callbacks arrive on the next frame on the main thread, as Unity IAP delivers them.
 using System;
 using System.Collections.Generic;
@@ -21,9 +22,12 @@ namespace UnityEngine.Purchasing
 		// the CrossPlatformValidator stand-in accepts. Set only by tests; Engine.Boot clears it.
 		public static bool TestPurchasesSucceed;
 
+		// Test switch (not Unity API): when true, a purchase of a product bought before carries its last receipt again.
+		public static bool TestReplayReceipt;
+
 		static StandardPurchasingModule()
 		{
-			Engine.Resetting += () => TestPurchasesSucceed = false;
+			Engine.Resetting += () => TestPurchasesSucceed = TestReplayReceipt = false;
 		}
 
 		StandardPurchasingModule()
@@ -155,7 +159,8 @@ namespace UnityEngine.Purchasing
 
 			_unconfirmed.Add(product);
 			string transactionId = "STANDIN." + DateTime.UtcNow.Ticks + "." + (++_lastTransaction);
-			product.SetReceipt(Security.CrossPlatformValidator.Issue(product.definition.id, transactionId));
+			if (!StandardPurchasingModule.TestReplayReceipt || !product.hasReceipt)
+				product.SetReceipt(Security.CrossPlatformValidator.Issue(product.definition.id, transactionId));
 			Debug.Log("[IAP] test purchase of " + product.definition.id + ": " + transactionId);
 			SdkMainThread.Post(() =>
 			{

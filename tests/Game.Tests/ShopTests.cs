@@ -37,6 +37,7 @@ public class ShopTests
 	static void ClearPurchases()
 	{
 		StandardPurchasingModule.TestPurchasesSucceed = false;
+		StandardPurchasingModule.TestReplayReceipt = false;
 		UserInfo.Instance.PaidUser = 0;
 		UserInfo.Instance.VIPTime = 0;
 		UserInfo.Instance.InfinityLife = 0;
@@ -245,6 +246,17 @@ public class ShopTests
 			Assert.True(UserInfo.Instance.IsPaidUser);
 			Assert.Contains(_game.ServerUser.transactions, t => t.StartsWith(IAPItemID.Coin0 + ":STANDIN."));
 			Assert.False(GameFixture.Shown("coinshop"));
+
+			// The same receipt again (saved as iap_<transaction id> once the server took it) is refused.
+			StandardPurchasingModule.TestReplayReceipt = true;
+			Assert.True(Engine.Click("lobby/btnCoinShop"));
+			Engine.Run(1f);
+			Assert.True(Engine.Click("popups/coinshop(Clone)/item0/btnBuy"));
+			Assert.True(Engine.RunUntil(() => GameFixture.Shown("error"), 5f));
+			Engine.Run(1f);
+			Assert.Contains(MultiLang.Get("error_invalid_receipt"), Engine.Dump("popups/error(Clone)"));
+			Assert.False(GameFixture.Shown("order"));
+			Assert.Equal(1000 + 600, UserInfo.Instance.Coin);
 			Assert.Empty(Engine.Exceptions);
 		}
 		finally

@@ -200,6 +200,19 @@ namespace UnityEngine
 			EventSystems.EventSystem.Pointer(screenPos, buttonDown);
 		}
 
+		// Presses a key for the next frame (Input.GetKeyDown answers it), as the host does for a key or Android's back key.
+		public static void PressKey(KeyCode key)
+		{
+			Input.PressKey(key);
+		}
+
+		// Sends OnApplicationPause to the active behaviours, as the host does when the app goes to the background.
+		public static void Pause(bool pause)
+		{
+			foreach (MonoBehaviour mb in ActiveBehaviours())
+				Messages.Send(mb, "OnApplicationPause", pause);
+		}
+
 		internal static void ReportException(Exception e)
 		{
 			Console.Error.WriteLine(e.ToString());
