@@ -28,6 +28,8 @@ public class GameManager : MonoBehaviourEx
 	int _activePageIdx;
 	int _playOnCount;
 	int _addedMoves;
+	// An out-of-moves offer is open: two swaps' turn checks run together, and only one offers.
+	bool _offeringMoves;
 	// Weekly tour: the page-clear bonuses earned so far (part of Score) and the last page paid.
 	int _pageBonus;
 	int _paidPage = -1;
@@ -421,7 +423,7 @@ public class GameManager : MonoBehaviourEx
 			return;
 		}
 
-		if (Moves == 0)
+		if (Moves == 0 && !_offeringMoves)
 		{
 			OutOfMoves();
 		}
@@ -443,6 +445,7 @@ public class GameManager : MonoBehaviourEx
 
 	void OutOfMoves()
 	{
+		_offeringMoves = true;
 		if (Session.IsWeeklyTourMode())
 		{
 			OutOfMovesWtPopup wt = PopupManager.Instance.LoadPopup<OutOfMovesWtPopup>("outOfMovesWt");
@@ -458,6 +461,7 @@ public class GameManager : MonoBehaviourEx
 
 	void OnClosedOutOfMoves(int bought)
 	{
+		_offeringMoves = false;
 		if (bought == 5) _playOnCount++;
 		if (bought > 0)
 		{

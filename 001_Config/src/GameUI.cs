@@ -1049,6 +1049,8 @@ public class GameUI : MonoBehaviourEx
 				LOGReporter.UseItem(_gameManager.Level, useItem);
 			}
 		}
+		// The page took this tap's press as a selection of the block under it; the tap ends it.
+		_gameManager.ActivePage.Select(null);
 		DeactiveItemUseMode();
 	}
 

@@ -845,9 +845,10 @@ public class Page : MonoBehaviourEx {
         }
         set {
             _endedGame = value;
-            if (_endedGame) {
+            if (_endedGame && IsStarted) {
                 // After the game ends, drops slow to 0.2 time scale on time-attack levels. A
-                // snapshot of block ids is taken to detect when the board stops changing.
+                // snapshot of block ids is taken to detect when the board stops changing. A page
+                // that never started (a later page not reached) has neither.
                 _blockDropper.TimeScale = Session.IsTimeAttackLevel() ? 0.2f : 1f;
                 SetBlockIds();
             }
@@ -1027,7 +1028,7 @@ public class Page : MonoBehaviourEx {
 
         ClearBlockMover();
 
-        _blockDropper.Clear();
+        if (IsStarted) _blockDropper.Clear();
         _blockDropper = null;
         GameManager = null;
     }

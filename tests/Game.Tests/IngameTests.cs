@@ -395,6 +395,13 @@ public class IngameTests
 		Engine.Run(3f);
 		Assert.Equal(0, UserInfo.Instance.GetItemCount("gameitem_rocket_h"));
 		Assert.All(Enumerable.Range(1, 10), c => Assert.DoesNotContain(Page.GetBlock(c, 3), row));
+		// The dim is gone and the next swap plays.
+		Assert.Null(GameObject.Find("GameRootObject/ui/dimmed"));
+		int moves = Session.Instance.moves;
+		var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+		Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+		Engine.Run(3f);
+		Assert.Equal(moves - 1, Session.Instance.moves);
 		Assert.Empty(Engine.Exceptions);
 	}
 

@@ -178,10 +178,20 @@ public class OutOfMovesTests
 		_game.ToLobby();
 		LevelPlayTests.StartLevel();
 		var m = GameObject.Find("GameRootObject/gameLayer").GetComponent<GameManager>();
-		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 0, 20);
+		LevelPlayTests.PlayMatches(NormalBlock.ColorType.None, () => Session.Instance.moves == 2, 20);
+		// The last two swaps come quickly, before the board settles: their turn checks run together
+		// and bring one offer.
+		for (int i = 0; i < 2; i++)
+		{
+			var (a, b) = LevelPlayTests.FindSwap(true, NormalBlock.ColorType.None);
+			Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
+			Engine.Run(0.5f);
+		}
+		Assert.Equal(0, Session.Instance.moves);
 		Assert.False(m.GoalCompleted);
 		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/outOfMoves(Clone)") != null, 10f));
 		Engine.Run(1f);
+		Assert.Equal(1, PopupManager.Instance.GetPopupCount());
 
 		int coins = UserInfo.Instance.Coin;
 		int price = IAPConfig.Instance.GetPrice("playon");
