@@ -196,7 +196,8 @@ public class ExternalImage : MonoBehaviourEx
 	{
 		base.Started();
 
-		SetURL(URL);
+		// At once: through SetURL it would run after a URL given before the start and clear it.
+		_SetURL(URL);
 	}
 
 	private UnityAction<bool> _downloadCallback;

@@ -19,6 +19,17 @@ public class LobbyUI : MonoBehaviourEx
 		base.Started();
 
 		_inbox = transform.Find("btnInbox");
+		// From the third episode on, the background is the newest one kept in the image cache at or
+		// below the player's episode (Common.Init keeps that one); bg_lobby before.
+		for (int i = ClientInfo.ToEpisode(UserInfo.Instance.Level); i >= 3; --i)
+		{
+			string url = ClientInfo.ExternalEpisodeBGPath(i);
+			if (ExternalImage.IsExists(url))
+			{
+				transform.Find("bg").GetComponent<ExternalImage>().URL = url;
+				break;
+			}
+		}
 
 		Bind("btnPlay", delegate
 		{
@@ -42,7 +53,7 @@ public class LobbyUI : MonoBehaviourEx
 			StartGamePopup.Load(1, false);
 		});
 		Bind("btnInvite", delegate { PopupManager.Instance.LoadPopup<InvitePopup>("invite"); });
-		Bind("btnAlbum", delegate { PopupManager.Instance.LoadPopup<AlbumPopup>("album").Init(ClientInfo.ToEpisode(UserInfo.Instance.Level)); });
+		Bind("btnAlbum", delegate { PopupManager.Instance.LoadPopup<AlbumPopup>("album").Init(Mathf.Min(ClientInfo.ToEpisode(UserInfo.Instance.Level), ClientInfo.MaxEpisode)); });
 		// The event's quest is there only while the event (from the server's login answer) runs.
 		Bind("btnChristmas", delegate { PopupManager.Instance.LoadPopup<ChristmasQuestPopup>("christmas"); });
 		transform.Find("btnChristmas").gameObject.SetActive(ReqManager.EventEndTime > Util.NowUnixTimeStamp());

@@ -130,6 +130,10 @@ public class SocialTests
 		_game.ToLobby();
 		UserInfo.Instance.SetLife(UserInfo.MaxLife);
 		WeeklyTourManager.MyRank.score = 0;
+		// A rival scored more this week, so the player's row comes second.
+		var rival = new GameServer.User { uid = _game.Server.Data.nextUid++ };
+		rival.wtScores[DateTimeOffset.UtcNow.ToUnixTimeSeconds() / (7 * 24 * 3600)] = 1000000;
+		_game.Server.Data.users.Add(rival);
 		Click("lobby/btnWeeklyTour");
 		Assert.NotNull(GameObject.Find("popups/wtLeaderboard(Clone)"));
 		Click("popups/wtLeaderboard(Clone)/btnConfirm");
@@ -167,7 +171,11 @@ public class SocialTests
 		// The leaderboard opened now shows the run's score, as the server ranks it.
 		Assert.True(Engine.RunUntil(() => WeeklyTourManager.Ranks.Any(r => r.uid == Me.uid && r.score == m.Score), 5f));
 		Click("lobby/btnWeeklyTour");
-		Assert.Contains("\"" + m.Score + "\"", Engine.Dump("popups/wtLeaderboard(Clone)"));
+		string board = Engine.Dump("popups/wtLeaderboard(Clone)");
+		Assert.Contains("\"" + m.Score + "\"", board);
+		// The list is shorter than its viewport (y 340 to 980): it starts at the top, the player's row second.
+		Assert.Contains("me [bg_me] @(360,860)", board);
+		_game.Server.Data.users.Remove(rival);
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -275,6 +283,12 @@ public class SocialTests
 		Click("popups/unlockEpisode(Clone)/Canvas/btnContinue");
 		Assert.Null(GameObject.Find("popups/unlockEpisode(Clone)"));
 		Assert.False(Session.Instance.standbyPopup.UnlockEpisode);
+		// Opened past the last level (in this new lobby), the album shows the last card.
+		UserInfo.Instance.Level = ClientInfo.MaxLevel + 1;
+		Click("lobby/btnAlbum");
+		UserInfo.Instance.Level = level;
+		Assert.Contains(Card("11-15") + "360,", Engine.Dump("popups/album(Clone)"));
+		Click("popups/album(Clone)/btnBack");
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -342,6 +356,11 @@ public class SocialTests
 		Common.Instance.PreloadNextEpisodeBG();
 		UserInfo.Instance.Level = level;
 		Assert.True(Engine.RunUntil(() => ExternalImage.IsExists(url), 10f));
+		// Back in the lobby at that level, it is the lobby's background.
+		UserInfo.Instance.Level = 15;
+		Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => Engine.Dump("lobby/bg").Contains("bg [] <" + url + ">"), 20f));
+		UserInfo.Instance.Level = level;
 
 		// The server's .7z held a Cats file; its picture is kept in persistent/img as a Cats file.
 		var index = (IDictionary<string, object>)Json.Deserialize(File.ReadAllText(Path.Combine(Application.persistentDataPath, "image.json")));

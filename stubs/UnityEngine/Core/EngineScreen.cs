@@ -171,6 +171,9 @@ namespace UnityEngine
 					var sprite = Member(c, "sprite") as Object;
 					sb.Append(" [").Append(Object.IsNull(sprite) ? "none" : sprite.name).Append(']');
 				}
+				// A picture the game shows from an address (ExternalImage) has no sprite name: the address follows.
+				if (c.GetType().GetProperty("URL", typeof(string))?.GetValue(c) is string url && url.Length > 0)
+					sb.Append(" <").Append(url).Append('>');
 			}
 			Vector2 p = ScreenPosition(t);
 			sb.Append(" @(").Append(Math.Round(p.x).ToString(CultureInfo.InvariantCulture)).Append(',')

@@ -1,4 +1,5 @@
-// Stand-in for UnityEngine.UI.ScrollRect: normalised positions move the content within the viewport; no dragging or inertia.
+// Stand-in for UnityEngine.UI.ScrollRect: normalised positions move the content within the viewport, content
+// outside it is put back; no dragging or inertia.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -91,8 +92,30 @@ namespace UnityEngine.UI
 		{
 			if (!GetBounds(axis, out float contentMin, out float contentSize, out float viewMin, out float viewSize)) return;
 			float hidden = contentSize - viewSize;
-			float newContentMin = viewMin - value * hidden;
-			float delta = newContentMin - contentMin;
+			MoveContent(viewMin - value * hidden - contentMin, axis);
+		}
+
+		// Unity's ScrollRect brings content left outside the viewport back into it (Elastic or Clamped); here at
+		// once, at the end of the frame. Content smaller than the view counts as view-sized, placed by its pivot.
+		void LateUpdate()
+		{
+			for (int axis = 0; axis < (m_Vertical ? 2 : 1); axis++)
+			{
+				if (!GetBounds(axis, out float contentMin, out float contentSize, out float viewMin, out float viewSize)) return;
+				if (contentSize < viewSize)
+				{
+					contentMin -= (viewSize - contentSize) * m_Content.pivot[axis];
+					contentSize = viewSize;
+				}
+				if (contentMin > viewMin)
+					MoveContent(viewMin - contentMin, axis);
+				else if (contentMin + contentSize < viewMin + viewSize)
+					MoveContent(viewMin + viewSize - contentMin - contentSize, axis);
+			}
+		}
+
+		void MoveContent(float delta, int axis)
+		{
 			if (Mathf.Abs(delta) <= 0.001f) return;
 			// The offset is in view space; move the content by it in its parent's space.
 			RectTransform view = ViewRect;
