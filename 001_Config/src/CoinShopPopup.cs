@@ -310,7 +310,7 @@ public class CoinShopPopup : BasePopup
         IAPHelper.Instance.Buy(Where, btn.UserObject.ToString(), delegate (IAPHelperResult result) {
 			WaitingUI.Instance.Hide();
 			_buying = false;
-            if(result.error == 0) // 0 = success (IAPHelperResult)
+            if(result.error == 0)
             {
                 Bought = true;
                 if(IsDead == false)

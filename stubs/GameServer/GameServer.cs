@@ -36,7 +36,6 @@ public class GameServer
 	public class Reward
 	{
 		public long id;
-		public long week;
 		public int rank;
 		public Dictionary<string, int> gifts = new Dictionary<string, int>();
 	}
@@ -65,7 +64,6 @@ public class GameServer
 		public string offer;
 		public long offerEnd;
 		public string data;
-		public long uploadTime;
 		public Dictionary<long, int> wtScores = new Dictionary<long, int>();
 		public List<long> rewardedWeeks = new List<long>();
 		public List<Reward> rewards = new List<Reward>();
@@ -349,7 +347,6 @@ public class GameServer
 		}
 		user.version = Math.Max(version, user.version) + 1;
 		user.data = Str(req, "data");
-		user.uploadTime = Clock();
 		if (req.ContainsKey("level"))
 			user.level = JsonInt(req, "level");
 		if (req.ContainsKey("coin"))
@@ -381,13 +378,12 @@ public class GameServer
 		return res;
 	}
 
-	/// <summary>{uid, messages: [{from, type, writedate}]} -> {removed}: the received ones are removed.</summary>
+	/// <summary>{uid, messages: [{from, type, writedate}]} -> {}: the received ones are removed.</summary>
 	JsonObject ReceiveMessages(JsonObject req)
 	{
 		User user = FindUser(req);
 		if (user == null)
 			return Error(ErrUnknownUser, "unknown uid");
-		int removed = 0;
 		foreach (var node in Arr(req, "messages"))
 		{
 			var o = node as JsonObject;
@@ -396,15 +392,13 @@ public class GameServer
 			string from = Str(o, "from");
 			int type = JsonInt(o, "type");
 			long writedate = JsonLong(o, "writedate");
-			removed += user.messages.RemoveAll(m => m.from == from && m.type == type && m.writedate == writedate);
+			user.messages.RemoveAll(m => m.from == from && m.type == type && m.writedate == writedate);
 		}
-		var res = Ok();
-		res["removed"] = removed;
-		return res;
+		return Ok();
 	}
 
 	/// <summary>
-	/// {uid, fbid, to: [fbid...], type} -> {sent}. Each recipient known by its Facebook id gets the
+	/// {uid, fbid, to: [fbid...], type} -> {}. Each recipient known by its Facebook id gets the
 	/// receiving side of the type (AskLife 0 -> 3, SendLife 1 -> 2, AskCoin 4 -> 7, SendCoin 5 -> 6).
 	/// </summary>
 	JsonObject SendMessage(JsonObject req)
@@ -427,7 +421,6 @@ public class GameServer
 			case 5: receivedType = 6; break;
 			default: return Error(ErrBadRequest, "type " + type + " cannot be sent");
 		}
-		int sent = 0;
 		long now = Clock();
 		foreach (var node in Arr(req, "to"))
 		{
@@ -436,11 +429,8 @@ public class GameServer
 			if (target == null)
 				continue;
 			target.messages.Add(new Message { from = from, type = receivedType, writedate = now });
-			sent++;
 		}
-		var res = Ok();
-		res["sent"] = sent;
-		return res;
+		return Ok();
 	}
 
 	/// <summary>
@@ -460,14 +450,10 @@ public class GameServer
 		if (coin < price)
 			return Error(ErrNotEnoughCoins, "not enough coins");
 		user.coin = coin - price;
-		var res = Ok();
-		res["itemId"] = itemId;
-		res["count"] = JsonInt(req, "count");
-		res["coin"] = user.coin;
-		return res;
+		return Ok();
 	}
 
-	/// <summary>{uid, productId, transactionId} -> {productId, transactionId}; the transaction is recorded (a bought offer ends).</summary>
+	/// <summary>{uid, productId, transactionId} -> {}; the transaction is recorded (a bought offer ends).</summary>
 	JsonObject BuyIAPItem(JsonObject req)
 	{
 		User user = FindUser(req);
@@ -480,13 +466,10 @@ public class GameServer
 		user.transactions.Add(productId + ":" + transactionId);
 		if (productId == user.offer)
 			user.offer = null;
-		var res = Ok();
-		res["productId"] = productId;
-		res["transactionId"] = transactionId;
-		return res;
+		return Ok();
 	}
 
-	/// <summary>{uid, code?, gifts: {itemId: count}} (or {uid, itemId, count}) -> {gifts}; recorded for the user, a waiting gift of that code is removed.</summary>
+	/// <summary>{uid, code?, gifts: {itemId: count}} (or {uid, itemId, count}) -> {}; recorded for the user, a waiting gift of that code is removed.</summary>
 	JsonObject CollectGift(JsonObject req)
 	{
 		User user = FindUser(req);
@@ -509,12 +492,10 @@ public class GameServer
 		int waiting = user.giftBox.FindIndex(w => w.code != null && w.code == Str(req, "code"));
 		if (waiting >= 0)
 			user.giftBox.RemoveAt(waiting);
-		var res = Ok();
-		res["gifts"] = gifts;
-		return res;
+		return Ok();
 	}
 
-	/// <summary>{uid, level, mode} -> {level, mode, count}: count = starts of that level so far.</summary>
+	/// <summary>{uid, level, mode} -> {}: the user's starts of that level are counted.</summary>
 	JsonObject StartLevel(JsonObject req)
 	{
 		User user = FindUser(req);
@@ -524,26 +505,20 @@ public class GameServer
 		int count;
 		user.levelStarts.TryGetValue(level, out count);
 		user.levelStarts[level] = ++count;
-		var res = Ok();
-		res["level"] = level;
-		res["mode"] = JsonInt(req, "mode");
-		res["count"] = count;
-		return res;
+		return Ok();
 	}
 
-	/// <summary>clog {uid, tag, before, delta} and reportLog {uid, logs: [...]} -> {count}: appended to the user's log.</summary>
+	/// <summary>clog {uid, tag, before, delta} and reportLog {uid, logs: [...]} -> {}: appended to the user's log.</summary>
 	JsonObject AddLog(JsonObject req, string kind)
 	{
 		User user = FindUser(req);
 		if (user == null)
 			return Error(ErrUnknownUser, "unknown uid");
-		int count = 0;
 		if (kind == "log")
 		{
 			foreach (var node in Arr(req, "logs"))
 			{
 				user.logs.Add(node?.ToJsonString() ?? "null");
-				count++;
 			}
 		}
 		else
@@ -552,16 +527,13 @@ public class GameServer
 			entry["t"] = "clog";
 			entry["time"] = Clock();
 			user.logs.Add(entry.ToJsonString());
-			count = 1;
 		}
-		var res = Ok();
-		res["count"] = count;
-		return res;
+		return Ok();
 	}
 
 	/// <summary>
-	/// {uid} -> {week, ranks: [{uid, fbid, uname, rank, score, level}], me, rewards:
-	/// [{id, week, rank, gifts}]}. Ranks of this week come from the scores uploaded; for each past
+	/// {uid} -> {ranks: [{uid, fbid, uname, rank, score, level}], me, rewards:
+	/// [{id, rank, gifts}]}. Ranks of this week come from the scores uploaded; for each past
 	/// week the user scored in, the final rank is worked out once and, when the reward table has
 	/// that rank, a reward is stored for the user until collected.
 	/// </summary>
@@ -578,7 +550,7 @@ public class GameServer
 			int rank = Ranking(past).FindIndex(u => u.uid == user.uid) + 1;
 			Dictionary<string, int> gifts;
 			if (rank > 0 && _state.wtRewards.TryGetValue(rank.ToString(), out gifts) && gifts.Count > 0)
-				user.rewards.Add(new Reward { id = _state.nextRewardId++, week = past, rank = rank, gifts = new Dictionary<string, int>(gifts) });
+				user.rewards.Add(new Reward { id = _state.nextRewardId++, rank = rank, gifts = new Dictionary<string, int>(gifts) });
 		}
 
 		var ranks = new JsonArray();
@@ -600,18 +572,17 @@ public class GameServer
 			var gifts = new JsonObject();
 			foreach (var kv in r.gifts)
 				gifts[kv.Key] = kv.Value;
-			rewards.Add(new JsonObject { ["id"] = r.id, ["week"] = r.week, ["rank"] = r.rank, ["gifts"] = gifts });
+			rewards.Add(new JsonObject { ["id"] = r.id, ["rank"] = r.rank, ["gifts"] = gifts });
 		}
 
 		var res = Ok();
-		res["week"] = week;
 		res["ranks"] = ranks;
 		res["me"] = me;
 		res["rewards"] = rewards;
 		return res;
 	}
 
-	/// <summary>{uid, id} -> {id}: the stored reward is removed once collected.</summary>
+	/// <summary>{uid, id} -> {}: the stored reward is removed once collected.</summary>
 	JsonObject WtCollectReward(JsonObject req)
 	{
 		User user = FindUser(req);
@@ -620,9 +591,7 @@ public class GameServer
 		long id = JsonLong(req, "id");
 		if (user.rewards.RemoveAll(r => r.id == id) == 0)
 			return Error(ErrUnknownReward, "no such reward");
-		var res = Ok();
-		res["id"] = id;
-		return res;
+		return Ok();
 	}
 
 	// ------------------------------------------------------------------ helpers
@@ -654,7 +623,7 @@ public class GameServer
 
 	static JsonObject Game(User user)
 	{
-		return new JsonObject { ["version"] = user.version, ["data"] = user.data, ["level"] = user.level, ["coin"] = user.coin };
+		return new JsonObject { ["version"] = user.version, ["data"] = user.data };
 	}
 
 	User FindUser(JsonObject req)

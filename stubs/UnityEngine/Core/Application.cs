@@ -14,7 +14,6 @@ namespace UnityEngine
 			lowMemory = null;
 			targetFrameRate = -1;
 			isQuitting = false;
-			runInBackground = false;
 		}
 
 		internal static bool isQuitting;
@@ -26,7 +25,6 @@ namespace UnityEngine
 		public static SystemLanguage systemLanguage => SystemLanguage.English;
 		public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
 		public static int targetFrameRate { get; set; } = -1;
-		public static bool runInBackground { get; set; }
 
 		public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
 

@@ -6,7 +6,6 @@ namespace UnityEngine
 		internal static void Reset()
 		{
 			sleepTimeout = SleepTimeout.SystemSetting;
-			fullScreen = true;
 		}
 
 		public static int width => 720;
@@ -14,7 +13,6 @@ namespace UnityEngine
 		public static float dpi => 320f;
 		public static Rect safeArea => new Rect(0f, 0f, width, height);
 		public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-		public static bool fullScreen { get; set; } = true;
 
 	}
 

@@ -16,8 +16,6 @@ namespace UnityEngine
 			_levelLoadTime = 0;
 			_frameCount = 0;
 			_timeScale = 1f;
-			fixedDeltaTime = 0.02f;
-			maximumDeltaTime = 0.3333333f;
 		}
 
 		// Called at the end of each frame.
@@ -35,8 +33,6 @@ namespace UnityEngine
 		public static float realtimeSinceStartup => (float)_unscaledTime;
 		public static float timeSinceLevelLoad => (float)(_time - _levelLoadTime);
 		public static int frameCount => _frameCount;
-		public static float fixedDeltaTime { get; set; } = 0.02f;
-		public static float maximumDeltaTime { get; set; } = 0.3333333f;
 
 		public static float timeScale
 		{
