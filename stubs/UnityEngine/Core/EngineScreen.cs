@@ -22,14 +22,8 @@ namespace UnityEngine
 			Vector2 pos = ScreenPosition(t);
 			var data = new PointerEventData(EventSystem.current)
 			{
-				pointerId = -1,
 				position = pos,
-				pressPosition = pos,
-				clickCount = 1,
-				clickTime = Time.unscaledTime,
-				eligibleForClick = true,
-				pointerEnter = go,
-				rawPointerPress = go
+				pointerEnter = go
 			};
 			data.hovered.Add(go);
 			Input.SetMouse(pos, Input.GetMouseButton(0));

@@ -67,12 +67,7 @@ namespace UnityEngine.EventSystems
 				GameObject hit = Raycast(pos);
 				_press = new PointerEventData(current)
 				{
-					position = pos,
-					pressPosition = pos,
-					clickCount = 1,
-					clickTime = Time.unscaledTime,
-					eligibleForClick = true,
-					rawPointerPress = hit
+					position = pos
 				};
 				Hover(hit);
 				if (hit == null)
@@ -86,10 +81,7 @@ namespace UnityEngine.EventSystems
 				_press.position = pos;
 				Hover(Raycast(pos));
 				if (_press.pointerDrag != null && _press.pointerDrag.activeInHierarchy)
-				{
-					_press.dragging = true;
 					Engine.Send<IDragHandler>(_press.pointerDrag, h => h.OnDrag(_press));
-				}
 			}
 			else if (!down && _press != null)
 			{
@@ -132,25 +124,14 @@ namespace UnityEngine.EventSystems
 	}
 
 	public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
-		IPointerClickHandler, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler,
-		IScrollHandler, IUpdateSelectedHandler, ISelectHandler, IDeselectHandler, IMoveHandler, ISubmitHandler, ICancelHandler
+		IPointerClickHandler, IDragHandler, ICancelHandler
 	{
 		public virtual void OnPointerEnter(PointerEventData eventData) { }
 		public virtual void OnPointerExit(PointerEventData eventData) { }
 		public virtual void OnDrag(PointerEventData eventData) { }
-		public virtual void OnDrop(PointerEventData eventData) { }
 		public virtual void OnPointerDown(PointerEventData eventData) { }
 		public virtual void OnPointerUp(PointerEventData eventData) { }
 		public virtual void OnPointerClick(PointerEventData eventData) { }
-		public virtual void OnSelect(BaseEventData eventData) { }
-		public virtual void OnDeselect(BaseEventData eventData) { }
-		public virtual void OnScroll(PointerEventData eventData) { }
-		public virtual void OnMove(AxisEventData eventData) { }
-		public virtual void OnUpdateSelected(BaseEventData eventData) { }
-		public virtual void OnInitializePotentialDrag(PointerEventData eventData) { }
-		public virtual void OnBeginDrag(PointerEventData eventData) { }
-		public virtual void OnEndDrag(PointerEventData eventData) { }
-		public virtual void OnSubmit(BaseEventData eventData) { }
 		public virtual void OnCancel(BaseEventData eventData) { }
 	}
 }
