@@ -49,6 +49,17 @@ public sealed class GameFixture : IDisposable
 		UnityEngine.Random.InitState(12345);
 	}
 
+	/// <summary>
+	/// Enters the lobby again, as after a game, so it shows the popups its data asks for.
+	/// </summary>
+	public static void ReloadLobby()
+	{
+		GameObject old = GameObject.Find("lobby");
+		Common.Instance.MoveScene(Common.LobbyScene);
+		Assert.True(Engine.RunUntil(() => old == null && LobbyUI.Inbox != null, 20f));
+		Engine.Run(1f);
+	}
+
 	/// <summary>The server's record of the signed-in user.</summary>
 	public GameServer.User ServerUser => Server.Data.users.Find(u => u.uid == ReqManager.Instance.UID);
 

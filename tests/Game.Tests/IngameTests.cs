@@ -190,7 +190,7 @@ public class IngameTests
 		PlayTowards("door", b => b is Door, 15);
 		PlayTowards("carrot_can", b => b is Fan, 15);
 		PlayTowards("handle", b => b is HandleObstacle, 15);
-		// Played on to its ending, bulbs included (a fan once hit no longer holds it back), level 5 opens.
+		// Played on to its ending, bulbs included, level 5 opens.
 		Func<Block, bool> goals = b => Page.Goal.Get("door") > 0 && b is Door || Page.Goal.Get("bulb") > 0 && (b is BulbBox || b is Bulb)
 			|| Page.Goal.Get("handle") > 0 && b is HandleObstacle;
 		var refused = new HashSet<(Block, Block)>();
@@ -239,9 +239,14 @@ public class IngameTests
 		_game.ToLobby();
 		Open(9);
 		int moves = Session.Instance.moves;
+		var board = Enumerable.Range(0, 110).Select(k => Page.GetBlock(k / 11 + 1, k % 11 + 1));
+		var movesBlocks = board.OfType<MovesBlock>().Select(m => (m, m.Moves)).ToList();
 		var (a, b) = SwapNear(x => x is MovesBlock);
 		Swap(a, b, 5f);
-		Assert.True(Session.Instance.moves > moves - 1, "no moves from the moves block");
+		// The swap's move is spent and each moves block cleared gives its moves.
+		int given = movesBlocks.Where(m => !board.Contains(m.m)).Sum(m => m.Moves);
+		Assert.True(given > 0);
+		Assert.Equal(moves - 1 + given, Session.Instance.moves);
 		PlayTowards("stardust", x => x is Paint);
 		PlayTowards("carrot_seed", x => x is WoodBox);
 		PlayTowards("gemstone", x => x is Gemstone, 20);
@@ -275,7 +280,7 @@ public class IngameTests
 		Assert.Equal(0, UserInfo.Instance.GetItemCount("startitem_rocket"));
 		Assert.Equal(0, UserInfo.Instance.GetItemCount("startitem_bomb"));
 		// The level start and the boosters used reach the server's log.
-		var logs = System.Linq.Enumerable.First(_game.Server.Data.users, u => u.uid == ReqManager.Instance.UID).logs;
+		var logs = _game.ServerUser.logs;
 		Assert.Contains(logs, l => l.Contains("\"t\":\"sl\"") && l.Contains("\"lv\":6"));
 		Assert.Contains(logs, l => l.Contains("s_rocket"));
 
@@ -294,6 +299,8 @@ public class IngameTests
 		SaveHelper.Instance.Put("unlock_boosters", true, true);
 		Open(6);
 		string[] kinds = { "rocket_h", "bomb", "star", "raygun" };
+		// Test setup: a goal of specials that every pair can count on.
+		Page.Goal.Data["item"] = 1000;
 		for (int i = 0; i < kinds.Length; i++)
 			for (int j = i; j < kinds.Length; j++)
 			{
@@ -309,9 +316,11 @@ public class IngameTests
 				Assert.True(Engine.RunUntil(() => placed, 10f));
 				Engine.Run(1f);
 				Assert.IsAssignableFrom<SpecialBlock>(Page.GetBlock(a));
-				int moves = Session.Instance.moves;
+				int moves = Session.Instance.moves, items = Page.Goal.Get("item");
 				Swap(Page.GetBlock(a), Page.GetBlock(b), 5f);
-				Assert.True(moves - 1 == Session.Instance.moves, kinds[i] + "+" + kinds[j] + " did not combine");
+				Assert.Equal(moves - 1, Session.Instance.moves);
+				// Combined, both specials are used up (and what the pair sets off counts too).
+				Assert.True(Page.Goal.Get("item") <= items - 2, kinds[i] + "+" + kinds[j] + " did not combine");
 			}
 		Assert.Empty(Engine.Exceptions);
 	}

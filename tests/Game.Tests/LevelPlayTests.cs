@@ -107,12 +107,12 @@ public class LevelPlayTests
 
 		(a, b) = FindSwap(true, goalColor);
 		Assert.NotNull(a);
-		bool goalMatch = a.Color == goalColor || b.Color == goalColor;
+		Assert.True(a.Color == goalColor || b.Color == goalColor, "no swap matching the goal's colour");
 		Program.Drag(Screen(a), Screen(b));
 		Engine.Run(3f);
 		Assert.Equal(moves - 1, Session.Instance.moves);
 		Assert.Contains("\"" + (moves - 1) + "\"", Engine.Dump("GameRootObject/ui/topui/move"));
-		if (goalMatch) Assert.True(Page.Goal.Get(goalId) <= goal - 3);
+		Assert.True(Page.Goal.Get(goalId) <= goal - 3);
 		Assert.Empty(Engine.Exceptions);
 	}
 }
@@ -138,7 +138,7 @@ public class LevelWinTests
 		Engine.Run(2f);
 		Assert.Equal(2, UserInfo.Instance.Level);
 		Assert.True(UserInfo.Instance.Coin > coins);
-		Assert.Contains(System.Linq.Enumerable.First(_game.Server.Data.users, u => u.uid == ReqManager.Instance.UID).logs,
+		Assert.Contains(_game.ServerUser.logs,
 			l => l.Contains("\"t\":\"el\"") && l.Contains("\"lv\":1"));
 		Assert.Empty(Engine.Exceptions);
 
@@ -227,7 +227,7 @@ public class OutOfMovesTests
 		Assert.True(Engine.RunUntil(() => Common.Instance.CurrentName == "lobby", 20f));
 		Assert.Equal(lives - 1, UserInfo.Instance.Life);
 		// The loss, the quit and the moves bought reach the server's log.
-		var logs = System.Linq.Enumerable.First(_game.Server.Data.users, u => u.uid == ReqManager.Instance.UID).logs;
+		var logs = _game.ServerUser.logs;
 		Assert.Contains(logs, l => l.Contains("\"t\":\"fl\"") && l.Contains("\"lv\":2"));
 		Assert.Contains(logs, l => l.Contains("\"t\":\"ql\"") && l.Contains("\"lv\":2"));
 		Assert.Contains(logs, l => l.Contains("moves5"));

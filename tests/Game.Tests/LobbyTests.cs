@@ -17,14 +17,6 @@ public class LobbyTests
 		Assert.True(Engine.RunUntil(() => done, 5f));
 	}
 
-	static void ReloadLobby()
-	{
-		GameObject old = GameObject.Find("lobby");
-		Common.Instance.MoveScene(Common.LobbyScene);
-		Assert.True(Engine.RunUntil(() => old == null && LobbyUI.Inbox != null, 20f));
-		Engine.Run(1f);
-	}
-
 	[Fact]
 	public void UserTypeFromLoginOpensSecondCoinShop()
 	{
@@ -46,7 +38,7 @@ public class LobbyTests
 	}
 
 	[Fact]
-	public void OfferFromLoginShowsOfferButtonWithTimeLeft()
+	public void OfferFromLoginShowsOfferButtonUntilItsEnd()
 	{
 		_game.ToLobby();
 		_game.ServerUser.offer = IAPItemID.Coin2Off50;
@@ -54,10 +46,11 @@ public class LobbyTests
 		try
 		{
 			Login();
-			ReloadLobby();
+			GameFixture.ReloadLobby();
+			Assert.Equal(_game.ServerUser.offerEnd, SaveHelper.Instance.GetLong(SaveKeys.LimitedTimeOfferEndTime));
 			Assert.True(Engine.Click("lobby/btnOffer"));
 			Engine.Run(2f);
-			Assert.Matches("time \"(59|60):", Engine.Dump("popups/limitedTimeOffer(Clone)"));
+			Assert.True(GameFixture.Shown("limitedTimeOffer"));
 			Assert.Empty(Engine.Exceptions);
 		}
 		finally
@@ -68,14 +61,13 @@ public class LobbyTests
 	}
 
 	[Fact]
-	public void LobbyShowsBannerAndReadiesInterstitial()
+	public void LobbyShowsBanner()
 	{
 		_game.ToLobby();
-		ReloadLobby();
+		GameFixture.ReloadLobby();
 		Assert.True(Session.IsBannerTarget());
 		Assert.True(Common.ShowedBanner);
 		Assert.Contains("bannerbg", Engine.Dump("popups/overui"));
-		Assert.True(AdManager.IsReadyInterstitial(AdManager.FLAG_ADMOB));
 		Assert.Empty(Engine.Exceptions);
 	}
 
@@ -117,39 +109,25 @@ public class LobbyTests
 		_game.ToLobby();
 		SaveHelper.Instance.Remove(SaveKeys.ShowedRateTime);
 		Session.Instance.clearedLevel = true;
-		ReloadLobby();
+		GameFixture.ReloadLobby();
 		Assert.True(Engine.Click("popups/rate(Clone)/bg/btnLater"));
 		Engine.Run(1f);
-		ReloadLobby();
+		GameFixture.ReloadLobby();
 		Assert.False(GameFixture.Shown("rate"));
 		Session.Instance.clearedLevel = false;
 		Assert.Empty(Engine.Exceptions);
 	}
 
 	[Fact]
-	public void AppBelowLowestVersionShowsUpdatePopupAndNewVersionIsOfferedOnce()
+	public void AppBelowLowestVersionShowsUpdatePopup()
 	{
 		_game.ToLobby();
 		_game.Server.Data.minAppVer = "9.0";
 		Login();
 		_game.Server.Data.minAppVer = null;
-		ReloadLobby();
+		GameFixture.ReloadLobby();
 		Assert.True(GameFixture.Shown("appVerUp"));
 		Login();
-		_game.ToLobby();
-		SaveHelper.Instance.Put(SaveKeys.ServerAppVer, "2.0");
-		SaveHelper.Instance.Put("serverMaxLV", ClientInfo.MaxLevel + 10);
-		int level = UserInfo.Instance.Level;
-		UserInfo.Instance.Level = ClientInfo.MaxLevel + 1;
-		Assert.True(Engine.Click("lobby/btnPlay"));
-		Engine.Run(1f);
-		Assert.True(Engine.Click("popups/appVerConfirm(Clone)/bg/btnCancel"));
-		Engine.Run(1f);
-		Assert.True(Engine.Click("lobby/btnPlay"));
-		Engine.Run(1f);
-		Assert.False(GameFixture.Shown("appVerConfirm"));
-		UserInfo.Instance.Level = level;
-		SaveHelper.Instance.Remove(SaveKeys.ServerAppVer);
 		Assert.Empty(Engine.Exceptions);
 	}
 

@@ -13,17 +13,6 @@ public class ShopTests
 	public ShopTests(GameFixture game) { _game = game; }
 
 	/// <summary>
-	/// Enters the lobby again, as after a game, so it shows the popups its data asks for.
-	/// </summary>
-	static void ReloadLobby()
-	{
-		GameObject old = GameObject.Find("lobby");
-		Common.Instance.MoveScene(Common.LobbyScene);
-		Assert.True(Engine.RunUntil(() => old == null && LobbyUI.Inbox != null, 20f));
-		Engine.Run(1f);
-	}
-
-	/// <summary>
 	/// The order popup a paid store purchase brings, confirmed; the server then records it.
 	/// </summary>
 	static void ConfirmOrder()
@@ -330,7 +319,7 @@ public class ShopTests
 		SaveHelper.Instance.Put("ltoffert", Util.NowUnixTimeStamp() + 3600L, true);
 		try
 		{
-			ReloadLobby();
+			GameFixture.ReloadLobby();
 			Assert.True(Engine.Click("lobby/btnOffer"));
 			Engine.Run(4f);
 			// The offer shows the time left until its end: just under an hour.
@@ -380,7 +369,7 @@ public class ShopTests
 			Assert.True(GameFixture.Shown("vipBenefits"));
 
 			UserInfo.Instance.LastVIPGiftTime = 0;
-			ReloadLobby();
+			GameFixture.ReloadLobby();
 			Assert.True(Engine.Click("popups/vipGift(Clone)/btnConfirm"));
 			Engine.Run(2f);
 			Assert.Equal(1000 + 2000, UserInfo.Instance.Coin);
@@ -439,7 +428,7 @@ public class ShopTests
 			int gifts = _game.ServerUser.gifts.Count;
 			int claimed = UserInfo.Instance.GetLevelBonusIdx();
 
-			ReloadLobby();
+			GameFixture.ReloadLobby();
 			Assert.True(GameFixture.Shown("treasurebox"));
 			Assert.True(Engine.RunUntil(() => Engine.Click("popups/treasurebox(Clone)/btnConfirm"), 5f));
 			Engine.Run(2f);
@@ -462,7 +451,7 @@ public class ShopTests
 		SaveHelper.Instance.Remove(SaveKeys.LastDailyBonus2, true);
 		try
 		{
-			ReloadLobby();
+			GameFixture.ReloadLobby();
 			int gifts = _game.ServerUser.gifts.Count;
 			Assert.True(Engine.Click("lobby/btnWheel"));
 			Engine.Run(1f);
