@@ -210,6 +210,7 @@ public class AdmobHelper
         }
         _interstitial.Destroy();
         _interstitial = null;
+        _isReadyInterstitial = false;
     }
 
     public void RemoveAllAds()
@@ -300,6 +301,7 @@ public class AdmobHelper
         }
 
         _interstitial = null;
+        _isReadyInterstitial = false;
         Showed = false;
 
         AdManager.AddQueue(() =>
