@@ -139,14 +139,14 @@ public class BlockContainer
     }
 
     /// <summary>
-    /// True when any one of the four flags matches, so two cells with no flow set at all compare as
+    /// True when all four flags match, so two cells with no flow set at all compare as
     /// equal.
     /// </summary>
     public bool EqualsFlow(BlockContainer c)
     {
-        return FlowUp == c.FlowUp ||
-               FlowDown == c.FlowDown ||
-               FlowRight == c.FlowRight ||
+        return FlowUp == c.FlowUp &&
+               FlowDown == c.FlowDown &&
+               FlowRight == c.FlowRight &&
                FlowLeft == c.FlowLeft;
     }
 
