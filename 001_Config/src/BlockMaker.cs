@@ -374,7 +374,7 @@ public class BlockMaker : Block
                         if (r <= cr)
                         {
                             if (Config.genItems[i].id == "gemstone" && GetRemainingGoal(page, "gemstone") <= 0)
-                                continue;
+                                break;
                             InitBlock(page, page.MakeBlock(Config.genItems[i]), p);
                             return;
                         }
