@@ -251,6 +251,7 @@ public class BlockMatcher
 				else
 				{
 					ok = false;
+					_CheckMatchSquarePositions.Clear();
 					break;
 				}
 			}

@@ -84,6 +84,14 @@ public class IngameTests
 		return (null, null);
 	}
 
+	// The pool keeps blocks by TypeID, so a repainted block takes its colour's id.
+	static void Paint(int c, int r, NormalBlock.ColorType k)
+	{
+		var n = (NormalBlock)Page.GetBlock(c, r);
+		n.Color = k;
+		n.TypeID = NormalBlock.ToID(k);
+	}
+
 	static void Swap(Block a, Block b, float wait = 3f)
 	{
 		Program.Drag(LevelPlayTests.Screen(a), LevelPlayTests.Screen(b));
@@ -142,6 +150,25 @@ public class IngameTests
 		PlayTowards("woodbox", b => b is WoodBox);
 		Engine.Run(2f);
 		Assert.Equal(Page.Goal.Get("ice"), GoalShown("ice"));
+		Assert.Empty(Engine.Exceptions);
+	}
+
+	[Fact]
+	public void ASquareTakesNoCellFromACornerThatFailed()
+	{
+		_game.ToLobby();
+		Open(1);
+		// No line or square anywhere, then red cells where a swap of (6,2) and (6,3) makes a square
+		// beside a line; the red at (8,3) lies in neither.
+		for (int c = 1; c <= 10; c++)
+			for (int r = 1; r <= 11; r++)
+				Paint(c, r, (NormalBlock.ColorType)((c + r) % 3 + 1));
+		foreach (var (c, r) in new[] { (6, 1), (7, 1), (6, 3), (7, 2), (8, 2), (8, 3) })
+			Paint(c, r, NormalBlock.ColorType.Red);
+		Block kept = Page.GetBlock(8, 3);
+		Swap(Page.GetBlock(6, 2), Page.GetBlock(6, 3), 1f);
+		// It only drops into the cell cleared below it.
+		Assert.Same(kept, Page.GetBlock(8, 2));
 		Assert.Empty(Engine.Exceptions);
 	}
 
