@@ -222,7 +222,10 @@ public class CoinShopPopup : BasePopup
 
 	void OnAdRewarded()
 	{
-		Refresh();
+		if(IsDead == false)
+		{
+			Refresh();
+		}
 		SaveHelper.Instance.Remove("ffct", true);
 		// The reward time is saved before the gift popup opens, so the countdown starts right
 		// away.

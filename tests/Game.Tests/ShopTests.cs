@@ -275,6 +275,28 @@ public class ShopTests
 		Assert.Empty(Engine.Exceptions);
 	}
 
+	[Fact]
+	public void AdInCoinShopClosedBeforeTheRewardStillGivesHundredCoins()
+	{
+		_game.ToLobby();
+		UserInfo.Instance.Coin = 1000;
+		SaveHelper.Instance.Remove("adrtc100", true);
+		// Three minutes on, the network of the last video may play again; its reward comes after the close.
+		Engine.Run(180f);
+
+		Assert.True(Engine.Click("lobby/btnCoinShop"));
+		Engine.Run(1f);
+		Assert.True(Engine.Click("popups/coinshop(Clone)/itemad/btnBuy"));
+		PopupManager.Instance.GetLastPopup().Close(true);
+		Assert.True(Engine.RunUntil(() => GameFixture.Shown("gift"), 5f));
+		Engine.Run(0.5f);
+		Assert.True(Engine.Click("popups/gift(Clone)/btnConfirm"));
+		Engine.Run(2f);
+
+		Assert.Equal(1100, UserInfo.Instance.Coin);
+		Assert.Empty(Engine.Exceptions);
+	}
+
 	/// <summary>
 	/// A booster with none left opens its purchase in the game; short of coins it sends the
 	/// player to the coin shop and buys nothing.
