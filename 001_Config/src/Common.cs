@@ -539,8 +539,8 @@ public class Common : MonoBehaviourEx
         {
             _scenes.Pop();
         }
-        PushScene(scene);
         _scenes.Push(scene);
+        PushScene(scene);
     }
 
     public T InstantiateResource<T>(string path, Transform parent = null) where T : Object
@@ -750,6 +750,7 @@ public class Common : MonoBehaviourEx
             ext = Path.GetExtension(url).ToLower();
         }
 
+        Texture2D tex = null;
         if (ext == ".7z")
         {
             if (www.bytes == null || www.bytes.Length == 0)
@@ -800,9 +801,9 @@ public class Common : MonoBehaviourEx
 
             });
         }
-        else if (www.texture != null)
+        else if ((tex = www.texture) != null)
         {
-            var s = Sprite.Create(www.texture, new Rect(0f, 0f, www.texture.width, www.texture.height), new Vector2(0, 0), 100, 1);
+            var s = Sprite.Create(tex, new Rect(0f, 0f, tex.width, tex.height), new Vector2(0, 0), 100, 1);
             www.Dispose();
             FireDownloadCbs(cbs, s);
         }
@@ -898,6 +899,7 @@ public class Common : MonoBehaviourEx
                     }
                 }
                 texture2.Apply(false);
+                Destroy(texture);
                 return texture2;
             }
             return texture;
