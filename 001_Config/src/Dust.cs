@@ -59,7 +59,9 @@ public class Dust : CrushableObstacle
 
     public override void OnBeginDrop()
     {
-        transform.FindComponent<ParticleSystem>("Particles_drop").Play();
+        var particles = transform.FindComponent<ParticleSystem>("Particles_drop");
+        particles.gameObject.SetActive(true);
+        particles.Play();
     }
 
     /// <summary>
