@@ -574,15 +574,18 @@ public partial class EventManager : MonoBehaviour
         if (Instance.eventDictionary.TryGetValue(eventName, out list))
         {
             // Reads list.Count each pass, so a listener added during dispatch also runs in this
-            // trigger; a removal during dispatch can skip the next listener.
+            // trigger; after a removal during dispatch the index steps back to the next listener.
             for (int i = 0; i < list.Count; ++i)
             {
+                ListenerInfo info = list[i];
                 // Targets that are not MonoBehaviours, or null, are always invoked; a
                 // MonoBehaviour target is invoked only while its own GameObject is active.
-                MonoBehaviour mono = list[i].target as MonoBehaviour;
+                MonoBehaviour mono = info.target as MonoBehaviour;
                 if (mono == null || mono.gameObject.activeSelf)
                 {
-                    list[i].listener.Invoke(param);
+                    info.listener.Invoke(param);
+                    if (i < list.Count && list[i] != info)
+                        --i;
                 }
                 else
                 {
