@@ -289,7 +289,8 @@ public class ExternalImage : MonoBehaviourEx
 						Download(url);
 						return;
 					}
-					var ext = Path.GetExtension(url).ToLower();
+					var qIndex = url.IndexOf("?");
+					var ext = Path.GetExtension(qIndex > -1 ? url.Substring(0, qIndex) : url).ToLower();
 					
 					if (ext == ".cats" || ext == ".7z") // cats is custom
 					{
@@ -363,6 +364,7 @@ public class ExternalImage : MonoBehaviourEx
 		_downloadURL = url;
 		Common.Instance.DownloadImage(url, (sp, extra) =>
 		{
+			if (url != _url || url != _downloadURL) return;
 			if (sp == null && _retryCount > 0)
 			{
 				_retryCount--;
@@ -394,8 +396,8 @@ public class ExternalImage : MonoBehaviourEx
 		if (sp != null)
 		{
 			if(!IsDead) GetComponent<Image>().sprite = sp;
-			// This caches under the URL of the last Download call, which may differ from the URL
-			// when this callback started.
+			// This caches under the URL of the last Download call, which matches the URL of the
+			// request that produced this result.
 			Cache(_downloadURL, sp, extra, ExpireTime);
 
 			InvokeDownloadCallback(true);
