@@ -232,7 +232,7 @@ public class FBHelper : MonoBehaviourEx{
 
 	/// <summary>
 	/// Fills both caches from stored JSON, then refetches from Facebook when the cache is over 12
-	/// hours old or holds fewer than MAX_FRIENDS. cb is never called when the permission is
+	/// hours old or holds fewer than MAX_FRIENDS. cb is also called when the permission is
 	/// refused.
 	/// </summary>
 	public void GetFriends(UnityAction cb){
@@ -270,6 +270,7 @@ public class FBHelper : MonoBehaviourEx{
 			if (!allowed) {
 				_cachedFriends.Clear ();
 				_cachedAllFriends.Clear ();
+				cb ();
 				return;
 			}
 
