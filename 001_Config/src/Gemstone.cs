@@ -82,6 +82,7 @@ public class Gemstone : CrushableObject
         base.OnReuse();
 
         CurrentColor = NormalBlock.ColorType.None;
+        _initColor = NormalBlock.ColorType.None;
         Init();
     }
 
@@ -129,7 +130,9 @@ public class Gemstone : CrushableObject
     {
         // Tries up to 100 random picks for a colour different from the current one. If all 100
         // repeat the current colour, the colour is left unchanged.
-        if (ColorList.Count > 1)
+        if (ColorList.Count == 0)
+            SetColor(CurrentColor, attacked, cb);
+        else if (ColorList.Count > 1)
         {
             for (var i = 0; i < 100; i++)
             {
@@ -145,7 +148,7 @@ public class Gemstone : CrushableObject
         }
         else
         {
-            // With a single entry the colour is set to that entry. An empty list throws here.
+            // With a single entry the colour is set to that entry.
             SetColor(ColorList[ColorList.Count - 1], attacked, cb);
         }
     }
