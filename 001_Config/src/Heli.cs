@@ -100,7 +100,8 @@ public class Heli : CrushableObstacle {
 
     public override void OnReuse() {
         base.OnReuse();
-        // _itemRates is not cleared here, unlike _items and _totalRate.
+        // _itemRates is cleared here, like _items and _totalRate.
+        _itemRates.Clear();
         _items.Clear();
         _totalRate = 0;
 
@@ -208,7 +209,7 @@ public class Heli : CrushableObstacle {
         // The steps run in animation-event order: "itemdrop" spawns the item on the old cell,
         // "move" flies, "sit" replaces the target, "sit_end" releases the old cell.
         _ani.AnimationListener.SetListener(delegate(AnimationEvent e) {
-            if (e.stringParameter == "itemdrop") {
+            if (e.stringParameter == "itemdrop" && itemId != null) {
                 SoundManager.Instance.PlayEffect("heli_drop");
                 item = BlockPool.Instance.GetItem<Block>(itemId, transform.parent);
                 // The dropped item takes the helicopter's old position, which the helicopter
