@@ -310,6 +310,7 @@ public class ImageText : MonoBehaviourEx
         this._tweener.OnComplete(() =>
         {
             this._tweener = null;
+            this._tweenerCb = null;
             if (callback != null)
             {
                 callback();
