@@ -197,6 +197,11 @@ public class IronSourceHelper {
     }
 
     static void InterstitialAdShowFailedEvent(IronSourceError error) {
+        if (closedCallback != null) {
+            var callback = closedCallback;
+            closedCallback = null;
+            callback(false);
+        }
     }
 
     static void InterstitialAdClickedEvent() {
