@@ -130,6 +130,7 @@ public class ObjectPool : MonoBehaviourEx
         for (int n = count - _available[typeid].Count; n > 0; --n)
         {
             var item = GameObject.Instantiate(prefab, _usableParent);
+            item.TypeID = typeid;
             item.gameObject.SetActive(false);
             _available[item.TypeID].Add(item as ObjectPoolItem);
             AvailableCount++;
@@ -150,6 +151,7 @@ public class ObjectPool : MonoBehaviourEx
             for (int n = 0; n < delta; ++n)
             {
                 var item = GameObject.Instantiate(prefab, _usableParent);
+                item.TypeID = typeid;
 
                 // With needStart the item stays active until its start callback runs, then hides
                 // itself unless already handed out.
@@ -193,7 +195,7 @@ public class ObjectPool : MonoBehaviourEx
         {
             // A fresh instance gets world space from parent.TransformPoint so its local position
             // matches the reused path.
-            item = Instantiate<ObjectPoolItem>(GetPrefab(typeid), parent != null ? parent.TransformPoint(position) : position, rotation, parent);
+            item = Instantiate<ObjectPoolItem>(GetPrefab(typeid), parent != null ? parent.TransformPoint(position) : position, parent != null ? parent.rotation * rotation : rotation, parent);
             item.TypeID = typeid;
             ++Total;
             _using[typeid].Add(item);
@@ -204,8 +206,7 @@ public class ObjectPool : MonoBehaviourEx
             _using[typeid].Add(item);
             _available[typeid].RemoveAt(count - 1);
 
-            if (parent != null)
-                item.transform.SetParent(parent);
+            item.transform.SetParent(parent);
             item.transform.localPosition = position;
             item.transform.localRotation = rotation;
 
@@ -258,7 +259,7 @@ public class ObjectPool : MonoBehaviourEx
         int count = _available[typeid].Count;
         if (count == 0)
         {
-            item = Instantiate<ObjectPoolItem>(GetPrefab(typeid), parent != null ? parent.TransformPoint(localPosition) : localPosition, rotation, parent);
+            item = Instantiate<ObjectPoolItem>(GetPrefab(typeid), parent != null ? parent.TransformPoint(localPosition) : localPosition, parent != null ? parent.rotation * rotation : rotation, parent);
             item.TypeID = typeid;
             ++Total;
             _using[typeid].Add(item);
@@ -269,8 +270,7 @@ public class ObjectPool : MonoBehaviourEx
             _using[typeid].Add(item);
             _available[typeid].RemoveAt(count - 1);
 
-            if (parent != null)
-                item.transform.SetParent(parent);
+            item.transform.SetParent(parent);
             item.transform.localPosition = localPosition;
             item.transform.localRotation = rotation;
 
