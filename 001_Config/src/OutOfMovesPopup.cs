@@ -204,10 +204,16 @@ public class OutOfMovesPopup : BasePopup
 			BoughtCount = 5;
 			LOGReporter.UseItem(Session.Instance.level, "playon");
             AnalyticsHelper.SendBuyItem(Common.Where, "moves5");
-			var dest = _btnBuy.transform.Find("icon5");
-			var data = new Game_BoughtMoves(dest.parent.TransformPoint(dest.localPosition), 5);
+			Game_BoughtMoves data = new Game_BoughtMoves();
+			if (IsDead == false) {
+				var dest = _btnBuy.transform.Find("icon5");
+				data.position = dest.parent.TransformPoint(dest.localPosition);
+			}
+			data.moves = 5;
 			EventManager.TriggerEvent(EventName.Game_BoughtMoves, data);
-			Close(true);
+			if (IsDead == false) {
+				Close(true);
+			}
 		}, price);
 	}
 }
