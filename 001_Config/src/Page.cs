@@ -3256,7 +3256,7 @@ public class Page : MonoBehaviourEx {
                         lb.FixedZ = lower.FixedZ;
                         BlockContainer lc = GetContainer(lb.Position);
                         lc.LowerBlocks.Add(lb);
-                        lower.Container = lc;
+                        lb.Container = lc;
                         if (lower.Links == null) {
                             lower.Links = new List<LinkBlock>();
                         }
