@@ -141,11 +141,14 @@ public class Platform
         AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
         AndroidJavaObject currentActivity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
         AndroidJavaObject context = currentActivity.Call<AndroidJavaObject>("getApplicationContext");
-        AndroidJavaClass toastClass = new AndroidJavaClass("android.widget.Toast");
-        AndroidJavaObject toastMsg = new AndroidJavaObject("java.lang.String", msg);
-        string length = longLength ? "LENGTH_LONG" : "LENGTH_SHORT";
-        AndroidJavaObject b = toastClass.CallStatic<AndroidJavaObject>("makeText", context, toastMsg, toastClass.GetStatic<int>(length));
-        b.Call("show");
+        currentActivity.Call("runOnUiThread", new AndroidJavaRunnable(() =>
+        {
+            AndroidJavaClass toastClass = new AndroidJavaClass("android.widget.Toast");
+            AndroidJavaObject toastMsg = new AndroidJavaObject("java.lang.String", msg);
+            string length = longLength ? "LENGTH_LONG" : "LENGTH_SHORT";
+            AndroidJavaObject b = toastClass.CallStatic<AndroidJavaObject>("makeText", context, toastMsg, toastClass.GetStatic<int>(length));
+            b.Call("show");
+        }));
 #else
         Debug.Log("* Toast: " + msg);
 #endif
