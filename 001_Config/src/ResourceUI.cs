@@ -246,7 +246,7 @@ public class ResourceUI : MonoBehaviourEx
     private void RefreshLife(bool withAni = true)
     {
         var getfree = TransformUtil.FindRectTransform(transform, "coin/getfree");
-        if (SaveHelper.Instance.GetInt("ut", 0) < 3)
+        if (getfree != null && SaveHelper.Instance.GetInt("ut", 0) < 3)
         {
             if (AlwaysShow)
             {
@@ -282,7 +282,7 @@ public class ResourceUI : MonoBehaviourEx
                     getfree.gameObject.SetActive(false);
             }
         }
-        else
+        else if (getfree != null)
         {
             if (getfree.gameObject.activeSelf)
                 getfree.gameObject.SetActive(false);
