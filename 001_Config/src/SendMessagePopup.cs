@@ -112,7 +112,7 @@ public class SendMessagePopup : BasePopup
 		// 체크된 항목만 읽기
 		for (int i=0;i<_items.Length; i++)
 		{
-			if (_items[i].isOn)
+			if (_items[i] != null && _items[i].isOn)
 			{
 				if (MessageManager.CanDoAction(_itemValues[i], _type))
 					sendTo.Add(_itemValues[i]);
@@ -141,7 +141,8 @@ public class SendMessagePopup : BasePopup
 
 		for (int i=0;i< _items.Length;i++)
 		{
-			_items[i].isOn = _selectAll.isOn;
+			if (_items[i] != null)
+				_items[i].isOn = _selectAll.isOn;
 		}
 
 		_ignoreToggleEvent = false;
@@ -185,7 +186,7 @@ public class SendMessagePopup : BasePopup
 		int checkedCount = 0;
 		for (int i=0;i<_items.Length;i++)
 		{
-			if (_items[i].isOn)
+			if (_items[i] != null && _items[i].isOn)
 				checkedCount++;
 		}
 		_ignoreToggleEvent = true;

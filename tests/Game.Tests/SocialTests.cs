@@ -238,6 +238,28 @@ public class SocialTests
 	}
 
 	[Fact]
+	public void SendingBeforeTheFriendListHasLoadedClosesThePopup()
+	{
+		_game.ToLobby();
+		SignedOutWithThreeLivesAndAFriend();
+		SaveHelper.Instance.Put("localfriends", "{\"friend1\":\"Friend One\"}");
+		SaveHelper.Instance.Put("localallfriends", "{\"friend1\":\"Friend One\"}");
+		SaveHelper.Instance.Put("localcachedTime", Util.NowUnixTimeStamp());
+		MessageManager.InitStatic();
+		MessageManager.Data.Remove(MessageManager.TypeToCode(Message.Type.SendLife) + "friend1", false);
+		Click("lobby/btnLife");
+		Assert.True(Engine.Click("popups/life(Clone)/btnSend"));
+		// Pressed on the popup's first frames, while the friend's row is still loading.
+		Assert.True(Engine.RunUntil(() => GameObject.Find("popups/sendmsg(Clone)/bg/btnSend")?.GetComponent<ButtonHelper>().OnClicked != null, 1f));
+		Assert.Null(GameObject.Find("popups/sendmsg(Clone)/bg/frame/Viewport/Content/sendmsgItem(Clone)"));
+		Click("popups/sendmsg(Clone)/bg/btnSend");
+		Assert.Null(GameObject.Find("popups/sendmsg(Clone)"));
+		Assert.Empty(Engine.Exceptions);
+		// The friend is no longer cached as known, for the tests that come after.
+		SaveHelper.Instance.Remove("localallfriends", true);
+	}
+
+	[Fact]
 	public void GooglePlayFromSettingsSignsInAndShowsTheAchievements()
 	{
 		_game.ToLobby();
