@@ -265,7 +265,6 @@ public class SoltelioBoard : MonoBehaviourEx
                     if (SpecialBlock.IsSpecial(cell.genItems[i].id) || cell.genItems[i].id == "paint")
                     {
                         questionChance = true;
-                        break;
                     }
                 }
             }
@@ -770,9 +769,8 @@ public class SoltelioBoard : MonoBehaviourEx
     /// </summary>
     public void AddEnergy(int energy, Vector3 ballPosition, UnityEngine.Events.UnityAction cb)
     {
-        // With energy clamped to 0, count starts at 0 and checkCb never fires. The early return
-        // keeps cb from being lost on a finished board, but a zero or fully clamped energy
-        // elsewhere still never calls cb.
+        // With energy clamped to 0, count starts at 0 and checkCb never fires, so cb is called
+        // directly. The early return keeps cb from being lost on a finished board.
         if (_currentIdx >= _count - 1)
         {
             cb();
@@ -789,6 +787,11 @@ public class SoltelioBoard : MonoBehaviourEx
         }
 
         int count = Mathf.Abs(energy);
+        if (count == 0)
+        {
+            cb();
+            return;
+        }
         UnityEngine.Events.UnityAction checkCb = delegate () {
             count--;
             // The walker step count is signed, so forward and back requests cancel each other
@@ -835,6 +838,11 @@ public class SoltelioBoard : MonoBehaviourEx
         }        
 
         int count = Mathf.Abs(energy);
+        if (count == 0)
+        {
+            cb();
+            return;
+        }
         UnityEngine.Events.UnityAction checkCb = delegate ()
         {
             count--;
