@@ -69,7 +69,8 @@ public class TutorialMask : MonoBehaviourEx
         transform.Find("bg").localScale = new Vector3(Camera.main.orthographicSize * 200f, Camera.main.orthographicSize * 200f, 1f);
 
         // Always keeps exactly one mask per rect, copying the first or destroying the extras;
-        // _masks[0] must survive, so an empty array would leave no template for later calls.
+        // _masks[0] must survive, so an empty array only hides it.
+        _masks[0].gameObject.SetActive(rect.Length > 0);
         if (_masks.Count < rect.Length)
         {
             for (int i = rect.Length - _masks.Count; i > 0; --i)
@@ -80,7 +81,7 @@ public class TutorialMask : MonoBehaviourEx
         }
         else if (_masks.Count > rect.Length)
         {
-            for (int i = _masks.Count - 1; i >= rect.Length; --i)
+            for (int i = _masks.Count - 1; i >= rect.Length && i > 0; --i)
             {
                 TransformUtil.Destroy(_masks[i]);
                 _masks.RemoveAt(i);
