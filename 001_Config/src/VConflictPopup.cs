@@ -66,9 +66,10 @@ public class VConflictPopup : BasePopup
         {
             if (TransformUtil.FindComponent<Toggle>(transform, "bg/frame/current").isOn)
             {
-                // Keeping the local save still adopts the server version number, then uploads, so
-                // the next sync no longer conflicts.
-                UserInfo.Instance.Version = UserInfo.ServerData.Version;
+                // Keeping the local save still adopts the server version number when there is one,
+                // then uploads, so the next sync no longer conflicts.
+                if (UserInfo.ServerData != null)
+                    UserInfo.Instance.Version = UserInfo.ServerData.Version;
                 UserInfo.Instance.Save();
                 ReqManager.Instance.UploadGame(true);
                 Session.Instance.standbyPopup.WtReward = null;
