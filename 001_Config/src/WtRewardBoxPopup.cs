@@ -164,6 +164,7 @@ public class WtRewardBoxPopup : BasePopup
                 TransformUtil.Destroy(canvas.GetChild(i));
             }
 
+            _rewardItems.Clear();
             RectTransform item1 = _template;
             RectTransform reward;
             // Entries are 200 apart and centred around 60: with 3 gifts the first entry sits at
