@@ -24,22 +24,22 @@ public static class Program
 		return 0;
 	}
 
-	static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+	static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
 	static bool Run(string[] w)
 	{
 		switch (w[0])
 		{
 			case "wait":
-				Engine.Run(w.Length > 1 ? F(w[1]) : 1f);
+				Engine.Run(w.Length > 1 ? ParseFloat(w[1]) : 1f);
 				return true;
 			case "tap":
 				if (w.Length < 3) return false;
-				Drag(new Vector2(F(w[1]), F(w[2])), new Vector2(F(w[1]), F(w[2])));
+				Drag(new Vector2(ParseFloat(w[1]), ParseFloat(w[2])), new Vector2(ParseFloat(w[1]), ParseFloat(w[2])));
 				return true;
 			case "drag":
 				if (w.Length < 5) return false;
-				Drag(new Vector2(F(w[1]), F(w[2])), new Vector2(F(w[3]), F(w[4])));
+				Drag(new Vector2(ParseFloat(w[1]), ParseFloat(w[2])), new Vector2(ParseFloat(w[3]), ParseFloat(w[4])));
 				return true;
 			case "click":
 				if (w.Length < 2) return false;
