@@ -17,18 +17,18 @@ namespace DG.Tweening
 
 		public static Tweener To(DOGetter<float> getter, DOSetter<float> setter, float endValue, float duration)
 		{
-			return Tw.To(null, getter, setter, endValue, duration, Tw.Lerp, (a, b) => a + b);
+			return TweenBuilder.To(null, getter, setter, endValue, duration, TweenBuilder.Lerp, (a, b) => a + b);
 		}
 
 		public static Tweener To(DOGetter<int> getter, DOSetter<int> setter, int endValue, float duration)
 		{
-			return Tw.To(null, getter, setter, endValue, duration,
+			return TweenBuilder.To(null, getter, setter, endValue, duration,
 				(a, b, v) => (int)System.Math.Round(a + (double)(b - a) * v), (a, b) => a + b);
 		}
 
 		public static Tweener To(DOGetter<long> getter, DOSetter<long> setter, long endValue, float duration)
 		{
-			return Tw.To(null, getter, setter, endValue, duration,
+			return TweenBuilder.To(null, getter, setter, endValue, duration,
 				(a, b, v) => (long)System.Math.Round(a + (double)(b - a) * v), (a, b) => a + b);
 		}
 

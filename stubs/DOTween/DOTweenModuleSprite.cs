@@ -7,7 +7,7 @@ namespace DG.Tweening
 	{
 		public static Tweener DOFade(this SpriteRenderer target, float endValue, float duration)
 		{
-			return Tw.Fade(target, () => target.color, x => target.color = x, endValue, duration);
+			return TweenBuilder.Fade(target, () => target.color, x => target.color = x, endValue, duration);
 		}
 	}
 }

@@ -19,32 +19,32 @@ namespace DG.Tweening
 		{
 			if (endValue < 0f) endValue = 0f;
 			else if (endValue > 1f) endValue = 1f;
-			return Tw.Float(target, () => target.volume, x => target.volume = x, endValue, duration);
+			return TweenBuilder.Float(target, () => target.volume, x => target.volume = x, endValue, duration);
 		}
 
 		public static Tweener DOMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
 		{
-			return Tw.V3(target, () => target.position, x => target.position = x, endValue, duration, snapping);
+			return TweenBuilder.V3(target, () => target.position, x => target.position = x, endValue, duration, snapping);
 		}
 
 		public static Tweener DOMoveY(this Transform target, float endValue, float duration, bool snapping = false)
 		{
-			return Tw.Float(target, () => target.position.y, y => { var p = target.position; p.y = y; target.position = p; }, endValue, duration, snapping);
+			return TweenBuilder.Float(target, () => target.position.y, y => { var p = target.position; p.y = y; target.position = p; }, endValue, duration, snapping);
 		}
 
 		public static Tweener DOLocalMove(this Transform target, Vector3 endValue, float duration, bool snapping = false)
 		{
-			return Tw.V3(target, () => target.localPosition, x => target.localPosition = x, endValue, duration, snapping);
+			return TweenBuilder.V3(target, () => target.localPosition, x => target.localPosition = x, endValue, duration, snapping);
 		}
 
 		public static Tweener DOLocalMoveX(this Transform target, float endValue, float duration, bool snapping = false)
 		{
-			return Tw.Float(target, () => target.localPosition.x, x => { var p = target.localPosition; p.x = x; target.localPosition = p; }, endValue, duration, snapping);
+			return TweenBuilder.Float(target, () => target.localPosition.x, x => { var p = target.localPosition; p.x = x; target.localPosition = p; }, endValue, duration, snapping);
 		}
 
 		public static Tweener DOLocalMoveY(this Transform target, float endValue, float duration, bool snapping = false)
 		{
-			return Tw.Float(target, () => target.localPosition.y, y => { var p = target.localPosition; p.y = y; target.localPosition = p; }, endValue, duration, snapping);
+			return TweenBuilder.Float(target, () => target.localPosition.y, y => { var p = target.localPosition; p.y = y; target.localPosition = p; }, endValue, duration, snapping);
 		}
 
 		public static Tweener DORotate(this Transform target, Vector3 endValue, float duration, RotateMode mode = RotateMode.Fast)
@@ -80,13 +80,13 @@ namespace DG.Tweening
 			t.apply = v =>
 			{
 				Quaternion q;
-				if (mode == RotateMode.WorldAxisAdd) q = Quaternion.Euler(Tw.Scale(change, v)) * startRot;
-				else if (mode == RotateMode.LocalAxisAdd) q = startRot * Quaternion.Euler(Tw.Scale(change, v));
-				else q = Quaternion.Euler(Tw.Add(startEuler, Tw.Scale(change, v)));
+				if (mode == RotateMode.WorldAxisAdd) q = Quaternion.Euler(TweenBuilder.Scale(change, v)) * startRot;
+				else if (mode == RotateMode.LocalAxisAdd) q = startRot * Quaternion.Euler(TweenBuilder.Scale(change, v));
+				else q = Quaternion.Euler(TweenBuilder.Add(startEuler, TweenBuilder.Scale(change, v)));
 				if (local) target.localRotation = q;
 				else target.rotation = q;
 			};
-			return Tw.Register(t, target, duration);
+			return TweenBuilder.Register(t, target, duration);
 		}
 
 		static float Shortest(float deg)
@@ -99,7 +99,7 @@ namespace DG.Tweening
 
 		public static Tweener DOScale(this Transform target, Vector3 endValue, float duration)
 		{
-			return Tw.V3(target, () => target.localScale, x => target.localScale = x, endValue, duration);
+			return TweenBuilder.V3(target, () => target.localScale, x => target.localScale = x, endValue, duration);
 		}
 
 		public static Tweener DOScale(this Transform target, float endValue, float duration)
@@ -110,25 +110,25 @@ namespace DG.Tweening
 		// Punches localScale by punch and springs back to the start scale.
 		public static Tweener DOPunchScale(this Transform target, Vector3 punch, float duration, int vibrato = 10, float elasticity = 1f)
 		{
-			return Tw.Punch(target, () => target.localScale, x => target.localScale = x, punch, duration, vibrato, elasticity);
+			return TweenBuilder.Punch(target, () => target.localScale, x => target.localScale = x, punch, duration, vibrato, elasticity);
 		}
 
 		// Shakes localPosition within strength and ends where it started.
 		public static Tweener DOShakePosition(this Transform target, float duration, Vector3 strength, int vibrato = 10, float randomness = 90f, bool snapping = false, bool fadeOut = true)
 		{
-			DOSetter<Vector3> set = snapping ? (x => target.localPosition = Tw.Round(x)) : (DOSetter<Vector3>)(x => target.localPosition = x);
-			return Tw.Shake(target, () => target.localPosition, set, strength, duration, vibrato, randomness, fadeOut);
+			DOSetter<Vector3> set = snapping ? (x => target.localPosition = TweenBuilder.Round(x)) : (DOSetter<Vector3>)(x => target.localPosition = x);
+			return TweenBuilder.Shake(target, () => target.localPosition, set, strength, duration, vibrato, randomness, fadeOut);
 		}
 
 		// Shakes the local rotation (euler angles, degrees) within strength and ends where it started.
 		public static Tweener DOShakeRotation(this Transform target, float duration, Vector3 strength, int vibrato = 10, float randomness = 90f, bool fadeOut = true)
 		{
-			return Tw.Shake(target, () => target.localEulerAngles, x => target.localRotation = Quaternion.Euler(x), strength, duration, vibrato, randomness, fadeOut);
+			return TweenBuilder.Shake(target, () => target.localEulerAngles, x => target.localRotation = Quaternion.Euler(x), strength, duration, vibrato, randomness, fadeOut);
 		}
 
 		public static Tweener DOShakeScale(this Transform target, float duration, Vector3 strength, int vibrato = 10, float randomness = 90f, bool fadeOut = true)
 		{
-			return Tw.Shake(target, () => target.localScale, x => target.localScale = x, strength, duration, vibrato, randomness, fadeOut);
+			return TweenBuilder.Shake(target, () => target.localScale, x => target.localScale = x, strength, duration, vibrato, randomness, fadeOut);
 		}
 
 		// numJumps hops of jumpPower height while moving localPosition to endValue; a Sequence as in DOTween
@@ -143,18 +143,18 @@ namespace DG.Tweening
 			hop.startup = () => { start = target.localPosition; return true; };
 			hop.apply = p =>
 			{
-				Vector3 pos = Tw.Lerp(start, endValue, p);
+				Vector3 pos = TweenBuilder.Lerp(start, endValue, p);
 				float k = p * numJumps;
 				float f = p >= 1f ? 0f : k - (float)Math.Floor(k);
 				pos.y += jumpPower * 4f * f * (1f - f);
-				target.localPosition = snapping ? Tw.Round(pos) : pos;
+				target.localPosition = snapping ? TweenBuilder.Round(pos) : pos;
 			};
 			hop.target = target;
 			hop.duration = duration > 0f ? duration : 0f;
 			var s = new Sequence();
 			s.InsertChild(0f, hop);
 			s.easeType = Ease.OutQuad;
-			return Tw.Register(s, target, s.duration);
+			return TweenBuilder.Register(s, target, s.duration);
 		}
 
 		public static TweenerCore<Vector3, Path, PathOptions> DOPath(this Transform target, Vector3[] path, float duration, PathType pathType = PathType.Linear,
@@ -181,7 +181,7 @@ namespace DG.Tweening
 				if (local) target.localPosition = pos;
 				else target.position = pos;
 			};
-			return Tw.Register(t, target, duration);
+			return TweenBuilder.Register(t, target, duration);
 		}
 	}
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace DG.Tweening
 {
-	internal static class Tw
+	internal static class TweenBuilder
 	{
 		internal static T Register<T>(T t, object target, float duration) where T : Tween
 		{
