@@ -210,8 +210,7 @@ public class DailyWheelPopup : BasePopup {
         if (_collected)
             return;
         _collected = true;
-        ButtonHelper btnSpin = btn;
-        Vector3 pos = btnSpin.transform.position;
+        Vector3 pos = btn.transform.position;
         float startDelay = 0;
         RewardInfo reward = _rewards[_rewardIdx][_rewardSubIdx];
         // The saved prize is removed before the grant is sent, so a reopen after collecting does
@@ -382,8 +381,7 @@ public class DailyWheelPopup : BasePopup {
         if (_collected)
             return;
         _collected = true;
-        ButtonHelper btnSpin = btn;
-        Vector3 pos = btnSpin.transform.position;
+        Vector3 pos = btn.transform.position;
         float startDelay = 0;
         RewardInfo reward = _rewards[_rewardIdx][_rewardSubIdx];
         SaveHelper.Instance.Remove("dbi2", false);
