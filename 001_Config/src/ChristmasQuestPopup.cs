@@ -71,11 +71,11 @@ public class ChristmasQuestPopup : BasePopup
 		deco.color = Color.black;
 		// Reveals are staggered 0.2s apart after a 0.4s lead, e.g. the third reveal (count 2)
 		// starts at 0.8s.
-		float dUration = count * .2f + 0.4f;
-		deco.DOColor(Color.white, .4f).SetDelay(dUration);
-		deco.rectTransform.DOPunchScale(new Vector3(.2f, .2f), .4f, 10, 1).SetDelay(dUration);
+		float delay = count * .2f + 0.4f;
+		deco.DOColor(Color.white, .4f).SetDelay(delay);
+		deco.rectTransform.DOPunchScale(new Vector3(.2f, .2f), .4f, 10, 1).SetDelay(delay);
 
-		DOVirtual.DelayedCall(dUration, delegate {
+		DOVirtual.DelayedCall(delay, delegate {
 			SoundManager.Instance.PlayEffect("ending_collectcoin");
 		}).SetTarget(transform);
 	}

@@ -24,7 +24,7 @@ public class Page : MonoBehaviourEx {
     public const int COL_COUNT = Config.Page.COL, ROW_COUNT = Config.Page.ROW;
 
     // State
-    private bool _hintExits = false;
+    private bool _hintExists = false;
     private bool _showingNomoves = false;
     private int _nomoveCount = 0;
     private float _nomoveDelay = 0f;
@@ -57,13 +57,13 @@ public class Page : MonoBehaviourEx {
 
     public bool HintExists {
         get {
-            return _hintExits;
+            return _hintExists;
         }
         set {
             if (TutorialMode && !value) {
                 return;
             }
-            _hintExits = value;
+            _hintExists = value;
             if (value) {
                 ReserveShowHint();
             } else {
