@@ -14,13 +14,13 @@ public static class AnalyticsHelper
 		var parameters = new List<Parameter>();
 		parameters.Add(new Parameter(param, value ?? string.Empty));
 		if (withLevel)
-			parameters.Add(new Parameter("level", (long)UserInfo.Instance.Level));
+			parameters.Add(new Parameter("level", UserInfo.Instance.Level));
 		FirebaseAnalytics.LogEvent(ev, parameters.ToArray());
 	}
 
 	public static void Send(string ev, string param, int value)
 	{
-		FirebaseAnalytics.LogEvent(ev, new Parameter(param, (long)value));
+		FirebaseAnalytics.LogEvent(ev, new Parameter(param, value));
 	}
 
 	/// <summary>

@@ -16,7 +16,7 @@ public class FBImage : ExternalImage
 	{
 			// For a negative uid the remainder is negative, so Abs keeps the index in 0..2; for
 			// example, -5 % 3 = -2 gives index 2.
-			int defaultPic = (int)(uid % ((long)3));
+			int defaultPic = (int)(uid % 3);
 			return _defaultSprites[Mathf.Abs(defaultPic)];
 	}
 

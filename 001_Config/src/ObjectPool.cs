@@ -132,7 +132,7 @@ public class ObjectPool : MonoBehaviourEx
             var item = GameObject.Instantiate(prefab, _usableParent);
             item.TypeID = typeid;
             item.gameObject.SetActive(false);
-            _available[item.TypeID].Add(item as ObjectPoolItem);
+            _available[item.TypeID].Add(item);
             AvailableCount++;
             Total++;
         }
@@ -165,7 +165,7 @@ public class ObjectPool : MonoBehaviourEx
                 }
                 else
                     item.gameObject.SetActive(false);
-                _available[item.TypeID].Add(item as ObjectPoolItem);
+                _available[item.TypeID].Add(item);
                 Total++;
             }
 

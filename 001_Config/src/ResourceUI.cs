@@ -307,7 +307,7 @@ public class ResourceUI : MonoBehaviourEx
             {
                 float dur = 0f;
                 if (n.CurrentNumber < UserInfo.Instance.VirtualLife)
-                    dur = Mathf.Max(((int)UserInfo.Instance.VirtualLife - (int)n.CurrentNumber) * 0.1f, 0f);
+                    dur = Mathf.Max((UserInfo.Instance.VirtualLife - (int)n.CurrentNumber) * 0.1f, 0f);
                 n.ToNumber(UserInfo.Instance.VirtualLife, dur);
             }
             else

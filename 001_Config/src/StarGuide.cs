@@ -59,15 +59,15 @@ public class StarGuide
                     // the obstacle layer.
                     if (block.Over != null && block.Over.IsObstacle() && block.Over.CanAttack(-1) && !container.IsLockedStarAttack())
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                     else if (block.Under != null && block.Under.IsObstacle() && block.Under.CanAttack(-1) && !container.IsLockedStarAttack())
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                     else if ((block).IsObstacle() && (block).CanAttack(-1) && !container.IsLockedStarAttack())
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                 }
                 p.row++;
@@ -96,7 +96,7 @@ public class StarGuide
                 container = page.GetContainer(p);
                 if (block != null && (block).CanAttack(-1) && !((block) is SpecialBlock) && !container.IsLockedStarAttack())
                 {
-                    tmpblocks.Add((Block)block);
+                    tmpblocks.Add(block);
                 }
                 p.row++;
             }
@@ -167,18 +167,18 @@ public class StarGuide
                         {
                             if (block.CanAttack(-1))
                             {
-                                tmpblocks.Add((Block)block);
+                                tmpblocks.Add(block);
                                 continue;
                             }
                         }
                     }
                     if (page.Goal.IsIncomplete("eggmonina_m") && block is EggmoninaM && block.CanAttack(-1))
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                     else if (page.Goal.IsIncomplete("eggmonina_l") && block is EggmoninaL && block.CanAttack(-1))
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                 }
                 p.col++;
@@ -209,15 +209,15 @@ public class StarGuide
                     continue;
                     if (page.Goal.IsIncomplete("reggmonina_s") && block is REggmoninaS && block.CanAttack(-1))
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                     else if (page.Goal.IsIncomplete("reggmonina_m") && block is REggmoninaM && block.CanAttack(-1))
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                     else if (page.Goal.IsIncomplete("reggmonina_l") && block is REggmoninaL && block.CanAttack(-1))
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                 }
                 p.col++;
@@ -356,7 +356,7 @@ public class StarGuide
                     continue;
                     bulb = page.GetBlock(p) as Bulb;
                     if (bulb != null && (bulb).CanAttack(-1))
-                    tmpblocks.Add((Block)bulb);
+                    tmpblocks.Add(bulb);
                 }
                 p.col++;
             }
@@ -373,7 +373,7 @@ public class StarGuide
                     continue;
                     BulbBox box = (page.GetBlock(p) as BulbBox);
                     if (box != null && (box).CanAttack(-1))
-                    tmpblocks.Add((Block)box);
+                    tmpblocks.Add(box);
                 }
                 p.col++;
             }
@@ -403,7 +403,7 @@ public class StarGuide
                     // first, so an empty cell never reaches it.
                     if (block != null && (block is SoltelioBallMaker) && block.CanAttack(-1) && !container.IsLockedStarAttack())
                     {
-                        tmpblocks.Add((Block)block);
+                        tmpblocks.Add(block);
                     }
                     p.row++;
                 }
@@ -606,7 +606,7 @@ public class StarGuide
                     // while the seed itself is not tested.
                     if (carrot != null && carrot.Over != null && (carrot.Over).CanAttack(-1) && !container.IsLockedStarAttack())
                     {
-                        tmpblocks.Add((Block)carrot);
+                        tmpblocks.Add(carrot);
                     }
                     p.row++;
                 }

@@ -317,8 +317,8 @@ public class UserInfo
             int n = (int)Mathf.Floor(ts / LifeChargeTime.Get());
             if (n > 0)
             {
-                _life.Set((int)Mathf.Min(Life + n, MaxLife));
-                _virtualLife = (int)Mathf.Min(_virtualLife + n, MaxLife);
+                _life.Set(Mathf.Min(Life + n, MaxLife));
+                _virtualLife = Mathf.Min(_virtualLife + n, MaxLife);
 
                 if (Life == MaxLife)
                     LifeUsedTime = -1;

@@ -116,7 +116,7 @@ namespace DG.Tweening
 		// Shakes localPosition within strength and ends where it started.
 		public static Tweener DOShakePosition(this Transform target, float duration, Vector3 strength, int vibrato = 10, float randomness = 90f, bool snapping = false, bool fadeOut = true)
 		{
-			DOSetter<Vector3> set = snapping ? (x => target.localPosition = TweenBuilder.Round(x)) : (DOSetter<Vector3>)(x => target.localPosition = x);
+			DOSetter<Vector3> set = snapping ? (x => target.localPosition = TweenBuilder.Round(x)) : (x => target.localPosition = x);
 			return TweenBuilder.Shake(target, () => target.localPosition, set, strength, duration, vibrato, randomness, fadeOut);
 		}
 

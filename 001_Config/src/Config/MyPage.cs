@@ -39,7 +39,7 @@ namespace Config
         {
             foreach (string k in o.Keys)
             {
-                switch ((string)k)
+                switch (k)
                 {
                     case "handleGroups":
                         {
@@ -137,7 +137,7 @@ namespace Config
                     // throws when indexing the array.
                     default:
                         {
-                            var pos = ((string)k).Split(new[] { ',' });
+                            var pos = k.Split(new[] { ',' });
                             var n = Util.ParseInt(pos[0], 0);
                             var m = Util.ParseInt(pos[1], 0);
                             // The pageIdx is passed through to each block.
@@ -169,7 +169,7 @@ namespace Config
         {
             foreach (string k in o.Keys)
             {
-                var pos = ((string)k).Split(new[] { ',' });
+                var pos = k.Split(new[] { ',' });
                 var n = Util.ParseInt(pos[0], 0);
                 var m = Util.ParseInt(pos[1], 0);
                 cells[n, m] = new SoltelioBoardCell(o[k] as IDictionary);
