@@ -544,8 +544,7 @@ public class AdManager : MonoBehaviourEx
 
     public static float GetBannerHeight()
     {
-        float height = AdmobHelper.Instance.GetBannerHeight();
-        return height;
+        return AdmobHelper.Instance.GetBannerHeight();
     }
 
     /// <summary>

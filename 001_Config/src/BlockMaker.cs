@@ -272,8 +272,7 @@ public class BlockMaker : Block
     {
         var count = page.BlockCounter.GetBlockCountByGoalID(goalId);
         var goal = page.Goal.Get(goalId);
-        var remainingGoal = goal - count;
-        return remainingGoal;
+        return goal - count;
     }
 
     private int _reservedIdx;

@@ -54,8 +54,7 @@ public class WtLeaderboardPopup : BasePopup
                 _leaderboardItems.Add(ri);
             }
             int me = -1;
-            var lis = leaderboard;
-            _itemCount = lis.Count;
+            _itemCount = leaderboard.Count;
             float contentHeight = 0;
             if (_itemCount > 0)
             {
@@ -64,18 +63,18 @@ public class WtLeaderboardPopup : BasePopup
             }
             _content.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, contentHeight);
             float myPos = 0;
-            for (int i = 0; i < lis.Count; ++i)
+            for (int i = 0; i < leaderboard.Count; ++i)
             {
                 if (me == -1)
                 {
                     // Only the first row matching the uid, or the Facebook id when logged in, is
                     // marked as the player.
-                    if (lis[i].uid == ReqManager.Instance.UID || (FBHelper.Instance.IsLoggedIn() && lis[i].fbid == FBHelper.Instance.FBID))
+                    if (leaderboard[i].uid == ReqManager.Instance.UID || (FBHelper.Instance.IsLoggedIn() && leaderboard[i].fbid == FBHelper.Instance.FBID))
                     {
                         me = i;
                     }
                 }
-                SetRankItem(_leaderboardItems[i], lis[i], me == i, i, _itemCount);
+                SetRankItem(_leaderboardItems[i], leaderboard[i], me == i, i, _itemCount);
                 if (i == 0)
                 {
                     _leaderboardItems[i].anchoredPosition = new Vector2(0, -6.6f);
