@@ -134,7 +134,7 @@ public class Door : CrushableObstacle
         // action.
         if (!base.OnEndedTurn(page) || _waitTurn == 0)
             return false;
-        if (State != 1)
+        if (State != STATE_ALIVE)
             return false;
 
         _waitTurn--;

@@ -81,7 +81,7 @@ public class Dust : CrushableObstacle
 
             return Over.CanSetOver(typeid, fixedZ);
         }
-        return fixedZ < FixedZ && State == 1;
+        return fixedZ < FixedZ && State == STATE_ALIVE;
     }
 
 }

@@ -59,7 +59,7 @@ public class Fan : CrushableObstacle
     protected override void OnAfterAttacked(Page page, string with = null)
     {
         // The fan stays in state 12 until that state is cleared elsewhere.
-        OffState(12);
+        OffState(States.ATTACKED);
 
         // 구조물 오픈모션때문에 미리 하팵 제거 되버릴수있으니 딜레이해준다
         DOVirtual.DelayedCall(0.1f, () =>

@@ -85,7 +85,7 @@ public class Flubber : CrushableObject, IMatchableBlock
     public bool CanMatch()
     {
         // Matchable only in state 1 while the block underneath can itself match.
-        if (State == 1 && Under is IMatchableBlock && ((IMatchableBlock)Under).CanMatch())
+        if (State == STATE_ALIVE && Under is IMatchableBlock && ((IMatchableBlock)Under).CanMatch())
         {
             return true;
         }

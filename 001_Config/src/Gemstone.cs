@@ -201,7 +201,7 @@ public class Gemstone : CrushableObject
             {
                 // The gem leaves state 12 only after the recolour animation ends, so it ignores
                 // matching in between.
-                OffState(12);
+                OffState(States.ATTACKED);
             });
         }
         else if (!attacked && Life > 0)

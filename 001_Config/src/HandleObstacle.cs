@@ -59,7 +59,7 @@ public class HandleObstacle : CrushableObstacle
         transform.Find("img").gameObject.SetActive(false);
         // The handle stays in the grid invisible with state 1; the pipe removes all handles
         // together once every one is gone.
-        State = 1;
+        State = STATE_ALIVE;
 
         EventManager.TriggerEvent(EventName.Game_RemovedBlock, this);
         effect.transform.DOLocalRotate(new Vector3(0, 0, 360), 5, RotateMode.LocalAxisAdd).SetLoops(-1);

@@ -131,7 +131,7 @@ public class Heli : CrushableObstacle {
         if (Over != null) {
             return false;
         }
-        if (State != 1) {
+        if (State != STATE_ALIVE) {
             return false;
         }
         var myContainer = page.GetContainer(Position);
@@ -232,7 +232,7 @@ public class Heli : CrushableObstacle {
                         EventManager.TriggerEvent(EventName.Game_AddedBlock, item);
                         // State 1 and the added-block event are only set after the grow tween
                         // ends, so the item is not usable mid-animation.
-                        item.OnState(1);
+                        item.OnState(STATE_ALIVE);
 
                         var myItem = item as SpecialBlock;
                         if (myItem != null) {

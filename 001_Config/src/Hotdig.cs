@@ -100,7 +100,7 @@ public class Hotdig : Block {
     /// cleared cell only plays the surprised reaction.
     /// </summary>
     public override bool OnAttacked(Page page, int attackTime, int direction, string with = null, Block link = null) {
-        if (!IsOnState(1)) {
+        if (!IsOnState(STATE_ALIVE)) {
             return false;
         }
         bool itemOn = true;

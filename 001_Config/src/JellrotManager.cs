@@ -169,7 +169,7 @@ public class JellrotManager : MonoBehaviourEx {
       for (position.row = 1 ; position.row < 12; position.row++) {
         target = Jellrots[position.col, position.row];
         // Only jellro at life 1 in state 1 grow; one of them, chosen at random, goes up to life 2.
-        if (target is Jellro && target.IsOnState(1) && target.Life == 1) {
+        if (target is Jellro && target.IsOnState(Block.STATE_ALIVE) && target.Life == 1) {
           _foundTarget.Add(target);
         }
       }
@@ -281,11 +281,11 @@ public class JellrotManager : MonoBehaviourEx {
             }
           }
 
-          source.OnState(1);
+          source.OnState(Block.STATE_ALIVE);
 
           // If the covered block changed state or was recreated during the animation, the new
           // overlay is attacked at once instead of just releasing the block.
-          if (!target.IsOnState(1) || target.CreatedTime != createTime) {
+          if (!target.IsOnState(Block.STATE_ALIVE) || target.CreatedTime != createTime) {
             source.OnAttacked(page, Time.frameCount, 0);
           } else {
             target.OffState(12);

@@ -81,7 +81,7 @@ public class Leon : CrushableObject, IRaygunAttackable, IMatchableBlock{
 		if(attacked && Life>0){
 			SoundManager.Instance.PlayEffect("eggmonina_s_attack");
 			ChangeColor(true, ()=>{
-				OffState(12);
+				OffState(States.ATTACKED);
 				if(IsScared()){
 					_ani.Play("leon_default03");
 				}else{
@@ -188,17 +188,17 @@ public class Leon : CrushableObject, IRaygunAttackable, IMatchableBlock{
 	public bool CanMatch ()	{
 		if(IsHiddenBlock())return false;
 		// Matching is allowed only while State is exactly 1.
-		return State == 1;
+		return State == STATE_ALIVE;
 	}
 	public override bool CanAttack (int attackTime=-1){
 		if(!base.CanAttack(attackTime))return false;
 		// Flag 32 blocks attacks; a successful attack clears it.
-		return !IsOnState(32);
+		return !IsOnState(STATE_LOCK_RAYGUN_ATTACK);
 	}
 	public override bool OnAttacked(Page page, int attackTime, int direction, string with = null, Block link = null)
 	{
 		if(base.OnAttacked(page, attackTime, direction, with, link)){
-			OffState(32);
+			OffState(STATE_LOCK_RAYGUN_ATTACK);
 			return true;
 		}
 		return false;

@@ -138,7 +138,7 @@ public class NormalBlock : Block, IRaygunAttackable, IMatchableBlock
             return false;
 
         // Only state 1 can match; hidden blocks never match.
-        return State == 1;
+        return State == STATE_ALIVE;
     }
 
     public enum ColorType
@@ -339,6 +339,6 @@ public class NormalBlock : Block, IRaygunAttackable, IMatchableBlock
         }
         // Something can only be placed over this block if it sits in front of it (lower Z) and the
         // block is in state 1; an existing cover decides first.
-        return fixedZ < FixedZ && State == 1;
+        return fixedZ < FixedZ && State == STATE_ALIVE;
     }
 }

@@ -115,6 +115,6 @@ public class Paint : CrushableObstacle {
             return Over.CanSetOver(typeid, fixedZ);
         }
         // With nothing on top, the piece must be in state 1.
-        return fixedZ<FixedZ&&State==1;
+        return fixedZ<FixedZ&&State==STATE_ALIVE;
     }
 }

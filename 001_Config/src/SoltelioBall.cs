@@ -87,7 +87,7 @@ public class SoltelioBall : CrushableObstacle {
     EffectPool.Instance.GetItemAsync("oddryball_remove", delegate(Transform effect) {
       DOVirtual.DelayedCall(0.4f, () => {
         // State 12 is cleared by the crack effect's 0.4 second timer, not by the animation.
-        OffState(12);
+        OffState(States.ATTACKED);
         EffectPool.Instance.ReleaseItem(effect);
       }).SetTarget(effect);
     }, Util.Vec3(position, 0.1f), transform.parent.parent);

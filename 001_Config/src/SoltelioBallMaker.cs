@@ -72,7 +72,7 @@ public class SoltelioBallMaker : BlockMaker {
   void InitBlock (string ballid) {
     // Spawned slightly in front of the maker on z.
     _soltelioBall = BlockPool.Instance.GetItem<SoltelioBall>(ballid, new Vector3(0, 0, -0.51f), transform);
-    _soltelioBall.OnState(1);
+    _soltelioBall.OnState(STATE_ALIVE);
     
     _soltelioBall.OnRemoved = OnSoltelioBallRemoved;
   }
@@ -80,7 +80,7 @@ public class SoltelioBallMaker : BlockMaker {
   void OnSoltelioBallRemoved () {
     // The removal event fires only while the maker is in state 1; the ball is always released and
     // the slot emptied.
-    if (IsOnState(1)) {
+    if (IsOnState(STATE_ALIVE)) {
       EventManager.TriggerEvent(EventName.Game_RemovedSoltelioBall, this);
     }
 
@@ -95,7 +95,7 @@ public class SoltelioBallMaker : BlockMaker {
       base.PlayRemoveAni(callback, with);
       // A live ball plays its own removal and reports through OnSoltelioBallRemoved; with no ball the
       // maker reports at once.
-      if (_soltelioBall != null && _soltelioBall.IsOnState(1)) {
+      if (_soltelioBall != null && _soltelioBall.IsOnState(STATE_ALIVE)) {
         _soltelioBall.OnStarted(() => {
           _soltelioBall.PlayRemoveAni(OnSoltelioBallRemoved);
         });

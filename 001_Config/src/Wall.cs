@@ -68,7 +68,7 @@ public class Wall : Block {
     /// returns true whenever in state 1, even if no edge was hit.
     /// </summary>
     public override bool OnAttacked(Page page, int attackTime, int direction, string with = null, Block link = null) {
-        if (!IsOnState(1)) return false;
+        if (!IsOnState(STATE_ALIVE)) return false;
         bool needUpdate = false;
         if (_bottom && Util.FlagOn(direction, 1)) {
             needUpdate = true;

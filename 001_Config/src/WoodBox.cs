@@ -45,7 +45,7 @@ public class WoodBox : CrushableObstacle, IMatchableBlock, IDestoryableObstacle 
     public bool CanMatch() {
         // Only a crate on its last life, in state 1, over a matchable tile that can match, counts
         // as matchable.
-        if (this.State == 1 && this.Life <= 1 && this.Under is IMatchableBlock && ((IMatchableBlock)this.Under).CanMatch())
+        if (this.State == STATE_ALIVE && this.Life <= 1 && this.Under is IMatchableBlock && ((IMatchableBlock)this.Under).CanMatch())
             return true;
         return false;
     }
