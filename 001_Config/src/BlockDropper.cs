@@ -12,7 +12,7 @@ public class BlockDropper
 	/// Shared by all droppers; sized to cover columns up to 11 and rows up to 12 so the neighbour
 	/// indexes used below stay in range.
 	/// </summary>
-	private static bool[,] _checker = new bool[12, 13];
+	private static bool[,] _checker = new bool[Page.COL_COUNT, Page.ROW_COUNT];
 
 	private const float PortalFadeDuration = 0.1f;
 

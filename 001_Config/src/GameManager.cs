@@ -153,9 +153,9 @@ public class GameManager : MonoBehaviourEx
 	{
 		Position min = new Position(Config.Page.COL, Config.Page.ROW);
 		Position max = new Position(-1, -1);
-		for (int c = 1; c < 11; c++)
+		for (int c = Config.Page.START_COL; c < Config.Page.END_COL; c++)
 		{
-			for (int r = 1; r < 12; r++)
+			for (int r = Config.Page.START_ROW; r < Config.Page.END_ROW; r++)
 			{
 				if (config.blocks[c, r].blockType == Config.BlockType.Empty) continue;
 				min.col = Mathf.Min(min.col, c);

@@ -34,10 +34,10 @@ public class Page : MonoBehaviourEx {
 
     public List<NormalBlock.ColorType> ShotColors = new List<NormalBlock.ColorType>();
 
-    private BlockContainer[,] _containers = new BlockContainer[12,13];
+    private BlockContainer[,] _containers = new BlockContainer[COL_COUNT, ROW_COUNT];
 
-    private Block[,] _blocks = new Block[12, 13];
-    private string[,] _blockIds = new string[12, 13];
+    private Block[,] _blocks = new Block[COL_COUNT, ROW_COUNT];
+    private string[,] _blockIds = new string[COL_COUNT, ROW_COUNT];
     private List<BlockMaker> _blockMakers = new List<BlockMaker>();
     public const float BLOCK_MARGIN = 0.01f;
 

@@ -107,7 +107,7 @@ public static class Util
 	/// <summary>
 	/// v with its z replaced; z defaults to the effect layer (Page.Z_EFFECT).
 	/// </summary>
-	public static Vector3 Vec3(this Vector3 v, float z = 0.1f)
+	public static Vector3 Vec3(this Vector3 v, float z = Page.Z_EFFECT)
 	{
 		return new Vector3(v.x, v.y, z);
 	}

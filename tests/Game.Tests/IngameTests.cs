@@ -34,7 +34,7 @@ public class IngameTests
 
 	static NormalBlock.ColorType[,] Colors()
 	{
-		var grid = new NormalBlock.ColorType[12, 13];
+		var grid = new NormalBlock.ColorType[Page.COL_COUNT, Page.ROW_COUNT];
 		for (int c = 1; c <= 10; c++)
 			for (int r = 1; r <= 11; r++)
 				grid[c, r] = Page.GetBlock(c, r) is NormalBlock n && n.CanMove() && (!(n.Over is IMatchableBlock m) || m.CanMatch())
@@ -127,7 +127,7 @@ public class IngameTests
 		_game.ToLobby();
 		Open(3);
 		// A covered block stays under its cover: a swap that would match is refused and costs no move.
-		var g = new NormalBlock.ColorType[12, 13];
+		var g = new NormalBlock.ColorType[Page.COL_COUNT, Page.ROW_COUNT];
 		for (int c = 1; c <= 10; c++)
 			for (int r = 1; r <= 11; r++)
 				g[c, r] = Page.GetBlock(c, r) is NormalBlock n ? n.Color : NormalBlock.ColorType.None;

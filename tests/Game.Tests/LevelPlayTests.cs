@@ -45,7 +45,7 @@ public class LevelPlayTests
 	/// </summary>
 	internal static (NormalBlock, NormalBlock) FindSwap(bool matching, NormalBlock.ColorType prefer, Position? near = null)
 	{
-		var grid = new NormalBlock.ColorType[12, 13];
+		var grid = new NormalBlock.ColorType[Page.COL_COUNT, Page.ROW_COUNT];
 		for (int c = 1; c <= 10; c++)
 			for (int r = 1; r <= 11; r++)
 				grid[c, r] = Page.GetBlock(c, r) is NormalBlock n && n.CanMove() ? n.Color : NormalBlock.ColorType.None;
