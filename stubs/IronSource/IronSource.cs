@@ -2,7 +2,7 @@
 // IronSourceError. Ads load at once and, when shown, complete at once; the events (IronSourceEvents) are
 // raised on the next frame on the main thread, as the SDK's event object raises them.
 // Compiled with the game, like the SDK's own scripts in Unity: IronSourceEvents uses the game's
-// IronSourcePlacement (001_Config/src/IronSource.cs), so it cannot live in the Stubs assembly.
+// IronSourcePlacement (Game/src/IronSource.cs), so it cannot live in the Stubs assembly.
 using System;
 using UnityEngine;
 

@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// The in-game features of levels 3-12 (001_Config/Resources/levels): special blocks, hints and no
+/// The in-game features of levels 3-12 (Game/Resources/levels): special blocks, hints and no
 /// moves, obstacles, monsters, collectibles and their goals, the clock of a time level, in-game
 /// boosters and start items, soltelio balls, the booster unlock, two pages and carrots.
 /// </summary>
