@@ -203,6 +203,16 @@ public class SocialTests
 		Assert.Empty(Engine.Exceptions);
 	}
 
+	/// <summary>Facebook's friend list as cached on this device by an earlier login; no life sent to the friend yet.</summary>
+	static void FriendCachedAndReadyForALife()
+	{
+		SaveHelper.Instance.Put("localfriends", "{\"friend1\":\"Friend One\"}");
+		SaveHelper.Instance.Put("localallfriends", "{\"friend1\":\"Friend One\"}");
+		SaveHelper.Instance.Put("localcachedTime", Util.NowUnixTimeStamp());
+		MessageManager.InitStatic();
+		MessageManager.Data.Remove(MessageManager.TypeToCode(Message.Type.SendLife) + "friend1", false);
+	}
+
 	[Fact]
 	public void SendingALifeFromTheLifePopupReachesTheFriendOnTheServerAndInviteShares()
 	{
@@ -210,12 +220,7 @@ public class SocialTests
 		SignedOutWithThreeLivesAndAFriend();
 		GameServer.User friend = _game.Server.Data.users.First(u => u.fbid == "friend1");
 		friend.messages.Clear();
-		// Facebook's friend list as cached on this device by an earlier login.
-		SaveHelper.Instance.Put("localfriends", "{\"friend1\":\"Friend One\"}");
-		SaveHelper.Instance.Put("localallfriends", "{\"friend1\":\"Friend One\"}");
-		SaveHelper.Instance.Put("localcachedTime", Util.NowUnixTimeStamp());
-		MessageManager.InitStatic();
-		MessageManager.Data.Remove(MessageManager.TypeToCode(Message.Type.SendLife) + "friend1", false);
+		FriendCachedAndReadyForALife();
 
 		Click("lobby/btnLife");
 		Click("popups/life(Clone)/btnSend");
@@ -242,11 +247,7 @@ public class SocialTests
 	{
 		_game.ToLobby();
 		SignedOutWithThreeLivesAndAFriend();
-		SaveHelper.Instance.Put("localfriends", "{\"friend1\":\"Friend One\"}");
-		SaveHelper.Instance.Put("localallfriends", "{\"friend1\":\"Friend One\"}");
-		SaveHelper.Instance.Put("localcachedTime", Util.NowUnixTimeStamp());
-		MessageManager.InitStatic();
-		MessageManager.Data.Remove(MessageManager.TypeToCode(Message.Type.SendLife) + "friend1", false);
+		FriendCachedAndReadyForALife();
 		Click("lobby/btnLife");
 		Assert.True(Engine.Click("popups/life(Clone)/btnSend"));
 		// Pressed on the popup's first frames, while the friend's row is still loading.
