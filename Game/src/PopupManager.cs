@@ -705,6 +705,10 @@ public class PopupManager : MonoBehaviourEx
 
 	public Image ThrowTo(Vector2 from, string to, float duration, UnityAction cb, float delay = 0.0f)
 	{
+		// to names the resource bar's counter, as ResourceUI's children are named: "coin", else "life".
+		if (to == "coin")
+			return ThrowCoin(from, duration, cb, delay);
+
 		_resourceuiAnimating++;
 
 		return ResourceUI.ThrowLife(from, duration, delegate
